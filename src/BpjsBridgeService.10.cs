@@ -1,0 +1,8 @@
+using CoreRepositories.Interfacases;
+
+namespace CoreRepositories.Services
+{
+    public partial class BpjsBridgeService : IBpjsBridgeService
+    {
+    }
+}

@@ -1,0 +1,27 @@
+using CoreRepositories.Interfacases;
+using Dapper;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Options;
+using Newtonsoft.Json;
+using System;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+
+namespace CoreRepositories.Services
+{
+    public partial class BpjsBridgeService : IBpjsBridgeService
+    {
+        public async Task<string> SendRequest(string endpoint, dynamic jsonBody, string method, string contentType)
+        {
+            dynamic bpjsID = await GetBpjsId();
+            string urlBase = bpjsID.URLICare?.ToString().TrimEnd('/') + "/" + endpoint;
+            string consumerSecret = bpjsID.ConsSecret?.ToString();
+            string consumerID = bpjsID.ConsID?.ToString();
+            string userKey = bpjsID.UkVclaim?.ToString();
+            string token = string.Empty;
+            string dataResult = await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", consumerID, consumerSecret, urlBase, userKey, token, method, contentType);
+            return dataResult;
+        }
+    }
+}

@@ -1,0 +1,124 @@
+using Azure.Core;
+using CoreCommon;
+using CoreDARS;
+using CoreDARS.Entity;
+using CoreEntities;
+using CoreEntities.DTO;
+using CoreEntities.DTO.Response;
+using CoreEntities.DTO.Sertisign;
+using CoreEntities.RefDTO;
+using CoreRepositories.Azure;
+using CoreRepositories.Interfacases;
+using Dapper;
+using HangfireScheduller.Services;
+using iTextSharp.text;
+using iTextSharp.text.io;
+using iTextSharp.text.pdf;
+using iTextSharp.text.pdf.qrcode;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Server.IIS.Core;
+using Microsoft.CodeAnalysis.Operations;
+using Microsoft.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using RestSharp;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+using static System.Net.Mime.MediaTypeNames;
+using Image = iTextSharp.text.Image;
+using JsonConvert = Newtonsoft.Json.JsonConvert;
+
+namespace CoreRepositories.Services
+{
+    public partial class EklaimService : IEklaimService
+    {
+        public async Task<(MemoryStream, string, string, string, string)> GenerateLaboratoriumReport(string caseId, string sign, string transactionIdParam = "")
+        {
+            var rc = new RestClient($"{_iconfiguration["UrlSetting:VCLAB"]}dokumen-klaim");
+            var resultLab = await rc.GetAsync(new RestRequest($"laboratorium/{caseId}"));
+
+            var list_Lab = resultLab.IsSuccessful && resultLab.Content != null ? JsonConvert.DeserializeObject<List<HasilLabDTO>>(resultLab.Content) : new List<HasilLabDTO>();
+
+            if (list_Lab != null && list_Lab.Any())
+            {
+                var transactionId = string.IsNullOrEmpty(transactionIdParam) ? System.Guid.NewGuid().ToString() : transactionIdParam;
+                var pat = list_Lab.FirstOrDefault();
+                string formatMeasure = JsonConvert.SerializeObject(new
+                {
+                    PAGE_SIZE = "A4",
+                    MARGIN_TOP = "5cm",
+                    MARGIN_RIGHT = "17cm",
+                    MARGIN_BOTTOM = "3cm",
+                    MARGIN_LEFT = "2cm",
+                    ORIENTATION = "portrait"
+                });
+                var dataContext = JsonConvert.SerializeObject(list_Lab);
+
+                string documentId = $"LIS/{pat.caseID}/{transactionId}";
+                var p = new DynamicParameters();
+                p.Add("@type", "SppaReportProvider");
+                p.Add("@source", "Lis");
+                p.Add("@documentId", documentId);
+                p.Add("@documentType", "application/pdf");
+                p.Add("@referenceEntity", "-");
+                p.Add("@referenceEntityId", pat.caseID);
+                p.Add("@transactionId", transactionId);
+                p.Add("@providerName", "-");
+                p.Add("@sppaManagementCode", LaboratoriumTemplate);
+                p.Add("@formatMeasure", formatMeasure);
+                p.Add("@dataContext", dataContext);
+                p.Add("@AppToken", "<APP_TOKEN>");
+                p.Add("@qrContent", null);
+                p.Add("@qrPosition", null);
+                p.Add("@qrSize", null);
+                p.Add("@qrPrefix", null);
+                p.Add("@isReadyToReturn", null);
+                p.Add("@ErrorMessage", "");
+                p.Add("@Logs", dbType: DbType.String, direction: ParameterDirection.Output, size: 512);
+                using (var conn = new SqlConnection(_iconfiguration.GetConnectionString("VVIP")))
+                {
+                    var res = await conn.ExecuteAsync("sppa.Sp_SaveDocumentOutputAndOutboxAndStimulsoftNew", p, null, 30, CommandType.StoredProcedure);
+                }
+                var filename = $"{DateTime.Now.ToString("yyyy-MM-dd")}_{transactionId}_{pat.noMedicalRecord}_{pat.patientName}_{pat.caseType}_{pat.admissionDate}_LAB_SPPA.pdf";
+                var rClient = new RestClient($"{_iconfiguration["UrlSetting:EklaimLocalUrl"]}signing/manual-sign-and-stamp");
+                var request = new RestRequest();
+                request.Timeout = 9000000;
+                request.AddHeader("Content-Type", "application/json");
+                request.AddHeader("Authorization", sign);
+                request.AlwaysMultipartFormData = true;
+                request.AddParameter("@source", "Lis");
+                request.AddParameter("@documentId", documentId);
+                request.AddParameter("@transactionId", transactionId);
+                request.AddParameter("@filename", filename);
+                var result = await rClient.ExecuteAsync(request);
+                var rs = JsonConvert.DeserializeObject<GeneratePdfDto>(result.Content);
+                if (rs.success)
+                {
+                    rc = new RestClient(rs.data.downloadUrl);
+                    var ress = await rc.GetAsync(new RestRequest("application/pdf"));
+                    return (new MemoryStream(ress.RawBytes), rs.data.filename, rs.data.sha1, rs.data.string64, transactionId);
+                }
+            }
+            return (new MemoryStream(), "", "", "", "");
+        }
+
+        public async Task<(MemoryStream, List<SertisignDto>)> GenerateRadiologiReport(string caseId, string sign, string transactionIdParam = "")
+        {
+            var resultSertisign = await _iEklaimRepositories.GenerateRadiologiReport(caseId, sign, transactionIdParam);
+
+            return resultSertisign;
+        }
+    }
+}

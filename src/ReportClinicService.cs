@@ -1,0 +1,301 @@
+using CoreEntities.DBContext;
+using CoreEntities.DTO;
+using CoreEntities.DTO.Clinic;
+using CoreEntities.DTO.Clinic.Payment;
+using CoreEntities.DTO.Clinic.ServiceProvided;
+using CoreEntities.DTO.Pagination;
+using CoreEntities.DTO.Validation;
+using CoreEntities.Models;
+using CoreEntities.Tool;
+using CoreRepositories.Interfacases;
+using Dapper;
+using Hangfire;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
+using iTextSharp.text.pdf.draw;
+using iTextSharp.tool.xml;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.StaticFiles;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using Newtonsoft.Json;
+using System.Data;
+using System.Globalization;
+using System.Net.Http.Headers;
+using static iTextSharp.text.pdf.PdfDocument;
+using Font = iTextSharp.text.Font;
+using FontFactory = iTextSharp.text.FontFactory;
+using Image = iTextSharp.text.Image;
+using Paragraph = iTextSharp.text.Paragraph;
+
+namespace CoreRepositories.Services
+{
+    public class ReportClinicService : IReportClinicService
+    {
+        private readonly DBTaltenexContext dbTaltenexContext;
+        private IDbConnection connection;
+        private readonly HttpClient httpClient;
+
+        private readonly ILogger<ReportClinicService> logger;
+        private IClinicService clinicService;
+        private readonly IOptions<ProjectSettings> setting;
+
+        
+        private readonly IWebHostEnvironment _env;
+        public ReportClinicService(DBTaltenexContext dbTaltenexContext,  HttpClient httpClient, ILogger<ReportClinicService> logger, IClinicService clinicService, IOptions<ProjectSettings> setting,IWebHostEnvironment env)
+        {
+            this.dbTaltenexContext = dbTaltenexContext;
+            this.connection = this.dbTaltenexContext.CreateConnection();
+            this.httpClient = httpClient;
+            this.logger = logger;
+            this.clinicService = clinicService;
+            this.setting = setting;
+            _env = env;
+        }
+
+        
+        public async Task<byte[]> GetAccountStatement(string caseId)
+        {
+            var cases = await clinicService.GetCaseId(caseId);
+
+            var transactionDetail = await this.clinicService.GetTransactionDetail(caseId);
+            var medicalProcedures = await clinicService.GetMedicalProcedure(caseId);
+
+
+            string intakeDate = cases.intakeDate != null ? ((DateTime)cases.intakeDate).ToString("yyyy-MM-dd") + " " + cases.intakeTime : string.Empty;
+            string closedDate = cases.closedDate != null ? ((DateTime)cases.closedDate).ToString("yyyy-MM-dd") + " " + cases.closedTime : string.Empty;
+
+            MemoryStream stream = new MemoryStream();
+            Document document = new Document(PageSize.A4, 50, 50, 50, 50);
+            PdfWriter.GetInstance(document, stream);
+            document.Open();
+
+            Font titleFont = FontFactory.GetFont("Helvetica-Bold", 14);
+            Font normalFont = FontFactory.GetFont("Helvetica", 10);
+            Font boldFont = FontFactory.GetFont("Helvetica-Bold", 10);
+
+
+            Image logo = Image.GetInstance(Path.Combine(_env.WebRootPath, "assets", "img", setting.Value.LogoName));
+            logo.ScaleToFit(100, 100);
+            logo.Alignment = Element.ALIGN_LEFT;
+            logo.SetAbsolutePosition(50, document.PageSize.Height - 100);
+            document.Add(logo);
+
+            Paragraph appName = new Paragraph(setting.Value.LoginAppName, titleFont);
+            appName.Alignment = Element.ALIGN_CENTER;
+            document.Add(appName);
+
+            Paragraph heading = new Paragraph("STATEMENT OF ACCOUNT", boldFont);
+            heading.Alignment = Element.ALIGN_CENTER;
+            heading.SpacingAfter = 20f;
+            document.Add(heading);
+
+
+            PdfPTable tbl2 = new PdfPTable(2);
+            tbl2.WidthPercentage = 100;
+            tbl2.SetWidths(new float[] { 1, 2 });
+            tbl2.AddCell(new PdfPCell(new Phrase("Case ID:", boldFont)) { Border = Rectangle.NO_BORDER });
+            tbl2.AddCell(new PdfPCell(new Phrase(caseId, normalFont)) { Border = Rectangle.NO_BORDER });
+
+            tbl2.AddCell(new PdfPCell(new Phrase("MR ID:", boldFont)) { Border = Rectangle.NO_BORDER });
+            tbl2.AddCell(new PdfPCell(new Phrase(cases.PatientCode, normalFont)) { Border = Rectangle.NO_BORDER });
+
+
+            tbl2.AddCell(new PdfPCell(new Phrase("Patient Name:", boldFont)) { Border = Rectangle.NO_BORDER });
+            tbl2.AddCell(new PdfPCell(new Phrase(cases.Description, normalFont)) { Border = Rectangle.NO_BORDER });
+
+
+            tbl2.AddCell(new PdfPCell(new Phrase("Intake Date:", boldFont)) { Border = Rectangle.NO_BORDER });
+            tbl2.AddCell(new PdfPCell(new Phrase(intakeDate, normalFont)) { Border = Rectangle.NO_BORDER });
+
+
+            tbl2.AddCell(new PdfPCell(new Phrase("Closed Date:", boldFont)) { Border = Rectangle.NO_BORDER });
+            tbl2.AddCell(new PdfPCell(new Phrase(closedDate, normalFont)) { Border = Rectangle.NO_BORDER });
+
+
+            tbl2.AddCell(new PdfPCell(new Phrase("Company Name:", boldFont)) { Border = Rectangle.NO_BORDER });
+            tbl2.AddCell(new PdfPCell(new Phrase(cases.PatientSource, normalFont)) { Border = Rectangle.NO_BORDER });
+
+            document.Add(tbl2);
+
+            document.Add(new Paragraph("\n"));
+
+            PdfPTable tableDetail = new PdfPTable(3);
+            tableDetail.WidthPercentage = 100;
+            tableDetail.SetWidths(new float[] { 3, 1, 1 });
+            tableDetail.AddCell(new PdfPCell(new Phrase("Description", boldFont)) { Border = 2 });
+            tableDetail.AddCell(new PdfPCell(new Phrase("Qty", boldFont)) { Border = 2 });
+            tableDetail.AddCell(new PdfPCell(new Phrase("Charge", boldFont)) { Border = 2 });
+
+            HashSet<string> categorySet = new HashSet<string>();
+            medicalProcedures.Add(new List<string> { "PHARMACY DEPO" });
+
+            decimal grandTotal = 0;
+            decimal ppn = 0;
+            foreach (var category in medicalProcedures)
+            {
+                foreach (var tr in transactionDetail)
+                {
+                    if (category.category == tr.Category)
+                    {
+                        if (!categorySet.Contains(category.category))
+                        {
+                            var cell = new PdfPCell(new Phrase(category.category, boldFont));
+                            cell.Colspan = 3;
+                            cell.BackgroundColor = BaseColor.LIGHT_GRAY;
+                            tableDetail.AddCell(cell);
+                            categorySet.Add(category.category);
+                        }
+                        tableDetail.AddCell(new PdfPCell(new Phrase($"{tr.Transaction_Date.ToString("dd-MM-yyyy")} {tr.Description}", normalFont)));
+                        tableDetail.AddCell(new PdfPCell(new Phrase(tr.Qty.ToString(), normalFont)) { HorizontalAlignment = 1 });
+                        tableDetail.AddCell(new PdfPCell(new Phrase(tr.Charge.ToString("C", new CultureInfo("id-ID")), normalFont)) { HorizontalAlignment = 2 });
+
+                        grandTotal += tr.Charge;
+                        ppn += tr.Ppn;
+                    }
+                }
+            }
+            var subtotalCell = new PdfPCell(new Phrase("Subtotal", boldFont)) { Colspan = 2, HorizontalAlignment = 2 };
+            tableDetail.AddCell(subtotalCell);
+            tableDetail.AddCell(new PdfPCell(new Phrase($"{grandTotal.ToString("C", new CultureInfo("id-ID"))}", boldFont)) { HorizontalAlignment = 2 });
+            document.Add(tableDetail);
+            document.Add(new Paragraph("\n"));
+
+            var totalCharge = new Paragraph("Total Charge: " + $"{grandTotal.ToString("C", new CultureInfo("id-ID"))}", boldFont);
+            totalCharge.Alignment = Element.ALIGN_RIGHT;
+            document.Add(totalCharge);
+
+            var totalPpn = new Paragraph("Total Ppn: " + $"{ppn.ToString("C", new CultureInfo("id-ID"))}", boldFont);
+            totalPpn.Alignment = Element.ALIGN_RIGHT;
+            document.Add(totalPpn);
+
+            decimal grandTotal2 = grandTotal + ppn;
+            var toBePaid = new Paragraph("To be paid: " + $"{grandTotal2.ToString("C", new CultureInfo("id-ID"))}", boldFont);
+            toBePaid.Alignment = Element.ALIGN_RIGHT;
+            document.Add(toBePaid);
+
+
+            document.Close();
+            byte[] fileBytes = stream.ToArray();
+            stream.Close();
+
+            return fileBytes;
+        }
+
+        public async Task<byte[]> GetPaymentReceipt(string invoiceId)
+        {
+
+            var payment = await this.clinicService.GetPaymentByInvoiceId(invoiceId);
+            var caseId = await clinicService.GetCaseId(payment.caseId.ToString());
+
+            string cek = payment.DateCreated != null ? ((DateTime)payment.DateCreated).ToString("yyyy-MM-dd") : string.Empty;
+            
+            
+
+            MemoryStream stream = new MemoryStream();
+            Document document = new Document(PageSize.A4, 50, 50, 50, 50);
+            PdfWriter.GetInstance(document, stream);
+            document.Open();
+
+            Font titleFont = FontFactory.GetFont("Helvetica-Bold", 14);
+            Font subtitleFont = FontFactory.GetFont("Helvetica-Bold", 12);
+
+
+            Font normalFont = FontFactory.GetFont("Helvetica", 10);
+            Font boldFont = FontFactory.GetFont("Helvetica-Bold", 10);
+
+            Image logo = Image.GetInstance(Path.Combine(_env.WebRootPath, "assets", "img", setting.Value.LogoName));
+            logo.ScaleToFit(100, 100);
+            logo.Alignment = Element.ALIGN_LEFT;
+            logo.SetAbsolutePosition(50, document.PageSize.Height - 100);
+            document.Add(logo);
+
+            Paragraph appName = new Paragraph(setting.Value.LoginAppName, titleFont);
+            appName.Alignment = Element.ALIGN_CENTER;
+            document.Add(appName);
+
+            Paragraph address = new Paragraph(setting.Value.Address + "\nTelp : "+ setting.Value.Telp+ "\n\n", boldFont);
+            address.Alignment = Element.ALIGN_CENTER;
+            document.Add(address);
+
+
+            document.Add(new LineSeparator());
+
+            Paragraph heading = new Paragraph("\nKWITANSI/RECEIPT\n", subtitleFont);
+            heading.Alignment = Element.ALIGN_CENTER;
+            document.Add(heading);
+
+
+            // Tabel persegi di sebelah kiri
+            PdfPTable tbl3 = new PdfPTable(3);
+            tbl3.WidthPercentage = 60;
+            tbl3.SetWidths(new float[] { 3, 0.5f, 5 }); // Menentukan persentase lebar setiap kolom
+            tbl3.DefaultCell.Border = Rectangle.NO_BORDER;
+            // Baris tabel
+            tbl3.AddCell(new Phrase("Tanggal", boldFont));
+            tbl3.AddCell(new Phrase(":", boldFont));
+            tbl3.AddCell(new Phrase($"{cek}", normalFont));
+
+            tbl3.AddCell(new Phrase("Terima Dari", boldFont));
+            tbl3.AddCell(new Phrase(":", boldFont));
+            tbl3.AddCell(new Phrase(payment.PaidBy, normalFont));
+
+            tbl3.AddCell(new Phrase("Nama Pasien", boldFont));
+            tbl3.AddCell(new Phrase(":", boldFont));
+            tbl3.AddCell(new Phrase(payment.PatientName, normalFont));
+
+            tbl3.AddCell(new Phrase("Total", boldFont));
+            tbl3.AddCell(new Phrase(":", boldFont));
+            tbl3.AddCell(new Phrase(payment.AmountTotal.ToString("C", new CultureInfo("id-ID")), normalFont));
+
+            tbl3.AddCell(new Phrase("", normalFont));
+            tbl3.AddCell(new Phrase("", normalFont));
+            tbl3.AddCell(new Phrase($"{Helper.ToIndonesianWords(Convert.ToInt64(payment.AmountTotal))} Rupiah", boldFont));
+
+
+            // Tabel kanan
+            PdfPTable tbl1 = new PdfPTable(3);
+            tbl1.WidthPercentage = 30;
+            tbl1.SetWidths(new float[] { 5, 0.5f, 5 });
+            tbl1.DefaultCell.Border = Rectangle.NO_BORDER;
+            // Baris tabel
+            tbl1.AddCell(new Phrase("MR ID", boldFont));
+            tbl1.AddCell(new Phrase(":", boldFont));
+            tbl1.AddCell(new Phrase(caseId.PatientCode, normalFont));
+            tbl1.AddCell(new Phrase("Case ID", boldFont));
+            tbl1.AddCell(new Phrase(":", boldFont));
+            tbl1.AddCell(new Phrase(caseId.caseId.ToString(), normalFont));
+            tbl1.AddCell(new Phrase("No", boldFont));
+            tbl1.AddCell(new Phrase(":", boldFont));
+            tbl1.AddCell(new Phrase(payment.invoiceId.ToString(), normalFont));
+
+            PdfPTable tbl2 = new PdfPTable(2);
+            tbl2.WidthPercentage = 100;
+            tbl2.SetWidths(new float[] { 3, 2 });
+            tbl2.DefaultCell.Border = Rectangle.NO_BORDER;
+            tbl2.AddCell(tbl3);
+            tbl2.AddCell(tbl1);
+            document.Add(tbl2);
+
+
+            document.Add(new Paragraph("\nUntuk Pembayaran :", boldFont));
+
+            PdfPTable tbl = new PdfPTable(1); // 1 kolom
+            tbl.WidthPercentage = 100;
+            tbl.DefaultCell.Border = Rectangle.NO_BORDER;
+            tbl.AddCell(new PdfPCell(new Phrase($"\nJakarta, {cek}\nDiterima Oleh", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = 2 });
+            tbl.AddCell(new PdfPCell(new Phrase("\n\n______________________", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = 2 });
+            tbl.AddCell(new PdfPCell(new Phrase($"{payment.UserCreated}\nPetugas Kasir", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = 2 });
+
+            document.Add(tbl);
+
+            document.Close();
+            byte[] fileBytes = stream.ToArray();
+            stream.Close();
+
+            return fileBytes;
+        }
+        
+    }
+}

@@ -1,0 +1,131 @@
+using System;
+using System.Dynamic;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using CoreEntities.DBContext;
+using CoreEntities.DTO;
+using CoreEntities.Helper;
+using CoreRepositories.Interfacases;
+using CoreRepositories.Repositories;
+using Dapper;
+using Hangfire.Common;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.CSharp.RuntimeBinder;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using Newtonsoft.Json;
+using StackExchange.Redis;
+
+namespace CoreRepositories.Services
+{
+    public partial class SatuSehatResourcesService : ISatuSehatResourcesService
+    {
+        private readonly DBTaltenexContext dbTaltenexContext;
+        System.Data.IDbConnection connection;
+        private readonly HttpClient httpClient;
+        private readonly IOptions<SatuSehatSettings> satuSehatSetting;
+        private readonly ICurlService curlService;       
+        private readonly ICoreService coreService;
+
+        private readonly Microsoft.Extensions.Logging.ILogger<SatuSehatResourcesService> logger;
+        private readonly IOptions<SatuSehatSettingUISettings> setting;
+
+        public SatuSehatResourcesService(DBTaltenexContext _dbTaltenexContext, HttpClient _httpClient, IOptions<SatuSehatSettings> _satuSehatSetting, Microsoft.Extensions.Logging.ILogger<SatuSehatResourcesService> _logger, ICurlService _curlService, ICoreService _coreService, IOptions<SatuSehatSettingUISettings> _setting)
+        {
+            this.dbTaltenexContext = _dbTaltenexContext;
+            this.connection = dbTaltenexContext.CreateConnection();
+            this.httpClient = _httpClient;
+            this.satuSehatSetting = _satuSehatSetting;
+            this.logger = _logger;
+            this.curlService = _curlService;
+            this.coreService = _coreService;
+            setting = _setting;
+        }
+
+        public async Task<dynamic> GetPatientByNik(string nik)
+        {
+            string url = $"Patient?identifier=https://fhir.kemkes.go.id/id/nik|{nik}";
+            string moduleName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string response = await curlService.SendRequest(String.Empty, url, moduleName, "GET");
+
+            if (response == null)
+            {
+                throw new ArgumentException("Failed to get response");
+            }
+
+            dynamic responseData = JsonConvert.DeserializeObject<dynamic>(response);
+            if (responseData.total == 0)
+            {
+                throw new ArgumentException("Data NIK Pasien Tidak Ditemukan pada server Satusehat");
+            }
+
+            return responseData;
+        }
+
+        public async Task<dynamic> GetPractitionerByNik(string nik)
+        {
+            string url = $"Practitioner?identifier=https://fhir.kemkes.go.id/id/nik|{nik}";
+            string moduleName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string response = await curlService.SendRequest(String.Empty, url, moduleName, "GET");
+
+            if (response == null)
+            {
+                throw new ArgumentException("Failed to get response");
+            }
+
+            dynamic responseData = JsonConvert.DeserializeObject<dynamic>(response);
+
+            if (responseData.total == 0)
+            {
+                throw new ArgumentException("Data NIK Nakes Tidak Ditemukan pada server Satusehat");
+            }
+            return responseData;
+        }
+
+        public async Task<dynamic> GetLocationByOrgId(string orgId)
+        {
+            string url = $"Location?organization={orgId}";
+            string moduleName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string response = await curlService.SendRequest(String.Empty, url, moduleName, "GET");
+
+            if (response == null)
+            {
+                throw new ArgumentException("Failed to get response");
+            }
+
+            dynamic responseData = JsonConvert.DeserializeObject<dynamic>(response);
+
+            if (responseData.total == 0)
+            {
+                throw new ArgumentException("Data Lokasi Tidak Ditemukan pada server Satusehat");
+            }
+
+            return responseData;
+        }
+
+        public async Task<dynamic> GetLocationById(string Id)
+        {
+            string url = $"Location/{Id}";
+            string moduleName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string response = await curlService.SendRequest(String.Empty, url, moduleName, "GET");
+
+            if (response == null)
+            {
+                throw new ArgumentException("Failed to get response");
+            }
+
+            dynamic responseData = JsonConvert.DeserializeObject<dynamic>(response);
+
+            if (responseData.total == 0)
+            {
+                throw new ArgumentException("Data Lokasi Tidak Ditemukan pada server Satusehat");
+            }
+
+            return responseData;
+        }
+    }
+}

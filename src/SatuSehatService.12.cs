@@ -1,0 +1,313 @@
+using System;
+using System.Threading.Tasks;
+using CoreEntities.Enums;
+using CoreEntities.Interface;
+using Microsoft.AspNetCore.Http;
+using CoreRepositories.Interfacases;
+using CoreRepositories.Services;
+using System.Net.Http.Headers;
+using System.Net.Http;
+using Microsoft.Extensions.Options;
+using CoreEntities.Settings;
+using Newtonsoft.Json;
+using CoreEntities.Enums.SatuSehat;
+using CoreEntities.Tool.Helper;
+using CoreEntities.Entities;
+using CoreEntities.Entities.DashboardViewer;
+using Microsoft.VisualBasic;
+using Hangfire;
+using Newtonsoft.Json.Linq;
+using System.Security.Cryptography;
+using System.Net.Sockets;
+using Microsoft.Extensions.Logging;
+using System.Data.SqlTypes;
+using static System.Net.Mime.MediaTypeNames;
+using CoreEntities.Tool.Message;
+using System.Reflection;
+using CoreEntities.Model;
+using System.Security.Cryptography.Xml;
+using CoreEntities.Schema.DashboardViewer;
+using System.Security.Cryptography.X509Certificates;
+using System.IO.Pipelines;
+using Azure;
+using Org.BouncyCastle.Utilities.Collections;
+using Hl7.Fhir.Model;
+using File = System.IO.File;
+using Patient = Hl7.Fhir.Model.Patient;
+using Specimen = Hl7.Fhir.Model.Specimen;
+using Task = System.Threading.Tasks.Task;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
+using iTextSharp.text.pdf.qrcode;
+using FileStream = System.IO.FileStream;
+using Newtonsoft.Json.Schema;
+
+namespace CoreRepositories.Services
+{
+    public partial class SatuSehatService : ISatuSehatService
+    {
+        /// <summary>
+        /// Sends one ImagingStudy for a case. Returns true when it was already logged or the server
+        /// returned an id, and false when the request got no output or an empty id. It throws when
+        /// the patient has no visit and one can't be registered.
+        /// </summary>
+        public async Task<bool> SendImagingStudyReportSatuSehat(string caseId, string patientNik, string nakesNik, string encounterSatuSehatId, string createdDate, string createBy, string kategori)
+        {
+
+
+            // The description and module together form the duplicate-check key, and both are also
+            // written into every log below. Changing either string makes earlier sends invisible
+            // to the check at line 60.
+            var descriptionLog = $"ImagingStudy, Case ID:{caseId}";
+            var module = "imagingstudy";
+
+            // Any log already stored for this key counts as sent. The method returns true without
+            // calling the server again.
+            var logData = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
+            if (logData != null)
+            {
+                logger.LogWarning($"[Satu Sehat] Already Send To Satu Sehat caseId : {caseId} desc : {descriptionLog} module : {module}");
+                return true;
+            }
+
+
+            var logPatient = await satuSehatResourcesService.GetPatientByNik(patientNik);
+            // Needs at least one patient match for the NIK. With an empty entry list, indexing [0]
+            // throws before anything is sent.
+            string patientId = logPatient.entry[0].resource.id;
+            string patientName = logPatient.entry[0].resource.name[0].text;
+
+
+            // A visit is registered only when no encounter id is passed in. If that fails, the
+            // method throws instead of returning false, so the caller gets an exception.
+            if (string.IsNullOrEmpty(encounterSatuSehatId))
+            {
+                var encounterStatus = await satuSehatResourcesService.SendEncounterToSatuSehat(caseId, patientNik, nakesNik, kategori, createBy);
+                if (!encounterStatus)
+                {
+                    throw new ArgumentException("Kunjungan Pasien ini belum terdaftar pada satu sehat");
+                }
+            }
+
+            // Each dependent resource is sent only when no log exists for its module. A failed
+            // observation or specimen send does not stop the flow.
+            var logSatuSehatObservation = await coreService.GetSatuSehatLogByCaseIdModule(caseId, module: "observation");
+
+            if (logSatuSehatObservation == null)
+            {
+                var sendObservation = await SendObservationSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, kategori, createBy);
+                if (sendObservation)
+                {
+                    await coreService.GetSatuSehatLogByCaseIdModule(caseId, module: "observation");
+                }
+            }
+            var logSatuSehatSpecimen = await coreService.GetSatuSehatLogByCaseIdModule(caseId, module: "specimen");
+
+            if (logSatuSehatSpecimen == null)
+            {
+                var sendSpecimen = await SendSpecimenSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
+                if (sendSpecimen)
+                {
+                    await coreService.GetSatuSehatLogByCaseIdModule(caseId, module: "specimen");
+                }
+            }
+
+
+            // The service request id is needed for basedOn, so the log is read again after a
+            // successful send to pick up the new SatuSehatId.
+            var serviceRequest = await coreService.GetSatuSehatLogByCaseIdModule(caseId, module: "servicerequest");
+
+
+            if (serviceRequest == null)
+            {
+                var sendServicerequest = await SendServiceRequestSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
+                if (sendServicerequest)
+                {
+                    serviceRequest = await coreService.GetSatuSehatLogByCaseIdModule(caseId, module: "servicerequest");
+
+
+                }
+            }
+
+            #region Practitionerrole
+            var logPractitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
+            string practitionerId = logPractitioner.entry[0].resource.id;
+            string practitionerName = logPractitioner.entry[0].resource.name[0].text;
+
+
+
+            #endregion
+
+            var dataEncounter = await coreService.GetKunjunganByCaseId(caseId);
+            var encounterDate = dataEncounter.IntakeDate;
+            // This replaces the id passed in with the one stored on the visit. The observation,
+            // specimen and service request sends above already ran with the original argument.
+            encounterSatuSehatId = dataEncounter.EncounterSatusSehatId;
+
+
+            var credential = await coreService.GetCredentialSatuSehat();
+            // The organization id becomes part of the accession identifier system, for example
+            // ".../acsn/" followed by that id.
+            var organizationId = credential.OrganizationId;
+
+
+            var param = new JObject
+            {
+                ["resourceType"] = "ImagingStudy",
+                ["identifier"] = new JArray
+                {
+                    new JObject
+                    {
+                        ["use"] = "usual",
+                        ["type"] = new JObject
+                        {
+                            ["coding"] = new JArray
+                            {
+                                new JObject
+                                {
+                                    ["system"] = "http://terminology.hl7.org/CodeSystem/v2-0203",
+                                    ["code"] = "ACSN"
+                                }
+                            }
+                        },
+                        ["system"] = $"http://sys-ids.kemkes.go.id/acsn/{organizationId}",
+                        ["value"] = "210610114146"
+                    },
+                    new JObject
+                    {
+                        ["system"] = "urn:dicom:uid",
+                        ["value"] = "urn:oid:2.16.380.31256.1.2449191199178232.20210610114926906"
+                    }
+                },
+                ["status"] = "available",
+                ["modality"] = new JArray
+                {
+                    new JObject
+                    {
+                        ["system"] = "http://dicom.nema.org/resources/ontology/DCM",
+                        ["code"] = "OP"
+                    }
+                },
+                ["subject"] = new JObject
+                {
+                    ["reference"] = "Patient/"+patientId
+                },
+                ["started"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssK"),
+                ["basedOn"] = new JArray
+                {
+                    new JObject
+                    {
+                        // By this point a service request log must exist, either found earlier or
+                        // read back after a successful send.
+                        ["reference"] = "ServiceRequest/"+serviceRequest.SatuSehatId
+                    }
+                },
+                ["numberOfSeries"] = 1,
+                ["numberOfInstances"] = 1,
+                ["series"] = new JArray
+                {
+                    new JObject
+                    {
+                        ["uid"] = "2.16.380.31256.1.2449191199178232.20210610114926922.1",
+                        ["number"] = 1,
+                        ["modality"] = new JObject
+                        {
+                            ["system"] = "http://dicom.nema.org/resources/ontology/DCM",
+                            ["code"] = "OP"
+                        },
+                        ["numberOfInstances"] = 1,
+                        ["started"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssK"),
+                        ["instance"] = new JArray
+                        {
+                            new JObject
+                            {
+                                ["uid"] = "2.16.380.31256.1.2449191199178232.20210610114930875.1.1",
+                                ["sopClass"] = new JObject
+                                {
+                                    ["system"] = "urn:ietf:rfc:3986",
+                                    ["code"] = "urn:oid:1.2.840.10008.5.1.4.1.1.77.1.5.1"
+                                },
+                                ["number"] = 7,
+                                ["title"] = "ORIGINAL\\PRIMARY"
+                            }
+                        }
+                    }
+                }
+            };
+
+
+
+
+
+            // This is the resource path sent to the service, and it is also stored as the endpoint
+            // in every log.
+            string endpoint = "ImagingStudy";
+
+            string payload = JsonConvert.SerializeObject(param, CoreEntities.Tool.Helper.CamelCaseSetting());
+            string method = MethodBase.GetCurrentMethod()!.DeclaringType!.Name;
+
+
+            string output = await curlService.SendRequest(payload, endpoint, method, "POST");
+            // With no output, a FAILED log with an empty SatuSehatId is stored and false is
+            // returned. No exception is raised.
+            if (output == null)
+            {
+                await coreService.CreateSatuSehatLog(
+                                                status: "FAILED",
+                                                endpoint: endpoint,
+                                                description: descriptionLog,
+                                                sequence: string.Empty,
+                                                sequenceOrder: string.Empty,
+                                                rawCode: string.Empty,
+
+                                                module: module,
+                                                caseId: caseId,
+                                                satuSehatId: string.Empty,
+                                                createBy: createBy);
+
+                return false;
+            }
+
+            // Output that is not valid JSON throws here, before any log is written.
+            var resultToken = JsonConvert.DeserializeObject<dynamic>(output);
+            // The id comes from the top-level "id" of the response. If it is missing or empty, the
+            // send is logged as FAILED.
+            string sId = resultToken!.id;
+
+            if (!string.IsNullOrEmpty(sId))
+            {
+                await coreService.CreateSatuSehatLog(
+                                           status: "SUCCESS",
+                                           endpoint: endpoint,
+                                           description: descriptionLog,
+                                           sequence: string.Empty,
+                                           sequenceOrder: string.Empty,
+                                           rawCode: string.Empty,
+                                           module: module,
+                                           caseId: caseId,
+                                           satuSehatId: sId,
+                                           createBy: createBy);
+
+                return true;
+            }
+            // A response without an id still counts as a failure, so the next call will not be
+            // skipped because of this entry unless the lookup at line 60 matches FAILED logs too.
+            await coreService.CreateSatuSehatLog(
+                                               status: "FAILED",
+                                               endpoint: endpoint,
+                                               description: descriptionLog,
+                                               sequence: string.Empty,
+                                               sequenceOrder: string.Empty,
+                                               rawCode: string.Empty,
+
+                                               module: module,
+                                               caseId: caseId,
+                                               satuSehatId: string.Empty,
+                                               createBy: createBy);
+
+            return false;
+        }
+
+       
+    }
+}

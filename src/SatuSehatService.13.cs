@@ -1,0 +1,229 @@
+using System;
+using System.Threading.Tasks;
+using CoreEntities.Dto.Rest.SatuSehat.Request;
+using CoreEntities.Dto.Rest.SatuSehat.Response;
+using CoreEntities.Entity;
+using CoreEntities.IService;
+using CoreEntities.Interfaces;
+using CoreEntities.Model;
+using CoreEntities.Tool;
+using CoreRepositories.Context;
+using CoreRepositories.Interfacases;
+using Dapper;
+
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Model = CoreEntities.Model;
+using System.Reflection;
+
+namespace CoreRepositories.Services;
+
+public partial class SatuSehatService : ISatuSehatService
+{
+    /// <summary>
+    /// Reports a declined Td immunization for a case. Returns true when the case is already logged
+    /// or the post returns an id, and false when the post fails. Throws when a missing encounter
+    /// cannot be registered.
+    /// </summary>
+    public async Task<bool> SendImmunizationReportSatuSehat(string caseId, string patientNik, string nakesNik, string encounterSatuSehatId, string createdDate, string createBy, string kategori)
+    {
+        string descriptionLog = "Immunization, Case ID:" + caseId;
+        string module = "immunization";
+        // Any log found for this case, description and module counts as already sent, so the
+        // method returns true without posting again.
+        var datasatuSehat = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
+        if (datasatuSehat != null)
+        {
+            logger.LogWarning($"[Satu Sehat] Already Send To Satu Sehat caseId : {caseId} desc : {descriptionLog} module : {module}");
+            return true;
+        }
+        // Telusuri Subyek
+        var res = await satuSehatResourcesService.GetPatientByNik(patientNik);
+        // The first match for the NIK is used, and an empty entry list throws on the index.
+        string patientId = res.entry[0].resource.id;
+        string patientName = res.entry[0].resource.name[0].text;
+
+        // The encounter is registered only when no id was passed in. A failed registration aborts
+        // with an exception rather than a FAILED log.
+        if (string.IsNullOrEmpty(encounterSatuSehatId))
+        {
+            var sendEncounter = await satuSehatResourcesService.SendEncounterToSatuSehat(caseId, patientNik, nakesNik, kategori, createBy);
+            if (!sendEncounter)
+            {
+                throw new ArgumentException("Kunjungan Pasien ini belum terdaftar pada satu sehat");
+            }
+        }
+
+        //--- kirim observation Send To Satu Sehat
+        var observationLog = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
+        // Each prerequisite is sent only when its module has no log for this case. Its outcome
+        // does not stop the immunization post, so observation, specimen and service request run in
+        // this order regardless.
+        if (observationLog == null)
+        {
+            var observation = await SendObservationSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, kategori, createBy);
+            if (observation)
+            {
+                var dataObservation = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
+            }
+        }
+        //--- kirim Specimen Send To Satu Sehat
+        var specimenLog = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "specimen");
+        if (specimenLog == null)
+        {
+            var specimen = await SendSpecimenSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
+            if (specimen)
+            {
+                var dataSpecimen = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "specimen");
+            }
+        }
+        //--- kirim ServiceRequest Send To Satu Sehat
+        var servicerequestLog = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
+        if (servicerequestLog == null)
+        {      
+            var servicerequest = await SendServiceRequestSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
+            if (servicerequest)
+            {
+                var dataServiceRequest = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
+            }
+        }
+
+        //--- kirim Immunization Send To Satu Sehat
+        var endpoint = "Immunization";
+
+
+        // The first practitioner match for the NIK becomes the performer reference, and an empty
+        // entry list throws here as well.
+        var resP = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
+        string nakesId = resP.entry[0].resource.id;
+        string nakesName = resP.entry[0].resource.name[0].text;
+
+        // Ambil tanggal kunjungan
+        var caseData = await coreService.GetKunjunganByCaseId(caseId);
+        DateTime intakeDate = caseData.IntakeDate;
+        // The id is re-read from the case record after the encounter step, so an encounter
+        // registered above is referenced even though the passed-in id was empty.
+        encounterSatuSehatId = caseData.EncounterSatusSehatId;
+
+        var apiSetting = await coreService.GetCredentialSatuSehat();
+        string satuSehatApiUrl = apiSetting.OrganizationId;
+        // The status "not-done" pairs with the statusReason below to record a refusal rather than
+        // a given dose.
+        var jsonData = new JObject
+        {
+            ["resourceType"] = "Immunization",
+            ["status"] = "not-done",
+            ["primarySource"] = false,
+            ["vaccineCode"] = new JObject
+            {
+                ["coding"] = new JArray
+                        {
+                            new JObject
+                            {
+                                ["system"] = "http://sys-ids.kemkes.go.id/kfa",
+                                ["code"] = "VG139", // Code for 'Td'
+                                ["display"] = "Td"
+                            }
+                        }
+            },
+            ["patient"] = new JObject
+            {
+                ["reference"] = "Patient/" + patientId,
+                ["display"] = "Jane Smith"
+            },
+            ["encounter"] = new JObject
+            {
+                ["reference"] = "Encounter/" + encounterSatuSehatId
+            },
+            ["occurrenceDateTime"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssK"),
+            ["recorded"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssK"),
+            ["reportOrigin"] = new JObject
+            {
+                ["coding"] = new JArray
+                {
+                    new JObject
+                    {
+                        ["system"] = "http://terminology.hl7.org/CodeSystem/immunization-origin",
+                        ["code"] = "recall", // Code for recall
+                        ["display"] = "Parent/Guardian/Patient Recall"
+                    }
+                }
+            },
+            ["performer"] = new JArray
+            {
+                new JObject
+                {
+                    ["function"] = new JObject
+                    {
+                        ["coding"] = new JArray
+                        {
+                            new JObject
+                            {
+                                ["system"] = "http://terminology.hl7.org/CodeSystem/v2-0443",
+                                ["code"] = "EP",
+                                ["display"] = "Entering Provider"
+                            }
+                        }
+                    },
+                    ["actor"] = new JObject
+                    {
+                        ["reference"] = "Practitioner/" + nakesId
+                    }
+                }
+            },
+            ["statusReason"] = new JObject
+            {
+                ["coding"] = new JArray
+                {
+                    new JObject
+                    {
+                        ["system"] = "http://snomed.info/sct",
+                        ["code"] = "171257003", // SNOMED code for 'No consent'
+                        ["display"] = "No consent - Tetanus/low dose diphtheria vaccine"
+                    }
+                }
+            },
+            ["reasonCode"] = new JArray
+            {
+                new JObject
+                {
+                    ["coding"] = new JArray
+                    {
+                        new JObject
+                        {
+                            ["system"] = "http://terminology.kemkes.go.id/CodeSystem/immunization-reason",
+                            ["code"] = "IM-WUS",
+                            ["display"] = "Imunisasi Program Rutin Lanjutan Wanita Usia Subur"
+                        }
+                    }
+                }
+            },
+        };
+        // Agar response dari ss bisa masuk pada body request maka json harus di Serialize menjadi camelcase
+        var json = JsonConvert.SerializeObject(jsonData, Helper.CamelCaseSetting());
+        var methodName = MethodBase.GetCurrentMethod().DeclaringType.Name;
+        // kirim ke satu sehat
+        var resResponse = await curlService.SendRequest(json, endpoint, methodName, "POST");
+        // A missing response and a response without an id are both logged as FAILED with an empty
+        // resource id.
+        if (resResponse == null)
+        {
+            await coreService.CreateSatuSehatLog("FAILED", endpoint, descriptionLog, String.Empty, String.Empty, String.Empty, module, caseId, string.Empty, createBy);
+            return false;
+        }
+        var resData = JsonConvert.DeserializeObject<dynamic>(resResponse);
+        string immunizationId = resData.id;
+        if (!string.IsNullOrEmpty(immunizationId))
+        {
+            // Only this branch stores the returned immunization id with the log.
+            await coreService.CreateSatuSehatLog("SUCCESS", endpoint, descriptionLog, String.Empty, String.Empty, String.Empty, module, caseId, immunizationId, createBy);
+            return true;
+        }
+        await coreService.CreateSatuSehatLog("FAILED", endpoint, descriptionLog, String.Empty, String.Empty, String.Empty, module, caseId, string.Empty, createBy);
+        return false;
+    }
+}
