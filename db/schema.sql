@@ -1,0 +1,148 @@
+-- Tables and views of the hospital database that the library reads and writes: only the
+-- columns its queries use, spelled as the queries spell them.
+
+-- Logins
+CREATE TABLE [userV2] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [UserName] varchar(100),
+    [Pass] varchar(100),
+    [password] varchar(100),
+    [NIK] varchar(20)
+);
+
+CREATE TABLE [userheader] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [UserName] varchar(100),
+    [password] varchar(100)
+);
+
+-- SatuSehat
+CREATE TABLE [SatuSehatCredential] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [organizationId] varchar(100),
+    [clientKey] varchar(200),
+    [clientSecret] varchar(200),
+    [baseUrl] varchar(300),
+    [authUrl] varchar(300),
+    [environment] varchar(50),
+    [latitude] varchar(50),
+    [longitude] varchar(50),
+    [postalCode] varchar(20),
+    [addressLine] varchar(300),
+    [city] varchar(100),
+    [provincyCode] varchar(20),
+    [cityCode] varchar(20),
+    [districtCode] varchar(20),
+    [villageCode] varchar(20),
+    [country] varchar(10)
+);
+
+CREATE TABLE [SystemConfiguration] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [key] varchar(100),
+    [sysvalue] varchar(max),
+    [expiredTime] smallint,
+    [updatedDate] datetime
+);
+
+CREATE TABLE [SatuSehatLog] (
+    [satuSehatLogId] int IDENTITY(1,1) PRIMARY KEY,
+    [status] varchar(50),
+    [api] varchar(300),
+    [description] varchar(max),
+    [ipAddress] varchar(50),
+    [request] varchar(max),
+    [response] varchar(max),
+    [module] varchar(100),
+    [caseId] varchar(50),
+    [satuSehatId] varchar(100),
+    [createdBy] varchar(100),
+    [createdDate] datetime DEFAULT GETDATE()
+);
+
+-- Visits and their records
+CREATE TABLE [Category] (
+    [ActivityClass] varchar(50),
+    [SatuSehatLocationId] varchar(100)
+);
+
+CREATE TABLE [Patient] (
+    [PatientCode] varchar(50) PRIMARY KEY,
+    [NIK] varchar(20)
+);
+
+CREATE TABLE [Cases] (
+    [Case ID] varchar(50) PRIMARY KEY,
+    [PatientCode] varchar(50),
+    [Category] varchar(50),
+    [Room] varchar(100),
+    [Description] varchar(300),
+    [Intake Date] datetime,
+    [Closed Date] datetime,
+    [Case Status] varchar(50),
+    [Presenting Problem] varchar(300),
+    [isSatuSehat] bit,
+    [encounterSatusSehatId] varchar(100)
+);
+
+CREATE TABLE [CaseDetail] (
+    [Case ID] varchar(50),
+    [Suhu] varchar(20)
+);
+
+CREATE TABLE [ICD9] (
+    [ICD_CODE] varchar(20) PRIMARY KEY,
+    [Alias] varchar(20),
+    [Descrption] varchar(300)
+);
+
+CREATE TABLE [erm_header] (
+    [id_header] int IDENTITY(1,1) PRIMARY KEY,
+    [case_id] varchar(50)
+);
+
+CREATE TABLE [erm_pemeriksaan] (
+    [id_erm] int,
+    [keluhan] varchar(max),
+    [pemeriksaan_fisik] varchar(max),
+    [diagnosa_primer] varchar(300),
+    [dirujuk_ke] varchar(300),
+    [tanggal_post] datetime,
+    [tindak_lanjut] varchar(300)
+);
+
+CREATE TABLE [erm_pemeriksaan_fisik] (
+    [case_id] varchar(50),
+    [diagnosa_primer] varchar(300),
+    [keluhan_utama] varchar(max),
+    [pemeriksaan_fisik] varchar(max),
+    [alergi] varchar(300),
+    [alergiUdara] varchar(300),
+    [alergiMakan] varchar(300),
+    [alergiObat] varchar(300),
+    [instansi_tujuan] varchar(300),
+    [createdDate] datetime,
+    [tindak_lanjut] varchar(300)
+);
+
+CREATE TABLE [erm_anamnesis] (
+    [case_id] varchar(50),
+    [Suhu] varchar(20),
+    [alergi] varchar(300),
+    [alergi_obat] varchar(300)
+);
+
+-- Pharmacy
+CREATE TABLE [Pharmacy] (
+    [PharmacyCode] varchar(50) PRIMARY KEY,
+    [Description] varchar(300),
+    [PharmacyType] varchar(50),
+    [PharmacyUnit] varchar(50),
+    [BZACode] varchar(50)
+);
+
+CREATE TABLE [Activity Drugs] (
+    [TransactionID] int IDENTITY(1,1) PRIMARY KEY,
+    [Case ID] varchar(50),
+    [DrugsID] varchar(50)
+);

@@ -1,0 +1,6 @@
+namespace CoreEntities.DTO
+{
+    public class SatuSehatSettings
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace CoreEntities.Model
+{
+    public class Category
+    {
+        public string SatuSehatLocationId { get; set; }
+    }
+}

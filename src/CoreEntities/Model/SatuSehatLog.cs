@@ -1,0 +1,7 @@
+namespace CoreEntities.Model
+{
+    public class SatuSehatLog
+    {
+        public string SatuSehatId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace CoreEntities.Model
+{
+    public class UserHeader
+    {
+        public string UserName { get; set; }
+    }
+}

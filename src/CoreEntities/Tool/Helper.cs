@@ -1,0 +1,6 @@
+namespace CoreEntities.Tool
+{
+    public static class Helper
+    {
+    }
+}

@@ -1,0 +1,34 @@
+using CoreEntities.DBContext;
+using CoreEntities.DTO;
+using CoreRepositories.Interfacases;
+using CoreRepositories.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using StackExchange.Redis;
+
+namespace CoreRepositories
+{
+    public static class ServiceRegistration
+    {
+        /// <summary>
+        /// Registers the settings, the hospital database, Redis and every service of this library.
+        /// The database is SQL Server from connection string "DBTaltenex" unless
+        /// <paramref name="database"/> configures another provider. Hangfire's storage is the caller's.
+        /// </summary>
+        public static IServiceCollection AddCoreRepositories(this IServiceCollection services, IConfiguration configuration, Action<DbContextOptionsBuilder> database = null)
+        {
+            services.Configure<SatuSehatSettings>(configuration.GetSection(nameof(SatuSehatSettings)));
+            services.Configure<SatuSehatSettingUISettings>(configuration.GetSection(nameof(SatuSehatSettingUISettings)));
+
+            services.AddDbContext<DBTaltenexContext>(database ?? (options => options.UseSqlServer(configuration.GetConnectionString("DBTaltenex"))));
+            services.AddSingleton<IConnectionMultiplexer>(_ => ConnectionMultiplexer.Connect(configuration.GetConnectionString("Redis")));
+            services.AddHttpContextAccessor();
+
+            services.AddHttpClient<IAccountService, AccountService>();
+            services.AddHttpClient<ICoreService, CoreService>();
+            services.AddScoped<ICacheRedisService, CacheRedisService>();
+            return services;
+        }
+    }
+}

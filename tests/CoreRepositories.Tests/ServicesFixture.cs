@@ -1,0 +1,60 @@
+using CoreRepositories;
+using Dapper;
+using Hangfire;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using SqlServerStandIn;
+using Xunit;
+
+namespace CoreRepositories.Tests
+{
+    /// <summary>
+    /// A fresh stand-in database, and the services built through the library's registration
+    /// as a caller builds them.
+    /// </summary>
+    public class ServicesFixture
+    {
+        public string Database { get; } = NewDatabase();
+
+        public static string NewDatabase()
+        {
+            var connectionString = "Data Source=" + Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N") + ".db");
+            SqlServerStandInConnection.CreateDatabase(connectionString);
+            return connectionString;
+        }
+
+        public IServiceProvider Services(bool isRumahSakit = true, string database = null)
+        {
+            database ??= Database;
+            var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["ConnectionStrings:DBTaltenex"] = database,
+                ["ConnectionStrings:Redis"] = "127.0.0.1:6379",
+                ["SatuSehatSettingUISettings:IsRumahSakit"] = isRumahSakit.ToString(),
+            }).Build();
+            var services = new ServiceCollection();
+            services.AddLogging();
+            services.AddSingleton<IConfiguration>(configuration);
+            services.AddHangfire(hangfire => hangfire.UseInMemoryStorage());
+            services.AddCoreRepositories(configuration, options => options.UseSqlite(new SqlServerStandInConnection(database)));
+            return services.BuildServiceProvider().CreateScope().ServiceProvider;
+        }
+
+        public T Service<T>(bool isRumahSakit = true) => Services(isRumahSakit).GetRequiredService<T>();
+
+        /// <summary>Runs SQL on the stand-in database, to put in the data a test needs.</summary>
+        public async Task Execute(string sql, object param = null, string database = null)
+        {
+            using var connection = new SqlServerStandInConnection(database ?? Database);
+            await connection.ExecuteAsync(sql, param);
+        }
+
+        public static string Id() => Guid.NewGuid().ToString("N").Substring(0, 12);
+    }
+
+    [CollectionDefinition("services")]
+    public class ServicesCollection : ICollectionFixture<ServicesFixture>
+    {
+    }
+}
