@@ -8,20 +8,20 @@ using CoreEntities.Entities;
 using Newtonsoft.Json.Linq;
 using CoreEntities.DTO;
 using CoreEntities.MonitoringModels;
-using CoreEntities.Factory;
+using CoreEntities.DBContext;
 using Dapper;
 
 namespace CoreRepositories.Services
 {
     public class SertisignService : ISertisignService
     {
-        private readonly DbConnectionFactory dbTaltenexContext;
+        private readonly DBTaltenexContext dbTaltenexContext;
         
         private readonly HttpClient _httpClient;
         private readonly ILogger<SertisignService> _logger;
         private readonly IOptions<SertisignSettings> _sertiSettings;
 
-        public SertisignService(HttpClient httpClient, ILogger<SertisignService> logger,DbConnectionFactory dbTaltenexContext, IOptions<SertisignSettings> sertiSettings)
+        public SertisignService(HttpClient httpClient, ILogger<SertisignService> logger,DBTaltenexContext dbTaltenexContext, IOptions<SertisignSettings> sertiSettings)
         {
             this.dbTaltenexContext = dbTaltenexContext;
             _httpClient = httpClient;

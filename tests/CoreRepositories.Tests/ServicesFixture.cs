@@ -1,6 +1,8 @@
 using CoreRepositories;
 using Dapper;
 using Hangfire;
+using Hosts;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,9 +15,24 @@ namespace CoreRepositories.Tests
     /// A fresh stand-in database, and the services built through the library's registration
     /// as a caller builds them.
     /// </summary>
-    public class ServicesFixture
+    public class ServicesFixture : IDisposable
     {
+        private readonly WebApplication hosts;
+
         public string Database { get; } = NewDatabase();
+
+        /// <summary>Base URL of the outside servers' stand-ins (stubs/Hosts), started in-process.</summary>
+        public string HostsUrl { get; }
+
+        public ServicesFixture()
+        {
+            HostsUrl = StandInHosts.Start(out hosts);
+        }
+
+        public void Dispose()
+        {
+            hosts.StopAsync().Wait();
+        }
 
         public static string NewDatabase()
         {
