@@ -146,3 +146,44 @@ CREATE TABLE [Activity Drugs] (
     [Case ID] varchar(50),
     [DrugsID] varchar(50)
 );
+
+-- BPJS credentials and service addresses (BPJS_ID_Develop: the sandbox's)
+CREATE TABLE [BPJS_ID] (
+    [ConsID] varchar(50),
+    [ConsSecret] varchar(100),
+    [KodePPK] varchar(50),
+    [URLVclaim] varchar(300),
+    [UkVclaim] varchar(100),
+    [URLAntrean] varchar(300),
+    [UKAntrean] varchar(100),
+    [URLAplicares] varchar(300),
+    [URLApotek] varchar(300),
+    [UkApotek] varchar(100),
+    [URLICare] varchar(300),
+    [LinkWS] varchar(300),
+    [Username] varchar(100),
+    [Password] varchar(100),
+    [KodeAplikasi] varchar(50),
+    [XUsername] varchar(100),
+    [XPassword] varchar(100)
+);
+
+CREATE TABLE [BPJS_ID_Develop] (
+    [ConsID] varchar(50),
+    [ConsSecret] varchar(100),
+    [KodePPK] varchar(50),
+    [URLVclaim] varchar(300),
+    [UkVclaim] varchar(100),
+    [URLAntrean] varchar(300),
+    [UKAntrean] varchar(100),
+    [URLAplicares] varchar(300),
+    [URLApotek] varchar(300),
+    [UkApotek] varchar(100),
+    [URLICare] varchar(300),
+    [LinkWS] varchar(300),
+    [Username] varchar(100),
+    [Password] varchar(100),
+    [KodeAplikasi] varchar(50),
+    [XUsername] varchar(100),
+    [XPassword] varchar(100)
+);
