@@ -3,9 +3,11 @@ using Dapper;
 using Hangfire;
 using Hosts;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.FileProviders;
 using SqlServerStandIn;
 using Xunit;
 
@@ -41,6 +43,9 @@ namespace CoreRepositories.Tests
             return connectionString;
         }
 
+        /// <summary>The web root the services read and write files under (a fresh folder).</summary>
+        public string WebRootPath { get; } = Directory.CreateTempSubdirectory("wwwroot-").FullName;
+
         public IServiceProvider Services(bool isRumahSakit = true, string database = null)
         {
             database ??= Database;
@@ -53,6 +58,7 @@ namespace CoreRepositories.Tests
             var services = new ServiceCollection();
             services.AddLogging();
             services.AddSingleton<IConfiguration>(configuration);
+            services.AddSingleton<IWebHostEnvironment>(new WebHost { WebRootPath = WebRootPath, ContentRootPath = WebRootPath });
             services.AddHangfire(hangfire => hangfire.UseInMemoryStorage());
             services.AddCoreRepositories(configuration, options => options.UseSqlite(new SqlServerStandInConnection(database)));
             return services.BuildServiceProvider().CreateScope().ServiceProvider;
@@ -68,6 +74,17 @@ namespace CoreRepositories.Tests
         }
 
         public static string Id() => Guid.NewGuid().ToString("N").Substring(0, 12);
+    }
+
+    /// <summary>The host's environment, which the web API hands in.</summary>
+    public class WebHost : IWebHostEnvironment
+    {
+        public string WebRootPath { get; set; }
+        public IFileProvider WebRootFileProvider { get; set; }
+        public string ApplicationName { get; set; } = "CoreRepositories.Tests";
+        public IFileProvider ContentRootFileProvider { get; set; }
+        public string ContentRootPath { get; set; }
+        public string EnvironmentName { get; set; } = "Development";
     }
 
     [CollectionDefinition("services")]
