@@ -187,3 +187,17 @@ CREATE TABLE [BPJS_ID_Develop] (
     [XUsername] varchar(100),
     [XPassword] varchar(100)
 );
+
+-- Documents sent for e-signing
+CREATE TABLE [DocumentSign] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [caseId] varchar(50),
+    [reference] varchar(100),
+    [status] varchar(50),
+    [desc] varchar(300),
+    [flag] varchar(50),
+    [path] varchar(500),
+    [vendorUrl] varchar(500),
+    [notificationDate] datetime,
+    [createDate] datetime DEFAULT GETDATE()
+);

@@ -20,6 +20,8 @@ namespace CoreRepositories
         {
             services.Configure<SatuSehatSettings>(configuration.GetSection(nameof(SatuSehatSettings)));
             services.Configure<SatuSehatSettingUISettings>(configuration.GetSection(nameof(SatuSehatSettingUISettings)));
+            services.Configure<ProjectSettings>(configuration.GetSection(nameof(ProjectSettings)));
+            services.Configure<EklaimSetting>(configuration.GetSection(nameof(EklaimSetting)));
 
             services.AddDbContext<DBTaltenexContext>(database ?? (options => options.UseSqlServer(configuration.GetConnectionString("DBTaltenex"))));
             services.AddSingleton<IConnectionMultiplexer>(_ => ConnectionMultiplexer.Connect(configuration.GetConnectionString("Redis")));
