@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using CoreEntities.DataModels;
 using CoreRepositories.Interfacases;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

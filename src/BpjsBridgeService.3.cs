@@ -1,5 +1,3 @@
-using CoreEntities.MappingEntities.BPJS;
-using CoreEntities.MappingEntities.BPJS.Response;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
 using Microsoft.Extensions.Logging;

@@ -1,5 +1,3 @@
-using Core.Repositories.Interfacases;
-using CoreRepositories.CoreEntities.Bpjs;
 using CoreRepositories.Interfacases;
 using Dapper;
 using Hangfire;

@@ -12,7 +12,7 @@ namespace CoreRepositories.Services
 {
     public partial class BpjsBridgeService : IBpjsBridgeService
     {
-        public async Task<string> SendRequest(string endpoint, dynamic jsonBody, string method, string contentType)
+        public async Task<string> SendICareRequest(string endpoint, dynamic jsonBody, string method, string contentType)
         {
             dynamic bpjsID = await GetBpjsId();
             string urlBase = bpjsID.URLICare?.ToString().TrimEnd('/') + "/" + endpoint;

@@ -7,10 +7,6 @@ using System.Net.Http.Headers;
 using System.Net.Http;
 using System.Threading.Tasks;
 using CoreRepositories.Interfacases;
-using CoreEntities.Data;
-using CoreEntities.Models;
-using CoreEntities.Helpers;
-using static CoreEntities.Models.CaseConstants2017;
 
 namespace CoreRepositories.Services
 {

@@ -2,16 +2,14 @@ using System;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using CoreEntities.DTOs.Response;
 using CoreRepositories.Interfacases;
-using CoreEntities.RequestApi;
 using Newtonsoft.Json;
 
 namespace CoreRepositories.Services
 {
     public partial class BpjsBridgeService : IBpjsBridgeService
     {
-        public async Task<string> SendRequest(string endpoint, dynamic jsonBody, string method = "POST", string contentType = "LANGSUNG_ANTRIAN")
+        public async Task<string> SendRequest(string endpoint, dynamic jsonBody, string method = "POST", string contentType = "application/json")
         {
             dynamic tmp = await GetBpjsId();
             string url = tmp.URLVclaim?.ToString().TrimEnd('/') + "/" + endpoint;

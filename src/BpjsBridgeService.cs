@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text.Json;
 using CoreEntities.DBContext;
 using CoreEntities.DTO;
-using CoreEntities.Helpers;
 using CoreRepositories.Interfacases;
 using Dapper;
 using Microsoft.Extensions.Logging;

@@ -22,6 +22,7 @@ namespace CoreRepositories
             services.Configure<SatuSehatSettingUISettings>(configuration.GetSection(nameof(SatuSehatSettingUISettings)));
             services.Configure<ProjectSettings>(configuration.GetSection(nameof(ProjectSettings)));
             services.Configure<EklaimSetting>(configuration.GetSection(nameof(EklaimSetting)));
+            services.Configure<BpjsBridgeSettings>(configuration.GetSection(nameof(BpjsBridgeSettings)));
 
             services.AddDbContext<DBTaltenexContext>(database ?? (options => options.UseSqlServer(configuration.GetConnectionString("DBTaltenex"))));
             services.AddSingleton<IConnectionMultiplexer>(_ => ConnectionMultiplexer.Connect(configuration.GetConnectionString("Redis")));
@@ -30,6 +31,7 @@ namespace CoreRepositories
             services.AddHttpClient<IAccountService, AccountService>();
             services.AddHttpClient<ICoreService, CoreService>();
             services.AddScoped<ICacheRedisService, CacheRedisService>();
+            services.AddHttpClient<IBpjsBridgeService, BpjsBridgeService>();
             return services;
         }
     }

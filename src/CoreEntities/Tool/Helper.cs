@@ -10,5 +10,62 @@ namespace CoreEntities.Tool
         {
             return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
         }
+
+        /// <summary>
+        /// Decrypts a BPJS response: Base64 -> AES-256-CBC (key SHA-256 of <paramref name="key"/>, IV its
+        /// first 16 bytes) -> LZ-string decompressFromEncodedURIComponent.
+        /// </summary>
+        public static string LzStringDecrypt(string key, string text)
+        {
+            var hash = SHA256.HashData(Encoding.UTF8.GetBytes(key));
+            using var aes = Aes.Create();
+            aes.Key = hash;
+            var plain = Encoding.UTF8.GetString(aes.DecryptCbc(Convert.FromBase64String(text), hash[..16]));
+            const string alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+-$";
+            var input = plain.Replace(' ', '+');
+            int val = input.Length > 0 ? alphabet.IndexOf(input[0]) : 0, position = 32, index = 1;
+            int Read(int numBits)
+            {
+                int bits = 0;
+                for (int power = 1; power != 1 << numBits; power <<= 1)
+                {
+                    int resb = val & position;
+                    position >>= 1;
+                    if (position == 0)
+                    {
+                        position = 32;
+                        val = index < input.Length ? alphabet.IndexOf(input[index]) : 0;
+                        index++;
+                    }
+                    bits |= (resb > 0 ? 1 : 0) * power;
+                }
+                return bits;
+            }
+            var dictionary = new List<string> { null, null, null };
+            int enlargeIn = 4, numBits = 3;
+            var first = Read(2);
+            if (first == 2) return "";
+            string w = ((char)Read(first == 0 ? 8 : 16)).ToString();
+            dictionary.Add(w);
+            var result = new StringBuilder(w);
+            while (true)
+            {
+                if (index > input.Length) return "";
+                int c = Read(numBits);
+                if (c == 2) return result.ToString();
+                if (c < 2)
+                {
+                    dictionary.Add(((char)Read(c == 0 ? 8 : 16)).ToString());
+                    c = dictionary.Count - 1;
+                    if (--enlargeIn == 0) enlargeIn = 1 << numBits++;
+                }
+                string entry = c < dictionary.Count ? dictionary[c] : c == dictionary.Count ? w + w[0] : null;
+                if (entry == null) return null;
+                result.Append(entry);
+                dictionary.Add(w + entry[0]);
+                w = entry;
+                if (--enlargeIn == 0) enlargeIn = 1 << numBits++;
+            }
+        }
     }
 }
