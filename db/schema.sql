@@ -68,7 +68,8 @@ CREATE TABLE [Category] (
 
 CREATE TABLE [Patient] (
     [PatientCode] varchar(50) PRIMARY KEY,
-    [NIK] varchar(20)
+    [NIK] varchar(20),
+    [Birth Date] datetime
 );
 
 CREATE TABLE [Cases] (
@@ -82,7 +83,13 @@ CREATE TABLE [Cases] (
     [Case Status] varchar(50),
     [Presenting Problem] varchar(300),
     [isSatuSehat] bit,
-    [encounterSatusSehatId] varchar(100)
+    [encounterSatusSehatId] varchar(100),
+    [Intake Time] varchar(10),
+    [Class] varchar(20),
+    [NoSEP] varchar(50),
+    [CompanyCode] varchar(50),
+    [KODE] varchar(50),
+    [DoctIncharge] int
 );
 
 CREATE TABLE [CaseDetail] (
@@ -200,4 +207,97 @@ CREATE TABLE [DocumentSign] (
     [vendorUrl] varchar(500),
     [notificationDate] datetime,
     [createDate] datetime DEFAULT GETDATE()
+);
+
+-- E-Klaim claims: payers, doctors, rooms, charges, the INA-CBG resume and grouping, code lists, activity log
+CREATE TABLE [Company] (
+    [CompanyCode] varchar(50) PRIMARY KEY,
+    [CompanyName] varchar(200)
+);
+
+CREATE TABLE [Perusahaan] (
+    [KODE] varchar(50) PRIMARY KEY
+);
+
+CREATE TABLE [Doctor] (
+    [DoctorID] int PRIMARY KEY,
+    [FirstName] varchar(200)
+);
+
+CREATE TABLE [Room] (
+    [CaseID] varchar(50),
+    [Category] varchar(50)
+);
+
+CREATE TABLE [Transaction] (
+    [TransactionID] int IDENTITY(1,1) PRIMARY KEY,
+    [Case ID] varchar(50),
+    [Charge] decimal(18,2)
+);
+
+CREATE VIEW [VTotalChargePerCase] AS
+    SELECT [Case ID], SUM([Charge]) AS total FROM [Transaction] GROUP BY [Case ID];
+
+CREATE VIEW [v_age] AS
+    SELECT [PatientCode] AS patientcode, DATEDIFF(day, [Birth Date], GETDATE()) AS umur FROM [Patient];
+
+CREATE TABLE [ResumeINACBG] (
+    [case id] varchar(50) PRIMARY KEY,
+    [status] varchar(50),
+    [StatusInacbg] varchar(50),
+    [StatusIdrg] varchar(50),
+    [diagnosa] varchar(500),
+    [prosedur] varchar(500)
+);
+
+CREATE TABLE [bpjs_charge] (
+    [caseid] varchar(50) PRIMARY KEY,
+    [harirawat] int,
+    [BiayaINA] decimal(18,2),
+    [keterangan] varchar(300),
+    [KodeCBG] varchar(50),
+    [DeskripsiCBG] varchar(300),
+    [TarifLow] decimal(18,2),
+    [TarifHigh] decimal(18,2),
+    [Diagnosa] varchar(500),
+    [Prosedur] varchar(500),
+    [special_procedure] varchar(300),
+    [special_procedure_desc] varchar(max),
+    [special_prosthesis] varchar(300),
+    [special_prosthesis_desc] varchar(max),
+    [special_investigation] varchar(300),
+    [special_investigation_desc] varchar(max),
+    [special_drug] varchar(300),
+    [special_drug_desc] varchar(max)
+);
+
+CREATE TABLE [Inacbg_icd9_new] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [Code] varchar(20),
+    [Code2] varchar(20),
+    [Description] varchar(500),
+    [ValidCode] varchar(5),
+    [System] varchar(50)
+);
+
+CREATE TABLE [Idrg_im] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [Code] varchar(20),
+    [Code2] varchar(20),
+    [Description] varchar(500),
+    [ValidCode] varchar(5),
+    [AccPdx] varchar(5),
+    [System] varchar(50)
+);
+
+CREATE TABLE [TLOG] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [sKey] varchar(20),
+    [sAction] varchar(100),
+    [dDate] datetime,
+    [sTime] datetime,
+    [sUser] varchar(100),
+    [sCompName] varchar(100),
+    [sTableName] varchar(100),
+    [sActivity] varchar(max)
 );

@@ -1,10 +1,6 @@
-using CoreEntities.DbStaging.QueryModels;
 using CoreRepositories.Interfacases;
 using Hangfire;
 using Hangfire.States;
-using Incoding.Extensions;
-using iTextSharp.text;
-using iTextSharp.text.pdf;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.Caching.Memory;

@@ -1,16 +1,7 @@
 using System;
 using System.Data.Common;
 using System.Threading.Tasks;
-using CoreEntities.Business.BpjsModel;
-using CoreEntities.Business.InsertModel;
-using CoreEntities.Business.MasterModel;
-using CoreEntities.Business.Models;
-using CoreEntities.Common;
-using CoreEntities.Common.Enum;
-using CoreEntities.DbModels;
 using CoreRepositories.Interfacases;
-using CoreRepositories.Logger;
-using CoreRepositories.Wrappers;
 using Dapper;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;

@@ -19,7 +19,6 @@ using Newtonsoft.Json.Linq;
 using CoreRepositories.Interfacases;
 using Microsoft.AspNetCore.Hosting;
 using CoreEntities;
-using CoreEntities.Entities;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 using System.Transactions;
 
@@ -243,7 +242,7 @@ namespace CoreRepositories.Services
             (@sKey, @sAction, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP, @sUser, @sCompName, @sTableName, @sActivity)";
 
                 var parameters = new DynamicParameters();
-                parameters.Add("@sKey", "E-PO", DbType.String);
+                parameters.Add("@sKey", "E-KLAIM", DbType.String);
                 parameters.Add("@sAction", action, DbType.String);
                 parameters.Add("@sUser", user, DbType.String);
                 parameters.Add("@sCompName", ipAddress, DbType.String);

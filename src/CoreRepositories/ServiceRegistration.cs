@@ -29,6 +29,7 @@ namespace CoreRepositories
 
             services.AddHttpClient<IAccountService, AccountService>();
             services.AddHttpClient<ICoreService, CoreService>();
+            services.AddHttpClient<IEklaimService, EklaimService>();
             services.AddScoped<ICacheRedisService, CacheRedisService>();
             return services;
         }

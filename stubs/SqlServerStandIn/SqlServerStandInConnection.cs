@@ -93,6 +93,8 @@ namespace SqlServerStandIn
             sql = Regex.Replace(sql, @"\bLEN\s*\(", "LENGTH(", Options);
             sql = Regex.Replace(sql, @"\bOFFSET\s+(\S+)\s+ROWS?\s+FETCH\s+(?:NEXT|FIRST)\s+(\S+)\s+ROWS?\s+ONLY", "LIMIT $2 OFFSET $1", Options);
             sql = Convert(sql);
+            sql = DateDiff(sql);
+            sql = OuterApply(sql);
             return Top(sql);
         }
 
@@ -170,6 +172,36 @@ namespace SqlServerStandIn
                 var limit = " LIMIT " + match.Groups[2].Value + " ";
                 sql = sql.Substring(0, end).TrimEnd() + limit + sql.Substring(end);
                 sql = sql.Substring(0, match.Index) + "SELECT " + match.Groups[1].Value + sql.Substring(match.Index + match.Length);
+            }
+            return sql;
+        }
+
+        /// <summary>DATEDIFF(day, a, b): whole days from a to b.</summary>
+        private static string DateDiff(string sql)
+        {
+            var dateDiff = new Regex(@"\bDATEDIFF\s*\(\s*(?:day|dd|d)\s*,", Options);
+            Match match;
+            while ((match = dateDiff.Match(sql)).Success)
+            {
+                int end = ScopeEnd(sql, match.Index + match.Length);
+                var arguments = Arguments(sql.Substring(match.Index + match.Length, end - match.Index - match.Length));
+                sql = sql.Substring(0, match.Index) + "CAST(julianday(" + arguments[1] + ") - julianday(" + arguments[0] + ") AS INTEGER)" + sql.Substring(end + 1);
+            }
+            return sql;
+        }
+
+        /// <summary>OUTER APPLY (SELECT TOP 1 * FROM t ...) x: a LEFT JOIN of t as x on the row the subquery picks.</summary>
+        private static string OuterApply(string sql)
+        {
+            var apply = new Regex(@"\bOUTER\s+APPLY\s*\(\s*SELECT\s+TOP\s*\(?\s*1\s*\)?\s+\*\s+FROM\s+([\w\.\[\]]+)", Options);
+            Match match;
+            while ((match = apply.Match(sql)).Success)
+            {
+                int end = ScopeEnd(sql, match.Index + match.Length);
+                var alias = Regex.Match(sql.Substring(end + 1), @"^\s*(?:AS\s+)?(\w+)", Options);
+                var pick = "SELECT TOP 1 rowid FROM " + match.Groups[1].Value + sql.Substring(match.Index + match.Length, end - match.Index - match.Length);
+                var name = alias.Groups[1].Value;
+                sql = sql.Substring(0, match.Index) + "LEFT JOIN " + match.Groups[1].Value + " " + name + " ON " + name + ".rowid = (" + pick + ")" + sql.Substring(end + 1 + alias.Length);
             }
             return sql;
         }

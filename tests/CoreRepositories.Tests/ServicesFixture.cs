@@ -54,6 +54,9 @@ namespace CoreRepositories.Tests
                 ["ConnectionStrings:DBTaltenex"] = database,
                 ["ConnectionStrings:Redis"] = "127.0.0.1:6379",
                 ["SatuSehatSettingUISettings:IsRumahSakit"] = isRumahSakit.ToString(),
+                ["EklaimSetting:EklaimUrl"] = HostsUrl + "/eklaim/ws.php",
+                ["EklaimSetting:EklaimKey"] = Eklaim.DefaultKey,
+                ["EklaimSetting:CompanyAnsurance:0"] = "BPJS",
             }).Build();
             var services = new ServiceCollection();
             services.AddLogging();

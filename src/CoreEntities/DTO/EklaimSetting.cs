@@ -2,7 +2,7 @@ namespace CoreEntities.DTO
 {
     public class EklaimSetting
     {
-        public string CompanyAnsurance { get; set; }
+        public string[] CompanyAnsurance { get; set; }
         public string CompanyHeader { get; set; }
         public string IdDokterAnatomi { get; set; }
         public string IdDokterLab { get; set; }
@@ -14,5 +14,8 @@ namespace CoreEntities.DTO
         public string PathPetugasSign { get; set; }
         public string QrValueDigitalSign { get; set; }
         public string SignCity { get; set; }
+        /// <summary>The E-Klaim web service (ws.php) and its 64-hex-character encryption key.</summary>
+        public string EklaimUrl { get; set; }
+        public string EklaimKey { get; set; }
     }
 }
