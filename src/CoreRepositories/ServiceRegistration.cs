@@ -30,6 +30,7 @@ namespace CoreRepositories
 
             services.AddHttpClient<IAccountService, AccountService>();
             services.AddHttpClient<ICoreService, CoreService>();
+            services.AddHttpClient<IEklaimService, EklaimService>();
             services.AddScoped<ICacheRedisService, CacheRedisService>();
             services.AddHttpClient<IBpjsBridgeService, BpjsBridgeService>();
             return services;

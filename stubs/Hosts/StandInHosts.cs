@@ -13,6 +13,7 @@ namespace Hosts
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var app = builder.Build();
             app.MapBpjs();
+            app.MapEklaim();
             return app;
         }
 
