@@ -201,3 +201,11 @@ CREATE TABLE [DocumentSign] (
     [notificationDate] datetime,
     [createDate] datetime DEFAULT GETDATE()
 );
+
+-- Partners (Sertisign e-signing): their credentials and addresses
+CREATE TABLE [ThirdPartyConfiguration] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [Module] varchar(50),
+    [ConfigName] varchar(100),
+    [ConfigValue] varchar(500)
+);

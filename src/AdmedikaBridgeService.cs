@@ -33,6 +33,7 @@ namespace CoreRepositories.Services
             this.dbTaltenexContext = dbTaltenexContext;
             this.connection = this.dbTaltenexContext.CreateConnection();
             _httpClient = httpClient;
+            _httpClient.Timeout = TimeSpan.FromSeconds(60);
             _logger = logger;
             this.admedikaBridgeSetting = admedikaBridgeSetting;
         }
@@ -101,7 +102,6 @@ namespace CoreRepositories.Services
         {
             var content = new StringContent(bodyRequest ?? string.Empty, System.Text.Encoding.UTF8, "application/json");
             _logger.LogInformation($"[AdmedikaService] Request Admedika URL :{fullUrl} Body : {bodyRequest ?? string.Empty}");
-            _httpClient.Timeout = TimeSpan.FromSeconds(60);
             var httpRequest = await _httpClient.PostAsync(fullUrl, content);
             try
             {

@@ -10,8 +10,6 @@ using CoreRepositories.Interfacases;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using iTextSharp.text;
-using iTextSharp.text.pdf;
 using System;
 
 namespace CoreRepositories.Services

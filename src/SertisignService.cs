@@ -4,10 +4,8 @@ using Newtonsoft.Json;
 using Microsoft.Extensions.Logging;
 using CoreRepositories.Interfacases;
 using Microsoft.Extensions.Options;
-using CoreEntities.Entities;
 using Newtonsoft.Json.Linq;
 using CoreEntities.DTO;
-using CoreEntities.MonitoringModels;
 using CoreEntities.DBContext;
 using Dapper;
 

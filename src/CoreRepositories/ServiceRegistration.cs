@@ -22,6 +22,9 @@ namespace CoreRepositories
             services.Configure<SatuSehatSettingUISettings>(configuration.GetSection(nameof(SatuSehatSettingUISettings)));
             services.Configure<ProjectSettings>(configuration.GetSection(nameof(ProjectSettings)));
             services.Configure<EklaimSetting>(configuration.GetSection(nameof(EklaimSetting)));
+            services.Configure<SertisignSettings>(configuration.GetSection(nameof(SertisignSettings)));
+            services.Configure<PiwapiSetting>(configuration.GetSection(nameof(PiwapiSetting)));
+            services.Configure<AdmedikaBridgeSettings>(configuration.GetSection(nameof(AdmedikaBridgeSettings)));
 
             services.AddDbContext<DBTaltenexContext>(database ?? (options => options.UseSqlServer(configuration.GetConnectionString("DBTaltenex"))));
             services.AddSingleton<IConnectionMultiplexer>(_ => ConnectionMultiplexer.Connect(configuration.GetConnectionString("Redis")));
@@ -30,6 +33,9 @@ namespace CoreRepositories
             services.AddHttpClient<IAccountService, AccountService>();
             services.AddHttpClient<ICoreService, CoreService>();
             services.AddScoped<ICacheRedisService, CacheRedisService>();
+            services.AddHttpClient<ISertisignService, SertisignService>();
+            services.AddHttpClient<IPiwapiService, PiwapiService>();
+            services.AddHttpClient<IAdmedikaBridgeService, AdmedikaBridgeService>();
             return services;
         }
     }

@@ -12,6 +12,9 @@ namespace Hosts
             var builder = WebApplication.CreateBuilder(args);
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var app = builder.Build();
+            app.MapSertisign();
+            app.MapPiwapi();
+            app.MapAdmedika();
             return app;
         }
 

@@ -29,6 +29,10 @@ namespace CoreRepositories.Tests
         public ServicesFixture()
         {
             HostsUrl = StandInHosts.Start(out hosts);
+            hosts.Configuration["Sertisign:ApiKey"] = "sertisign-key";
+            hosts.Configuration["Piwapi:Account"] = "piwapi-account";
+            hosts.Configuration["Piwapi:Secret"] = "piwapi-secret";
+            hosts.Configuration["Admedika:SecurityWord"] = "admedika-word";
         }
 
         public void Dispose()
@@ -54,6 +58,14 @@ namespace CoreRepositories.Tests
                 ["ConnectionStrings:DBTaltenex"] = database,
                 ["ConnectionStrings:Redis"] = "127.0.0.1:6379",
                 ["SatuSehatSettingUISettings:IsRumahSakit"] = isRumahSakit.ToString(),
+                ["ConnectionStrings:RS01"] = database,
+                ["SertisignSettings:SavePathResume"] = WebRootPath + "/",
+                ["PiwapiSetting:Url"] = HostsUrl + "/piwapi/send/whatsapp",
+                ["PiwapiSetting:AccountId"] = "piwapi-account",
+                ["PiwapiSetting:ApiSecret"] = "piwapi-secret",
+                ["AdmedikaBridgeSettings:Url"] = HostsUrl + "/admedika/bridge",
+                ["AdmedikaBridgeSettings:UrlWithCustomerHost"] = HostsUrl + "/admedika/customer-host",
+                ["AdmedikaBridgeSettings:SecurityWord"] = "admedika-word",
             }).Build();
             var services = new ServiceCollection();
             services.AddLogging();

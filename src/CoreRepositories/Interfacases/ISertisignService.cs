@@ -1,4 +1,3 @@
-using CoreEntities.Entities;
 using Microsoft.AspNetCore.Http;
 
 namespace CoreRepositories.Interfacases;
@@ -12,5 +11,6 @@ public interface ISertisignService
     Task<object> GetDocumenSignByReference(string dbconnection,string refe);
     Task<bool> UpdateDocumentSign(string dbconnection, string reference, string status, string path, string vendorUrl, DateTime notificationDate, string folderName, string fileName);
     Task<bool> DownloadPdfAsync(string rskode, string fileUrl, string folderName, string fileName);
+    Task<string> GetCredential(string dbconnection, string configName);
     
 }

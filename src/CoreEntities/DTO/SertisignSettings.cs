@@ -1,0 +1,7 @@
+namespace CoreEntities.DTO
+{
+    public class SertisignSettings
+    {
+        public string SavePathResume { get; set; }
+    }
+}
