@@ -23,6 +23,9 @@ namespace CoreRepositories
             services.Configure<ProjectSettings>(configuration.GetSection(nameof(ProjectSettings)));
             services.Configure<EklaimSetting>(configuration.GetSection(nameof(EklaimSetting)));
             services.Configure<BpjsBridgeSettings>(configuration.GetSection(nameof(BpjsBridgeSettings)));
+            services.Configure<SertisignSettings>(configuration.GetSection(nameof(SertisignSettings)));
+            services.Configure<PiwapiSetting>(configuration.GetSection(nameof(PiwapiSetting)));
+            services.Configure<AdmedikaBridgeSettings>(configuration.GetSection(nameof(AdmedikaBridgeSettings)));
 
             services.AddDbContext<DBTaltenexContext>(database ?? (options => options.UseSqlServer(configuration.GetConnectionString("DBTaltenex"))));
             services.AddSingleton<IConnectionMultiplexer>(_ => ConnectionMultiplexer.Connect(configuration.GetConnectionString("Redis")));
@@ -33,6 +36,9 @@ namespace CoreRepositories
             services.AddHttpClient<IEklaimService, EklaimService>();
             services.AddScoped<ICacheRedisService, CacheRedisService>();
             services.AddHttpClient<IBpjsBridgeService, BpjsBridgeService>();
+            services.AddHttpClient<ISertisignService, SertisignService>();
+            services.AddHttpClient<IPiwapiService, PiwapiService>();
+            services.AddHttpClient<IAdmedikaBridgeService, AdmedikaBridgeService>();
             return services;
         }
     }

@@ -14,6 +14,9 @@ namespace Hosts
             var app = builder.Build();
             app.MapBpjs();
             app.MapEklaim();
+            app.MapSertisign();
+            app.MapPiwapi();
+            app.MapAdmedika();
             return app;
         }
 
