@@ -300,6 +300,8 @@ CREATE TABLE [TLOG] (
     [sCompName] varchar(100),
     [sTableName] varchar(100),
     [sActivity] varchar(max)
+);
+
 -- Partners (Sertisign e-signing): their credentials and addresses
 CREATE TABLE [ThirdPartyConfiguration] (
     [id] int IDENTITY(1,1) PRIMARY KEY,
