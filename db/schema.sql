@@ -68,7 +68,8 @@ CREATE TABLE [Category] (
 
 CREATE TABLE [Patient] (
     [PatientCode] varchar(50) PRIMARY KEY,
-    [NIK] varchar(20)
+    [NIK] varchar(20),
+    [CellPhone] varchar(30)
 );
 
 CREATE TABLE [Cases] (
@@ -82,7 +83,12 @@ CREATE TABLE [Cases] (
     [Case Status] varchar(50),
     [Presenting Problem] varchar(300),
     [isSatuSehat] bit,
-    [encounterSatusSehatId] varchar(100)
+    [encounterSatusSehatId] varchar(100),
+    [Intake Time] varchar(10),
+    [Closed Time] varchar(10),
+    [PatientSource] varchar(300),
+    [Class] varchar(50),
+    [Doctor ID] varchar(50)
 );
 
 CREATE TABLE [CaseDetail] (
@@ -138,13 +144,18 @@ CREATE TABLE [Pharmacy] (
     [Description] varchar(300),
     [PharmacyType] varchar(50),
     [PharmacyUnit] varchar(50),
-    [BZACode] varchar(50)
+    [BZACode] varchar(50),
+    [LastPricePurchase] decimal(18,2)
 );
 
 CREATE TABLE [Activity Drugs] (
     [TransactionID] int IDENTITY(1,1) PRIMARY KEY,
     [Case ID] varchar(50),
-    [DrugsID] varchar(50)
+    [DrugsID] varchar(50),
+    [Qty] int,
+    [Charge] decimal(18,2),
+    [Ppn] decimal(18,2),
+    [TransactionDate] datetime
 );
 
 -- BPJS credentials and service addresses (BPJS_ID_Develop: the sandbox's)
@@ -200,4 +211,123 @@ CREATE TABLE [DocumentSign] (
     [vendorUrl] varchar(500),
     [notificationDate] datetime,
     [createDate] datetime DEFAULT GETDATE()
+);
+
+-- Clinic cashier, doctors and purchase orders (E-PO): ClinicService, DoctorService, EpoService
+CREATE TABLE [MedicalProcedure] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [Case ID] varchar(50),
+    [category] varchar(100),
+    [Description] varchar(300),
+    [Qty] int,
+    [Charge] decimal(18,2),
+    [Ppn] decimal(18,2),
+    [TransactionDate] datetime
+);
+
+CREATE TABLE [Payment] (
+    [ID] int IDENTITY(1,1) PRIMARY KEY,
+    [Invoice ID] varchar(50),
+    [Case ID] varchar(50),
+    [PatientName] varchar(300),
+    [PaidBy] varchar(300),
+    [AmountTotal] decimal(18,2),
+    [UserCreated] varchar(100),
+    [DateCreated] datetime DEFAULT GETDATE()
+);
+
+CREATE TABLE [Doctor] (
+    [DoctorID] int IDENTITY(1,1) PRIMARY KEY,
+    [EmailSign] varchar(200),
+    [KeywordSign] varchar(200),
+    [PinSign] varchar(50)
+);
+
+CREATE TABLE [Vendor] (
+    [IdVendor] varchar(50) PRIMARY KEY,
+    [NamaVendor] varchar(300)
+);
+
+CREATE TABLE [POUmum_Header] (
+    [sPONO] varchar(50) PRIMARY KEY,
+    [dPODate] datetime,
+    [sVendorID] varchar(50),
+    [Approved] bit,
+    [TglApproved] datetime,
+    [UserApproved] varchar(100),
+    [WaktuApproved] datetime,
+    [Confirm] bit,
+    [UserConfirm] varchar(100),
+    [WaktuConfirm] datetime,
+    [UserUbah] varchar(100),
+    [WaktuUbah] datetime
+);
+
+CREATE TABLE [POUmum_Detail] (
+    [sPONO] varchar(50),
+    [sIDProduk] varchar(50),
+    [fPrice] float,
+    [fDisc] float,
+    [fQty] float,
+    [sUnit] varchar(50),
+    [Ket] varchar(500)
+);
+
+CREATE TABLE [Product_InvATK] (
+    [IDProduk] varchar(50) PRIMARY KEY,
+    [NamaProduk] varchar(300)
+);
+
+CREATE TABLE [PO_Header] (
+    [NoPO] varchar(50) PRIMARY KEY,
+    [Tanggal] datetime,
+    [Vendor] varchar(50),
+    [Approved] bit,
+    [TglApproved] datetime,
+    [UserApproved] varchar(100),
+    [WaktuApproved] datetime,
+    [Confirm] bit,
+    [UserConfirm] varchar(100),
+    [WaktuConfirm] datetime,
+    [UserUbah] varchar(100),
+    [WaktuUbah] datetime
+);
+
+CREATE TABLE [PO_Rincian] (
+    [NoPO] varchar(50),
+    [KodeProduk] varchar(50),
+    [Quantity] decimal(18,2),
+    [Satuan] varchar(50),
+    [fDisc] float,
+    [stock] decimal(18,2),
+    [Ket] varchar(500)
+);
+
+-- Purchase units of a pharmacy product, with the price per unit
+CREATE TABLE [RincianSatuan] (
+    [KodeProduk] varchar(50),
+    [SatuanRincian] varchar(50),
+    [fPurchasePrice] float
+);
+
+-- Stock movements of a product in a depot (read by Sp_SisaStokPO)
+CREATE TABLE [KartuStok] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [KodeProduk] varchar(50),
+    [Depo] varchar(50),
+    [Tanggal] datetime,
+    [Masuk] decimal(18,2),
+    [Keluar] decimal(18,2)
+);
+
+CREATE TABLE [TLOG] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [sKey] varchar(50),
+    [sAction] varchar(100),
+    [dDate] datetime,
+    [sTime] datetime,
+    [sUser] varchar(100),
+    [sCompName] varchar(100),
+    [sTableName] varchar(100),
+    [sActivity] varchar(max)
 );

@@ -8,7 +8,6 @@ using CoreRepositories.Interfacases;
 using Dapper;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using CoreRepositories.Utils;
 
 using Newtonsoft.Json;
 using System.Linq;
@@ -50,7 +49,7 @@ namespace CoreRepositories.Services
                 *, 
                 [Intake Date] AS intakeDate, 
                 [Closed Date] AS closedDate,
-                [Intake Time] AS inteakeTime,
+                [Intake Time] AS intakeTime,
                 [Closed Time] AS closedTime,
                 c.[Case ID] AS caseId
             FROM Cases c 
@@ -99,7 +98,7 @@ namespace CoreRepositories.Services
                 c.[Case Status] as caseStatus,
                 [Intake Date] AS intakeDate, 
                 [Closed Date] AS closedDate,
-                [Intake Time] AS inteakeTime,
+                [Intake Time] AS intakeTime,
                 [Closed Time] AS closedTime,
                 p.CellPhone as phoneNumber
             FROM Cases c join Patient p on p.PatientCode = c.PatientCode ";

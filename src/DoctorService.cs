@@ -1,7 +1,5 @@
 using CoreEntities.DBContext;
 using CoreEntities.DTO;
-using CoreEntities.DTO.Sertisign;
-using CoreEntities.DTO.Token;
 using CoreEntities.Model;
 using CoreRepositories.Interfacases;
 using Dapper;
@@ -32,7 +30,6 @@ using Microsoft.AspNetCore.Hosting.Server;
 using System.Reflection.Metadata;
 using System.Net.Http.Headers;
 using static System.Net.Mime.MediaTypeNames;
-using CoreEntities.DTO.Document;
 using Microsoft.AspNetCore.Hosting;
 
 namespace CoreRepositories.Services

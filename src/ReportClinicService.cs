@@ -1,11 +1,5 @@
 using CoreEntities.DBContext;
 using CoreEntities.DTO;
-using CoreEntities.DTO.Clinic;
-using CoreEntities.DTO.Clinic.Payment;
-using CoreEntities.DTO.Clinic.ServiceProvided;
-using CoreEntities.DTO.Pagination;
-using CoreEntities.DTO.Validation;
-using CoreEntities.Models;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
 using Dapper;
@@ -13,7 +7,6 @@ using Hangfire;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using iTextSharp.text.pdf.draw;
-using iTextSharp.tool.xml;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.StaticFiles;
@@ -129,7 +122,7 @@ namespace CoreRepositories.Services
             tableDetail.AddCell(new PdfPCell(new Phrase("Charge", boldFont)) { Border = 2 });
 
             HashSet<string> categorySet = new HashSet<string>();
-            medicalProcedures.Add(new List<string> { "PHARMACY DEPO" });
+            medicalProcedures.Add(new { category = "PHARMACY DEPO" });
 
             decimal grandTotal = 0;
             decimal ppn = 0;
@@ -143,7 +136,7 @@ namespace CoreRepositories.Services
                         {
                             var cell = new PdfPCell(new Phrase(category.category, boldFont));
                             cell.Colspan = 3;
-                            cell.BackgroundColor = BaseColor.LIGHT_GRAY;
+                            cell.BackgroundColor = BaseColor.LightGray;
                             tableDetail.AddCell(cell);
                             categorySet.Add(category.category);
                         }

@@ -30,6 +30,11 @@ namespace CoreRepositories
             services.AddHttpClient<IAccountService, AccountService>();
             services.AddHttpClient<ICoreService, CoreService>();
             services.AddScoped<ICacheRedisService, CacheRedisService>();
+            services.AddHttpClient<IClinicService, ClinicService>();
+            services.AddHttpClient<IReportClinicService, ReportClinicService>();
+            services.AddHttpClient<IDoctorService, DoctorService>();
+            services.AddHttpClient<IBerkasService, BerkasService>();
+            services.AddHttpClient<IEpoService, EpoService>();
             return services;
         }
     }

@@ -1,8 +1,10 @@
 // Stand-in for the hospital's SQL Server database (not the real server): a SQLite connection
 // whose commands rewrite, when they run, the T-SQL forms that the library's SQL uses, and run
 // each stored procedure from procedures/<Name>.sql. CreateDatabase builds a database from
-// db/schema.sql. Text columns compare case-insensitively, as SQL Server's default collation does.
+// db/schema.sql. Text columns compare case-insensitively, as SQL Server's default collation does;
+// datetime, decimal and bit columns read as DateTime, decimal and bool.
 using System.Data;
+using System.Data.Common;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -64,6 +66,107 @@ namespace SqlServerStandIn
                 : TSql.Rewrite(CommandText);
             commandType = CommandType.Text;
             return base.ExecuteReader(behavior);
+        }
+
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => new SqlServerTypedReader(ExecuteReader(behavior));
+
+        protected override Task<DbDataReader> ExecuteDbDataReaderAsync(CommandBehavior behavior, CancellationToken cancellationToken) => Task.FromResult(ExecuteDbDataReader(behavior));
+    }
+
+    /// <summary>
+    /// Reads datetime, decimal and bit columns as SQL Server hands them out: DateTime, decimal, bool; and keeps
+    /// a column of one type through a result (an expression's whole numbers stay float once it gave float).
+    /// </summary>
+    public class SqlServerTypedReader : DbDataReader
+    {
+        private readonly SqliteDataReader reader;
+        private readonly Dictionary<int, Type> fieldTypes = new Dictionary<int, Type>();
+
+        public SqlServerTypedReader(SqliteDataReader reader)
+        {
+            this.reader = reader;
+        }
+
+        private Type Declared(int ordinal)
+        {
+            var type = reader.GetDataTypeName(ordinal).ToLowerInvariant();
+            return type.StartsWith("datetime") || type == "date" ? typeof(DateTime)
+                : type.StartsWith("decimal") || type.StartsWith("numeric") || type.StartsWith("money") ? typeof(decimal)
+                : type == "bit" ? typeof(bool) : null;
+        }
+
+        public override object GetValue(int ordinal)
+        {
+            var type = Declared(ordinal);
+            if (type == null || reader.IsDBNull(ordinal))
+            {
+                var value = reader.GetValue(ordinal);
+                return value is long number && fieldTypes.GetValueOrDefault(ordinal) == typeof(double) ? (double)number : value;
+            }
+            try
+            {
+                return type == typeof(DateTime) ? reader.GetDateTime(ordinal) : type == typeof(decimal) ? reader.GetDecimal(ordinal) : reader.GetBoolean(ordinal);
+            }
+            catch (FormatException)
+            {
+                return reader.GetValue(ordinal);
+            }
+        }
+
+        public override int GetValues(object[] values)
+        {
+            int count = Math.Min(values.Length, FieldCount);
+            for (int i = 0; i < count; i++) values[i] = GetValue(i);
+            return count;
+        }
+
+        public override Type GetFieldType(int ordinal)
+        {
+            if (!fieldTypes.TryGetValue(ordinal, out var type)) fieldTypes[ordinal] = type = Declared(ordinal) ?? reader.GetFieldType(ordinal);
+            return type;
+        }
+
+        public override object this[int ordinal] => GetValue(ordinal);
+        public override object this[string name] => GetValue(GetOrdinal(name));
+        public override int Depth => reader.Depth;
+        public override int FieldCount => reader.FieldCount;
+        public override bool HasRows => reader.HasRows;
+        public override bool IsClosed => reader.IsClosed;
+        public override int RecordsAffected => reader.RecordsAffected;
+        public override bool GetBoolean(int ordinal) => reader.GetBoolean(ordinal);
+        public override byte GetByte(int ordinal) => reader.GetByte(ordinal);
+        public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length) => reader.GetBytes(ordinal, dataOffset, buffer, bufferOffset, length);
+        public override char GetChar(int ordinal) => reader.GetChar(ordinal);
+        public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length) => reader.GetChars(ordinal, dataOffset, buffer, bufferOffset, length);
+        public override string GetDataTypeName(int ordinal) => reader.GetDataTypeName(ordinal);
+        public override DateTime GetDateTime(int ordinal) => reader.GetDateTime(ordinal);
+        public override decimal GetDecimal(int ordinal) => reader.GetDecimal(ordinal);
+        public override double GetDouble(int ordinal) => reader.GetDouble(ordinal);
+        public override float GetFloat(int ordinal) => reader.GetFloat(ordinal);
+        public override Guid GetGuid(int ordinal) => reader.GetGuid(ordinal);
+        public override short GetInt16(int ordinal) => reader.GetInt16(ordinal);
+        public override int GetInt32(int ordinal) => reader.GetInt32(ordinal);
+        public override long GetInt64(int ordinal) => reader.GetInt64(ordinal);
+        public override string GetName(int ordinal) => reader.GetName(ordinal);
+        public override int GetOrdinal(string name) => reader.GetOrdinal(name);
+        public override string GetString(int ordinal) => reader.GetString(ordinal);
+        public override T GetFieldValue<T>(int ordinal) => reader.GetFieldValue<T>(ordinal);
+        public override DataTable GetSchemaTable() => reader.GetSchemaTable();
+        public override bool IsDBNull(int ordinal) => reader.IsDBNull(ordinal);
+        public override bool NextResult()
+        {
+            fieldTypes.Clear();
+            return reader.NextResult();
+        }
+
+        public override bool Read() => reader.Read();
+        public override System.Collections.IEnumerator GetEnumerator() => new DbEnumerator(this);
+        public override void Close() => reader.Close();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) reader.Dispose();
+            base.Dispose(disposing);
         }
     }
 

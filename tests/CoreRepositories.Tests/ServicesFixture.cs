@@ -54,6 +54,11 @@ namespace CoreRepositories.Tests
                 ["ConnectionStrings:DBTaltenex"] = database,
                 ["ConnectionStrings:Redis"] = "127.0.0.1:6379",
                 ["SatuSehatSettingUISettings:IsRumahSakit"] = isRumahSakit.ToString(),
+                ["ProjectSettings:LogoName"] = "logo.png",
+                ["ProjectSettings:LoginAppName"] = "Klinik Sehat Sentosa",
+                ["ProjectSettings:Address"] = "Jl. Merdeka No. 1, Jakarta",
+                ["ProjectSettings:Telp"] = "021-5550101",
+                ["ProjectSettings:BerkasUploadPath"] = "berkas",
             }).Build();
             var services = new ServiceCollection();
             services.AddLogging();
