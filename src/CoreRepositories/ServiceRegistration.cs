@@ -39,6 +39,11 @@ namespace CoreRepositories
             services.AddHttpClient<ISertisignService, SertisignService>();
             services.AddHttpClient<IPiwapiService, PiwapiService>();
             services.AddHttpClient<IAdmedikaBridgeService, AdmedikaBridgeService>();
+            services.AddHttpClient<IClinicService, ClinicService>();
+            services.AddHttpClient<IReportClinicService, ReportClinicService>();
+            services.AddHttpClient<IDoctorService, DoctorService>();
+            services.AddHttpClient<IBerkasService, BerkasService>();
+            services.AddHttpClient<IEpoService, EpoService>();
             return services;
         }
     }

@@ -88,7 +88,7 @@ namespace CoreRepositories.Tests
             Assert.Equal("SIGNED", (string)row.status);
             Assert.Equal("RS01/resume/a.pdf", (string)row.path);
             Assert.Equal("https://vendor.example/a.pdf", (string)row.vendorUrl);
-            Assert.Equal(notified, DateTime.Parse((string)row.notificationDate));
+            Assert.Equal(notified, (DateTime)row.notificationDate);
             Assert.Equal("PROCESS", (string)((dynamic)await service.GetDocumenSignByReference("RS01", "other-" + reference)).status);
         }
 

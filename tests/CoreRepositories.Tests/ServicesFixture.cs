@@ -69,6 +69,11 @@ namespace CoreRepositories.Tests
                 ["AdmedikaBridgeSettings:Url"] = HostsUrl + "/admedika/bridge",
                 ["AdmedikaBridgeSettings:UrlWithCustomerHost"] = HostsUrl + "/admedika/customer-host",
                 ["AdmedikaBridgeSettings:SecurityWord"] = "admedika-word",
+                ["ProjectSettings:LogoName"] = "logo.png",
+                ["ProjectSettings:LoginAppName"] = "Klinik Sehat Sentosa",
+                ["ProjectSettings:Address"] = "Jl. Merdeka No. 1, Jakarta",
+                ["ProjectSettings:Telp"] = "021-5550101",
+                ["ProjectSettings:BerkasUploadPath"] = "berkas",
             }).Build();
             var services = new ServiceCollection();
             services.AddLogging();
