@@ -68,7 +68,13 @@ CREATE TABLE [Category] (
 
 CREATE TABLE [Patient] (
     [PatientCode] varchar(50) PRIMARY KEY,
-    [NIK] varchar(20)
+    [NIK] varchar(20),
+    [EmployeeID] varchar(20),
+    [FirstName] varchar(100),
+    [Sex] varchar(1),
+    [BirthDate] datetime,
+    [CellPhone] varchar(20),
+    [Address] varchar(300)
 );
 
 CREATE TABLE [Cases] (
@@ -200,4 +206,62 @@ CREATE TABLE [DocumentSign] (
     [vendorUrl] varchar(500),
     [notificationDate] datetime,
     [createDate] datetime DEFAULT GETDATE()
+);
+
+-- Mobile JKN and non-JKN queues (MobileJknService, MobileJknServiceHospital, MobileNonJknService)
+CREATE TABLE [Antrian] (
+    [KodePoli] varchar(20),
+    [NamaPoli] varchar(100),
+    [KodeDokter] varchar(20),
+    [NamaDokter] varchar(100),
+    [JamPraktek] varchar(20),
+    [Kuota] int,
+    [KuotaNonJkn] int
+);
+
+CREATE TABLE [BPJS_Antrian] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [kodebooking] varchar(50),
+    [JenisPasien] varchar(10),
+    [NomorKartu] varchar(20),
+    [NIK] varchar(20),
+    [NoHp] varchar(20),
+    [NoRM] varchar(50),
+    [UserIdMobile] varchar(50),
+    [KodePoli] varchar(20),
+    [TanggalPeriksa] datetime,
+    [KodeDokter] varchar(20),
+    [JamPraktek] varchar(20),
+    [JenisKunjungan] int,
+    [NomorReferensi] varchar(50),
+    [Keluhan] varchar(300),
+    [AngkaAntrean] int,
+    [NomorAntrean] varchar(20),
+    [EstimasiDilayani] bigint,
+    [isBatal] bit,
+    [Keterangan] varchar(300),
+    [WaktuCheckIn] bigint,
+    [CreatedDate] datetime DEFAULT GETDATE()
+);
+
+CREATE TABLE [JadwalOperasi] (
+    [kodebooking] varchar(50),
+    [TanggalOperasi] datetime,
+    [JenisTindakan] varchar(300),
+    [KodePoli] varchar(20),
+    [NamaPoli] varchar(100),
+    [Terlaksana] bit,
+    [NoPeserta] varchar(20),
+    [LastUpdate] datetime
+);
+
+CREATE TABLE [BPJS_log] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [request] varchar(max),
+    [response] varchar(max),
+    [createdDate] datetime,
+    [module] varchar(100),
+    [url] varchar(500),
+    [headerRequest] varchar(max),
+    [methodType] varchar(10)
 );

@@ -30,6 +30,9 @@ namespace CoreRepositories
             services.AddHttpClient<IAccountService, AccountService>();
             services.AddHttpClient<ICoreService, CoreService>();
             services.AddScoped<ICacheRedisService, CacheRedisService>();
+            services.AddHttpClient<IMobileJknService, MobileJknService>();
+            services.AddHttpClient<IMobileJknServiceHospital, MobileJknServiceHospital>();
+            services.AddHttpClient<IMobileNonJknService, MobileNonJknService>();
             return services;
         }
     }

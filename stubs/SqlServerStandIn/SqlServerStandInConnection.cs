@@ -2,7 +2,9 @@
 // whose commands rewrite, when they run, the T-SQL forms that the library's SQL uses, and run
 // each stored procedure from procedures/<Name>.sql. CreateDatabase builds a database from
 // db/schema.sql. Text columns compare case-insensitively, as SQL Server's default collation does.
+using System.Collections;
 using System.Data;
+using System.Data.Common;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -28,6 +30,13 @@ namespace SqlServerStandIn
             using var command = connection.CreateCommand();
             command.CommandText = TSql.Schema(Resource("schema.sql"));
             command.ExecuteNonQuery();
+        }
+
+        public override void Open()
+        {
+            base.Open();
+            // T-SQL's RAISERROR for the procedures' bodies: raiserror('message') fails the command with the message.
+            CreateFunction<string, object>("raiserror", message => throw new SqliteException(message, 50000));
         }
 
         public override SqliteCommand CreateCommand()
@@ -62,8 +71,108 @@ namespace SqlServerStandIn
             CommandText = commandType == CommandType.StoredProcedure
                 ? TSql.Procedure(CommandText.Trim(), null)
                 : TSql.Rewrite(CommandText);
+            if (commandType == CommandType.StoredProcedure)
+            {
+                // A declared parameter that the caller leaves out takes its default, NULL.
+                foreach (Match declared in Regex.Matches(CommandText.Split('\n')[0], @"@\w+"))
+                {
+                    if (Find(declared.Value) == null)
+                    {
+                        Parameters.AddWithValue(declared.Value, DBNull.Value);
+                    }
+                }
+            }
             commandType = CommandType.Text;
+            // SQL Server matches parameter names whatever their case: use the caller's spelling.
+            CommandText = Regex.Replace(CommandText, @"@\w+", m => Find(m.Value) is SqliteParameter p ? "@" + p.ParameterName.TrimStart('@', '$', ':') : m.Value);
             return base.ExecuteReader(behavior);
+        }
+
+        private SqliteParameter Find(string name)
+        {
+            return Parameters.Cast<SqliteParameter>().FirstOrDefault(p => string.Equals(p.ParameterName.TrimStart('@', '$', ':'), name.TrimStart('@'), StringComparison.OrdinalIgnoreCase));
+        }
+
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
+        {
+            return new SqlServerStandInReader(ExecuteReader(behavior));
+        }
+
+        protected override Task<DbDataReader> ExecuteDbDataReaderAsync(CommandBehavior behavior, CancellationToken cancellationToken)
+        {
+            return Task.FromResult(ExecuteDbDataReader(behavior));
+        }
+    }
+
+    /// <summary>Hands out the values of int columns as Int32, as SQL Server does (SQLite reads them as Int64).</summary>
+    public class SqlServerStandInReader : DbDataReader
+    {
+        private readonly SqliteDataReader reader;
+
+        public SqlServerStandInReader(SqliteDataReader reader)
+        {
+            this.reader = reader;
+        }
+
+        private bool IsInt(int ordinal) => string.Equals(reader.GetDataTypeName(ordinal), "int", StringComparison.OrdinalIgnoreCase);
+
+        public override object GetValue(int ordinal)
+        {
+            var value = reader.GetValue(ordinal);
+            return value is long number && IsInt(ordinal) ? (int)number : value;
+        }
+
+        public override Type GetFieldType(int ordinal) => IsInt(ordinal) ? typeof(int) : reader.GetFieldType(ordinal);
+
+        public override int GetValues(object[] values)
+        {
+            int count = Math.Min(values.Length, FieldCount);
+            for (int i = 0; i < count; i++)
+            {
+                values[i] = GetValue(i);
+            }
+            return count;
+        }
+
+        public override object this[int ordinal] => GetValue(ordinal);
+        public override object this[string name] => GetValue(GetOrdinal(name));
+        public override int Depth => reader.Depth;
+        public override int FieldCount => reader.FieldCount;
+        public override bool HasRows => reader.HasRows;
+        public override bool IsClosed => reader.IsClosed;
+        public override int RecordsAffected => reader.RecordsAffected;
+        public override bool GetBoolean(int ordinal) => reader.GetBoolean(ordinal);
+        public override byte GetByte(int ordinal) => reader.GetByte(ordinal);
+        public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length) => reader.GetBytes(ordinal, dataOffset, buffer, bufferOffset, length);
+        public override char GetChar(int ordinal) => reader.GetChar(ordinal);
+        public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length) => reader.GetChars(ordinal, dataOffset, buffer, bufferOffset, length);
+        public override string GetDataTypeName(int ordinal) => reader.GetDataTypeName(ordinal);
+        public override DateTime GetDateTime(int ordinal) => reader.GetDateTime(ordinal);
+        public override decimal GetDecimal(int ordinal) => reader.GetDecimal(ordinal);
+        public override double GetDouble(int ordinal) => reader.GetDouble(ordinal);
+        public override float GetFloat(int ordinal) => reader.GetFloat(ordinal);
+        public override Guid GetGuid(int ordinal) => reader.GetGuid(ordinal);
+        public override short GetInt16(int ordinal) => reader.GetInt16(ordinal);
+        public override int GetInt32(int ordinal) => reader.GetInt32(ordinal);
+        public override long GetInt64(int ordinal) => reader.GetInt64(ordinal);
+        public override string GetName(int ordinal) => reader.GetName(ordinal);
+        public override int GetOrdinal(string name) => reader.GetOrdinal(name);
+        public override string GetString(int ordinal) => reader.GetString(ordinal);
+        public override T GetFieldValue<T>(int ordinal) => reader.GetFieldValue<T>(ordinal);
+        public override bool IsDBNull(int ordinal) => reader.IsDBNull(ordinal);
+        public override bool NextResult() => reader.NextResult();
+        public override bool Read() => reader.Read();
+        public override DataTable GetSchemaTable() => reader.GetSchemaTable();
+        public override IEnumerator GetEnumerator() => new DbEnumerator(this);
+        public override void Close() => reader.Close();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                reader.Dispose();
+            }
+            base.Dispose(disposing);
         }
     }
 

@@ -1,0 +1,7 @@
+-- parameters: @nomorkartu, @kodepoli, @tanggalperiksa, @keterangan, @kodeBooking
+-- Cancels a booking (by its code, or by card, poli and date) that is not checked in yet.
+SELECT raiserror(CASE WHEN COUNT(*) = 0 THEN 'Antrean tidak ditemukan atau sudah dibatalkan' ELSE 'Pasien sudah check in, antrean tidak dapat dibatalkan' END)
+FROM BPJS_Antrian WHERE isBatal IS NULL AND (kodebooking = @kodeBooking OR (NomorKartu = @nomorkartu AND KodePoli = @kodepoli AND TanggalPeriksa = date(@tanggalperiksa)))
+HAVING COUNT(*) = 0 OR COUNT(WaktuCheckIn) > 0;
+UPDATE BPJS_Antrian SET isBatal = 1, Keterangan = @keterangan WHERE isBatal IS NULL
+    AND (kodebooking = @kodeBooking OR (NomorKartu = @nomorkartu AND KodePoli = @kodepoli AND TanggalPeriksa = date(@tanggalperiksa)));
