@@ -109,6 +109,7 @@ namespace CoreRepositories.Tests
             var status = Assert.Single(await service.GetStatusAntrean(poli, Tanggal));
             Assert.Equal((1, 4), (status.totalantrean, status.sisakuotajkn));
             Assert.Equal("0002", Assert.Single(await service.GetBpjsAntrianByKodePoliTanggalPeriksa(poli, Tanggal)).NomorKartu);
+            Assert.True((await service.GetBpjsAntrianByNoKartuKodePoliTanggalPeriksa("0001", poli, Tanggal)).isBatal);
             Assert.Equal(3, (await service.CreateTakeAntrean(Request(poli, "0001"))).angkaantrean);
         }
 
