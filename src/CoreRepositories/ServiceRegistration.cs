@@ -44,6 +44,9 @@ namespace CoreRepositories
             services.AddHttpClient<IDoctorService, DoctorService>();
             services.AddHttpClient<IBerkasService, BerkasService>();
             services.AddHttpClient<IEpoService, EpoService>();
+            services.AddHttpClient<IMobileJknService, MobileJknService>();
+            services.AddHttpClient<IMobileJknServiceHospital, MobileJknServiceHospital>();
+            services.AddHttpClient<IMobileNonJknService, MobileNonJknService>();
             return services;
         }
     }

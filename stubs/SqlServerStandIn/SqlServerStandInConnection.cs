@@ -2,7 +2,9 @@
 // whose commands rewrite, when they run, the T-SQL forms that the library's SQL uses, and run
 // each stored procedure from procedures/<Name>.sql. CreateDatabase builds a database from
 // db/schema.sql. Text columns compare case-insensitively, as SQL Server's default collation does;
-// datetime, decimal and bit columns read as DateTime, decimal and bool.
+// datetime, decimal and bit columns read as DateTime, decimal and bool;
+// int columns read as Int32.
+using System.Collections;
 using System.Data;
 using System.Data.Common;
 using System.Reflection;
@@ -30,6 +32,13 @@ namespace SqlServerStandIn
             using var command = connection.CreateCommand();
             command.CommandText = TSql.Schema(Resource("schema.sql"));
             command.ExecuteNonQuery();
+        }
+
+        public override void Open()
+        {
+            base.Open();
+            // T-SQL's RAISERROR for the procedures' bodies: raiserror('message') fails the command with the message.
+            CreateFunction<string, object>("raiserror", message => throw new SqliteException(message, 50000));
         }
 
         public override SqliteCommand CreateCommand()
@@ -64,8 +73,26 @@ namespace SqlServerStandIn
             CommandText = commandType == CommandType.StoredProcedure
                 ? TSql.Procedure(CommandText.Trim(), null)
                 : TSql.Rewrite(CommandText);
+            if (commandType == CommandType.StoredProcedure)
+            {
+                // A declared parameter that the caller leaves out takes its default, NULL.
+                foreach (Match declared in Regex.Matches(CommandText.Split('\n')[0], @"@\w+"))
+                {
+                    if (Find(declared.Value) == null)
+                    {
+                        Parameters.AddWithValue(declared.Value, DBNull.Value);
+                    }
+                }
+            }
             commandType = CommandType.Text;
+            // SQL Server matches parameter names whatever their case: use the caller's spelling.
+            CommandText = Regex.Replace(CommandText, @"@\w+", m => Find(m.Value) is SqliteParameter p ? "@" + p.ParameterName.TrimStart('@', '$', ':') : m.Value);
             return base.ExecuteReader(behavior);
+        }
+
+        private SqliteParameter Find(string name)
+        {
+            return Parameters.Cast<SqliteParameter>().FirstOrDefault(p => string.Equals(p.ParameterName.TrimStart('@', '$', ':'), name.TrimStart('@'), StringComparison.OrdinalIgnoreCase));
         }
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => new SqlServerTypedReader(ExecuteReader(behavior));
@@ -92,7 +119,7 @@ namespace SqlServerStandIn
             var type = reader.GetDataTypeName(ordinal).ToLowerInvariant();
             return type.StartsWith("datetime") || type == "date" ? typeof(DateTime)
                 : type.StartsWith("decimal") || type.StartsWith("numeric") || type.StartsWith("money") ? typeof(decimal)
-                : type == "bit" ? typeof(bool) : null;
+                : type == "bit" ? typeof(bool) : type == "int" ? typeof(int) : null;
         }
 
         public override object GetValue(int ordinal)
@@ -105,7 +132,8 @@ namespace SqlServerStandIn
             }
             try
             {
-                return type == typeof(DateTime) ? reader.GetDateTime(ordinal) : type == typeof(decimal) ? reader.GetDecimal(ordinal) : reader.GetBoolean(ordinal);
+                return type == typeof(DateTime) ? reader.GetDateTime(ordinal) : type == typeof(decimal) ? reader.GetDecimal(ordinal)
+                    : type == typeof(int) ? reader.GetInt32(ordinal) : reader.GetBoolean(ordinal);
             }
             catch (FormatException)
             {
@@ -160,7 +188,7 @@ namespace SqlServerStandIn
         }
 
         public override bool Read() => reader.Read();
-        public override System.Collections.IEnumerator GetEnumerator() => new DbEnumerator(this);
+        public override IEnumerator GetEnumerator() => new DbEnumerator(this);
         public override void Close() => reader.Close();
 
         protected override void Dispose(bool disposing)

@@ -23,7 +23,7 @@ namespace CoreRepositories.Tests
         {
             var caseId = Number();
             var doctor = Number();
-            await fixture.Execute("insert into Patient (PatientCode, [Birth Date]) select @patient, '1990-01-01' where not exists (select 1 from Patient where PatientCode = @patient)", new { patient });
+            await fixture.Execute("insert into Patient (PatientCode, BirthDate) select @patient, '1990-01-01' where not exists (select 1 from Patient where PatientCode = @patient)", new { patient });
             await fixture.Execute("insert into Doctor (DoctorID, FirstName) values (@doctor, 'dr. Sari')", new { doctor });
             await fixture.Execute("insert into Cases ([Case ID], PatientCode, Category, Description, [Intake Date], [Intake Time], [Case Status], NoSEP, CompanyCode, DoctIncharge, Class) values (@caseId, @patient, 'RI', 'Budi', '2024-03-15', '08:30', 'CLOSED', @sep, @company, @doctor, '3')",
                 new { caseId, patient, sep = "SEP" + caseId, company, doctor });
