@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore.Metadata.Conventions;
 using Microsoft.Extensions.Options;
-using Models.MasterModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -40,7 +39,7 @@ namespace CoreRepositories.Services
 			//generateKunjungan
 			var caseResult = await coreService.GetKunjunganByCaseId(caseId);
 			string encounterSatuSehatId = caseResult.EncounterSatusSehatId!;
-			string intakeDate = caseResult.IntakeDate;
+			var intakeDate = caseResult.IntakeDate;
 			if (string.IsNullOrEmpty(encounterSatuSehatId))
 			{
 				string category = caseResult.Category;

@@ -1,5 +1,4 @@
 using CoreEntities.Model;
-using CoreEntities.Utils.SatuSehat;
 using CoreRepositories.Interfacases;
 using Dapper;
 using Microsoft.EntityFrameworkCore;
@@ -24,7 +23,7 @@ namespace CoreRepositories.Services
             string urlParam = "";
             string urlsatuSehat = "";
             string tokenKey = "";
-            bool status = false;
+            bool status = await SendPharmacyDrugDispenses(caseId, patientNik, nakesNik, createBy, type);
             string dataAprove = "";
 
             return status;
@@ -70,7 +69,7 @@ namespace CoreRepositories.Services
             string urlParam = "";
             string urlSatuSehat = "";
             string tokenKey = "";
-            bool status = false;
+            bool status = await PostEncounterAsync(patientNik, caseId, createBy, nakesNik, type);
             string dataAprove = "";
             return status;
         }

@@ -43,7 +43,7 @@ namespace CoreRepositories.Services
             string practitionerResponse = getPractitioner.entry[0].resource.id;
             string getPractitionerName = getPractitioner.entry[0].resource.name[0].text;
 
-            var encounter = await this.GetEncounter(patientNik, caseId, type);
+            dynamic encounter = await this.GetEncounter(patientNik, caseId, type);
             string code = encounter.codeClass;
             string display = encounter.displayClass;
 

@@ -3,7 +3,6 @@ using CoreEntities.Model;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
 using Dapper;
-using iText.StyledXmlParser.Jsoup.Nodes;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

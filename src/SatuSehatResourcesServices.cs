@@ -7,9 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using CoreEntities.DBContext;
 using CoreEntities.DTO;
-using CoreEntities.Helper;
 using CoreRepositories.Interfacases;
-using CoreRepositories.Repositories;
 using Dapper;
 using Hangfire.Common;
 using Microsoft.AspNetCore.Http.Features;
@@ -126,6 +124,29 @@ namespace CoreRepositories.Services
             }
 
             return responseData;
+        }
+
+        /// <summary>Posts a FHIR resource to the endpoint of its resourceType; answers its id, code, status and the raw answer.</summary>
+        public async Task<SatuSehatResourceResponse> SendRequestOrganization_Asyc(string requestJson)
+        {
+            dynamic resource = JsonConvert.DeserializeObject<dynamic>(requestJson);
+            string resourceType = resource.resourceType;
+            string response = await curlService.SendRequest(requestJson, resourceType, nameof(SendRequestOrganization_Asyc), "POST");
+
+            if (response == null)
+            {
+                throw new ArgumentException("Failed to get response");
+            }
+
+            dynamic responseData = JsonConvert.DeserializeObject<dynamic>(response);
+            return new SatuSehatResourceResponse
+            {
+                ConditionId = responseData.id,
+                KfaIdentificationCode = responseData.code?.coding?[0]?.code,
+                KfaDisplay = responseData.code?.coding?[0]?.display,
+                StatusCode = responseData.status,
+                ResponseMessage = response
+            };
         }
     }
 }

@@ -30,6 +30,8 @@ namespace CoreRepositories
             services.AddHttpClient<IAccountService, AccountService>();
             services.AddHttpClient<ICoreService, CoreService>();
             services.AddScoped<ICacheRedisService, CacheRedisService>();
+            services.AddHttpClient<ICurlService, CurlService>();
+            services.AddHttpClient<ISatuSehatResourcesService, SatuSehatResourcesService>();
             return services;
         }
     }

@@ -1,8 +1,10 @@
 // Stand-in for the hospital's SQL Server database (not the real server): a SQLite connection
 // whose commands rewrite, when they run, the T-SQL forms that the library's SQL uses, and run
 // each stored procedure from procedures/<Name>.sql. CreateDatabase builds a database from
-// db/schema.sql. Text columns compare case-insensitively, as SQL Server's default collation does.
+// db/schema.sql. Text columns compare case-insensitively, as SQL Server's default collation does;
+// columns declared datetime read as DateTime.
 using System.Data;
+using System.Data.Common;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -64,6 +66,64 @@ namespace SqlServerStandIn
                 : TSql.Rewrite(CommandText);
             commandType = CommandType.Text;
             return base.ExecuteReader(behavior);
+        }
+
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => new SqlServerStandInReader(ExecuteReader(behavior));
+
+        protected override Task<DbDataReader> ExecuteDbDataReaderAsync(CommandBehavior behavior, CancellationToken cancellationToken) => Task.FromResult(ExecuteDbDataReader(behavior));
+    }
+
+    /// <summary>Reads values as SQL Server's client does: a column declared datetime gives DateTime, not the text SQLite keeps.</summary>
+    public class SqlServerStandInReader : DbDataReader
+    {
+        private readonly SqliteDataReader reader;
+
+        public SqlServerStandInReader(SqliteDataReader reader) => this.reader = reader;
+
+        private bool IsDateTime(int i) => string.Equals(reader.GetDataTypeName(i), "datetime", StringComparison.OrdinalIgnoreCase) && !reader.IsDBNull(i);
+
+        public override object GetValue(int i) => IsDateTime(i) ? reader.GetDateTime(i) : reader.GetValue(i);
+        public override int GetValues(object[] values)
+        {
+            int count = Math.Min(values.Length, FieldCount);
+            for (int i = 0; i < count; i++) values[i] = GetValue(i);
+            return count;
+        }
+        public override Type GetFieldType(int i) => string.Equals(reader.GetDataTypeName(i), "datetime", StringComparison.OrdinalIgnoreCase) ? typeof(DateTime) : reader.GetFieldType(i);
+        public override object this[int i] => GetValue(i);
+        public override object this[string name] => GetValue(GetOrdinal(name));
+        public override int Depth => reader.Depth;
+        public override int FieldCount => reader.FieldCount;
+        public override bool HasRows => reader.HasRows;
+        public override bool IsClosed => reader.IsClosed;
+        public override int RecordsAffected => reader.RecordsAffected;
+        public override bool GetBoolean(int i) => reader.GetBoolean(i);
+        public override byte GetByte(int i) => reader.GetByte(i);
+        public override long GetBytes(int i, long offset, byte[] buffer, int bufferOffset, int length) => reader.GetBytes(i, offset, buffer, bufferOffset, length);
+        public override char GetChar(int i) => reader.GetChar(i);
+        public override long GetChars(int i, long offset, char[] buffer, int bufferOffset, int length) => reader.GetChars(i, offset, buffer, bufferOffset, length);
+        public override string GetDataTypeName(int i) => reader.GetDataTypeName(i);
+        public override DateTime GetDateTime(int i) => reader.GetDateTime(i);
+        public override decimal GetDecimal(int i) => reader.GetDecimal(i);
+        public override double GetDouble(int i) => reader.GetDouble(i);
+        public override float GetFloat(int i) => reader.GetFloat(i);
+        public override Guid GetGuid(int i) => reader.GetGuid(i);
+        public override short GetInt16(int i) => reader.GetInt16(i);
+        public override int GetInt32(int i) => reader.GetInt32(i);
+        public override long GetInt64(int i) => reader.GetInt64(i);
+        public override string GetName(int i) => reader.GetName(i);
+        public override int GetOrdinal(string name) => reader.GetOrdinal(name);
+        public override string GetString(int i) => reader.GetString(i);
+        public override bool IsDBNull(int i) => reader.IsDBNull(i);
+        public override bool NextResult() => reader.NextResult();
+        public override bool Read() => reader.Read();
+        public override DataTable GetSchemaTable() => reader.GetSchemaTable();
+        public override System.Collections.IEnumerator GetEnumerator() => reader.GetEnumerator();
+        public override void Close() => reader.Close();
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) reader.Dispose();
+            base.Dispose(disposing);
         }
     }
 

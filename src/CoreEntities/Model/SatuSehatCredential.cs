@@ -18,5 +18,6 @@ namespace CoreEntities.Model
         public string CityCode { get; set; }
         public string DistrictCode { get; set; }
         public string VillageCode { get; set; }
+        public string Country { get; set; }
     }
 }
