@@ -12,6 +12,7 @@ namespace Hosts
             var builder = WebApplication.CreateBuilder(args);
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var app = builder.Build();
+            app.MapSatuSehat();
             return app;
         }
 

@@ -54,6 +54,7 @@ namespace CoreRepositories.Tests
                 ["ConnectionStrings:DBTaltenex"] = database,
                 ["ConnectionStrings:Redis"] = "127.0.0.1:6379",
                 ["SatuSehatSettingUISettings:IsRumahSakit"] = isRumahSakit.ToString(),
+                ["SatuSehatSettings:AuthUrl"] = HostsUrl + "/satusehat/oauth2/v1",
             }).Build();
             var services = new ServiceCollection();
             services.AddLogging();
@@ -74,6 +75,24 @@ namespace CoreRepositories.Tests
         }
 
         public static string Id() => Guid.NewGuid().ToString("N").Substring(0, 12);
+
+        /// <summary>A fresh database whose SatuSehat credential is a client of the stand-in (organization org-1), with a
+        /// valid access token fetched from the stand-in unless <paramref name="token"/> is false.</summary>
+        public async Task<string> SatuSehatDatabase(bool token = true)
+        {
+            var database = NewDatabase();
+            var client = new { clientKey = Id(), clientSecret = Id(), baseUrl = HostsUrl + "/satusehat/fhir-r4/v1" };
+            Hosts.SatuSehat.Clients[client.clientKey] = client.clientSecret;
+            await Execute("insert into SatuSehatCredential (organizationId, clientKey, clientSecret, baseUrl, latitude, longitude, postalCode, addressLine, city, provincyCode, cityCode, districtCode, villageCode, country) values ('org-1', @clientKey, @clientSecret, @baseUrl, '-6.9', '107.6', '40111', 'Jl. Merdeka 1', 'Bandung', '32', '3273', '327301', '3273011001', 'ID')", client, database);
+            if (token)
+            {
+                using var http = new HttpClient();
+                var answer = await http.PostAsync(HostsUrl + "/satusehat/oauth2/v1/accesstoken?grant_type=client_credentials", new FormUrlEncodedContent(new Dictionary<string, string> { ["client_id"] = client.clientKey, ["client_secret"] = client.clientSecret }));
+                var accessToken = (string)Newtonsoft.Json.Linq.JObject.Parse(await answer.Content.ReadAsStringAsync())["access_token"];
+                await Execute("insert into SystemConfiguration ([key], sysvalue, expiredTime, updatedDate) values ('ACCESS_TOKEN_SATU_SEHAT', @accessToken, 14399, @now)", new { accessToken, now = DateTime.Now }, database);
+            }
+            return database;
+        }
     }
 
     /// <summary>The host's environment, which the web API hands in.</summary>
