@@ -47,6 +47,8 @@ namespace CoreRepositories
             services.AddHttpClient<IMobileJknService, MobileJknService>();
             services.AddHttpClient<IMobileJknServiceHospital, MobileJknServiceHospital>();
             services.AddHttpClient<IMobileNonJknService, MobileNonJknService>();
+            services.AddHttpClient<ICurlService, CurlService>();
+            services.AddHttpClient<ISatuSehatResourcesService, SatuSehatResourcesService>();
             return services;
         }
     }

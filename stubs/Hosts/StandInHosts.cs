@@ -17,6 +17,7 @@ namespace Hosts
             app.MapSertisign();
             app.MapPiwapi();
             app.MapAdmedika();
+            app.MapSatuSehat();
             return app;
         }
 
