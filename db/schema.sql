@@ -57,7 +57,12 @@ CREATE TABLE [SatuSehatLog] (
     [caseId] varchar(50),
     [satuSehatId] varchar(100),
     [createdBy] varchar(100),
-    [createdDate] datetime DEFAULT GETDATE()
+    [createdDate] datetime DEFAULT GETDATE(),
+    [createTime] datetime,
+    [IdSsNikPasien] varchar(100),
+    [IdSsEncounter] varchar(100),
+    [IdSsNikDokter] varchar(100),
+    [JwtId] varchar(100)
 );
 
 -- Visits and their records
@@ -97,7 +102,9 @@ CREATE TABLE [Cases] (
     [DoctIncharge] int,
     [Closed Time] varchar(10),
     [PatientSource] varchar(300),
-    [Doctor ID] varchar(50)
+    [Doctor ID] varchar(50),
+    [JwtId] varchar(100),
+    [UpdateStatusCode] bit
 );
 
 CREATE TABLE [CaseDetail] (
@@ -482,4 +489,65 @@ CREATE TABLE [BPJS_log] (
     [url] varchar(500),
     [headerRequest] varchar(max),
     [methodType] varchar(10)
+);
+
+-- SatuSehat service (resume medis from complaints, outpatient SatuSehat ids, SNOMED mappings)
+CREATE TABLE [keluhan] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [caseid] varchar(50),
+    [tanggal] datetime,
+    [waktu] datetime,
+    [keluhan] varchar(max),
+    [subyektipe] varchar(50),
+    [statusmeresume] int,
+    [ekstensi] varchar(max),
+    [updatedate] datetime
+);
+
+CREATE TABLE [keluhanobjekrelasi] (
+    [keluhanid] int,
+    [objekid] int,
+    [statusmeresume] int
+);
+
+CREATE TABLE [diagnosa] (
+    [id] int IDENTITY(1,1) PRIMARY KEY
+);
+
+CREATE TABLE [anamnesas] (
+    [id] int PRIMARY KEY,
+    [tanggal] datetime,
+    [waktu] datetime,
+    [subject] varchar(max),
+    [objective] varchar(max),
+    [compositorprintname] varchar(50)
+);
+
+CREATE TABLE [practitioner] (
+    [nik] varchar(20),
+    [ihsnumber] varchar(50)
+);
+
+CREATE TABLE [CaseRajal] (
+    [CaseId] varchar(50) PRIMARY KEY,
+    [IsDeleted] bit,
+    [IdSsNikPasien] varchar(100),
+    [IdSsEncounter] varchar(100),
+    [IdSsNikDokter] varchar(100),
+    [UpdateTime] datetime,
+    [UpdateBy] varchar(100)
+);
+
+CREATE TABLE [SnomedIcd10] (
+    [icd10] varchar(20) PRIMARY KEY,
+    [snomedCode] varchar(50),
+    [snomedDisplay] varchar(300)
+);
+
+CREATE TABLE [SnomedObservation] (
+    [status] varchar(50),
+    [interpretation] varchar(300),
+    [hasilukur] varchar(300),
+    [snomedCode] varchar(50),
+    [snomedDisplay] varchar(300)
 );

@@ -304,6 +304,20 @@ namespace CoreRepositories.Services
             return true;
         }
 
+        /// <summary>Logs a Condition sent for a keluhan row, on the keluhan's visit.</summary>
+        public Task UpdateCondition(string conditionId, string kfaIdentificationCode, string kfaDisplay, int keluhanId, string statusCode, string satuSehatId, string status, string api, string request, string response, string createBy)
+            => CreateKeluhanLog("condition", keluhanId, satuSehatId, status, api, request, response, createBy);
+
+        /// <summary>Logs an Observation sent for a keluhan row, on the keluhan's visit.</summary>
+        public Task UpdateObservation(string conditionId, string kfaIdentificationCode, string kfaDisplay, int keluhanId, string statusCode, string satuSehatId, string status, string api, string request, string response, string createBy)
+            => CreateKeluhanLog("observation", keluhanId, satuSehatId, status, api, request, response, createBy);
+
+        private async Task CreateKeluhanLog(string module, int keluhanId, string satuSehatId, string status, string api, string request, string response, string createBy)
+        {
+            string query = "Insert into SatuSehatLog ([status], [api], [description], [request], [response], [module], [caseId], [satuSehatId], [createdBy]) select upper(@status), @api, @description, @request, @response, @module, [caseid], @satuSehatId, @createBy from keluhan where [id] = @keluhanId";
+            await connection.ExecuteAsync(query, new { status, api, description = "Keluhan ID:" + keluhanId, request, response, module, satuSehatId, createBy, keluhanId });
+        }
+
         public async Task<dynamic> GetListActivityDrugByCaseId(string caseId)
         {
             string query = "select ad.TransactionID as transactionId, p.PharmacyCode as pharmacyCode  , p.Description as description , ad.[Case ID] as caseId , p.PharmacyType as pharmacyType  , p.PharmacyUnit as pharmacyUnit, p.BZACode as bzaCode from [Activity Drugs] ad join Pharmacy p on p.PharmacyCode = ad.DrugsID where ad.[Case ID] = @caseId";

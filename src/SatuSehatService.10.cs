@@ -1,4 +1,3 @@
-using CoreEntities.Response;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
 using Hangfire;

@@ -94,7 +94,7 @@ namespace CoreRepositories.Services
             string practitionerName = getPractitionerResource.entry[0].resource.name[0].text;
 
             var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
-            DateTime createAt = kunjungan.IntakeDate;
+            DateTime? createAt = kunjungan.IntakeDate;
 
             var encounter = kunjungan.EncounterSatusSehatId;
             encounterSatuSehatId = encounter;

@@ -1,19 +1,12 @@
 using System;
 using System.Threading.Tasks;
-using CoreEntities.Enums;
-using CoreEntities.Interface;
 using Microsoft.AspNetCore.Http;
 using CoreRepositories.Interfacases;
 using CoreRepositories.Services;
 using System.Net.Http.Headers;
 using System.Net.Http;
 using Microsoft.Extensions.Options;
-using CoreEntities.Settings;
 using Newtonsoft.Json;
-using CoreEntities.Enums.SatuSehat;
-using CoreEntities.Tool.Helper;
-using CoreEntities.Entities;
-using CoreEntities.Entities.DashboardViewer;
 using Microsoft.VisualBasic;
 using Hangfire;
 using Newtonsoft.Json.Linq;
@@ -22,25 +15,16 @@ using System.Net.Sockets;
 using Microsoft.Extensions.Logging;
 using System.Data.SqlTypes;
 using static System.Net.Mime.MediaTypeNames;
-using CoreEntities.Tool.Message;
 using System.Reflection;
 using CoreEntities.Model;
 using System.Security.Cryptography.Xml;
-using CoreEntities.Schema.DashboardViewer;
 using System.Security.Cryptography.X509Certificates;
 using System.IO.Pipelines;
-using Azure;
-using Org.BouncyCastle.Utilities.Collections;
-using Hl7.Fhir.Model;
 using File = System.IO.File;
-using Patient = Hl7.Fhir.Model.Patient;
-using Specimen = Hl7.Fhir.Model.Specimen;
 using Task = System.Threading.Tasks.Task;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.qrcode;
 using FileStream = System.IO.FileStream;
-using Newtonsoft.Json.Schema;
 
 namespace CoreRepositories.Services
 {
@@ -254,11 +238,11 @@ namespace CoreRepositories.Services
             {
                 await coreService.CreateSatuSehatLog(
                                                 status: "FAILED",
-                                                endpoint: endpoint,
+                                                api: endpoint,
                                                 description: descriptionLog,
-                                                sequence: string.Empty,
-                                                sequenceOrder: string.Empty,
-                                                rawCode: string.Empty,
+                                                ipAddress: string.Empty,
+                                                request: string.Empty,
+                                                response: string.Empty,
 
                                                 module: module,
                                                 caseId: caseId,
@@ -278,11 +262,11 @@ namespace CoreRepositories.Services
             {
                 await coreService.CreateSatuSehatLog(
                                            status: "SUCCESS",
-                                           endpoint: endpoint,
+                                           api: endpoint,
                                            description: descriptionLog,
-                                           sequence: string.Empty,
-                                           sequenceOrder: string.Empty,
-                                           rawCode: string.Empty,
+                                           ipAddress: string.Empty,
+                                           request: string.Empty,
+                                           response: string.Empty,
                                            module: module,
                                            caseId: caseId,
                                            satuSehatId: sId,
@@ -294,11 +278,11 @@ namespace CoreRepositories.Services
             // skipped because of this entry unless the lookup at line 60 matches FAILED logs too.
             await coreService.CreateSatuSehatLog(
                                                status: "FAILED",
-                                               endpoint: endpoint,
+                                               api: endpoint,
                                                description: descriptionLog,
-                                               sequence: string.Empty,
-                                               sequenceOrder: string.Empty,
-                                               rawCode: string.Empty,
+                                               ipAddress: string.Empty,
+                                               request: string.Empty,
+                                               response: string.Empty,
 
                                                module: module,
                                                caseId: caseId,

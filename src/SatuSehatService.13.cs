@@ -1,13 +1,7 @@
 using System;
 using System.Threading.Tasks;
-using CoreEntities.Dto.Rest.SatuSehat.Request;
-using CoreEntities.Dto.Rest.SatuSehat.Response;
-using CoreEntities.Entity;
-using CoreEntities.IService;
-using CoreEntities.Interfaces;
 using CoreEntities.Model;
 using CoreEntities.Tool;
-using CoreRepositories.Context;
 using CoreRepositories.Interfacases;
 using Dapper;
 
@@ -104,7 +98,7 @@ public partial class SatuSehatService : ISatuSehatService
 
         // Ambil tanggal kunjungan
         var caseData = await coreService.GetKunjunganByCaseId(caseId);
-        DateTime intakeDate = caseData.IntakeDate;
+        DateTime? intakeDate = caseData.IntakeDate;
         // The id is re-read from the case record after the encounter step, so an encounter
         // registered above is referenced even though the passed-in id was empty.
         encounterSatuSehatId = caseData.EncounterSatusSehatId;

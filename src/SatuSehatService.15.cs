@@ -55,7 +55,7 @@ namespace CoreRepositories.Services
 
             if(string.IsNullOrEmpty(encounterSatuSehatId))
             {
-                var send = await satuSehatResourcesService.SendEncounterToSatuSehat(caseId, patientNik, nakesNik, kategori, createBy);
+                var send = await satuSehatResourcesService.SendEncounterToSatuSehat(caseId, patientNik, nakesNik, kategori.ToString(), createBy);
                 if (!send)
                 {
                     throw new ArgumentException("Kunjungan Pasien ini belum terdaftar pada satu sehat");

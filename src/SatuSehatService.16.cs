@@ -1,6 +1,5 @@
 using CoreEntities;
 using CoreEntities.Model;
-using CoreRepositories.Data;
 using CoreRepositories.Interfacases;
 using Dapper;
 using Microsoft.AspNetCore.Http;
@@ -27,12 +26,12 @@ namespace CoreRepositories.Services
             try
             {
                 // IsDeleted != true also matches rows where IsDeleted is null.
-                var rajal = await _context.CaseRajals
+                var rajal = await dbTaltenexContext.CaseRajals
                     .FirstOrDefaultAsync(x => x.CaseId == caseId && x.IsDeleted != true);
 
                 if (rajal == null)
                 {
-                    _logger.LogWarning("SatuSehatService: CaseRajal not found for caseId={CaseId}", caseId);
+                    logger.LogWarning("SatuSehatService: CaseRajal not found for caseId={CaseId}", caseId);
                     return false;
                 }
 
@@ -43,13 +42,13 @@ namespace CoreRepositories.Services
                 rajal.UpdateTime = DateTime.Now;
                 rajal.UpdateBy = createBy;
 
-                _context.CaseRajals.Update(rajal);
+                dbTaltenexContext.CaseRajals.Update(rajal);
                 // Each SaveChangesAsync commits on its own, so if a later step throws, this
                 // CaseRajal update stays saved while the method returns false.
-                await _context.SaveChangesAsync();
+                await dbTaltenexContext.SaveChangesAsync();
 
                 // insert proceeding log
-                var caseData = await _context.Cases
+                var caseData = await dbTaltenexContext.Cases
                     .FirstOrDefaultAsync(x => x.CaseId == caseId);
 
                 // The log is written even when no Case row exists, with JwtId then null.
@@ -65,18 +64,18 @@ namespace CoreRepositories.Services
                     JwtId = caseData?.JwtId
                 };
 
-                _context.SatuSehatLogs.Add(log);
-                await _context.SaveChangesAsync();
+                dbTaltenexContext.SatuSehatLogs.Add(log);
+                await dbTaltenexContext.SaveChangesAsync();
 
                 // update Case status code flag
-                var updCase = await _context.Cases.FirstOrDefaultAsync(x => x.CaseId == caseId);
+                var updCase = await dbTaltenexContext.Cases.FirstOrDefaultAsync(x => x.CaseId == caseId);
                 // The flag is cleared only after the Proceeding log is saved; a missing Case row
                 // skips this step yet still returns true.
                 if (updCase != null)
                 {
                     updCase.UpdateStatusCode = false; 
-                    _context.Cases.Update(updCase);
-                    await _context.SaveChangesAsync();
+                    dbTaltenexContext.Cases.Update(updCase);
+                    await dbTaltenexContext.SaveChangesAsync();
                 }
 
                 return true;
@@ -84,7 +83,7 @@ namespace CoreRepositories.Services
             catch (Exception ex)
             {
                 // Errors are logged and reported as false, never rethrown.
-                _logger.LogError(ex, "StoreCaseSatuSehatDataAsync error for caseId={CaseId}", caseId);
+                logger.LogError(ex, "StoreCaseSatuSehatDataAsync error for caseId={CaseId}", caseId);
                 return false;
             }
         }

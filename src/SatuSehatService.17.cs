@@ -29,8 +29,8 @@ namespace CoreRepositories.Services
 
 
             dynamic resourcesPatient = await satuSehatResourcesService.GetPatientByNik(patientNik);
-            string patientSatuSehatId  = resourcesPatient.resource.entry[0].resource.id;
-            string patientName = resourcesPatient.resource.entry[0].resource.name[0].text;
+            string patientSatuSehatId  = resourcesPatient.entry[0].resource.id;
+            string patientName = resourcesPatient.entry[0].resource.name[0].text;
 
             if (string.IsNullOrEmpty(encounterSatuSehatId))
             {
@@ -42,8 +42,8 @@ namespace CoreRepositories.Services
             }
 
             dynamic resourcesPractitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
-            string practitionerSatuSehatId = resourcesPractitioner.resource.entry[0].resource.id;
-            string practitionerName = resourcesPractitioner.resource.entry[0].resource.name[0].text;
+            string practitionerSatuSehatId = resourcesPractitioner.entry[0].resource.id;
+            string practitionerName = resourcesPractitioner.entry[0].resource.name[0].text;
 
             Case kunjunganData = await coreService.GetKunjunganByCaseId(caseId);
             DateTime? date = kunjunganData.IntakeDate;

@@ -2,11 +2,9 @@ using System;
 using System.Threading.Tasks;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
-using CoreRepositories.Tools;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static CoreEntities.Objects.SatuSehatModel;
 
 namespace CoreRepositories.Services;
 

@@ -7,10 +7,8 @@ using CoreEntities.Tool;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Reflection;
-using CoreRepositories.Tool;
 using Microsoft.Extensions.Logging;
 using System.Linq;
-using CoreEntities.SatuSehat;
 
 namespace CoreRepositories.Services
 {
@@ -49,7 +47,7 @@ namespace CoreRepositories.Services
             string nakesName = nakes.entry[0].resource.name[0].text;
 
             var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
-            DateTime IntakeDate = kunjungan.IntakeDate;
+            DateTime? IntakeDate = kunjungan.IntakeDate;
             // The encounter id passed in is replaced by the one stored on the visit, so the
             // caller's value only decides whether registration is attempted first.
             encounterSatuSehatId = kunjungan.EncounterSatusSehatId;

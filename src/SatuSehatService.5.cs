@@ -3,7 +3,6 @@ using CoreRepositories.Interfacases;
 using Dapper;
 using Hangfire.Server;
 using Hangfire.States;
-using iTextSharp.text.pdf.parser;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore.Metadata.Internal;
 using Microsoft.Extensions.Logging;

@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using CoreEntities.Model;
-using CoreEntities.Model.PostRequestBody;
-using CoreEntities.SatuSehat;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
 using Microsoft.AspNetCore.Http;

@@ -11,7 +11,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Net.NetworkInformation;
 using CoreRepositories.Interfacases;
 using CoreEntities.Model;
-using CoreEntities.Dto;
 using Dapper;
 
 namespace CoreRepositories.Services
@@ -67,7 +66,7 @@ namespace CoreRepositories.Services
             // runs.
             encounterSatuSehatId = pengunjungs.EncounterSatusSehatId;
 
-            CoreEntities.Dto.Credential credential = await coreService.GetCredentialSatuSehat(false);
+            SatuSehatCredential credential = await coreService.GetCredentialSatuSehat(false);
 
             string orgId = credential.OrganizationId;
 

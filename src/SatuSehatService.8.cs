@@ -1,6 +1,5 @@
 using CoreRepositories.Interfacases;
 using CoreEntities.Tool;
-using CoreEntities.SatuSehat.Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.Options;

@@ -1,4 +1,3 @@
-using CoreEntities.Dao.DioagnosticReport;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
 using Microsoft.Extensions.Logging;

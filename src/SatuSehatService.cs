@@ -1,7 +1,5 @@
 using CoreEntities.DBContext;
 using CoreEntities.DTO;
-using CoreEntities.Models.His2022old;
-using CoreEntities.Models.Taltenex;
 using CoreRepositories.Interfacases;
 using Dapper;
 using Microsoft.Extensions.Options;
@@ -88,21 +86,21 @@ namespace CoreRepositories.Services
             // value written after a successful send (9, 10 or 11), and the category code sent.
             if (kategori == "Anamnesis")
             {
-                paramsCategory = "keluhan,penyakit,alergi";
+                paramsCategory = "'keluhan','penyakit','alergi'";
                 statusCode = 9;
                 fhirCategory = "complaint";
 
             }
             else if (kategori == "Diagnosis")
             {
-                paramsCategory = "diagnosa";
+                paramsCategory = "'diagnosa'";
                 statusCode = 10;
                 fhirCategory = "encounter-diagnosis";
 
             }
             else if (kategori == "Utama")
             {
-                paramsCategory = "diagnosatambahan";
+                paramsCategory = "'diagnosatambahan'";
                 statusCode = 11;
                 fhirCategory = "complaint";
 
@@ -131,7 +129,7 @@ namespace CoreRepositories.Services
 
                     // The JSON key read depends on the category: generic, patologiAnatomi or
                     // utama. Rows without that key are skipped and stay at 0.
-                    if (paramsCategory == "keluhan,penyakit,alergi")
+                    if (paramsCategory == "'keluhan','penyakit','alergi'")
                     {
                         subyek = subyek["generic"];
                         if (subyek == null)
@@ -139,7 +137,7 @@ namespace CoreRepositories.Services
                             continue; // skip the keluhan
                         }
                     }
-                    else if(paramsCategory == "diagnosa")
+                    else if(paramsCategory == "'diagnosa'")
                     {
                         subyek = subyek["patologiAnatomi"];
                         if (subyek == null)
@@ -238,8 +236,8 @@ namespace CoreRepositories.Services
                         {
                             reference = $"{satuSehatSetting.Value.BaseUrlFhir}/{encounterSatuSehatId}"
                         },
-                        onsetDateTime = $"{keluhan.TanggalKeluhan.ToString("yyyy-MM-dd")}T{keluhan.WaktuKeluhan.ToString("hh:mm:ss.fffZ")}",
-                        recordedDate = $"{keluhan.TanggalKeluhan.ToString("yyyy-MM-dd")}T{keluhan.WaktuKeluhan.ToString("hh:mm:ss.fffZ")}",
+                        onsetDateTime = $"{keluhan.TanggalKeluhan.ToString("yyyy-MM-dd")}T{keluhan.WaktuKeluhan.ToString("HH:mm:ss.fffZ")}",
+                        recordedDate = $"{keluhan.TanggalKeluhan.ToString("yyyy-MM-dd")}T{keluhan.WaktuKeluhan.ToString("HH:mm:ss.fffZ")}",
                         recorder = new
                         {
                             reference = $"{satuSehatSetting.Value.BaseUrlFhir}/{nakes.returnValue}"
@@ -253,7 +251,7 @@ namespace CoreRepositories.Services
                     // Only the diagnosa category keeps clinicalStatus, onsetDateTime and
                     // recordedDate. Every other category is rebuilt here without those three
                     // fields, while the rest of the body stays the same.
-                    if (paramsCategory != "diagnosa")
+                    if (paramsCategory != "'diagnosa'")
                     {
                         conditionRequestObject = new
                         {
@@ -387,7 +385,7 @@ namespace CoreRepositories.Services
                         {
                             reference = $"Encounter/{encounterSatuSehatId}"
                         },
-                        effectiveDateTime = $"{anamnesa.Tanggal.ToString("yyyy-MM-dd")}T{anamnesa.Waktu.ToString("hh:mm:ss.fffZ")}",
+                        effectiveDateTime = $"{anamnesa.Tanggal.ToString("yyyy-MM-dd")}T{anamnesa.Waktu.ToString("HH:mm:ss.fffZ")}",
                         performer = new[]
                         {
                 new {
@@ -575,8 +573,8 @@ namespace CoreRepositories.Services
                         {
                             reference = $"Encounter/{encounterSatuSehatId}"
                         },
-                        effectiveDateTime = $"{keluhan.TanggalKeluhan.ToString("yyyy-MM-dd")}T{keluhan.WaktuKeluhan.ToString("hh:mm:ss.fffZ")}",
-                        issued = $"{keluhan.TanggalKeluhan.ToString("yyyy-MM-dd")}T{keluhan.WaktuKeluhan.ToString("hh:mm:ss.fffZ")}",
+                        effectiveDateTime = $"{keluhan.TanggalKeluhan.ToString("yyyy-MM-dd")}T{keluhan.WaktuKeluhan.ToString("HH:mm:ss.fffZ")}",
+                        issued = $"{keluhan.TanggalKeluhan.ToString("yyyy-MM-dd")}T{keluhan.WaktuKeluhan.ToString("HH:mm:ss.fffZ")}",
                         performer = new[]
                         {
                     new
@@ -651,6 +649,37 @@ namespace CoreRepositories.Services
             return true;
         }
         #endregion
+        #endregion
+
+        #region Lookups
+        /// <summary>The patient's SatuSehat id (its IHS number) and name, by NIK.</summary>
+        private async Task<(string returnValue, string IhsNumber, string PatientName)> GetPasienSatuSehatProcess(string nik)
+        {
+            dynamic patient = await satuSehatResourcesService.GetPatientByNik(nik);
+            return ((string)patient.entry[0].resource.id, (string)patient.entry[0].resource.id, (string)patient.entry[0].resource.name[0].text);
+        }
+
+        /// <summary>The practitioner's SatuSehat id (its IHS number), by NIK.</summary>
+        private async Task<(string returnValue, string IhsNumber)> GetNakesSatuSehatProcess(string nik)
+        {
+            dynamic practitioner = await satuSehatResourcesService.GetPractitionerByNik(nik);
+            return ((string)practitioner.entry[0].resource.id, (string)practitioner.entry[0].resource.id);
+        }
+
+        /// <summary>The SNOMED code and display mapped to an ICD-10 code (table SnomedIcd10).</summary>
+        private Task<(string, string)> GetSnomedCodeFromICD10(string icd10)
+            => connection.QueryFirstOrDefaultAsync<(string, string)>("select [snomedCode], [snomedDisplay] from [SnomedIcd10] where [icd10] = @icd10", new { icd10 });
+
+        /// <summary>The SNOMED code and display mapped to a form's status, interpretation and result (table SnomedObservation).</summary>
+        private Task<(string code, string display)> GetSnomedCodeFromJsonAsync(string status, string interpretation, string hasilukur)
+            => connection.QueryFirstOrDefaultAsync<(string code, string display)>("select [snomedCode], [snomedDisplay] from [SnomedObservation] where [status] = @status and [interpretation] = @interpretation and [hasilukur] = @hasilukur", new { status, interpretation, hasilukur });
+
+        /// <summary>Sends the Observation of a keluhan row and logs it.</summary>
+        private async Task ObservationSatuSehat(int idKeluhan, string requestString, string createBy)
+        {
+            var observation = await satuSehatResourcesService.SendRequestOrganization_Asyc(requestString);
+            await coreService.UpdateObservation(observation.ConditionId, null, null, idKeluhan, observation.StatusCode, observation.ConditionId, "Success", "api/SatuSehat/Observation", requestString, observation.ResponseMessage, createBy);
+        }
         #endregion
 
     }

@@ -49,6 +49,7 @@ namespace CoreRepositories
             services.AddHttpClient<IMobileNonJknService, MobileNonJknService>();
             services.AddHttpClient<ICurlService, CurlService>();
             services.AddHttpClient<ISatuSehatResourcesService, SatuSehatResourcesService>();
+            services.AddHttpClient<ISatuSehatService, SatuSehatService>();
             return services;
         }
     }

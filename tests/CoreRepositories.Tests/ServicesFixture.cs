@@ -75,6 +75,7 @@ namespace CoreRepositories.Tests
                 ["ProjectSettings:Telp"] = "021-5550101",
                 ["ProjectSettings:BerkasUploadPath"] = "berkas",
                 ["SatuSehatSettings:AuthUrl"] = HostsUrl + "/satusehat/oauth2/v1",
+                ["SatuSehatSettings:BaseUrlFhir"] = HostsUrl + "/satusehat/fhir-r4/v1",
             }).Build();
             var services = new ServiceCollection();
             services.AddLogging();

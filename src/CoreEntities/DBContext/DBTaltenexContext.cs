@@ -1,5 +1,6 @@
 using System.Data;
 using System.Data.Common;
+using CoreEntities.Model;
 using Dapper;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -17,6 +18,26 @@ namespace CoreEntities.DBContext
         public DBTaltenexContext(DbContextOptions<DBTaltenexContext> options, IConfiguration configuration) : base(options)
         {
             this.configuration = configuration;
+        }
+
+        public DbSet<CaseRajal> CaseRajals { get; set; }
+        public DbSet<Case> Cases { get; set; }
+        public DbSet<SatuSehatLog> SatuSehatLogs { get; set; }
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            modelBuilder.Entity<CaseRajal>().ToTable("CaseRajal").HasKey(x => x.CaseId);
+            modelBuilder.Entity<Case>(e =>
+            {
+                e.ToTable("Cases").HasKey(x => x.CaseId);
+                e.Property(x => x.CaseId).HasColumnName("Case ID");
+                e.Property(x => x.IntakeDate).HasColumnName("Intake Date");
+            });
+            modelBuilder.Entity<SatuSehatLog>(e =>
+            {
+                e.ToTable("SatuSehatLog");
+                e.Property(x => x.CreateBy).HasColumnName("createdBy");
+            });
         }
 
         public IDbConnection CreateConnection()

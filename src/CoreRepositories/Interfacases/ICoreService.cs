@@ -17,6 +17,8 @@ public interface ICoreService
     Task<SatuSehatLog> GetSatuSehatLogByCaseIdDescModule(string caseId, string description, string module);
     Task<SatuSehatLog> GetSatuSehatLogByCaseIdModule(string caseId, string module);
     Task<bool> CreateSatuSehatLog(string status, string api, string description, string ipAddress, string request, string response, string module, string caseId, string satuSehatId, string createBy);
+    Task UpdateCondition(string conditionId, string kfaIdentificationCode, string kfaDisplay, int keluhanId, string statusCode, string satuSehatId, string status, string api, string request, string response, string createBy);
+    Task UpdateObservation(string conditionId, string kfaIdentificationCode, string kfaDisplay, int keluhanId, string statusCode, string satuSehatId, string status, string api, string request, string response, string createBy);
     Task<dynamic> GetListActivityDrugByCaseId(string caseId);
     Task<dynamic> GetListErmPemeriksaan(string module, string dateRange = "", string status = "", string kategori = "");
 }

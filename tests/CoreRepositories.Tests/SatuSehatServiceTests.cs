@@ -1,0 +1,263 @@
+using CoreEntities.Tool;
+using CoreRepositories.Interfacases;
+using Dapper;
+using Hangfire;
+using Hangfire.AspNetCore;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SqlServerStandIn;
+using Xunit;
+
+namespace CoreRepositories.Tests
+{
+    [Collection("services")]
+    public class SatuSehatServiceTests
+    {
+        private readonly ServicesFixture fixture;
+
+        public SatuSehatServiceTests(ServicesFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        private static async Task<JObject> Post(IServiceProvider services, JObject resource)
+        {
+            return JObject.Parse(await services.GetRequiredService<ICurlService>().SendRequest(resource.ToString(), (string)resource["resourceType"], "test"));
+        }
+
+        private static async Task<JObject> Read(IServiceProvider services, string reference)
+        {
+            return JsonConvert.DeserializeObject<JObject>(await services.GetRequiredService<ICurlService>().SendRequest(string.Empty, reference, "test", "GET"), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+        }
+
+        private static Task<JObject> Person(IServiceProvider services, string type, string nik, string name) => Post(services, new JObject
+        {
+            ["resourceType"] = type,
+            ["identifier"] = new JArray { new JObject { ["system"] = "https://fhir.kemkes.go.id/id/nik", ["value"] = nik } },
+            ["name"] = new JArray { new JObject { ["text"] = name } },
+        });
+
+        private record Visit(IServiceProvider Services, string Database, string CaseId, string Nik, string NakesNik, string Room)
+        {
+            public ISatuSehatService SatuSehat => Services.GetRequiredService<ISatuSehatService>();
+            public ICoreService Core => Services.GetRequiredService<ICoreService>();
+            public string EncounterId { get; set; }
+        }
+
+        /// <summary>A visit of 15/03/2024 08:30 in a registered room; patient and doctor are known at SatuSehat;
+        /// its encounter is registered unless <paramref name="encounter"/> is false.</summary>
+        private async Task<Visit> NewVisit(bool encounter = true, string room = null)
+        {
+            var database = await fixture.SatuSehatDatabase();
+            var services = fixture.Services(database: database);
+            var visit = new Visit(services, database, ServicesFixture.Id(), "32" + ServicesFixture.Id(), "31" + ServicesFixture.Id(), room ?? "POLI " + ServicesFixture.Id());
+            await Person(services, "Patient", visit.Nik, "Ani");
+            await Person(services, "Practitioner", visit.NakesNik, "dr. Budi");
+            await fixture.Execute("insert into Patient (PatientCode, NIK, FirstName) values (@CaseId, @Nik, 'Ani')", visit, database);
+            await fixture.Execute("insert into Cases ([Case ID], PatientCode, Category, [Intake Date], [Case Status], [Presenting Problem]) values (@CaseId, @CaseId, @Room, @intake, 'Closed', 'A15.0 - Tuberkulosis paru')",
+                new { visit.CaseId, visit.Room, intake = new DateTime(2024, 3, 15, 8, 30, 0) }, database);
+            await fixture.Execute("insert into Category (ActivityClass) values (@Room)", visit, database);
+            Assert.True(await services.GetRequiredService<ISatuSehatResourcesService>().SendRoomLocation(visit.Room, "tester"));
+            if (encounter)
+            {
+                Assert.True(await services.GetRequiredService<ISatuSehatResourcesService>().SendEncounterToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.Room, "tester"));
+                visit.EncounterId = (await visit.Core.GetKunjunganByCaseId(visit.CaseId)).EncounterSatusSehatId;
+            }
+            return visit;
+        }
+
+        /// <summary>A complaint row of the visit, still to be sent (statusmeresume 0), with its anamnesa.</summary>
+        private Task Keluhan(Visit visit, int id, string subyektipe, object subject) => fixture.Execute(
+            "insert into keluhan (id, caseid, tanggal, waktu, keluhan, subyektipe, statusmeresume, ekstensi, updatedate) values (@id, @CaseId, @day, @time, @subject, @subyektipe, 0, '', @day);" +
+            "insert into anamnesas (id, tanggal, waktu, subject, objective) values (@id, @day, @time, 'Batuk dua minggu', 'Ronki basah')",
+            new { id, visit.CaseId, subyektipe, subject = JsonConvert.SerializeObject(subject), day = new DateTime(2024, 3, 15), time = new DateTime(2024, 3, 15, 14, 5, 0) }, visit.Database);
+
+        private static readonly object Diagnosa = new { patologiAnatomi = new { selected_diagnosis = "A15.0-#-Tuberkulosis paru" } };
+        private static readonly object Hipertensi = new { assessmentHipertensi = new { skin_8 = "150/95", appendix15_1 = "Tinggi" } };
+
+        private async Task Mappings(Visit visit) => await fixture.Execute(
+            "insert into SnomedIcd10 (icd10, snomedCode, snomedDisplay) values ('A15.0', '154283005', 'Pulmonary tuberculosis');" +
+            "insert into SnomedObservation (status, interpretation, hasilukur, snomedCode, snomedDisplay) values ('risiko-bunuh-diri', 'Tinggi', '150/95', '38341003', 'Hypertensive disorder')", null, visit.Database);
+
+        private async Task<T> Scalar<T>(Visit visit, string sql, object param = null)
+        {
+            using var connection = new SqlServerStandInConnection(visit.Database);
+            return await connection.QuerySingleAsync<T>(sql, param);
+        }
+
+        private async Task<JObject> Logged(Visit visit, string module, string type)
+        {
+            var log = await visit.Core.GetSatuSehatLogByCaseIdModule(visit.CaseId, module);
+            Assert.NotNull(log);
+            var resource = await Read(visit.Services, type + "/" + log.SatuSehatId);
+            Assert.Equal(type, (string)resource["resourceType"]);
+            return resource;
+        }
+
+        [Fact]
+        public async Task SendRiwayatPenyakit_SendsConditionAndObservationOfUnsentComplaintsAndMarksThem()
+        {
+            var visit = await NewVisit();
+            await Mappings(visit);
+            await Keluhan(visit, 1, "diagnosa", Diagnosa);
+            await Keluhan(visit, 2, "diagnosatambahan", Hipertensi);
+
+            Assert.True(await visit.SatuSehat.SendRiwayatPenyakitToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, "Diagnosis", "condition", "tester", 0));
+            Assert.True(await visit.SatuSehat.SendRiwayatPenyakitToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, "Diagnosis", "observation", "tester", 0));
+
+            Assert.Equal(10, await Scalar<int>(visit, "select statusmeresume from keluhan where id = 1"));
+            Assert.Equal(8, await Scalar<int>(visit, "select statusmeresume from keluhan where id = 2"));
+            var condition = await Logged(visit, "condition", "Condition");
+            Assert.Equal("154283005", (string)condition["code"]["coding"][0]["code"]);
+            Assert.Equal("a15.0", (string)condition["code"]["text"]);
+            Assert.Equal("2024-03-15T14:05:00.000Z", (string)condition["onsetDateTime"]);
+            var observations = await Scalar<int>(visit, "select count(*) from SatuSehatLog where caseId = @CaseId and module = 'observation' and status = 'SUCCESS'", visit);
+            Assert.Equal(2, observations);
+        }
+
+        [Fact]
+        public async Task SendRiwayatPenyakit_OtherModuleSchedulesBothJobsOnHangfire()
+        {
+            var visit = await NewVisit();
+            await Mappings(visit);
+            await Keluhan(visit, 1, "keluhan", new { generic = new { selected_diagnosis = "A15.0-#-Tuberkulosis paru" } });
+            await Keluhan(visit, 2, "diagnosa", Hipertensi);
+            var options = new BackgroundJobServerOptions { SchedulePollingInterval = TimeSpan.FromMilliseconds(200), Activator = new AspNetCoreJobActivator(visit.Services.GetRequiredService<IServiceScopeFactory>()) };
+
+            using (new BackgroundJobServer(options, visit.Services.GetRequiredService<JobStorage>()))
+            {
+                Assert.True(await visit.SatuSehat.SendRiwayatPenyakitToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, "Anamnesis", "all", "tester", 0));
+                for (var wait = 0; wait < 150 && await Scalar<int>(visit, "select count(*) from keluhan where statusmeresume = 0") > 0; wait++)
+                {
+                    await Task.Delay(200);
+                }
+            }
+
+            Assert.Equal(9, await Scalar<int>(visit, "select statusmeresume from keluhan where id = 1"));
+            Assert.Equal(8, await Scalar<int>(visit, "select statusmeresume from keluhan where id = 2"));
+            Assert.Equal("complaint", (string)(await Logged(visit, "condition", "Condition"))["category"][0]["coding"][0]["code"]);
+        }
+
+        [Fact]
+        public async Task VisitResources_AreSentOnceEachAndRegisterTheEncounter()
+        {
+            var visit = await NewVisit(encounter: false);
+            var s = visit.SatuSehat;
+            var (c, p, n, d) = (visit.CaseId, visit.Nik, visit.NakesNik, "2024-03-15 09:00");
+            Func<Task<bool>>[] jobs =
+            {
+                () => s.SendQuestionareSatuSehat(c, p, n, "", true, "tester", visit.Room),
+                () => s.SendCareplanSatuSehat(c, p, n, "", "Kontrol satu minggu", d, "tester", visit.Room),
+                () => s.SendAlergyIntoleranceSatuSehat(c, p, n, "", "Tidak ada", d, "tester", visit.Room, "", "", ""),
+                () => s.SendClinicalImpressionSatuSehat(c, p, n, "", "A15.0", d, "tester", visit.Room, "Batuk"),
+                () => s.SendResumeDietSatuSehat(c, p, n, "", d, "tester", visit.Room),
+                () => s.SendProcedureDietSatuSehat(c, p, n, "", d, "tester", visit.Room),
+                () => s.SendSpecimenSatuSehat(c, p, n, "", d, "tester", visit.Room),
+                () => s.SendServiceRequestSatuSehat(c, p, n, "", d, "tester", visit.Room),
+            };
+            foreach (var job in jobs)
+            {
+                Assert.True(await job());
+            }
+            var logs = await Scalar<int>(visit, "select count(*) from SatuSehatLog");
+            foreach (var job in jobs)
+            {
+                Assert.True(await job());
+            }
+
+            Assert.Equal(logs, await Scalar<int>(visit, "select count(*) from SatuSehatLog"));
+            var encounter = "Encounter/" + (await visit.Core.GetKunjunganByCaseId(c)).EncounterSatusSehatId;
+            Assert.Equal(encounter, (string)(await Logged(visit, "careplan", "CarePlan"))["encounter"]["reference"]);
+            Assert.Equal("Kontrol satu minggu", (string)(await Logged(visit, "careplan", "CarePlan"))["description"]);
+            Assert.Equal("inactive", (string)(await Logged(visit, "alergyintolerance", "AllergyIntolerance"))["clinicalStatus"]["coding"][0]["code"]);
+            await Logged(visit, "questionnaire", "QuestionnaireResponse");
+            await Logged(visit, "clinicalimpression", "ClinicalImpression");
+            await Logged(visit, "resumediet", "Composition");
+            await Logged(visit, "procedure", "Procedure");
+            var serviceRequest = await Logged(visit, "servicerequest", "ServiceRequest");
+            Assert.Equal("ServiceRequest/" + serviceRequest["id"], (string)(await Logged(visit, "specimen", "Specimen"))["request"][0]["reference"]);
+        }
+
+        [Fact]
+        public async Task LabReports_SendObservationSpecimenAndServiceRequestFirstOnce()
+        {
+            var visit = await NewVisit();
+            await Mappings(visit);
+            await Keluhan(visit, 1, "diagnosa", Hipertensi);
+            var s = visit.SatuSehat;
+            var (c, p, n, e, d) = (visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, "2024-03-15 09:00");
+
+            Assert.True(await s.SendDiagnosticReportSatuSehat(c, p, n, e, d, "tester", visit.Room));
+            Assert.True(await s.SendEpisodeOfCaresReportSatuSehat(c, p, n, e, d, "tester", visit.Room));
+            Assert.True(await s.SendImagingStudyReportSatuSehat(c, p, n, e, d, "tester", visit.Room));
+            Assert.True(await s.SendImmunizationReportSatuSehat(c, p, n, e, d, "tester", visit.Room));
+
+            var report = await Logged(visit, "diagnosticreport", "DiagnosticReport");
+            Assert.Equal("Observation/" + (await Logged(visit, "observation", "Observation"))["id"], (string)report["result"][0]["reference"]);
+            Assert.Equal("Specimen/" + (await Logged(visit, "specimen", "Specimen"))["id"], (string)report["specimen"][0]["reference"]);
+            var serviceRequest = "ServiceRequest/" + (await Logged(visit, "servicerequest", "ServiceRequest"))["id"];
+            Assert.Equal(serviceRequest, (string)report["basedOn"][0]["reference"]);
+            Assert.Equal(serviceRequest, (string)(await Logged(visit, "imagingstudy", "ImagingStudy"))["basedOn"][0]["reference"]);
+            await Logged(visit, "episodeofcares", "EpisodeOfCare");
+            await Logged(visit, "immunization", "Immunization");
+            Assert.Equal(1, await Scalar<int>(visit, "select count(*) from SatuSehatLog where module in ('observation', 'specimen', 'servicerequest') group by module order by count(*) desc limit 1"));
+        }
+
+        [Fact]
+        public async Task PrimaryDiagnosisAndTemperature_AreSentOnce()
+        {
+            var visit = await NewVisit();
+            await fixture.Execute("insert into ICD9 (ICD_CODE, Alias, Descrption) values ('A15.0', 'A15', 'Tuberkulosis paru');" +
+                "insert into erm_header (case_id) values (@CaseId); insert into erm_pemeriksaan (id_erm) select id_header from erm_header where case_id = @CaseId;" +
+                "insert into erm_anamnesis (case_id, Suhu) values (@CaseId, '37.8')", visit, visit.Database);
+
+            Assert.True(await visit.SatuSehat.KirimKonsultasiMedisRanapSatuSehatAsync(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, Kategori.Diagnosis, "tester"));
+            Assert.True(await visit.SatuSehat.SendObservationSuhu(visit.CaseId, visit.Nik, visit.EncounterId, visit.NakesNik, visit.Room, "tester"));
+            Assert.True(await visit.SatuSehat.KirimKonsultasiMedisRanapSatuSehatAsync(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, Kategori.Diagnosis, "tester"));
+            Assert.True(await visit.SatuSehat.SendObservationSuhu(visit.CaseId, visit.Nik, visit.EncounterId, visit.NakesNik, visit.Room, "tester"));
+
+            var condition = await Logged(visit, "condition", "Condition");
+            Assert.Equal("A15.0", (string)condition["code"]["coding"][0]["code"]);
+            Assert.Equal("Tuberkulosis paru", (string)condition["code"]["coding"][0]["display"]);
+            Assert.Equal("Encounter/" + visit.EncounterId, (string)condition["encounter"]["reference"]);
+            var temperature = await Logged(visit, "observation", "Observation");
+            Assert.Equal(37.8m, (decimal)temperature["valueQuantity"]["value"]);
+            Assert.Equal("dr. Budi", (string)temperature["performer"][0]["display"]);
+            Assert.Equal(2, await Scalar<int>(visit, "select count(*) from SatuSehatLog where caseId = @CaseId and module in ('condition', 'observation')", visit));
+        }
+
+        [Fact]
+        public async Task StoreCaseSatuSehatData_StoresIdsLogsAndClearsTheFlag()
+        {
+            var visit = await NewVisit(encounter: false);
+            await fixture.Execute("insert into CaseRajal (CaseId, IsDeleted) values (@CaseId, 0); update Cases set JwtId = 'jwt-1', UpdateStatusCode = 1 where [Case ID] = @CaseId", visit, visit.Database);
+
+            Assert.True(await visit.SatuSehat.StoreCaseSatuSehatDataAsync(visit.CaseId, "P-1", "E-1", "N-1", visit.Room, "tester"));
+            Assert.False(await visit.SatuSehat.StoreCaseSatuSehatDataAsync("none", "P-1", "E-1", "N-1", visit.Room, "tester"));
+
+            Assert.Equal("E-1", await Scalar<string>(visit, "select IdSsEncounter from CaseRajal where CaseId = @CaseId", visit));
+            Assert.Equal("jwt-1|N-1|tester", await Scalar<string>(visit, "select JwtId || '|' || IdSsNikDokter || '|' || createdBy from SatuSehatLog where status = 'Proceeding' and caseId = @CaseId", visit));
+            Assert.False(await Scalar<bool>(visit, "select UpdateStatusCode from Cases where [Case ID] = @CaseId", visit));
+        }
+
+        [Fact]
+        public async Task MonitoringLists_ReadLogsRoomsDrugsAndMedication()
+        {
+            var visit = await NewVisit();
+            await fixture.Execute("insert into Pharmacy (PharmacyCode, Description, BZACode) values ('OBT1', 'Rifampisin', '93001'); insert into [Activity Drugs] ([Case ID], DrugsID, Qty) values (@CaseId, 'OBT1', 2)", visit, visit.Database);
+            Assert.True(await visit.Services.GetRequiredService<ISatuSehatResourcesService>().SendPharmacyDrug(visit.CaseId, "tester"));
+            var s = visit.SatuSehat;
+
+            Assert.Equal(visit.CaseId, (await s.GetListSatuSehatLog())[0].CaseId);
+            Assert.Contains(await s.GetListRuangan(), r => r.SatuSehatLocationId != null);
+            Assert.Equal("Rifampisin", (string)((dynamic)await s.GetListPharmacy())[0].Description);
+            dynamic cases = await s.GetListCasesModuleDrug("15/03/2024 - 15/03/2024", "Closed", visit.Room, "drug");
+            Assert.Equal(1, (int)cases[0].statusSatuSehat);
+            Assert.Equal("15/03/2024", (string)cases[0].intakeDate);
+            Assert.Equal("93001", (string)((dynamic)await s.GetMedication(visit.CaseId)).kfaCode);
+            Assert.Equal(1, (int)((dynamic)await s.GetMedicationRequest(visit.CaseId)).drugCount);
+            Assert.Null(await s.GetMedication("none"));
+        }
+    }
+}
