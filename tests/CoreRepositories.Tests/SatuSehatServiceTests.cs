@@ -145,6 +145,8 @@ namespace CoreRepositories.Tests
             var visit = await NewVisit(encounter: false);
             var s = visit.SatuSehat;
             var (c, p, n, d) = (visit.CaseId, visit.Nik, visit.NakesNik, "2024-03-15 09:00");
+            // An earlier failed send does not count as sent.
+            await fixture.Execute("insert into SatuSehatLog (status, description, module, caseId) values ('FAILED', @description, 'careplan', @c)", new { description = "CarePlan, Case ID:" + c, c }, visit.Database);
             Func<Task<bool>>[] jobs =
             {
                 () => s.SendQuestionareSatuSehat(c, p, n, "", true, "tester", visit.Room),
