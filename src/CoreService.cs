@@ -314,7 +314,7 @@ namespace CoreRepositories.Services
 
         private async Task CreateKeluhanLog(string module, int keluhanId, string satuSehatId, string status, string api, string request, string response, string createBy)
         {
-            string query = "Insert into SatuSehatLog ([status], [api], [description], [request], [response], [module], [caseId], [satuSehatId], [createdBy]) select upper(@status), @api, @description, @request, @response, @module, [caseid], @satuSehatId, @createBy from keluhan where [id] = @keluhanId";
+            string query = "Insert into SatuSehatLog ([status], [api], [description], [request], [response], [module], [caseId], [satuSehatId], [createdBy]) select @status, @api, @description, @request, @response, @module, [caseid], @satuSehatId, @createBy from keluhan where [id] = @keluhanId";
             await connection.ExecuteAsync(query, new { status, api, description = "Keluhan ID:" + keluhanId, request, response, module, satuSehatId, createBy, keluhanId });
         }
 
