@@ -97,7 +97,8 @@ CREATE TABLE [Cases] (
     [DoctIncharge] int,
     [Closed Time] varchar(10),
     [PatientSource] varchar(300),
-    [Doctor ID] varchar(50)
+    [Doctor ID] varchar(50),
+    [ReasonBPJS] varchar(300)
 );
 
 CREATE TABLE [CaseDetail] (
@@ -235,6 +236,7 @@ CREATE TABLE [Perusahaan] (
 CREATE TABLE [Doctor] (
     [DoctorID] int IDENTITY(1,1) PRIMARY KEY,
     [FirstName] varchar(200),
+    [NoSIP] varchar(100),
     [EmailSign] varchar(200),
     [KeywordSign] varchar(200),
     [PinSign] varchar(50)
@@ -248,7 +250,12 @@ CREATE TABLE [Room] (
 CREATE TABLE [Transaction] (
     [TransactionID] int IDENTITY(1,1) PRIMARY KEY,
     [Case ID] varchar(50),
-    [Charge] decimal(18,2)
+    [Charge] decimal(18,2),
+    [Category] varchar(100),
+    [Description] varchar(300),
+    [Qty] decimal(18,2),
+    [DoctorID] int,
+    [TransactionDate] datetime
 );
 
 CREATE VIEW [VTotalChargePerCase] AS
@@ -482,4 +489,111 @@ CREATE TABLE [BPJS_log] (
     [url] varchar(500),
     [headerRequest] varchar(max),
     [methodType] varchar(10)
+);
+
+-- E-Klaim documents (A): control letters, transfer forms, pathology and laboratory results
+CREATE TABLE [ControlSchedule] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [NoSuratKontrol] varchar(50),
+    [DoctorID] int,
+    [noKartu] varchar(20),
+    [DateSchedule] datetime,
+    [TimeSchedule] varchar(10),
+    [KlinikName] varchar(100),
+    [diagnosa] varchar(300),
+    [tglBuat] datetime DEFAULT GETDATE()
+);
+
+CREATE TABLE [FormulirTransfer] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [ruang_asal] varchar(100),
+    [tujuan] varchar(100),
+    [diagnosa1] varchar(300),
+    [tanggal_pindah] varchar(10),
+    [jam_pindah] varchar(10),
+    [pengantar_rawat] bit,
+    [ket_pengantar_rawat] varchar(300),
+    [sep] bit,
+    [ket_sep] varchar(300),
+    [resep] bit,
+    [ket_resep] varchar(300),
+    [depo] bit,
+    [ket_depo] varchar(300),
+    [gelang] bit,
+    [ket_gelang] varchar(300),
+    [persiapan_lain] bit,
+    [ket_persiapan_lain] varchar(300),
+    [konsul_dpjp] bit,
+    [ket_konsul_dpjp] varchar(300),
+    [konsulan_dokter] bit,
+    [ket_konsulan_dokter] varchar(300),
+    [kesiapan_ruangan] bit,
+    [ket_kesiapan_ruangan] varchar(300),
+    [o2] bit,
+    [ket_o2] varchar(300),
+    [nerima_telpon] bit,
+    [ket_nerima_telpon] varchar(300),
+    [oksigen_portable] bit,
+    [ket_oksigen_portable] varchar(300),
+    [monitor_portable] bit,
+    [ket_monitor_portable] varchar(300),
+    [alkes] bit,
+    [ket_alkes] varchar(300),
+    [kursi_roda] bit,
+    [ket_kursi_roda] varchar(300),
+    [ekg] bit,
+    [ket_ekg] varchar(300),
+    [rontgen] bit,
+    [ket_rontgen] varchar(300),
+    [lab] bit,
+    [ket_lab] varchar(300),
+    [usg] bit,
+    [ket_usg] varchar(300),
+    [hasil_lain] bit,
+    [ket_hasil_lain] varchar(300)
+);
+
+CREATE TABLE [UnitLab] (
+    [ReffNo] varchar(50) PRIMARY KEY,
+    [NamaUnit] varchar(100)
+);
+
+CREATE TABLE [PatologiAnatomi] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [noLab] varchar(50),
+    [ReffNo] varchar(50),
+    [tglReg] varchar(20),
+    [jamTerimaBahan] varchar(10),
+    [caraBayar] varchar(100),
+    [tglLahir_umur] varchar(30),
+    [room] varchar(100),
+    [ketKlinik] varchar(max),
+    [diagKlinik] varchar(max),
+    [makroskopik] varchar(max),
+    [mikroskopik] varchar(max),
+    [kesimpulan] varchar(max),
+    [saran] varchar(max),
+    [tglRilisHasil] varchar(20)
+);
+
+CREATE TABLE [HasilLaboratorium] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [TransactionID] int,
+    [noLab] varchar(50),
+    [tglRegistrasi] datetime,
+    [tglSelesai] datetime,
+    [dokterReader] varchar(200),
+    [kelPemeriksaan] varchar(100),
+    [tarifName] varchar(200),
+    [namaPemeriksaan] varchar(200),
+    [hasil] varchar(100),
+    [satuan] varchar(50),
+    [nilaiRujukan] varchar(100),
+    [metodePeriksa] varchar(100),
+    [flagHl] varchar(5),
+    [catatanGlobal] varchar(max)
 );

@@ -229,6 +229,7 @@ namespace CoreRepositories.Services
                 }
 
                 doc.Close();
+                ms.Position = 0;
 
                 return ms;
             }

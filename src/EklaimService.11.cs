@@ -162,6 +162,7 @@ namespace CoreRepositories.Services
                             cell.HorizontalAlignment = Element.ALIGN_RIGHT;
                             cell.VerticalAlignment = PdfPCell.ALIGN_MIDDLE;
                             docSigntable.AddCell(cell);
+                            document.Add(docSigntable);
                         }
                         else if (sign == "QR")
                         {

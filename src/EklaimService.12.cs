@@ -114,6 +114,7 @@ namespace CoreRepositories.Services
                 logger.LogError(ex, $"[Eklaim.HistoriKunjunganReport] Error caseId : {caseId} {ex.Message}");
                 return null;
             }
+            ms.Position = 0;
             return ms;
         }
     }

@@ -1,12 +1,8 @@
-using CoreEntities.Models;
-using CoreEntities.Models.Request;
-using CoreEntities.Models.Response;
 using CoreRepositories.Interfacases;
 using Dapper;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using iTextSharp.text.pdf.draw;
-using iTextSharp.text.pdf.qrcode;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -8,9 +8,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using CoreEntities;
-using CoreEntities.ViewModel;
 using CoreRepositories.Interfacases;
-using CoreRepositories.Tools;
 using Hangfire;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -127,6 +125,7 @@ namespace CoreRepositories.Services
 
                 document.Add(footerTbl);
                 document.Close();
+                memoryStream.Position = 0;
                 return memoryStream;
             }
             catch (Exception ex)

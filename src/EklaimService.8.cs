@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using CoreEntities;
 using CoreRepositories.Interfacases;
-using CoreRepositories.Settings;
 using Dapper;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -162,6 +161,7 @@ namespace CoreRepositories.Services
                 return null;
             }
 
+            memoryStream.Position = 0;
             return memoryStream;
         }
 

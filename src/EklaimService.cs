@@ -34,10 +34,11 @@ namespace CoreRepositories.Services
         private readonly IOptions<ProjectSettings> projectSetting;
         private readonly IWebHostEnvironment _env;
         private readonly IBackgroundJobClient backgroundJobClient;
+        private readonly IBpjsBridgeService bpjsBridgeService;
 
         public EklaimService(DBTaltenexContext dbTaltenexContext, HttpClient httpClient, ILogger<EklaimService> logger, 
             IOptions<EklaimSetting> eklaimSettings, IOptions<ProjectSettings> projectSetting,
-            IWebHostEnvironment _env, IBackgroundJobClient backgroundJobClient)
+            IWebHostEnvironment _env, IBackgroundJobClient backgroundJobClient, IBpjsBridgeService bpjsBridgeService)
         {
             this.dbTaltenexContext = dbTaltenexContext;
             this.connection = this.dbTaltenexContext.CreateConnection();
@@ -47,6 +48,7 @@ namespace CoreRepositories.Services
             this.projectSetting = projectSetting;
             this._env = _env;
             this.backgroundJobClient = backgroundJobClient;
+            this.bpjsBridgeService = bpjsBridgeService;
         }
 
         public async Task<dynamic> GetListInacbg(bool resume, bool isList, string caseId = "", string noPasien = "", string kategori = "", string tanggalAwal = "", string tanggalAkhir = "", string statusGrouper = "")

@@ -1,7 +1,9 @@
 using CoreRepositories.Interfacases;
 using Dapper;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using SqlServerStandIn;
+using UglyToad.PdfPig;
 using Xunit;
 
 namespace CoreRepositories.Tests
@@ -133,6 +135,156 @@ namespace CoreRepositories.Tests
             Assert.True(await eklaim.Grouping1(sep, caseId, "A01.0", ""));
             Assert.True(await eklaim.Send_Final(sep, "3201", caseId));
             Assert.False(await eklaim.FillClaim(sep, new JObject()));
+        }
+
+        /// <summary>A closed case of Budi Santoso (male, born 1990, Jl. Melati 5) by dr. Sari (SIP-77), paid by BPJS Kesehatan.</summary>
+        private async Task<(string caseId, string patient, int doctor)> Visit(string database = null)
+        {
+            var caseId = Number();
+            var patient = ServicesFixture.Id();
+            var doctor = int.Parse(Number());
+            await fixture.Execute("insert into Company (CompanyCode, CompanyName) values ('BPJS', 'BPJS Kesehatan') on conflict do nothing", null, database);
+            await fixture.Execute("insert into Patient (PatientCode, Sex, BirthDate, Address, CellPhone) values (@patient, 'L', '1990-01-01', 'Jl. Melati 5', '0812345')", new { patient }, database);
+            await fixture.Execute("insert into Doctor (DoctorID, FirstName, NoSIP, KeywordSign, EmailSign, PinSign) values (@doctor, 'dr. Sari', 'SIP-77', 'KW' || @doctor, 'sari@rs.id', '1234')", new { doctor }, database);
+            await fixture.Execute("insert into Cases ([Case ID], PatientCode, Category, Description, [Intake Date], [Intake Time], [Closed Date], [Closed Time], NoSEP, CompanyCode, DoctIncharge, [Presenting Problem], ReasonBPJS) values (@caseId, @patient, 'RJ', 'Budi Santoso', '2024-03-15', '08:30', '2024-03-16', '10:00', @sep, 'BPJS', @doctor, 'Demam tifoid', 'Sembuh')",
+                new { caseId, patient, sep = "0301R001" + caseId, doctor }, database);
+            return (caseId, patient, doctor);
+        }
+
+        /// <summary>The text of a PDF, read from the stream as a caller reads it (from where it stands).</summary>
+        private static string Text(MemoryStream stream)
+        {
+            var bytes = new MemoryStream();
+            stream.CopyTo(bytes);
+            using var pdf = PdfDocument.Open(bytes.ToArray());
+            return string.Join("\n", pdf.GetPages().Select(p => p.Text));
+        }
+
+        private async Task Signer(string doctorId) =>
+            await fixture.Execute("insert into Doctor (DoctorID, FirstName, NoSIP, KeywordSign, EmailSign, PinSign) select @doctorId, 'dr. Lab', 'SIP-9', 'KW' || @doctorId, 'lab@rs.id', '9999' where not exists (select 1 from Doctor where DoctorID = @doctorId)", new { doctorId });
+
+        [Fact]
+        public async Task SuratKontrol_SignedStampsTheDoctorsKeyword()
+        {
+            var (caseId, patient, doctor) = await Visit();
+            await fixture.Execute("insert into ControlSchedule (CaseID, NoSuratKontrol, DoctorID, noKartu, DateSchedule, TimeSchedule, KlinikName, diagnosa) values (@caseId, @no, @doctor, '0001112223334', '2024-03-29', '09:00', 'Poli Penyakit Dalam', 'Demam tifoid')", new { caseId, no = "SK" + caseId, doctor });
+
+            var (pdf, signText, keyword, email, pin) = await fixture.Service<IEklaimService>().GenerateSuratKontrolV2(caseId, "Y");
+
+            var text = Text(pdf);
+            Assert.Contains("SURAT KONTROL", text);
+            Assert.Contains("SK" + caseId, text);
+            Assert.Contains("29-03-2024 09:00", text);
+            Assert.Contains("KW" + doctor, text);
+            Assert.Equal(("KW" + doctor, "sari@rs.id", "1234"), (keyword, email, pin));
+            Assert.EndsWith("dr. Sari\nNo. SIP : SIP-77", signText);
+        }
+
+        [Fact]
+        public async Task SepPdf_ReadsTheSepAndParticipantFromVclaim()
+        {
+            var database = ServicesFixture.NewDatabase();
+            var consId = ServicesFixture.Id();
+            Hosts.Bpjs.AddConsumer(consId, "rahasia");
+            await fixture.Execute("insert into BPJS_ID (ConsID, ConsSecret, URLVclaim) values (@consId, 'rahasia', @url)", new { consId, url = fixture.HostsUrl + "/bpjs/vclaim/" }, database);
+            var (caseId, _, _) = await Visit(database);
+            var services = fixture.Services(database: database);
+            var sep = new
+            {
+                noSep = "0301R001" + caseId, tglSep = "2024-03-15", kelasRawat = "3", jnsPelayanan = "Rawat Jalan", diagnosa = "A01.0 Typhoid fever", catatan = "-", poli = "PENYAKIT DALAM",
+                klsRawat = new { klsRawatNaik = "" }, dpjp = new { nmDPJP = "dr. Sari" },
+                peserta = new { noKartu = "0001" + caseId, noMr = "RM-1", nama = "BUDI SANTOSO", hakKelas = "Kelas 3", tglLahir = "1990-01-01", kelamin = "L", mr = new { noTelepon = "0812345" }, umur = new { umurSekarang = "34 tahun" }, provUmum = new { nmProvider = "Klinik Pratama Melati" }, jenisPeserta = new { keterangan = "PBI (APBN)" } }
+            };
+            await services.GetRequiredService<IBpjsBridgeService>().SendRequest("SEP/2.0/insert", sep);
+
+            var text = Text(await services.GetRequiredService<IEklaimService>().GenerateSepPdf(caseId, "N"));
+
+            Assert.Contains("SURAT ELEGIBILITAS PESERTA", text);
+            Assert.Contains(sep.noSep, text);
+            Assert.Contains("BUDI SANTOSO", text);
+            Assert.Contains("Klinik Pratama Melati", text);
+            Assert.Contains("BPJS Kesehatan", text);
+        }
+
+        [Fact]
+        public async Task StatementReport_ListsChargesByCategoryAndTheBalance()
+        {
+            var (caseId, _, doctor) = await Visit();
+            await fixture.Execute("insert into [Transaction] ([Case ID], Category, Description, Qty, Charge, DoctorID, TransactionDate) values (@caseId, 'KONSULTASI', 'Konsul spesialis', 1, 150000, @doctor, '2024-03-15'), (@caseId, 'LABORATORIUM', 'Darah lengkap', 2, 90000, null, '2024-03-15')", new { caseId, doctor });
+            await fixture.Execute("insert into Payment ([Case ID], AmountTotal) values (@caseId, 200000)", new { caseId });
+
+            var text = Text(await fixture.Service<IEklaimService>().GenerateStatementReport(caseId, "N"));
+
+            Assert.Contains("STATEMENT OF ACCOUNT", text);
+            Assert.Contains("Konsul spesialis dr. Sari", text);
+            Assert.Contains("LABORATORIUM", text);
+            Assert.Contains("240,000.00", text);
+            Assert.Contains("Balance40,000.00", text);
+        }
+
+        [Fact]
+        public async Task TransferPasien_PrintsOnePagePerTransfer()
+        {
+            var (caseId, _, _) = await Visit();
+            await fixture.Execute("insert into FormulirTransfer (CaseID, ruang_asal, tujuan, diagnosa1, tanggal_pindah, jam_pindah, sep, ket_sep) values (@caseId, 'IGD', 'Mawar', 'Demam tifoid', '15/03/2024', '11:00', 1, 'SEP terbit'), (@caseId, 'Mawar', 'ICU', 'Sepsis', '16/03/2024', '02:00', 0, null)", new { caseId });
+
+            var text = Text(await fixture.Service<IEklaimService>().GenerateTransferPasien(caseId, "N"));
+
+            var pages = text.Split("\n");
+            Assert.Equal(2, pages.Length);
+            Assert.Contains("FORMULIR TRANSFER", pages[0]);
+            Assert.Contains("Budi Santoso", pages[0]);
+            Assert.Contains("Unit Asal: IGD", pages[0]);
+            Assert.Contains("- SEPVSEP terbit", pages[0]);
+            Assert.Contains("Unit Tujuan: ICU", pages[1]);
+        }
+
+        [Fact]
+        public async Task AnatomiPathology_SignedStampsTheKeyword()
+        {
+            var (caseId, _, _) = await Visit();
+            await Signer("900002");
+            await fixture.Execute("insert into UnitLab (ReffNo, NamaUnit) values (@caseId, 'PA')", new { caseId });
+            await fixture.Execute("insert into PatologiAnatomi (CaseID, noLab, ReffNo, kesimpulan, tglRilisHasil) values (@caseId, 'PA-1', @caseId, 'Adenoma tubular', '20/03/2024'), (@caseId, 'PA-2', 'none', 'Tidak dicetak', '21/03/2024')", new { caseId });
+
+            var result = await fixture.Service<IEklaimService>().CetakAnatomiPatholgy(caseId, "Y");
+
+            var text = Text(result.stream);
+            Assert.Contains("ANATOMIC PATHOLOGY REPORT", text);
+            Assert.Contains("Adenoma tubular", text);
+            Assert.DoesNotContain("Tidak dicetak", text);
+            Assert.Contains("KW900002", text);
+            Assert.Equal("lab@rs.id", result.docterName);
+        }
+
+        [Fact]
+        public async Task HistoriKunjungan_PrintsTheVisitOfThePatient()
+        {
+            var (caseId, patient, _) = await Visit();
+
+            var text = Text(await fixture.Service<IEklaimService>().HistoriKunjunganReport(caseId, patient));
+
+            Assert.Contains("HISTORI KUNJUNGAN PASIEN", text);
+            Assert.Contains($"{patient} / {caseId}", text);
+            Assert.Contains("Laki-laki", text);
+            Assert.Contains("Alasan Pulang: Sembuh", text);
+        }
+
+        [Fact]
+        public async Task LaboratoriumReport_GroupsResultsOfTheTransaction()
+        {
+            var (caseId, _, _) = await Visit();
+            await Signer("900001");
+            await fixture.Execute("insert into HasilLaboratorium (CaseID, TransactionID, noLab, tglRegistrasi, tglSelesai, dokterReader, kelPemeriksaan, tarifName, namaPemeriksaan, hasil, satuan, nilaiRujukan, metodePeriksa, flagHl) values (@caseId, 7, 'LAB-7', '2024-03-15', '2024-03-16', 'dr. Sari', 'HEMATOLOGI', 'Darah Lengkap', 'Hemoglobin', '10.2', 'g/dL', '13-17', 'Otomatis', 'L'), (@caseId, 8, 'LAB-8', '2024-03-16', '2024-03-16', 'dr. Sari', 'KIMIA', 'Gula', 'Glukosa', '90', 'mg/dL', '70-110', 'Enzimatik', null)", new { caseId });
+
+            var result = await fixture.Service<IEklaimService>().GetLaboratoriumReport(caseId, "N", "7");
+
+            var text = Text(result.stream);
+            Assert.Contains("TRANSACTION ID #7", text);
+            Assert.Contains("HEMATOLOGI", text);
+            Assert.Contains("Hemoglobin10.2 Lg/dL13-17", text);
+            Assert.DoesNotContain("Glukosa", text);
+            Assert.Contains("Jakarta, 16/03/2024", text);
         }
     }
 }

@@ -112,5 +112,20 @@ namespace CoreEntities.Tool
         {
             return DateTime.Parse(date, CultureInfo.InvariantCulture);
         }
+
+        /// <summary>A QR code of the text, as PNG bytes.</summary>
+        public static byte[] GenerateQrCode(string text)
+        {
+            using var generator = new QRCoder.QRCodeGenerator();
+            return new QRCoder.PngByteQRCode(generator.CreateQrCode(text ?? "", QRCoder.QRCodeGenerator.ECCLevel.Q)).GetGraphic(10);
+        }
+
+        /// <summary>Where the words holding the text stand in the PDF: page, and the lower left corner in PDF points.</summary>
+        public static List<(int PageNumber, float X, float Y)> FindTextPositionInPdf(MemoryStream ms, string text)
+        {
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(ms.ToArray());
+            return pdf.GetPages().SelectMany(page => page.GetWords().Where(w => w.Text.Contains(text))
+                .Select(w => (page.Number, (float)w.BoundingBox.Left, (float)w.BoundingBox.Bottom))).ToList();
+        }
     }
 }

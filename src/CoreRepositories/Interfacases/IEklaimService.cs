@@ -14,4 +14,11 @@ public interface IEklaimService
     Task<bool> FillClaim(string noSep, dynamic data);
     Task<bool> Grouping1(string noSep, string noKunjungan, string diagnosa, string prosedur);
     Task<bool> Send_Final(string noSep, string empId, string caseId);
+    Task<(MemoryStream, string, string, string, string)> GenerateSuratKontrolV2(string caseId, string sign);
+    Task<MemoryStream> GenerateSepPdf(string caseId, string sign);
+    Task<MemoryStream> GenerateStatementReport(string caseId, string sign, string transactionIdParam = "");
+    Task<MemoryStream> GenerateTransferPasien(string caseId, string sign);
+    Task<(MemoryStream stream, string content, string appName, string docterName, string pinName)> CetakAnatomiPatholgy(string caseId, string sign, string noLab = null);
+    Task<MemoryStream> HistoriKunjunganReport(string caseId, string patientCode);
+    Task<(MemoryStream stream, string digitalSignData, string signName, string signEmail, string pin)> GetLaboratoriumReport(string caseId, string sign, string transactionIdParam);
 }
