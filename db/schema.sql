@@ -98,7 +98,8 @@ CREATE TABLE [Cases] (
     [Closed Time] varchar(10),
     [PatientSource] varchar(300),
     [Doctor ID] varchar(50),
-    [ReasonBPJS] varchar(300)
+    [ReasonBPJS] varchar(300),
+    [PlanNo] varchar(30)
 );
 
 CREATE TABLE [CaseDetail] (
@@ -255,7 +256,8 @@ CREATE TABLE [Transaction] (
     [Description] varchar(300),
     [Qty] decimal(18,2),
     [DoctorID] int,
-    [TransactionDate] datetime
+    [TransactionDate] datetime,
+    [RefNo] varchar(50)
 );
 
 CREATE VIEW [VTotalChargePerCase] AS
@@ -596,4 +598,96 @@ CREATE TABLE [HasilLaboratorium] (
     [metodePeriksa] varchar(100),
     [flagHl] varchar(5),
     [catatanGlobal] varchar(max)
+);
+
+-- E-Klaim documents (B): operation reports, radiology notes, SEPs kept per case, medical resumes, SPRI letters
+CREATE TABLE [LaporanOperasi] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [tanggalOperasi] varchar(20),
+    [tanggal] datetime,
+    [tanggalSelesai] datetime,
+    [estimasi] varchar(50),
+    [diagnosa] varchar(300),
+    [jenisOperasi] varchar(200),
+    [teamPelaksana] varchar(500),
+    [kesimpulan] varchar(max),
+    [dokterTtd] int
+);
+
+CREATE TABLE [HasilRadiologi] (
+    [TransactionID] int PRIMARY KEY,
+    [notes] varchar(max)
+);
+
+CREATE TABLE [SepBpjs] (
+    [CaseID] varchar(50) PRIMARY KEY,
+    [jsProsesSep] varchar(max),
+    [jsSep] varchar(max)
+);
+
+CREATE TABLE [ResumeMedis] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [kategori] varchar(10),
+    [doctorId] varchar(20),
+    [asal] varchar(200),
+    [tujuan] varchar(200),
+    [pernahDirawat] varchar(100),
+    [SakitYangSama] varchar(100),
+    [Operasi] varchar(200),
+    [PenyakitKeluarga] varchar(200),
+    [keluhan] varchar(max),
+    [indikasi] varchar(max),
+    [pemeriksaanFisikMasuk] varchar(max),
+    [pemeriksaanFisik] varchar(max),
+    [gcs_saat_masuk] varchar(10),
+    [td_saat_masuk] varchar(20),
+    [fnadi_saat_masuk] varchar(10),
+    [fnafas_saat_masuk] varchar(10),
+    [suhu_saat_masuk] varchar(10),
+    [bb_saat_masuk] varchar(10),
+    [spo_saat_masuk] varchar(10),
+    [gcs_saat_keluar] varchar(10),
+    [td_saat_keluar] varchar(20),
+    [fnadi_saat_keluar] varchar(10),
+    [fnafas_saat_keluar] varchar(10),
+    [suhu_saat_keluar] varchar(10),
+    [bb_saat_keluar] varchar(10),
+    [spo_saat_keluar] varchar(10),
+    [tb] varchar(10),
+    [keadaan_keluar] varchar(100),
+    [cara_keluar] varchar(100),
+    [tindak_lanjut] varchar(200),
+    [tanggal_tindak_lanjut] varchar(20),
+    [tindakan] varchar(max),
+    [dateTimeIn] varchar(20),
+    [dateTimeOut] varchar(20),
+    [signDate] varchar(20)
+);
+
+CREATE TABLE [DiagnosaMedis] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [kategori] varchar(50),
+    [icdCode] varchar(20),
+    [deskripsi_teks] varchar(300)
+);
+
+CREATE TABLE [SPRI] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [dokter_yang_mengirim] int,
+    [dirawatOleh] int,
+    [indikasi] varchar(300),
+    [diagnosa] varchar(300),
+    [pesan_kepada] varchar(100),
+    [tanggalrencanainap] varchar(20),
+    [rawatdi] varchar(100),
+    [roomreservation] varchar(100),
+    [o2] varchar(20),
+    [kebutuhanpelayanan] varchar(200),
+    [kelasdiminta] varchar(20),
+    [diterima_oleh] varchar(100),
+    [tglPembuatan] datetime
 );

@@ -1,14 +1,9 @@
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
 using Dapper;
-using DocumentFormat.OpenXml.VariantTypes;
-using Elastic.Apm.Api;
-using Elastic.Apm.Api.Kubernetes;
 using Hangfire;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.qrcode;
-using iTextSharp.tool.xml;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Logging;
@@ -119,11 +114,11 @@ namespace CoreRepositories.Services
                 AddRow("Jenis Operasi", mainOperasiQuery?.jenisOperasi?.ToString(), ref dataTable);
                 AddRow("Team Pelaksana", mainOperasiQuery?.teamPelaksana?.ToString(), ref dataTable);
 
+                AddRow("Kesimpulan", "", ref dataTable);
+
                 document.Add(dataTable);
                 document.Add(new Paragraph("\n\n"));
 
-
-                AddRow("Kesimpulan", "", ref dataTable);
 
 
                 foreach (var paragraph in ((string)Helper.CleanHtml(mainOperasiQuery?.kesimpulan?.ToString())).Split('\n'))

@@ -1,9 +1,5 @@
 using CoreEntities.DTO;
-using CoreEntities.DTO.Eklaim;
-using CoreEntities.DTO.Pdf;
 using CoreEntities.DTO.Sertisign;
-using CoreEntities.Enum;
-using CoreRepositories.Helper.ApiResult;
 using CoreRepositories.Interfacases;
 using Hangfire;
 using iTextSharp.text;

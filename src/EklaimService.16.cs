@@ -5,8 +5,6 @@ using iTextSharp.text;
 using Newtonsoft.Json;
 using System.Net.Http.Headers;
 using CoreRepositories.Interfacases;
-using CoreRepositories.Interfacases.Log;
-using CoreRepositories.Utils.Log;
 using static CoreEntities.BPJSEklaimModels;
 using CoreEntities.DTO.Sertisign;
 

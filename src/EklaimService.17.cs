@@ -1,6 +1,4 @@
 using CoreEntities;
-using CoreEntities.Context;
-using CoreEntities.Models;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
 using Dapper;

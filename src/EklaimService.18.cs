@@ -1,8 +1,4 @@
-using CoreEntities.Session.Entities;
-using CoreEntities.SessionHelper;
-using CoreEntities.Services;
 using CoreEntities.Tool;
-using CoreEntities.ViewModels;
 using CoreRepositories.Interfacases;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -17,9 +13,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using static CoreEntities.Services.eklaimService;
-using static CoreEntities.Services.privySignService;
-using static CoreEntities.Services.sendMailService;
 
 namespace CoreRepositories.Services
 {

@@ -10,13 +10,9 @@ using System.Net.Http;
 using System.Xml.Serialization;
 using System.Net.Http.Headers;
 using Microsoft.Extensions.Options;
-using CoreEntities.Models.Eklaim.AppSettings;
 using CoreRepositories.Interfacases;
-using CoreEntities.Models.Eklaim;
-using CoreEntities.Models.Eklaim.RequestModel;
 using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Hosting;
-using CoreRepositories.BaseRepositories;
 
 namespace CoreRepositories.Services
 {

@@ -1,25 +1,15 @@
 using Azure.Core;
-using CoreCommon;
-using CoreDARS;
-using CoreDARS.Entity;
 using CoreEntities;
 using CoreEntities.DTO;
-using CoreEntities.DTO.Response;
 using CoreEntities.DTO.Sertisign;
-using CoreEntities.RefDTO;
-using CoreRepositories.Azure;
 using CoreRepositories.Interfacases;
 using Dapper;
-using HangfireScheduller.Services;
 using iTextSharp.text;
-using iTextSharp.text.io;
 using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.qrcode;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.IIS.Core;
-using Microsoft.CodeAnalysis.Operations;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -116,7 +106,7 @@ namespace CoreRepositories.Services
 
         public async Task<(MemoryStream, List<SertisignDto>)> GenerateRadiologiReport(string caseId, string sign, string transactionIdParam = "")
         {
-            var resultSertisign = await _iEklaimRepositories.GenerateRadiologiReport(caseId, sign, transactionIdParam);
+            var resultSertisign = await RadiologiReport(caseId, transactionIdParam, sign);
 
             return resultSertisign;
         }

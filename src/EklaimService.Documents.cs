@@ -1,7 +1,10 @@
+using CoreEntities.Model;
 using Dapper;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using static CoreEntities.BPJSEklaimModels;
 
 namespace CoreRepositories.Services
 {
@@ -10,6 +13,10 @@ namespace CoreRepositories.Services
     {
         private PdfPTable patientTable;
         private PdfPTable topTable;
+        private Font fontNormal;
+
+        /// <summary>The SPPA report template of the laboratory results.</summary>
+        private string LaboratoriumTemplate => _iconfiguration["UrlSetting:LaboratoriumTemplate"];
 
         private static MemoryStream CreateAbsoluteObject(MemoryStream ms, iTextSharp.text.pdf.PdfWriter writer, string findText, string keyword, List<string> keywordList = null)
         {
@@ -62,7 +69,7 @@ namespace CoreRepositories.Services
         private async Task<dynamic> GetCaseId(object caseId)
         {
             return await connection.QueryFirstOrDefaultAsync(@"select c.[Case ID] as caseId, c.PatientCode, c.Description, c.[Intake Date] as intakeDate, c.[Intake Time] as intakeTime,
-                c.[Closed Date] as closedDate, c.[Closed Time] as closedTime, c.NoSEP as noSep, c.Category as category, c.[Presenting Problem] as diagnosa,
+                c.[Closed Date] as closedDate, c.[Closed Time] as closedTime, c.NoSEP as noSep, c.Category as category, c.[Presenting Problem] as diagnosa, c.PlanNo,
                 p.Sex as jk, convert(varchar(10), p.BirthDate, 103) as tgl, a.umur / 360 as UMUR, p.Address as alamat, p.CellPhone as noTelp, p.EmployeeID, d.FirstName as NameDoctor
                 from Cases c left join Patient p on p.PatientCode = c.PatientCode left join v_age a on a.patientcode = c.PatientCode left join Doctor d on d.DoctorID = c.DoctIncharge
                 where c.[Case ID] = @caseId", new { caseId = caseId?.ToString() });
@@ -142,6 +149,138 @@ namespace CoreRepositories.Services
         private async Task<List<dynamic>> GetLaboratoriumReport(string caseId, string trxId)
         {
             return (await connection.QueryAsync("select * from HasilLaboratorium where CaseID = @caseId and TransactionID = @trxId order by id", new { caseId, trxId = int.Parse(trxId) })).ToList();
+        }
+
+        private async Task<dynamic> GetOperasi(string caseId)
+        {
+            return await connection.QueryFirstOrDefaultAsync("select top 1 * from LaporanOperasi where CaseID = @caseId order by id desc", new { caseId });
+        }
+
+        /// <summary>The radiology transactions of the case, with their patient.</summary>
+        private async Task<IEnumerable<dynamic>> GetTransaction(string caseId)
+        {
+            return await connection.QueryAsync(@"select t.TransactionID, t.DoctorID as dokterReader, t.RefNo, t.TransactionDate as Transaction_Date, t.Description, c.PatientCode,
+                p.FirstName, p.Sex as jk, a.umur / 360 as UMUR, convert(varchar(10), p.BirthDate, 103) as tgl, p.Address as alamat
+                from [Transaction] t join Cases c on c.[Case ID] = t.[Case ID] left join Patient p on p.PatientCode = c.PatientCode left join v_age a on a.patientcode = c.PatientCode
+                where t.[Case ID] = @caseId and t.Category = 'RADIOLOGI' order by t.TransactionID", new { caseId });
+        }
+
+        private async Task<dynamic> GetNotes(string caseId, string trxId)
+        {
+            return await connection.QueryFirstOrDefaultAsync("select r.notes from HasilRadiologi r join [Transaction] t on t.TransactionID = r.TransactionID where t.[Case ID] = @caseId and r.TransactionID = @trxId",
+                new { caseId, trxId = int.Parse(trxId) });
+        }
+
+        /// <summary>The SEP kept for the case (VClaim's answer to its insert and the participant), its dates, DPJP and the approved INA-CBG tariff.</summary>
+        private async Task<LaporanKlaimIndkes> GetEklaimLaporanKlaimIndkes(long caseId)
+        {
+            var row = await connection.QueryFirstAsync(@"select s.jsProsesSep, s.jsSep, c.[Intake Date] as TanggalMasuk, c.[Closed Date] as TanggalPulang, c.[Presenting Problem] as DiagnosaAwal,
+                isnull(b.BiayaINA, 0) as BiayaINA, d.DoctorID, d.FirstName
+                from Cases c join SepBpjs s on s.CaseID = c.[Case ID] left join bpjs_charge b on b.caseid = c.[Case ID] left join Doctor d on d.DoctorID = c.DoctIncharge
+                where c.[Case ID] = @caseId", new { caseId = caseId.ToString() });
+            return new LaporanKlaimIndkes
+            {
+                pasienSEP = new PasienSep { jsProsesSep = JsonConvert.DeserializeObject<ProsesSep>(row.jsProsesSep), biodataPesertaSep = new BiodataPesertaSep { jsSep = JsonConvert.DeserializeObject<JsSep>(row.jsSep) } },
+                namaRS = eklaimSetting.Value.CompanyHeader,
+                DiagnosaAwal = row.DiagnosaAwal,
+                TarifINACBGDisetujui = Convert.ToDecimal(row.BiayaINA),
+                TanggalMasuk = row.TanggalMasuk,
+                TanggalPulang = row.TanggalPulang,
+                NamaDokter = row.FirstName,
+                DokterDPJP = row.DoctorID?.ToString(),
+                namaDokterDPJP = row.FirstName,
+            };
+        }
+
+        /// <summary>The columns of each section of the medical resume.</summary>
+        private static readonly Dictionary<string, string> ResumeSections = new Dictionary<string, string>
+        {
+            ["ruangan"] = "doctorId, asal, tujuan",
+            ["riwayatkesehatan"] = "pernahDirawat, SakitYangSama, Operasi, PenyakitKeluarga, keluhan",
+            ["pemeriksaanfisikmasuk"] = "pemeriksaanFisikMasuk as pemeriksaanFisik",
+            ["pemeriksaanfisik"] = "pemeriksaanFisik",
+            ["tandavitalmasuk"] = "gcs_saat_masuk, td_saat_masuk, fnadi_saat_masuk, fnafas_saat_masuk, suhu_saat_masuk, tb, bb_saat_masuk, spo_saat_masuk",
+            ["tandavitalkeluar"] = "gcs_saat_keluar, td_saat_keluar, fnadi_saat_keluar, fnafas_saat_keluar, suhu_saat_keluar, tb, bb_saat_keluar, spo_saat_keluar",
+            ["kondancarapulang"] = "keadaan_keluar, cara_keluar",
+            ["tindaklanjut"] = "tindak_lanjut, tanggal_tindak_lanjut",
+            ["pasiendetail"] = "dateTimeIn, dateTimeOut, signDate",
+            ["indikasi"] = "indikasi",
+            ["tindakan"] = "tindakan",
+        };
+
+        /// <summary>One section of the case's medical resume of the category (outpatient or "IP").</summary>
+        private async Task<dynamic> GetResumeReport(object caseId, string section, string kategori, string detail = "")
+        {
+            return await connection.QueryFirstOrDefaultAsync($"select top 1 {ResumeSections[section]} from ResumeMedis where CaseID = @caseId and kategori = @kategori order by id desc",
+                new { caseId = caseId.ToString(), kategori });
+        }
+
+        /// <summary>The doctor in charge of the case.</summary>
+        private async Task<dynamic> GetTtdDokterRajal(object caseId)
+        {
+            return await connection.QueryFirstOrDefaultAsync("select d.* from Cases c join Doctor d on d.DoctorID = c.DoctIncharge where c.[Case ID] = @caseId", new { caseId = caseId.ToString() });
+        }
+
+        /// <summary>The level of consciousness of a Glasgow Coma Scale total.</summary>
+        private string GetKesadaran(string gcs)
+        {
+            return !int.TryParse(gcs, out var total) ? "" : total >= 14 ? "Compos Mentis" : total >= 12 ? "Apatis" : total >= 10 ? "Delirium" : total >= 7 ? "Somnolen" : total >= 5 ? "Sopor" : total == 4 ? "Semi Coma" : "Coma";
+        }
+
+        /// <summary>The diagnoses of the case with the description of their ICD-10 code.</summary>
+        private async Task<List<dynamic>> GetDiagnosaMedisAsync(object caseId, string kategori, string detail = "")
+        {
+            return (await connection.QueryAsync(@"select d.kategori, d.deskripsi_teks, d.icdCode, i.Description as deskripsi_icd from DiagnosaMedis d
+                left join Inacbg_icd9_new i on i.Code = d.icdCode and i.[System] = 'ICD_10_2010' where d.CaseID = @caseId order by d.id", new { caseId = caseId.ToString() })).ToList();
+        }
+
+        /// <summary>The drugs given in the case.</summary>
+        private async Task<IEnumerable<dynamic>> GetTerapiObay(object caseId, string kategori)
+        {
+            return await connection.QueryAsync("select p.Description from [Activity Drugs] a join Pharmacy p on p.PharmacyCode = a.DrugsID where a.[Case ID] = @caseId order by a.TransactionID", new { caseId = caseId.ToString() });
+        }
+
+        private async Task<IEnumerable<dynamic>> GetLabDetailsAsync(object caseId, string kategori)
+        {
+            return await connection.QueryAsync("select Description from [Transaction] where [Case ID] = @caseId and Category = 'LABORATORIUM' order by TransactionID", new { caseId = caseId.ToString() });
+        }
+
+        private async Task<IEnumerable<dynamic>> GetRadDetailsAsync(object caseId, string kategori)
+        {
+            return await connection.QueryAsync("select Description from [Transaction] where [Case ID] = @caseId and Category = 'RADIOLOGI' order by TransactionID", new { caseId = caseId.ToString() });
+        }
+
+        private Task<dynamic> GetProsedurTindakan(object caseId, string kategori) => GetResumeReport(caseId, "tindakan", kategori);
+
+        private async Task<dynamic> GetSuratPengantarRuangInap(int caseId)
+        {
+            return await connection.QueryFirstOrDefaultAsync("select top 1 * from SPRI where CaseID = @caseId order by id desc", new { caseId = caseId.ToString() });
+        }
+
+        private async Task<UserV2> GetUserV2ByName(string userName)
+        {
+            return await connection.QueryFirstOrDefaultAsync<UserV2>("select * from userV2 where UserName = @userName", new { userName });
+        }
+
+        /// <summary>A "label : value" row of a two-column table.</summary>
+        private void AddRow(string label, string value, ref PdfPTable table) => AddInfoRow(table, label, value, FontFactory.GetFont("Helvetica", 9));
+
+        /// <summary>A label, ":", value row of a three-column table.</summary>
+        private void PasienDetail(string label, string value, ref PdfPTable table)
+        {
+            var font = FontFactory.GetFont("Helvetica", 9);
+            table.AddCell(Cell(label, font));
+            table.AddCell(Cell(":", font));
+            table.AddCell(Cell(value, font));
+        }
+
+        private void emrReportTable(PdfPTable t, string label, string value, ref PdfPTable patientTable) => PasienDetail(label, value, ref t);
+
+        /// <summary>A label/value row of a three-column (label, ":", value) or two-column table.</summary>
+        private void addTableCell(string label, string value, ref PdfPTable table)
+        {
+            if (table.NumberOfColumns == 3) PasienDetail(label, value, ref table);
+            else AddRow(label, value, ref table);
         }
 
         private static iTextSharp.text.Image CreateQrCode(string text, PdfWriter writer)

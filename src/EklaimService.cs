@@ -35,10 +35,12 @@ namespace CoreRepositories.Services
         private readonly IWebHostEnvironment _env;
         private readonly IBackgroundJobClient backgroundJobClient;
         private readonly IBpjsBridgeService bpjsBridgeService;
+        private readonly Microsoft.Extensions.Configuration.IConfiguration _iconfiguration;
 
         public EklaimService(DBTaltenexContext dbTaltenexContext, HttpClient httpClient, ILogger<EklaimService> logger, 
             IOptions<EklaimSetting> eklaimSettings, IOptions<ProjectSettings> projectSetting,
-            IWebHostEnvironment _env, IBackgroundJobClient backgroundJobClient, IBpjsBridgeService bpjsBridgeService)
+            IWebHostEnvironment _env, IBackgroundJobClient backgroundJobClient, IBpjsBridgeService bpjsBridgeService,
+            Microsoft.Extensions.Configuration.IConfiguration _iconfiguration)
         {
             this.dbTaltenexContext = dbTaltenexContext;
             this.connection = this.dbTaltenexContext.CreateConnection();
@@ -49,6 +51,7 @@ namespace CoreRepositories.Services
             this._env = _env;
             this.backgroundJobClient = backgroundJobClient;
             this.bpjsBridgeService = bpjsBridgeService;
+            this._iconfiguration = _iconfiguration;
         }
 
         public async Task<dynamic> GetListInacbg(bool resume, bool isList, string caseId = "", string noPasien = "", string kategori = "", string tanggalAwal = "", string tanggalAkhir = "", string statusGrouper = "")

@@ -180,8 +180,8 @@ namespace CoreRepositories.Tests
             Assert.EndsWith("dr. Sari\nNo. SIP : SIP-77", signText);
         }
 
-        [Fact]
-        public async Task SepPdf_ReadsTheSepAndParticipantFromVclaim()
+        /// <summary>A visit in a fresh database whose BPJS_ID points at the stand-in, with its SEP (participant of Klinik Pratama Melati) stored in VClaim.</summary>
+        private async Task<(IServiceProvider services, string caseId, string database)> VclaimVisit()
         {
             var database = ServicesFixture.NewDatabase();
             var consId = ServicesFixture.Id();
@@ -196,11 +196,18 @@ namespace CoreRepositories.Tests
                 peserta = new { noKartu = "0001" + caseId, noMr = "RM-1", nama = "BUDI SANTOSO", hakKelas = "Kelas 3", tglLahir = "1990-01-01", kelamin = "L", mr = new { noTelepon = "0812345" }, umur = new { umurSekarang = "34 tahun" }, provUmum = new { nmProvider = "Klinik Pratama Melati" }, jenisPeserta = new { keterangan = "PBI (APBN)" } }
             };
             await services.GetRequiredService<IBpjsBridgeService>().SendRequest("SEP/2.0/insert", sep);
+            return (services, caseId, database);
+        }
+
+        [Fact]
+        public async Task SepPdf_ReadsTheSepAndParticipantFromVclaim()
+        {
+            var (services, caseId, _) = await VclaimVisit();
 
             var text = Text(await services.GetRequiredService<IEklaimService>().GenerateSepPdf(caseId, "N"));
 
             Assert.Contains("SURAT ELEGIBILITAS PESERTA", text);
-            Assert.Contains(sep.noSep, text);
+            Assert.Contains("0301R001" + caseId, text);
             Assert.Contains("BUDI SANTOSO", text);
             Assert.Contains("Klinik Pratama Melati", text);
             Assert.Contains("BPJS Kesehatan", text);
@@ -285,6 +292,102 @@ namespace CoreRepositories.Tests
             Assert.Contains("Hemoglobin10.2 Lg/dL13-17", text);
             Assert.DoesNotContain("Glukosa", text);
             Assert.Contains("Jakarta, 16/03/2024", text);
+        }
+
+        [Fact]
+        public async Task SuratOperasi_PrintsTheReportWithItsConclusion()
+        {
+            var (caseId, _, doctor) = await Visit();
+            await fixture.Execute("insert into LaporanOperasi (CaseID, tanggalOperasi, tanggal, estimasi, diagnosa, jenisOperasi, teamPelaksana, kesimpulan, dokterTtd) values (@caseId, '17/03/2024', '2024-03-17', '2 jam', 'Apendisitis akut', 'Apendektomi', 'dr. Sari, Ns. Dewi', '<p>Apendiks diangkat</p><p>Perdarahan &lt; 10 cc</p>', @doctor)", new { caseId, doctor });
+
+            var result = await fixture.Service<IEklaimService>().CetakSuratOperasi(caseId, "N");
+
+            var text = Text(result.memoryStream);
+            Assert.Contains("LAPORAN OPERASI", text);
+            Assert.Contains("Jenis Operasi: Apendektomi", text);
+            Assert.Contains("Kesimpulan:", text);
+            Assert.Contains("Apendiks diangkat Perdarahan < 10 cc", text);
+            Assert.Contains("Jakarta, 03/17/2024dr. Sari", text);
+        }
+
+        [Fact]
+        public async Task RadiologiReport_SignedHasOneSignerPerTransaction()
+        {
+            var (caseId, _, doctor) = await Visit();
+            var reader = int.Parse(Number());
+            await fixture.Execute("insert into Doctor (DoctorID, FirstName, NoSIP, KeywordSign, EmailSign, PinSign) values (@reader, 'dr. Rad', 'SIP-R', 'KWR' || @reader, 'rad@rs.id', '4321')", new { reader });
+            foreach (var (doctorId, photo) in new[] { (doctor, "Thorax PA"), (reader, "USG Abdomen") })
+            {
+                await fixture.Execute("insert into [Transaction] ([Case ID], Category, Description, RefNo, DoctorID, TransactionDate) values (@caseId, 'RADIOLOGI', @photo, 'RAD-1', @doctorId, '2024-03-15')", new { caseId, photo, doctorId });
+                await fixture.Execute("insert into HasilRadiologi (TransactionID, notes) select max(TransactionID), 'Kesan: ' || @photo || ' normal' from [Transaction]", new { photo });
+            }
+
+            var (pdf, signers) = await fixture.Service<IEklaimService>().GenerateRadiologiReport(caseId, "Y");
+
+            var pages = Text(pdf).Split("\n");
+            Assert.Contains("Kesan: Thorax PA normal", pages[0]);
+            Assert.Contains("KW" + doctor, pages[0]);
+            Assert.Contains("Kesan: USG Abdomen normal", pages[1]);
+            Assert.Contains("KWR" + reader, pages[1]);
+            Assert.Equal(new[] { "sari@rs.id", "rad@rs.id" }, signers.Select(s => s.Identifier));
+        }
+
+        [Fact]
+        public async Task LaporanKlaimIndkes_PrintsTheStoredSepAndApprovedTariff()
+        {
+            var (caseId, patient, _) = await Visit();
+            await fixture.Execute("insert into SepBpjs (CaseID, jsProsesSep, jsSep) values (@caseId, @proses, @peserta)",
+                new { caseId, proses = $"{{\"respon\":\"Sukses\",\"response\":{{\"noSep\":\"0301R001{caseId}\"}}}}", peserta = "{\"nama\":\"BUDI SANTOSO\",\"tglLahir\":\"1990-01-01\",\"noKartu\":\"0001112223334\"}" });
+            await fixture.Execute("insert into bpjs_charge (caseid, BiayaINA) values (@caseId, 2500000)", new { caseId });
+
+            var (pdf, _) = await fixture.Service<IEklaimService>().GetLaporanKlaimIndkes(patient, caseId, "RJ", "N", false);
+
+            var text = Text(pdf);
+            Assert.Contains("SURAT PERNYATAAN PENERIMAAN BERKAS LENGKAP", text);
+            Assert.Contains("BUDI SANTOSO", text);
+            Assert.Contains("0001112223334", text);
+            Assert.Contains("2.500.000", text);
+            Assert.Contains($"RS Sehat Sentosa - 0301R001{caseId}", text);
+        }
+
+        [Fact]
+        public async Task ResumeMedis_InpatientTakesAsalFromVclaim()
+        {
+            var (services, caseId, database) = await VclaimVisit();
+            var drug = ServicesFixture.Id();
+            await fixture.Execute("insert into ResumeMedis (CaseID, kategori, doctorId, tujuan, keluhan, gcs_saat_masuk, gcs_saat_keluar, td_saat_masuk, tindakan) select @caseId, 'IP', DoctIncharge, 'Mawar', '<p>Demam 3 hari</p>', '15', '9', '120/80', '' from Cases where [Case ID] = @caseId", new { caseId }, database);
+            await fixture.Execute("insert into DiagnosaMedis (CaseID, kategori, icdCode, deskripsi_teks) values (@caseId, 'Primer', 'A01.0', 'Demam tifoid')", new { caseId }, database);
+            await fixture.Execute("insert into Pharmacy (PharmacyCode, Description) values (@drug, 'Ceftriaxone 1 g'); insert into [Activity Drugs] ([Case ID], DrugsID) values (@caseId, @drug)", new { caseId, drug }, database);
+            await fixture.Execute("insert into [Transaction] ([Case ID], Category, Description) values (@caseId, 'LABORATORIUM', 'Widal'), (@caseId, 'LABORATORIUM', 'Widal')", new { caseId }, database);
+
+            var result = await services.GetRequiredService<IEklaimService>().CetakResumeMedisRajalInap(caseId, "N", "IP");
+
+            var text = Text(result.Item1);
+            Assert.Contains("RESUME MEDISRAWAT INAP", text);
+            Assert.Contains("Asal Ruangan : Klinik Pratama Melati", text);
+            Assert.Contains("Demam 3 hari", text);
+            Assert.Contains("GCS: 15 - Compos Mentis", text);
+            Assert.Contains("GCS: 9 - Somnolen", text);
+            Assert.Contains("Demam tifoid  - A01.0", text);
+            Assert.Contains("- Ceftriaxone 1 g", text);
+            Assert.Contains("Laboratorium:- Widal", text);
+            Assert.Contains("ProsedurTidak Ada", text.Replace(":", ""));
+        }
+
+        [Fact]
+        public async Task SuratPengantarRuangInap_PrintsTheSpri()
+        {
+            var (caseId, _, doctor) = await Visit();
+            await fixture.Execute("insert into SPRI (CaseID, dokter_yang_mengirim, dirawatOleh, indikasi, diagnosa, rawatdi, kelasdiminta, diterima_oleh, tglPembuatan) values (@caseId, @doctor, @doctor, 'Dehidrasi berat', 'Demam tifoid', 'Ruang Mawar', '3', 'admisi1', '2024-03-15')", new { caseId, doctor });
+
+            var result = await fixture.Service<IEklaimService>().GetSuratPengantarRuangInapPdf(int.Parse(caseId), "N");
+
+            var text = Text(result.memoryStream);
+            Assert.Contains("SPRI", text);
+            Assert.Contains("Dehidrasi berat", text);
+            Assert.Contains("Ruang Mawar", text);
+            Assert.Contains("admisi1", text);
+            Assert.Contains("dr. Sari", text);
         }
     }
 }

@@ -127,5 +127,12 @@ namespace CoreEntities.Tool
             return pdf.GetPages().SelectMany(page => page.GetWords().Where(w => w.Text.Contains(text))
                 .Select(w => (page.Number, (float)w.BoundingBox.Left, (float)w.BoundingBox.Bottom))).ToList();
         }
+
+        /// <summary>The text of an HTML fragment: line breaks and paragraph ends become new lines, tags go, entities are decoded.</summary>
+        public static string CleanHtml(string html)
+        {
+            var text = System.Text.RegularExpressions.Regex.Replace(html ?? "", @"<br\s*/?>|</p>|</div>|</li>", "\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", "")).Trim();
+        }
     }
 }

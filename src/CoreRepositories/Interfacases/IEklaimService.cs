@@ -21,4 +21,10 @@ public interface IEklaimService
     Task<(MemoryStream stream, string content, string appName, string docterName, string pinName)> CetakAnatomiPatholgy(string caseId, string sign, string noLab = null);
     Task<MemoryStream> HistoriKunjunganReport(string caseId, string patientCode);
     Task<(MemoryStream stream, string digitalSignData, string signName, string signEmail, string pin)> GetLaboratoriumReport(string caseId, string sign, string transactionIdParam);
+    Task<(MemoryStream memoryStream, string jenisOperasi, string doctorName, string doctorSip, string kesimpulan)> CetakSuratOperasi(string caseId, string sign = "N");
+    Task<(MemoryStream, List<CoreEntities.DTO.Sertisign.SertisignDto>)> RadiologiReport(string caseId, string transactionIdParam, string sign);
+    Task<(MemoryStream, List<CoreEntities.DTO.Sertisign.SertisignDto>)> GenerateRadiologiReport(string caseId, string sign, string transactionIdParam = "");
+    Task<(MemoryStream pdf, List<CoreEntities.DTO.Sertisign.SertisignDto> listSertisign)> GetLaporanKlaimIndkes(string norm, string caseId, string kategori, string sign, bool isUseSign);
+    Task<(MemoryStream, string, string, string, string)> CetakResumeMedisRajalInap(string caseId, string sign, string kategori, bool isUseSign = true);
+    Task<(MemoryStream memoryStream, string authorization, string doctorName, string email, string signingKeyword)> GetSuratPengantarRuangInapPdf(int caseId, string sign = "N");
 }
