@@ -691,3 +691,62 @@ CREATE TABLE [SPRI] (
     [diterima_oleh] varchar(100),
     [tglPembuatan] datetime
 );
+
+-- E-Klaim documents from other systems: AHIS (cases, patients, doctors, users of the anamnesis service) and the SPPA report jobs
+CREATE TABLE [ahis_case] (
+    [id] int PRIMARY KEY,
+    [pk_paciente] int,
+    [pje] int,
+    [pje_operasi] int,
+    [no_spr_jam] varchar(50)
+);
+
+CREATE TABLE [ahis_patient] (
+    [id] int PRIMARY KEY,
+    [name] varchar(200),
+    [no_mr] varchar(50),
+    [BPJSNumber] varchar(20),
+    [registration_user] int
+);
+
+CREATE TABLE [ahis_case_detail] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [case_id] varchar(50),
+    [is_diagnose] bit,
+    [diagnose_type] varchar(5),
+    [confirmation] varchar(20),
+    [period] datetime
+);
+
+CREATE TABLE [ahis_doctor] (
+    [id] int PRIMARY KEY,
+    [user] int
+);
+
+CREATE TABLE [ahis_user] (
+    [id] int PRIMARY KEY,
+    [name] varchar(200)
+);
+
+CREATE TABLE [DocumentOutput] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [documentId] varchar(200),
+    [type] varchar(100),
+    [source] varchar(50),
+    [documentType] varchar(100),
+    [referenceEntity] varchar(100),
+    [referenceEntityId] varchar(100),
+    [transactionId] varchar(100),
+    [providerName] varchar(100),
+    [sppaManagementCode] varchar(100),
+    [formatMeasure] varchar(max),
+    [dataContext] varchar(max),
+    [status] varchar(20)
+);
+
+CREATE TABLE [DocumentOutbox] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [documentId] varchar(200),
+    [provider] varchar(50),
+    [createdDate] datetime
+);

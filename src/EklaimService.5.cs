@@ -1,12 +1,8 @@
 using CoreEntities;
 using CoreEntities.Dtos;
-using CoreEntities.V1.DTO.EKlaim;
-using CoreEntities.Entities;
 using CoreEntities.Tool;
-using CoreRepositories.Helper;
 using CoreRepositories.Interfacases;
 using CoreRepositories.Repositories;
-using iText.Kernel.Geom;
 
 namespace CoreRepositories.Services  {
     public partial class EklaimService : IEklaimService   {
@@ -23,7 +19,7 @@ namespace CoreRepositories.Services  {
 
             var caseDetailList = AHISService.GetCaseDetailByCaseId(caseId);
             var caseDetail =   caseDetailList?.Where(t => t.is_diagnose == true &&  t.diagnose_type!= null &&    (t.diagnose_type == "A" || t.diagnose_type == "R") && ( t.confirmation == "POST-OP" || t.confirmation == "FINAL" )).OrderByDescending(t=> t.period).FirstOrDefault();
-            var user = AuthService.GetUserById(Helper.Helper.GetCurrentUserId(_httpContextAccessor));
+            var user = AuthService.GetUserById(Helper.GetCurrentUserId(_httpContextAccessor));
             var userDoc = AHISService.GetDoctorByUserId(Convert.ToInt32(user.id));
 
             var anamnesisHttpClient = new AnamnesisHttpClient();
@@ -80,7 +76,7 @@ namespace CoreRepositories.Services  {
             }
 
             var caseDetail = AHISService.GetCaseDetailByCaseId(caseId);
-            var user = AuthService.GetUserById(Helper.Helper.GetCurrentUserId(_httpContextAccessor));
+            var user = AuthService.GetUserById(Helper.GetCurrentUserId(_httpContextAccessor));
             var userDoc = AHISService.GetDoctorByUserId(Convert.ToInt32(user.id));
 
             var anamnesisHttpClient = new AnamnesisHttpClient();

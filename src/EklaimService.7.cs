@@ -77,7 +77,7 @@ namespace CoreRepositories.Services
                 p.Add("@isReadyToReturn", null);
                 p.Add("@ErrorMessage", "");
                 p.Add("@Logs", dbType: DbType.String, direction: ParameterDirection.Output, size: 512);
-                using (var conn = new SqlConnection(_iconfiguration.GetConnectionString("VVIP")))
+                using (var conn = dbTaltenexContext.CreateConnection("VVIP"))
                 {
                     var res = await conn.ExecuteAsync("sppa.Sp_SaveDocumentOutputAndOutboxAndStimulsoftNew", p, null, 30, CommandType.StoredProcedure);
                 }
@@ -97,7 +97,7 @@ namespace CoreRepositories.Services
                 if (rs.success)
                 {
                     rc = new RestClient(rs.data.downloadUrl);
-                    var ress = await rc.GetAsync(new RestRequest("application/pdf"));
+                    var ress = await rc.GetAsync(new RestRequest());
                     return (new MemoryStream(ress.RawBytes), rs.data.filename, rs.data.sha1, rs.data.string64, transactionId);
                 }
             }

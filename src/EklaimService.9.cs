@@ -1,5 +1,4 @@
 using CoreEntities.Common;
-using CoreEntities.DTOs;
 using CoreRepositories.Interfacases;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -7,7 +6,6 @@ using System;
 using System.Threading.Tasks;
 using System.IO;
 using System.Diagnostics;
-using iTextSharp.text.pdf.qrcode;
 
 namespace CoreRepositories.Services
 {
@@ -47,6 +45,7 @@ namespace CoreRepositories.Services
                     {
                         using (var outStream = new MemoryStream())
                         {
+                            document = new Document(PageSize.A4);
                             wr = PdfWriter.GetInstance(document, outStream);
 
                             stream = new MemoryStream();
@@ -59,7 +58,6 @@ namespace CoreRepositories.Services
                             wr.DirectContent.AddTemplate(header, 0, 0);
                             document.SetMargins(30, 30, 100, 160);
 
-                            document.NewPage();
 
                             {
                                 await Task.WhenAll(
@@ -82,11 +80,14 @@ namespace CoreRepositories.Services
                                 );
                             }
 
+                            AddFormContent((await GetSuratPengantarRuangInapPdf(int.Parse(caseId), sign)).memoryStream, header);
+
                             this.logger.WriteLog(MyLogLevel.Debug, $"{nameof(GenerateSpriPdf)} C: {DateTime.Now}");
                             await MiscellaneousC.TimeCounter(this.logger, nameof(GenerateSpriPdf), 2, timer, caseId);
 
 
                             document.Close();
+                            stream = new MemoryStream(outStream.ToArray());
                             wr.CloseStream = false;
                         }
                     }
@@ -140,6 +141,7 @@ namespace CoreRepositories.Services
                     {
                         using (var outStream = new MemoryStream())
                         {
+                            document = new Document(PageSize.A4);
                             wr = PdfWriter.GetInstance(document, outStream);
 
                             stream = new MemoryStream();
@@ -152,7 +154,6 @@ namespace CoreRepositories.Services
                             wr.DirectContent.AddTemplate(header, 0, 0);
                             document.SetMargins(30, 30, 100, 160);
 
-                            document.NewPage();
 
                             {
                                 await Task.WhenAll(
@@ -175,11 +176,14 @@ namespace CoreRepositories.Services
                                 );
                             }
 
+                            AddFormContent((await CetakSuratOperasi(caseId, sign)).memoryStream, header);
+
                             this.logger.WriteLog(MyLogLevel.Debug, $"{nameof(GenerateOperasiPdf)} C: {DateTime.Now}");
                             await MiscellaneousC.TimeCounter(this.logger, nameof(GenerateOperasiPdf), 2, timer, caseId);
 
 
                             document.Close();
+                            stream = new MemoryStream(outStream.ToArray());
                             wr.CloseStream = false;
                         }
                     }

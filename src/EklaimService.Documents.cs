@@ -1,3 +1,4 @@
+using CoreEntities.DTO;
 using CoreEntities.Model;
 using Dapper;
 using iTextSharp.text;
@@ -63,6 +64,49 @@ namespace CoreRepositories.Services
             pdfTemplate.Close();
             msBuv2.Position = 0;
             return msBuv2;
+        }
+
+        private AHISService AHISService => new AHISService(connection);
+
+        /// <summary>The users who log in are AHIS's users.</summary>
+        private AHISService AuthService => AHISService;
+
+        /// <summary>The claim form being written (GenerateSpriPdf, GenerateOperasiPdf) and its writer.</summary>
+        private Document document;
+        private PdfWriter wr;
+
+        private KemenkesSetting configuration => kemenkesSetting.Value;
+
+        /// <summary>The master data of the claim forms: this service's own look-ups.</summary>
+        private EklaimService repoMaster => this;
+
+        /// <summary>The SPRI of the case with the date of its SEP (the intake date, yyyy-MM-dd), as spriModel (null when there is none).</summary>
+        private async Task<dynamic> GetSpriDetail(string caseId)
+        {
+            return new { spriModel = await connection.QueryFirstOrDefaultAsync(@"select top 1 s.*, convert(varchar(10), c.[Intake Date], 23) as tglSep from SPRI s
+                join Cases c on c.[Case ID] = s.CaseID where s.CaseID = @caseId order by s.id desc", new { caseId }) };
+        }
+
+        /// <summary>The operation report of the case with the date of its SEP, as operasiModel (null when there is none).</summary>
+        private async Task<dynamic> GetOperasiDetail(string caseId)
+        {
+            return new { operasiModel = await connection.QueryFirstOrDefaultAsync(@"select top 1 o.*, convert(varchar(10), c.[Intake Date], 23) as tglSep from LaporanOperasi o
+                join Cases c on c.[Case ID] = o.CaseID where o.CaseID = @caseId order by o.id desc", new { caseId }) };
+        }
+
+        /// <summary>Lays the pages of a document over the form: its first page on the current page, the others on new pages of the form.</summary>
+        private void AddFormContent(MemoryStream content, PdfImportedPage form)
+        {
+            var reader = new PdfReader(content.ToArray());
+            for (int i = 1; i <= reader.NumberOfPages; i++)
+            {
+                if (i > 1)
+                {
+                    document.NewPage();
+                    wr.DirectContentUnder.AddTemplate(form, 0, 0);
+                }
+                wr.DirectContent.AddTemplate(wr.GetImportedPage(reader, i), 0, 0);
+            }
         }
 
         /// <summary>The case with its patient (age in years, birth date dd/MM/yyyy) and doctor in charge.</summary>

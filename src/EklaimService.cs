@@ -36,11 +36,13 @@ namespace CoreRepositories.Services
         private readonly IBackgroundJobClient backgroundJobClient;
         private readonly IBpjsBridgeService bpjsBridgeService;
         private readonly Microsoft.Extensions.Configuration.IConfiguration _iconfiguration;
+        private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor _httpContextAccessor;
+        private readonly IOptions<KemenkesSetting> kemenkesSetting;
 
         public EklaimService(DBTaltenexContext dbTaltenexContext, HttpClient httpClient, ILogger<EklaimService> logger, 
             IOptions<EklaimSetting> eklaimSettings, IOptions<ProjectSettings> projectSetting,
             IWebHostEnvironment _env, IBackgroundJobClient backgroundJobClient, IBpjsBridgeService bpjsBridgeService,
-            Microsoft.Extensions.Configuration.IConfiguration _iconfiguration)
+            Microsoft.Extensions.Configuration.IConfiguration _iconfiguration, Microsoft.AspNetCore.Http.IHttpContextAccessor _httpContextAccessor, IOptions<KemenkesSetting> kemenkesSetting)
         {
             this.dbTaltenexContext = dbTaltenexContext;
             this.connection = this.dbTaltenexContext.CreateConnection();
@@ -52,6 +54,8 @@ namespace CoreRepositories.Services
             this.backgroundJobClient = backgroundJobClient;
             this.bpjsBridgeService = bpjsBridgeService;
             this._iconfiguration = _iconfiguration;
+            this._httpContextAccessor = _httpContextAccessor;
+            this.kemenkesSetting = kemenkesSetting;
         }
 
         public async Task<dynamic> GetListInacbg(bool resume, bool isList, string caseId = "", string noPasien = "", string kategori = "", string tanggalAwal = "", string tanggalAkhir = "", string statusGrouper = "")

@@ -26,6 +26,8 @@ namespace CoreRepositories
             services.Configure<SertisignSettings>(configuration.GetSection(nameof(SertisignSettings)));
             services.Configure<PiwapiSetting>(configuration.GetSection(nameof(PiwapiSetting)));
             services.Configure<AdmedikaBridgeSettings>(configuration.GetSection(nameof(AdmedikaBridgeSettings)));
+            services.Configure<KemenkesSetting>(configuration.GetSection(nameof(KemenkesSetting)));
+            CoreRepositories.Repositories.AnamnesisHttpClient.BaseUrl = configuration["UrlSetting:Anamnesis"];
 
             services.AddDbContext<DBTaltenexContext>(database ?? (options => options.UseSqlServer(configuration.GetConnectionString("DBTaltenex"))));
             services.AddSingleton<IConnectionMultiplexer>(_ => ConnectionMultiplexer.Connect(configuration.GetConnectionString("Redis")));

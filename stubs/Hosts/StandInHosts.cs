@@ -18,6 +18,7 @@ namespace Hosts
             app.MapPiwapi();
             app.MapAdmedika();
             app.MapSatuSehat();
+            app.MapDocuments();
             return app;
         }
 

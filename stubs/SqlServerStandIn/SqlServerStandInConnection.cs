@@ -97,7 +97,21 @@ namespace SqlServerStandIn
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => new SqlServerTypedReader(ExecuteReader(behavior));
 
+        public override SqliteParameter CreateParameter() => new SqlServerStandInParameter();
+
         protected override Task<DbDataReader> ExecuteDbDataReaderAsync(CommandBehavior behavior, CancellationToken cancellationToken) => Task.FromResult(ExecuteDbDataReader(behavior));
+    }
+
+    /// <summary>A parameter that may be declared an output of a procedure, as SQL Server's are (it reads back as it was set).</summary>
+    public class SqlServerStandInParameter : SqliteParameter
+    {
+        private ParameterDirection direction = ParameterDirection.Input;
+
+        public override ParameterDirection Direction
+        {
+            get => direction;
+            set => direction = value;
+        }
     }
 
     /// <summary>

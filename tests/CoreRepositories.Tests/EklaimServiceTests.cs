@@ -1,5 +1,7 @@
 using CoreRepositories.Interfacases;
+using System.Security.Claims;
 using Dapper;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using SqlServerStandIn;
@@ -388,6 +390,78 @@ namespace CoreRepositories.Tests
             Assert.Contains("Ruang Mawar", text);
             Assert.Contains("admisi1", text);
             Assert.Contains("dr. Sari", text);
+        }
+
+        [Fact]
+        public async Task ResumeFromAnamnesis_StampsTheDoctorsAtTheSignMarks()
+        {
+            var caseId = Number();
+            var (user, doctorUser, doctor, patient) = (int.Parse(Number()), int.Parse(Number()), int.Parse(Number()), int.Parse(Number()));
+            await fixture.Execute("insert into ahis_user (id, name) values (@user, 'Sari'), (@doctorUser, 'Bima'); insert into ahis_doctor (id, [user]) values (@doctor, @doctorUser); insert into ahis_patient (id, name, no_mr, BPJSNumber, registration_user) values (@patient, 'Ani', 'RM-9', '0009', @user); insert into ahis_case (id, pk_paciente, pje, no_spr_jam) values (@caseId, @patient, @doctor, 'SEP-9')",
+                new { user, doctorUser, doctor, patient, caseId = int.Parse(caseId) });
+            using var http = new HttpClient();
+            foreach (var kind in new[] { "resume-jalan", "resume-inap" })
+                await http.PostAsync($"{fixture.HostsUrl}/anamnesis/cases/{caseId}/{kind}", new StringContent($"{{\"lines\":[\"RESUME {kind}\",\"DPJP: #TTD\",\"Dokter: #TTD\"],\"signedAt\":\"2024-03-15 10:00:00\"}}"));
+            var services = fixture.Services();
+            var accessor = services.GetRequiredService<IHttpContextAccessor>();
+            ClaimsPrincipal As(int id) => new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, id.ToString()) }));
+            accessor.HttpContext = new DefaultHttpContext { User = As(user) };
+            var eklaim = services.GetRequiredService<IEklaimService>();
+
+            var own = await eklaim.GenerateResumeJalanorInapPdfV1(caseId, "#TTD", "RJ");
+            Assert.Equal(("Ani", "RM-9", "0009", "SEP-9"), (own.namaPasien, own.noRm, own.noBPJS, own.noSEP));
+            var text = Text(own.stream);
+            Assert.Contains("RESUME resume-jalan", text);
+            Assert.DoesNotContain("Ditandatangani", text);
+            Assert.Contains("dr. Sari|SIGNED_EKLAIM_STRING_2024/03/15 10:00:00", text);
+            accessor.HttpContext.User = As(doctorUser);
+            text = Text((await eklaim.GenerateResumeJalanorInapPdfV2(caseId, "#TTD", "RJ")).stream);
+            Assert.Contains("Ditandatangani 2024-03-15 10:00:00", text);
+            Assert.Contains("dr. Bima|SIGNED_EKLAIM_STRING_2024/03/15 10:00:00", text);
+            text = Text((await eklaim.GenerateResumeJalanorInapPdfV2(caseId, "#TTD", "IP", false)).stream);
+            Assert.Contains("RESUME resume-inap", text);
+            Assert.Contains("dr. Bima", text);
+        }
+
+        [Fact]
+        public async Task LaboratoriumFromLabSystem_IsSavedSignedAndDownloaded()
+        {
+            var caseId = Number();
+            using var http = new HttpClient();
+            await http.PostAsync($"{fixture.HostsUrl}/vclab/dokumen-klaim/laboratorium/{caseId}", new StringContent($"[{{\"caseID\":\"{caseId}\",\"noMedicalRecord\":\"RM-5\",\"patientName\":\"Budi\",\"caseType\":\"RJ\",\"admissionDate\":\"2024-03-15\"}}]"));
+            var eklaim = fixture.Service<IEklaimService>();
+
+            var (pdf, filename, sha1, base64, transactionId) = await eklaim.GenerateLaboratoriumReport(caseId, "signing-token", "TRX-1");
+
+            Assert.Equal("TRX-1", transactionId);
+            Assert.EndsWith("_TRX-1_RM-5_Budi_RJ_2024-03-15_LAB_SPPA.pdf", filename);
+            Assert.Equal(Convert.ToBase64String(pdf.ToArray()), base64);
+            var text = Text(pdf);
+            Assert.Contains($"Laporan LAB-RESULT LIS/{caseId}/TRX-1", text);
+            Assert.Contains("patientName: Budi", text);
+            Assert.Contains("Ditandatangani secara elektronik (Lis)", text);
+            Assert.Equal(0, (await eklaim.GenerateLaboratoriumReport(caseId, "wrong-token", "TRX-2")).Item1.Length);
+        }
+
+        [Fact]
+        public async Task SpriAndOperasiForms_FillTheirTemplates()
+        {
+            var (caseId, _, doctor) = await Visit();
+            await fixture.Execute("insert into SPRI (CaseID, dokter_yang_mengirim, dirawatOleh, indikasi, diterima_oleh) values (@caseId, @doctor, @doctor, 'Dehidrasi berat', 'admisi1'); insert into LaporanOperasi (CaseID, jenisOperasi, kesimpulan, dokterTtd) values (@caseId, 'Apendektomi', 'Baik', @doctor)", new { caseId, doctor });
+            var eklaim = fixture.Service<IEklaimService>();
+
+            var spri = await eklaim.GenerateSpriPdf(caseId, "N");
+            var operasi = await eklaim.GenerateOperasiPdf(caseId, "N");
+
+            Assert.Equal(("", "2024-03-15"), (spri.code, spri.tglSep));
+            var text = Text(spri.stream);
+            Assert.DoesNotContain("\n", text);
+            Assert.Contains("Formulir Surat Perintah Rawat Inap (SPRI)", text);
+            Assert.Contains("Indikasi: Dehidrasi berat", text);
+            text = Text(operasi.stream);
+            Assert.Contains("Formulir Laporan Pelaksanaan Operasi", text);
+            Assert.Contains("Jenis Operasi: Apendektomi", text);
+            Assert.Equal("502", (await eklaim.GenerateOperasiPdf((await Visit()).caseId, "N")).code);
         }
     }
 }

@@ -33,6 +33,8 @@ namespace CoreRepositories.Tests
             hosts.Configuration["Piwapi:Account"] = "piwapi-account";
             hosts.Configuration["Piwapi:Secret"] = "piwapi-secret";
             hosts.Configuration["Admedika:SecurityWord"] = "admedika-word";
+            hosts.Configuration["Signing:Token"] = "signing-token";
+            hosts.Configuration["Sppa:Database"] = Database;
         }
 
         public void Dispose()
@@ -85,6 +87,12 @@ namespace CoreRepositories.Tests
                 ["ProjectSettings:Telp"] = "021-5550101",
                 ["ProjectSettings:BerkasUploadPath"] = "berkas",
                 ["SatuSehatSettings:AuthUrl"] = HostsUrl + "/satusehat/oauth2/v1",
+                ["ConnectionStrings:VVIP"] = database,
+                ["UrlSetting:Anamnesis"] = HostsUrl + "/anamnesis",
+                ["UrlSetting:VCLAB"] = HostsUrl + "/vclab/",
+                ["UrlSetting:EklaimLocalUrl"] = HostsUrl + "/eklaim-local/",
+                ["UrlSetting:LaboratoriumTemplate"] = "LAB-RESULT",
+                ["KemenkesSetting:folderKemenkes:assets"] = AppContext.BaseDirectory + "assets/",
             }).Build();
             var services = new ServiceCollection();
             services.AddLogging();

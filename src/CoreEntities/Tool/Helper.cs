@@ -134,5 +134,11 @@ namespace CoreEntities.Tool
             var text = System.Text.RegularExpressions.Regex.Replace(html ?? "", @"<br\s*/?>|</p>|</div>|</li>", "\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             return System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", "")).Trim();
         }
+
+        /// <summary>The id of the user of the current request (claim NameIdentifier).</summary>
+        public static int GetCurrentUserId(Microsoft.AspNetCore.Http.IHttpContextAccessor httpContextAccessor)
+        {
+            return int.Parse(httpContextAccessor.HttpContext.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier).Value);
+        }
     }
 }

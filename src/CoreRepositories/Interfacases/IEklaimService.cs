@@ -27,4 +27,9 @@ public interface IEklaimService
     Task<(MemoryStream pdf, List<CoreEntities.DTO.Sertisign.SertisignDto> listSertisign)> GetLaporanKlaimIndkes(string norm, string caseId, string kategori, string sign, bool isUseSign);
     Task<(MemoryStream, string, string, string, string)> CetakResumeMedisRajalInap(string caseId, string sign, string kategori, bool isUseSign = true);
     Task<(MemoryStream memoryStream, string authorization, string doctorName, string email, string signingKeyword)> GetSuratPengantarRuangInapPdf(int caseId, string sign = "N");
+    Task<(MemoryStream stream, string namaPasien, string noRm, string noBPJS, string noSEP)> GenerateResumeJalanorInapPdfV1(string caseId, string sign, string kategori = "", bool isUseSign = true);
+    Task<(MemoryStream stream, string namaPasien, string noRm, string noBPJS, string noSEP)> GenerateResumeJalanorInapPdfV2(string caseId, string sign, string kategori = "", bool isUseSign = true);
+    Task<(MemoryStream, string, string, string, string)> GenerateLaboratoriumReport(string caseId, string sign, string transactionIdParam = "");
+    Task<(MemoryStream stream, string filePath, string code, string message, string tglSep)> GenerateSpriPdf(string caseId, string sign);
+    Task<(MemoryStream stream, string filePath, string code, string message, string tglSep)> GenerateOperasiPdf(string caseId, string sign);
 }
