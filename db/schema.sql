@@ -104,7 +104,9 @@ CREATE TABLE [Cases] (
     [PatientSource] varchar(300),
     [Doctor ID] varchar(50),
     [JwtId] varchar(100),
-    [UpdateStatusCode] bit
+    [UpdateStatusCode] bit,
+    [ReasonBPJS] varchar(300),
+    [PlanNo] varchar(30)
 );
 
 CREATE TABLE [CaseDetail] (
@@ -242,6 +244,7 @@ CREATE TABLE [Perusahaan] (
 CREATE TABLE [Doctor] (
     [DoctorID] int IDENTITY(1,1) PRIMARY KEY,
     [FirstName] varchar(200),
+    [NoSIP] varchar(100),
     [EmailSign] varchar(200),
     [KeywordSign] varchar(200),
     [PinSign] varchar(50)
@@ -255,7 +258,13 @@ CREATE TABLE [Room] (
 CREATE TABLE [Transaction] (
     [TransactionID] int IDENTITY(1,1) PRIMARY KEY,
     [Case ID] varchar(50),
-    [Charge] decimal(18,2)
+    [Charge] decimal(18,2),
+    [Category] varchar(100),
+    [Description] varchar(300),
+    [Qty] decimal(18,2),
+    [DoctorID] int,
+    [TransactionDate] datetime,
+    [RefNo] varchar(50)
 );
 
 CREATE VIEW [VTotalChargePerCase] AS
@@ -550,4 +559,262 @@ CREATE TABLE [SnomedObservation] (
     [hasilukur] varchar(300),
     [snomedCode] varchar(50),
     [snomedDisplay] varchar(300)
+);
+
+-- E-Klaim documents (A): control letters, transfer forms, pathology and laboratory results
+CREATE TABLE [ControlSchedule] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [NoSuratKontrol] varchar(50),
+    [DoctorID] int,
+    [noKartu] varchar(20),
+    [DateSchedule] datetime,
+    [TimeSchedule] varchar(10),
+    [KlinikName] varchar(100),
+    [diagnosa] varchar(300),
+    [tglBuat] datetime DEFAULT GETDATE()
+);
+
+CREATE TABLE [FormulirTransfer] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [ruang_asal] varchar(100),
+    [tujuan] varchar(100),
+    [diagnosa1] varchar(300),
+    [tanggal_pindah] varchar(10),
+    [jam_pindah] varchar(10),
+    [pengantar_rawat] bit,
+    [ket_pengantar_rawat] varchar(300),
+    [sep] bit,
+    [ket_sep] varchar(300),
+    [resep] bit,
+    [ket_resep] varchar(300),
+    [depo] bit,
+    [ket_depo] varchar(300),
+    [gelang] bit,
+    [ket_gelang] varchar(300),
+    [persiapan_lain] bit,
+    [ket_persiapan_lain] varchar(300),
+    [konsul_dpjp] bit,
+    [ket_konsul_dpjp] varchar(300),
+    [konsulan_dokter] bit,
+    [ket_konsulan_dokter] varchar(300),
+    [kesiapan_ruangan] bit,
+    [ket_kesiapan_ruangan] varchar(300),
+    [o2] bit,
+    [ket_o2] varchar(300),
+    [nerima_telpon] bit,
+    [ket_nerima_telpon] varchar(300),
+    [oksigen_portable] bit,
+    [ket_oksigen_portable] varchar(300),
+    [monitor_portable] bit,
+    [ket_monitor_portable] varchar(300),
+    [alkes] bit,
+    [ket_alkes] varchar(300),
+    [kursi_roda] bit,
+    [ket_kursi_roda] varchar(300),
+    [ekg] bit,
+    [ket_ekg] varchar(300),
+    [rontgen] bit,
+    [ket_rontgen] varchar(300),
+    [lab] bit,
+    [ket_lab] varchar(300),
+    [usg] bit,
+    [ket_usg] varchar(300),
+    [hasil_lain] bit,
+    [ket_hasil_lain] varchar(300)
+);
+
+CREATE TABLE [UnitLab] (
+    [ReffNo] varchar(50) PRIMARY KEY,
+    [NamaUnit] varchar(100)
+);
+
+CREATE TABLE [PatologiAnatomi] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [noLab] varchar(50),
+    [ReffNo] varchar(50),
+    [tglReg] varchar(20),
+    [jamTerimaBahan] varchar(10),
+    [caraBayar] varchar(100),
+    [tglLahir_umur] varchar(30),
+    [room] varchar(100),
+    [ketKlinik] varchar(max),
+    [diagKlinik] varchar(max),
+    [makroskopik] varchar(max),
+    [mikroskopik] varchar(max),
+    [kesimpulan] varchar(max),
+    [saran] varchar(max),
+    [tglRilisHasil] varchar(20)
+);
+
+CREATE TABLE [HasilLaboratorium] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [TransactionID] int,
+    [noLab] varchar(50),
+    [tglRegistrasi] datetime,
+    [tglSelesai] datetime,
+    [dokterReader] varchar(200),
+    [kelPemeriksaan] varchar(100),
+    [tarifName] varchar(200),
+    [namaPemeriksaan] varchar(200),
+    [hasil] varchar(100),
+    [satuan] varchar(50),
+    [nilaiRujukan] varchar(100),
+    [metodePeriksa] varchar(100),
+    [flagHl] varchar(5),
+    [catatanGlobal] varchar(max)
+);
+
+-- E-Klaim documents (B): operation reports, radiology notes, SEPs kept per case, medical resumes, SPRI letters
+CREATE TABLE [LaporanOperasi] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [tanggalOperasi] varchar(20),
+    [tanggal] datetime,
+    [tanggalSelesai] datetime,
+    [estimasi] varchar(50),
+    [diagnosa] varchar(300),
+    [jenisOperasi] varchar(200),
+    [teamPelaksana] varchar(500),
+    [kesimpulan] varchar(max),
+    [dokterTtd] int
+);
+
+CREATE TABLE [HasilRadiologi] (
+    [TransactionID] int PRIMARY KEY,
+    [notes] varchar(max)
+);
+
+CREATE TABLE [SepBpjs] (
+    [CaseID] varchar(50) PRIMARY KEY,
+    [jsProsesSep] varchar(max),
+    [jsSep] varchar(max)
+);
+
+CREATE TABLE [ResumeMedis] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [kategori] varchar(10),
+    [doctorId] varchar(20),
+    [asal] varchar(200),
+    [tujuan] varchar(200),
+    [pernahDirawat] varchar(100),
+    [SakitYangSama] varchar(100),
+    [Operasi] varchar(200),
+    [PenyakitKeluarga] varchar(200),
+    [keluhan] varchar(max),
+    [indikasi] varchar(max),
+    [pemeriksaanFisikMasuk] varchar(max),
+    [pemeriksaanFisik] varchar(max),
+    [gcs_saat_masuk] varchar(10),
+    [td_saat_masuk] varchar(20),
+    [fnadi_saat_masuk] varchar(10),
+    [fnafas_saat_masuk] varchar(10),
+    [suhu_saat_masuk] varchar(10),
+    [bb_saat_masuk] varchar(10),
+    [spo_saat_masuk] varchar(10),
+    [gcs_saat_keluar] varchar(10),
+    [td_saat_keluar] varchar(20),
+    [fnadi_saat_keluar] varchar(10),
+    [fnafas_saat_keluar] varchar(10),
+    [suhu_saat_keluar] varchar(10),
+    [bb_saat_keluar] varchar(10),
+    [spo_saat_keluar] varchar(10),
+    [tb] varchar(10),
+    [keadaan_keluar] varchar(100),
+    [cara_keluar] varchar(100),
+    [tindak_lanjut] varchar(200),
+    [tanggal_tindak_lanjut] varchar(20),
+    [tindakan] varchar(max),
+    [dateTimeIn] varchar(20),
+    [dateTimeOut] varchar(20),
+    [signDate] varchar(20)
+);
+
+CREATE TABLE [DiagnosaMedis] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [kategori] varchar(50),
+    [icdCode] varchar(20),
+    [deskripsi_teks] varchar(300)
+);
+
+CREATE TABLE [SPRI] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [CaseID] varchar(50),
+    [dokter_yang_mengirim] int,
+    [dirawatOleh] int,
+    [indikasi] varchar(300),
+    [diagnosa] varchar(300),
+    [pesan_kepada] varchar(100),
+    [tanggalrencanainap] varchar(20),
+    [rawatdi] varchar(100),
+    [roomreservation] varchar(100),
+    [o2] varchar(20),
+    [kebutuhanpelayanan] varchar(200),
+    [kelasdiminta] varchar(20),
+    [diterima_oleh] varchar(100),
+    [tglPembuatan] datetime
+);
+
+-- E-Klaim documents from other systems: AHIS (cases, patients, doctors, users of the anamnesis service) and the SPPA report jobs
+CREATE TABLE [ahis_case] (
+    [id] int PRIMARY KEY,
+    [pk_paciente] int,
+    [pje] int,
+    [pje_operasi] int,
+    [no_spr_jam] varchar(50)
+);
+
+CREATE TABLE [ahis_patient] (
+    [id] int PRIMARY KEY,
+    [name] varchar(200),
+    [no_mr] varchar(50),
+    [BPJSNumber] varchar(20),
+    [registration_user] int
+);
+
+CREATE TABLE [ahis_case_detail] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [case_id] varchar(50),
+    [is_diagnose] bit,
+    [diagnose_type] varchar(5),
+    [confirmation] varchar(20),
+    [period] datetime
+);
+
+CREATE TABLE [ahis_doctor] (
+    [id] int PRIMARY KEY,
+    [user] int
+);
+
+CREATE TABLE [ahis_user] (
+    [id] int PRIMARY KEY,
+    [name] varchar(200)
+);
+
+CREATE TABLE [DocumentOutput] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [documentId] varchar(200),
+    [type] varchar(100),
+    [source] varchar(50),
+    [documentType] varchar(100),
+    [referenceEntity] varchar(100),
+    [referenceEntityId] varchar(100),
+    [transactionId] varchar(100),
+    [providerName] varchar(100),
+    [sppaManagementCode] varchar(100),
+    [formatMeasure] varchar(max),
+    [dataContext] varchar(max),
+    [status] varchar(20)
+);
+
+CREATE TABLE [DocumentOutbox] (
+    [id] int IDENTITY(1,1) PRIMARY KEY,
+    [documentId] varchar(200),
+    [provider] varchar(50),
+    [createdDate] datetime
 );

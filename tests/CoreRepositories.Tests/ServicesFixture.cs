@@ -33,6 +33,8 @@ namespace CoreRepositories.Tests
             hosts.Configuration["Piwapi:Account"] = "piwapi-account";
             hosts.Configuration["Piwapi:Secret"] = "piwapi-secret";
             hosts.Configuration["Admedika:SecurityWord"] = "admedika-word";
+            hosts.Configuration["Signing:Token"] = "signing-token";
+            hosts.Configuration["Sppa:Database"] = Database;
         }
 
         public void Dispose()
@@ -61,6 +63,16 @@ namespace CoreRepositories.Tests
                 ["EklaimSetting:EklaimUrl"] = HostsUrl + "/eklaim/ws.php",
                 ["EklaimSetting:EklaimKey"] = Eklaim.DefaultKey,
                 ["EklaimSetting:CompanyAnsurance:0"] = "BPJS",
+                ["EklaimSetting:CompanyHeader"] = "RS Sehat Sentosa",
+                ["EklaimSetting:PathLogoHeader"] = "logo",
+                ["EklaimSetting:LogoHeader"] = "logo.png",
+                ["EklaimSetting:PathDoctorSign"] = "ttd",
+                ["EklaimSetting:PathPetugasSign"] = "petugas",
+                ["EklaimSetting:QrValueDigitalSign"] = "Ditandatangani secara elektronik",
+                ["EklaimSetting:SignCity"] = "Jakarta",
+                ["EklaimSetting:NoTelpKonfirmasi"] = "021-5550102",
+                ["EklaimSetting:IdDokterLab"] = "900001",
+                ["EklaimSetting:IdDokterAnatomi"] = "900002",
                 ["ConnectionStrings:RS01"] = database,
                 ["SertisignSettings:SavePathResume"] = WebRootPath + "/",
                 ["PiwapiSetting:Url"] = HostsUrl + "/piwapi/send/whatsapp",
@@ -76,6 +88,12 @@ namespace CoreRepositories.Tests
                 ["ProjectSettings:BerkasUploadPath"] = "berkas",
                 ["SatuSehatSettings:AuthUrl"] = HostsUrl + "/satusehat/oauth2/v1",
                 ["SatuSehatSettings:BaseUrlFhir"] = HostsUrl + "/satusehat/fhir-r4/v1",
+                ["ConnectionStrings:VVIP"] = database,
+                ["UrlSetting:Anamnesis"] = HostsUrl + "/anamnesis",
+                ["UrlSetting:VCLAB"] = HostsUrl + "/vclab/",
+                ["UrlSetting:EklaimLocalUrl"] = HostsUrl + "/eklaim-local/",
+                ["UrlSetting:LaboratoriumTemplate"] = "LAB-RESULT",
+                ["KemenkesSetting:folderKemenkes:assets"] = AppContext.BaseDirectory + "assets/",
             }).Build();
             var services = new ServiceCollection();
             services.AddLogging();
