@@ -19,53 +19,6 @@ namespace CoreRepositories.Services
         /// <summary>The SPPA report template of the laboratory results.</summary>
         private string LaboratoriumTemplate => _iconfiguration["UrlSetting:LaboratoriumTemplate"];
 
-        private static MemoryStream CreateAbsoluteObject(MemoryStream ms, iTextSharp.text.pdf.PdfWriter writer, string findText, string keyword, List<string> keywordList = null)
-        {
-            if (keyword == null) {
-                throw new ArgumentException("Keyword Sign pada table doctor not SET");
-            }
-            var textList = CoreEntities.Tool.Helper.FindTextPositionInPdf(ms, findText);
-            if (textList == null || textList.Count == 0) {
-                return ms;
-            }
-
-            ms.Position = 0;
-            var templateBytes = ms.ToArray();
-
-
-            var msBuv2 = new MemoryStream();
-            // Membaca template PDF
-            var pdfTemplate = new iTextSharp.text.pdf.PdfReader(templateBytes);
-            var writerTemplate = new iTextSharp.text.pdf.PdfStamper(pdfTemplate, msBuv2, '\0', true);
-            writerTemplate.Writer.CloseStream = false;
-
-            // Menambahkan teks di atas template PDF
-            iTextSharp.text.pdf.BaseFont baseFont = iTextSharp.text.pdf.BaseFont.CreateFont(
-                iTextSharp.text.pdf.BaseFont.HELVETICA,
-                iTextSharp.text.pdf.BaseFont.CP1252,
-                iTextSharp.text.pdf.BaseFont.NOT_EMBEDDED);
-
-            int indexs = 0;
-            
-            foreach (var pos in textList)
-            {
-                var contentByte = writerTemplate.GetOverContent(pos.PageNumber);
-                contentByte.BeginText();
-                contentByte.SetFontAndSize(baseFont, 9);
-                contentByte.SetColorFill(iTextSharp.text.BaseColor.GRAY);
-                contentByte.ShowTextAligned(
-                    iTextSharp.text.pdf.PdfContentByte.ALIGN_LEFT,
-                     keywordList != null ? keywordList[indexs] : keyword, 
-                    pos.X, pos.Y, 0);
-                contentByte.EndText();
-                indexs += 1;
-            }
-            writerTemplate.Close();
-            pdfTemplate.Close();
-            msBuv2.Position = 0;
-            return msBuv2;
-        }
-
         private AHISService AHISService => new AHISService(connection);
 
         /// <summary>The users who log in are AHIS's users.</summary>

@@ -136,7 +136,7 @@ namespace CoreRepositories.Services
                         {
                             var cell = new PdfPCell(new Phrase(category.category, boldFont));
                             cell.Colspan = 3;
-                            cell.BackgroundColor = BaseColor.LightGray;
+                            cell.BackgroundColor = BaseColor.LIGHT_GRAY;
                             tableDetail.AddCell(cell);
                             categorySet.Add(category.category);
                         }
