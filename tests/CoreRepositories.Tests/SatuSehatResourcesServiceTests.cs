@@ -5,6 +5,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
+using static CoreRepositories.Tests.ServicesFixture;
+
 namespace CoreRepositories.Tests
 {
     [Collection("services")]
@@ -16,24 +18,6 @@ namespace CoreRepositories.Tests
         {
             this.fixture = fixture;
         }
-
-        /// <summary>Posts a resource to the SatuSehat stand-in and answers what it stored.</summary>
-        private static async Task<JObject> Post(IServiceProvider services, JObject resource)
-        {
-            return JObject.Parse(await services.GetRequiredService<ICurlService>().SendRequest(resource.ToString(), (string)resource["resourceType"], "test"));
-        }
-
-        private static async Task<JObject> Read(IServiceProvider services, string reference)
-        {
-            return JsonConvert.DeserializeObject<JObject>(await services.GetRequiredService<ICurlService>().SendRequest(string.Empty, reference, "test", "GET"), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-        }
-
-        private static Task<JObject> Person(IServiceProvider services, string type, string nik, string name) => Post(services, new JObject
-        {
-            ["resourceType"] = type,
-            ["identifier"] = new JArray { new JObject { ["system"] = "https://fhir.kemkes.go.id/id/nik", ["value"] = nik } },
-            ["name"] = new JArray { new JObject { ["text"] = name } },
-        });
 
         private record Visit(IServiceProvider Services, string Database, string CaseId, string Nik, string NakesNik, string Room);
 

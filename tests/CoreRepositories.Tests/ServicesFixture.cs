@@ -1,4 +1,5 @@
 using CoreRepositories;
+using CoreRepositories.Interfacases;
 using Dapper;
 using Hangfire;
 using Hosts;
@@ -8,6 +9,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using SqlServerStandIn;
 using Xunit;
 
@@ -115,6 +118,24 @@ namespace CoreRepositories.Tests
 
         public static string Id() => Guid.NewGuid().ToString("N").Substring(0, 12);
 
+        /// <summary>Posts a resource to the SatuSehat stand-in and answers what it stored.</summary>
+        public static async Task<JObject> Post(IServiceProvider services, JObject resource)
+        {
+            return JObject.Parse(await services.GetRequiredService<ICurlService>().SendRequest(resource.ToString(), (string)resource["resourceType"], "test"));
+        }
+
+        public static async Task<JObject> Read(IServiceProvider services, string reference)
+        {
+            return JsonConvert.DeserializeObject<JObject>(await services.GetRequiredService<ICurlService>().SendRequest(string.Empty, reference, "test", "GET"), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+        }
+
+        public static Task<JObject> Person(IServiceProvider services, string type, string nik, string name) => Post(services, new JObject
+        {
+            ["resourceType"] = type,
+            ["identifier"] = new JArray { new JObject { ["system"] = "https://fhir.kemkes.go.id/id/nik", ["value"] = nik } },
+            ["name"] = new JArray { new JObject { ["text"] = name } },
+        });
+
         /// <summary>A fresh database whose SatuSehat credential is a client of the stand-in (organization org-1), with a
         /// valid access token fetched from the stand-in unless <paramref name="token"/> is false.</summary>
         public async Task<string> SatuSehatDatabase(bool token = true)
@@ -127,7 +148,7 @@ namespace CoreRepositories.Tests
             {
                 using var http = new HttpClient();
                 var answer = await http.PostAsync(HostsUrl + "/satusehat/oauth2/v1/accesstoken?grant_type=client_credentials", new FormUrlEncodedContent(new Dictionary<string, string> { ["client_id"] = client.clientKey, ["client_secret"] = client.clientSecret }));
-                var accessToken = (string)Newtonsoft.Json.Linq.JObject.Parse(await answer.Content.ReadAsStringAsync())["access_token"];
+                var accessToken = (string)JObject.Parse(await answer.Content.ReadAsStringAsync())["access_token"];
                 await Execute("insert into SystemConfiguration ([key], sysvalue, expiredTime, updatedDate) values ('ACCESS_TOKEN_SATU_SEHAT', @accessToken, 14399, @now)", new { accessToken, now = DateTime.Now }, database);
             }
             return database;
