@@ -314,8 +314,8 @@ namespace CoreRepositories.Services
 
         private async Task CreateKeluhanLog(string module, int keluhanId, string satuSehatId, string status, string api, string request, string response, string createBy)
         {
-            string query = "Insert into SatuSehatLog ([status], [api], [description], [request], [response], [module], [caseId], [satuSehatId], [createdBy]) select @status, @api, @description, @request, @response, @module, [caseid], @satuSehatId, @createBy from keluhan where [id] = @keluhanId";
-            await connection.ExecuteAsync(query, new { status, api, description = "Keluhan ID:" + keluhanId, request, response, module, satuSehatId, createBy, keluhanId });
+            var caseId = await connection.QueryFirstOrDefaultAsync<string>("select [caseid] from keluhan where [id] = @keluhanId", new { keluhanId });
+            await CreateSatuSehatLog(status, api, "Keluhan ID:" + keluhanId, string.Empty, request, response, module, caseId, satuSehatId, createBy);
         }
 
         public async Task<dynamic> GetListActivityDrugByCaseId(string caseId)

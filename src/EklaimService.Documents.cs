@@ -148,10 +148,7 @@ namespace CoreRepositories.Services
             return (await connection.QueryAsync("select * from HasilLaboratorium where CaseID = @caseId and TransactionID = @trxId order by id", new { caseId, trxId = int.Parse(trxId) })).ToList();
         }
 
-        private async Task<dynamic> GetOperasi(string caseId)
-        {
-            return await connection.QueryFirstOrDefaultAsync("select top 1 * from LaporanOperasi where CaseID = @caseId order by id desc", new { caseId });
-        }
+        private async Task<dynamic> GetOperasi(string caseId) => (await GetOperasiDetail(caseId)).operasiModel;
 
         /// <summary>The radiology transactions of the case, with their patient.</summary>
         private async Task<IEnumerable<dynamic>> GetTransaction(string caseId)
@@ -237,22 +234,19 @@ namespace CoreRepositories.Services
             return await connection.QueryAsync("select p.Description from [Activity Drugs] a join Pharmacy p on p.PharmacyCode = a.DrugsID where a.[Case ID] = @caseId order by a.TransactionID", new { caseId = caseId.ToString() });
         }
 
-        private async Task<IEnumerable<dynamic>> GetLabDetailsAsync(object caseId, string kategori)
-        {
-            return await connection.QueryAsync("select Description from [Transaction] where [Case ID] = @caseId and Category = 'LABORATORIUM' order by TransactionID", new { caseId = caseId.ToString() });
-        }
+        private Task<IEnumerable<dynamic>> GetLabDetailsAsync(object caseId, string kategori) => GetTransactionDescriptions(caseId, "LABORATORIUM");
 
-        private async Task<IEnumerable<dynamic>> GetRadDetailsAsync(object caseId, string kategori)
+        private Task<IEnumerable<dynamic>> GetRadDetailsAsync(object caseId, string kategori) => GetTransactionDescriptions(caseId, "RADIOLOGI");
+
+        /// <summary>The descriptions of the case's transactions of one category.</summary>
+        private async Task<IEnumerable<dynamic>> GetTransactionDescriptions(object caseId, string category)
         {
-            return await connection.QueryAsync("select Description from [Transaction] where [Case ID] = @caseId and Category = 'RADIOLOGI' order by TransactionID", new { caseId = caseId.ToString() });
+            return await connection.QueryAsync("select Description from [Transaction] where [Case ID] = @caseId and Category = @category order by TransactionID", new { caseId = caseId.ToString(), category });
         }
 
         private Task<dynamic> GetProsedurTindakan(object caseId, string kategori) => GetResumeReport(caseId, "tindakan", kategori);
 
-        private async Task<dynamic> GetSuratPengantarRuangInap(int caseId)
-        {
-            return await connection.QueryFirstOrDefaultAsync("select top 1 * from SPRI where CaseID = @caseId order by id desc", new { caseId = caseId.ToString() });
-        }
+        private async Task<dynamic> GetSuratPengantarRuangInap(int caseId) => (await GetSpriDetail(caseId.ToString())).spriModel;
 
         private async Task<UserV2> GetUserV2ByName(string userName)
         {
@@ -369,13 +363,7 @@ namespace CoreRepositories.Services
         }
 
         /// <summary>A "label : value" row of the transfer form's patient table.</summary>
-        private void qa(string label, string value)
-        {
-            var font = FontFactory.GetFont(FontFactory.HELVETICA, 9);
-            patientTable.AddCell(Cell(label, font));
-            patientTable.AddCell(Cell(":", font));
-            patientTable.AddCell(Cell(value, font));
-        }
+        private void qa(string label, string value) => PasienDetail(label, value, ref patientTable);
 
         /// <summary>Two "label : value" pairs of the transfer form's top table (label, value, gap, label, value).</summary>
         private void qb(string label1, string value1, string label2, string value2)
