@@ -2,8 +2,6 @@
 // checks each request's tokenAuth, SHA-256 hex of customerID:SHA256hex(security word):
 // txnRequestDateTime:requestID:serviceID with the security word Admedika:SecurityWord, and answers
 // for its service id: each "<name>Request" of txnData comes back as "<name>Response".
-using System.Security.Cryptography;
-using System.Text;
 using Newtonsoft.Json.Linq;
 
 namespace Hosts
@@ -16,8 +14,8 @@ namespace Hosts
             {
                 app.MapPost(path, async (HttpRequest request) =>
                 {
-                    var input = (JObject)JObject.Parse(await new StreamReader(request.Body).ReadToEndAsync())["input"];
-                    var token = Sha256($"{input["customerID"]}:{Sha256(app.Configuration["Admedika:SecurityWord"] ?? "")}:{input["txnRequestDateTime"]}:{input["requestID"]}:{input["serviceID"]}");
+                    var input = (JObject)JObject.Parse(await request.ReadBodyAsync())["input"];
+                    var token = StandInHosts.Sha256Hex($"{input["customerID"]}:{StandInHosts.Sha256Hex(app.Configuration["Admedika:SecurityWord"] ?? "")}:{input["txnRequestDateTime"]}:{input["requestID"]}:{input["serviceID"]}");
                     var output = new JObject
                     {
                         ["serviceID"] = input["serviceID"],
@@ -47,7 +45,5 @@ namespace Hosts
                 });
             }
         }
-
-        private static string Sha256(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the BPJS web services (VClaim, Antrean, Aplicares, Apotek, i-Care) under /bpjs/{service}/...:
 // checks X-Cons-ID/X-Timestamp/X-Signature against its consumers, keeps what is POSTed or PUT per service
-// path, and answers encrypted as BPJS does (LZ-string, then AES-256-CBC keyed by SHA-256(ConsID+ConsSecret+timestamp)).
+// path (and VClaim's SEPs by noSep, participants by noKartu), and answers encrypted as BPJS does (LZ-string,
+// then AES-256-CBC keyed by SHA-256(ConsID+ConsSecret+timestamp)).
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -13,6 +14,7 @@ namespace Hosts
     {
         private static readonly ConcurrentDictionary<string, string> consumers = new();
         private static readonly ConcurrentDictionary<string, JToken> store = new();
+        private static readonly ConcurrentDictionary<string, JObject> seps = new(), participants = new();
 
         /// <summary>Registers a consumer whose signed requests are accepted.</summary>
         public static void AddConsumer(string consId, string consSecret) => consumers[consId] = consSecret;
@@ -37,7 +39,16 @@ namespace Hosts
                 var key = service + "/" + path;
                 JToken payload;
                 if (HttpMethods.IsPost(request.Method) || HttpMethods.IsPut(request.Method))
-                    payload = store[key] = JToken.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+                {
+                    payload = store[key] = JToken.Parse(await request.ReadBodyAsync());
+                    if (service == "vclaim")
+                    {
+                        foreach (var noSep in payload.SelectTokens("$..noSep"))
+                            seps[(string)noSep] = (JObject)noSep.Parent.Parent;
+                        foreach (var noKartu in payload.SelectTokens("$..peserta.noKartu"))
+                            participants[(string)noKartu] = (JObject)noKartu.Parent.Parent;
+                    }
+                }
                 else if (!store.TryGetValue(key, out payload) && service == "vclaim")
                     payload = FindVclaim(path.Split('/'));
                 if (payload == null)
@@ -54,14 +65,10 @@ namespace Hosts
         /// <summary>VClaim's SEP/{noSep} and Peserta/nokartu/{noKartu}/tglSEP/{date}, from the SEPs and participants stored.</summary>
         private static JToken FindVclaim(string[] segments)
         {
-            var tokens = store.Where(e => e.Key.StartsWith("vclaim/")).Select(e => e.Value).OfType<JContainer>().SelectMany(c => c.DescendantsAndSelf()).ToList();
             if (segments.Length == 2 && segments[0] == "SEP")
-                return tokens.OfType<JObject>().LastOrDefault(o => (string)o["noSep"] == segments[1]);
-            if (segments.Length == 5 && segments[0] == "Peserta" && segments[1] == "nokartu")
-            {
-                var peserta = tokens.OfType<JProperty>().LastOrDefault(p => p.Name == "peserta" && p.Value is JObject o && (string)o["noKartu"] == segments[2]);
-                return peserta == null ? null : new JObject { ["peserta"] = peserta.Value };
-            }
+                return seps.GetValueOrDefault(segments[1]);
+            if (segments.Length == 5 && segments[0] == "Peserta" && segments[1] == "nokartu" && participants.TryGetValue(segments[2], out var peserta))
+                return new JObject { ["peserta"] = peserta };
             return null;
         }
 

@@ -27,7 +27,7 @@ namespace Hosts
             // A resume of a case ("resume-jalan", "resume-inap"): {"lines": [...], "signedAt": "yyyy-MM-dd HH:mm:ss"}.
             app.MapPost("/anamnesis/cases/{caseId}/{kind}", async (string caseId, string kind, HttpRequest request) =>
             {
-                resumes[caseId + "/" + kind] = JObject.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+                resumes[caseId + "/" + kind] = JObject.Parse(await request.ReadBodyAsync());
                 return Results.Ok();
             });
             app.MapGet("/anamnesis/cases/{caseId}/{kind}/{copy}", (string caseId, string kind, string copy, HttpRequest request) =>
@@ -43,7 +43,7 @@ namespace Hosts
 
             app.MapPost("/vclab/dokumen-klaim/laboratorium/{caseId}", async (string caseId, HttpRequest request) =>
             {
-                labResults[caseId] = JArray.Parse(await new StreamReader(request.Body).ReadToEndAsync()).ToString();
+                labResults[caseId] = JArray.Parse(await request.ReadBodyAsync()).ToString();
                 return Results.Ok();
             });
             app.MapGet("/vclab/dokumen-klaim/laboratorium/{caseId}", (string caseId) =>
@@ -51,7 +51,8 @@ namespace Hosts
 
             app.MapGet("/eklaim-local/signing/manual-sign-and-stamp", (HttpRequest request) =>
             {
-                if (request.Headers.Authorization != app.Configuration["Signing:Token"])
+                var token = app.Configuration["Signing:Token"];
+                if (string.IsNullOrEmpty(token) || request.Headers.Authorization != token)
                     return Results.Json(new { success = false, message = "unauthorized" }, statusCode: 401);
                 var form = request.Query;
                 using var connection = new SqliteConnection(app.Configuration["Sppa:Database"]);
@@ -88,7 +89,7 @@ namespace Hosts
         }
 
         /// <summary>Keeps the PDF and answers its URL.</summary>
-        private static string Store(HttpRequest request, string service, byte[] pdf)
+        internal static string Store(HttpRequest request, string service, byte[] pdf)
         {
             var id = Guid.NewGuid().ToString("N");
             files[id] = pdf;

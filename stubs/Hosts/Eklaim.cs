@@ -25,11 +25,11 @@ namespace Hosts
 
         public static void MapEklaim(this WebApplication app)
         {
-            var key = Convert.FromHexString(app.Configuration["Eklaim:Key"] ?? DefaultKey);
             var claims = new ConcurrentDictionary<string, JObject>();
             app.MapPost("/eklaim/ws.php", async (HttpRequest request) =>
             {
-                var packet = Convert.FromBase64String(string.Concat((await new StreamReader(request.Body).ReadToEndAsync()).Split('\r', '\n')));
+                var key = Convert.FromHexString(app.Configuration["Eklaim:Key"] ?? DefaultKey);
+                var packet = Convert.FromBase64String(string.Concat((await request.ReadBodyAsync()).Split('\r', '\n')));
                 if (!HMACSHA256.HashData(key, packet[26..])[..10].SequenceEqual(packet[..10]))
                 {
                     return Results.Text("SIGNATURE_NOT_MATCH");

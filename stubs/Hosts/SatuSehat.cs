@@ -5,7 +5,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;
-using System.Text;
 using Microsoft.AspNetCore.Http.Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -52,7 +51,7 @@ namespace Hosts
                 JObject resource;
                 try
                 {
-                    resource = JsonConvert.DeserializeObject<JObject>(await new StreamReader(request.Body).ReadToEndAsync(), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+                    resource = JsonConvert.DeserializeObject<JObject>(await request.ReadBodyAsync(), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
                 }
                 catch (Exception)
                 {
@@ -90,13 +89,13 @@ namespace Hosts
             app.MapPost("/tte/{action}", async (string action, HttpRequest request) =>
             {
                 var timestamp = request.Headers["X-Timestamp"].ToString();
-                var signature = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"*{request.GetEncodedUrl()}:{timestamp}:{TteClientKey}*"))).ToLowerInvariant();
-                if (!DateTime.TryParse(timestamp, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var time)
+                var signature = StandInHosts.Sha256Hex($"*{request.GetEncodedUrl()}:{timestamp}:{TteClientKey}*");
+                if (string.IsNullOrEmpty(TteClientKey) || !DateTime.TryParse(timestamp, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var time)
                     || Math.Abs((DateTime.UtcNow - time).TotalMinutes) > 5 || request.Headers["X-Signature"] != signature)
                 {
                     return Results.Json(new { message = "Invalid signature" }, statusCode: 401);
                 }
-                var body = JObject.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+                var body = JObject.Parse(await request.ReadBodyAsync());
                 var id = (string)body["id"];
                 switch (action)
                 {

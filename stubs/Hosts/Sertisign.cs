@@ -1,15 +1,12 @@
 // Stands in for Sertisign, the e-signing vendor: takes documents with their signers (multipart,
-// header apikey = configuration Sertisign:ApiKey), keeps them under a new transaction id and
-// serves each document back by URL as its signed copy (the stand-in does not stamp the PDF).
-using System.Collections.Concurrent;
+// header apikey = configuration Sertisign:ApiKey), answers a new transaction id and serves
+// each document back by URL from the file store of Documents.cs as its signed copy (the stand-in does not stamp the PDF).
 using Newtonsoft.Json.Linq;
 
 namespace Hosts
 {
     public static class Sertisign
     {
-        private static readonly ConcurrentDictionary<string, (string Name, byte[] Content)> documents = new();
-
         public static void MapSertisign(this WebApplication app)
         {
             app.MapPost("/sertisign/upload/qr-multi", async (HttpRequest request) =>
@@ -31,16 +28,10 @@ namespace Hosts
                 {
                     using var stream = new MemoryStream();
                     await files[i].CopyToAsync(stream);
-                    documents[transactionId + "/" + i] = (files[i].FileName, stream.ToArray());
-                    urls.Add(new { file_name = files[i].FileName, url = $"{request.Scheme}://{request.Host}/sertisign/files/{transactionId}/{i}" });
+                    urls.Add(new { file_name = files[i].FileName, url = Documents.Store(request, "sertisign", stream.ToArray()) });
                 }
                 return Results.Json(new { message = "success upload document", data = new { transaction_id = transactionId, documents = urls } });
             });
-
-            app.MapGet("/sertisign/files/{transactionId}/{index}", (string transactionId, int index) =>
-                documents.TryGetValue(transactionId + "/" + index, out var document)
-                    ? Results.File(document.Content, "application/pdf", document.Name)
-                    : Results.NotFound());
         }
     }
 }

@@ -1,5 +1,7 @@
 // Stand-ins for the outside web services that the library calls (not the real servers). Each part
 // keeps an in-memory store and does its protocol's work; the tests start them in-process.
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 
@@ -29,5 +31,9 @@ namespace Hosts
             app.Start();
             return app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
         }
+
+        internal static Task<string> ReadBodyAsync(this HttpRequest request) => new StreamReader(request.Body).ReadToEndAsync();
+
+        internal static string Sha256Hex(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
     }
 }
