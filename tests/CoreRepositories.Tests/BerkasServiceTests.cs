@@ -1,11 +1,11 @@
 using CoreEntities.DTO;
 using CoreRepositories.Interfacases;
-using iTextSharp.text;
-using iTextSharp.text.pdf;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Xunit;
+
+using static CoreRepositories.Tests.ServicesFixture;
 
 namespace CoreRepositories.Tests
 {
@@ -19,26 +19,11 @@ namespace CoreRepositories.Tests
             this.fixture = fixture;
         }
 
-        /// <summary>A numeric case id, as the hospital's are.</summary>
-        private static string CaseId() => Random.Shared.Next(10_000_000, int.MaxValue).ToString();
-
-        private static IFormFile Pdf(string name, string text)
-        {
-            var stream = new MemoryStream();
-            var document = new Document();
-            PdfWriter.GetInstance(document, stream).CloseStream = false;
-            document.Open();
-            document.Add(new Paragraph(text));
-            document.Close();
-            stream.Position = 0;
-            return new FormFile(stream, 0, stream.Length, "files", name) { Headers = new HeaderDictionary(), ContentType = "application/pdf" };
-        }
-
         [Fact]
         public async Task GetAllCases_FiltersAndPages()
         {
             var patient = ServicesFixture.Id();
-            var ids = new[] { CaseId(), CaseId(), CaseId() };
+            var ids = new[] { Number(), Number(), Number() };
             await fixture.Execute("insert into Patient (PatientCode) values (@patient)", new { patient });
             for (int i = 0; i < 3; i++)
             {
@@ -60,13 +45,13 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task UploadProcess_MergesThePdfs()
         {
-            var caseId = CaseId();
+            var caseId = Number();
             var files = new FormFileCollection { Pdf("resume.pdf", "Resume Medis"), Pdf("lab.pdf", "Hasil Laboratorium") };
 
             Assert.Equal("SUCCESS", await fixture.Service<IBerkasService>().UploadProcess(files, caseId));
 
-            using var merged = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(fixture.WebRootPath, "berkas", caseId + ".pdf"));
-            Assert.Equal(new[] { "Resume Medis", "Hasil Laboratorium" }, merged.GetPages().Select(p => p.Text));
+            using var merged = File.OpenRead(Path.Combine(fixture.WebRootPath, "berkas", caseId + ".pdf"));
+            Assert.Equal(new[] { "Resume Medis", "Hasil Laboratorium" }, PdfText(merged).Split("\n"));
         }
 
         [Fact]
@@ -83,7 +68,7 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task GetDocumentSign_SummarisesAndListsResumeSignings()
         {
-            var caseId = CaseId();
+            var caseId = Number();
             await fixture.Execute(@"insert into DocumentSign (caseId, status, [desc], flag, createDate) values
                 (@caseId, 'PENDING', 'Resume medis', 'RESUME', '2024-03-15 09:00:00'),
                 (@caseId, 'SIGNED', 'Resume medis', 'RESUME', '2024-03-16 10:00:00'),

@@ -1,6 +1,5 @@
 using CoreEntities.DTO;
 using CoreRepositories.Interfacases;
-using Hosts;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
@@ -18,17 +17,7 @@ namespace CoreRepositories.Tests
             this.fixture = fixture;
         }
 
-        /// <summary>A fresh database whose BPJS_ID row points at the stand-in, for a consumer it knows (secret "rahasia").</summary>
-        private async Task<IBpjsBridgeService> Bridge(string consSecret = "rahasia")
-        {
-            var consId = ServicesFixture.Id();
-            Bpjs.AddConsumer(consId, "rahasia");
-            var database = ServicesFixture.NewDatabase();
-            var url = fixture.HostsUrl + "/bpjs/";
-            await fixture.Execute("insert into BPJS_ID (ConsID, ConsSecret, KodePPK, URLVclaim, UkVclaim, URLAntrean, UKAntrean, URLAplicares, URLApotek, UkApotek, URLICare) values (@consId, @consSecret, '0301R001', @vclaim, 'uk-v', @antrean, 'uk-a', @aplicares, @apotek, 'uk-ap', @icare)",
-                new { consId, consSecret, vclaim = url + "vclaim/", antrean = url + "antrean", aplicares = url + "aplicares", apotek = url + "apotek", icare = url + "icare" }, database);
-            return fixture.Services(database: database).GetRequiredService<IBpjsBridgeService>();
-        }
+        private async Task<IBpjsBridgeService> Bridge(string consSecret = "rahasia") => fixture.Services(database: await fixture.BpjsDatabase(consSecret)).GetRequiredService<IBpjsBridgeService>();
 
         [Fact]
         public async Task GetBpjsId_ReadsFirstRowOfTheLiveOrSandboxTable()
@@ -81,7 +70,8 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task Senders_ReturnTheRefusalOrNotFoundAsIs()
         {
-            var refused = JObject.Parse(await (await Bridge("salah")).SendRequest("SEP/0301R001X", null, "GET", "application/json"));
+            // The row's secret is not the one the stand-in knows the consumer by ("rahasia").
+            var refused = JObject.Parse(await (await Bridge(consSecret: "salah")).SendRequest("SEP/0301R001X", null, "GET", "application/json"));
             Assert.Equal("401", (string)refused["metaData"]["code"]);
             Assert.Equal(JTokenType.Null, refused["response"].Type);
 

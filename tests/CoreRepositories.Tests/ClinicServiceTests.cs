@@ -13,24 +13,10 @@ namespace CoreRepositories.Tests
             this.fixture = fixture;
         }
 
-        /// <summary>A closed visit of 15/03/2024 with a laboratory line, a drug of the pharmacy depot and its payment "INV-{caseId}".</summary>
-        internal static async Task<string> Visit(ServicesFixture fixture)
-        {
-            var caseId = ServicesFixture.Id();
-            var date = new DateTime(2024, 3, 15);
-            await fixture.Execute("insert into Patient (PatientCode, CellPhone) values (@caseId, '081234567')", new { caseId });
-            await fixture.Execute("insert into Cases ([Case ID], PatientCode, Description, [Intake Date], [Intake Time], [Closed Date], [Closed Time], [Case Status], PatientSource) values (@caseId, @caseId, 'Budi Santoso', @date, '08:30', @date, '11:00', 'Closed', 'PT Asuransi Maju')", new { caseId, date });
-            await fixture.Execute("insert into MedicalProcedure ([Case ID], category, Description, Qty, Charge, Ppn, TransactionDate) values (@caseId, 'LABORATORIUM', 'Darah lengkap', 1, 150000, 16500, @date)", new { caseId, date });
-            await fixture.Execute("insert into Pharmacy (PharmacyCode, Description) values (@caseId, 'Paracetamol 500 mg')", new { caseId });
-            await fixture.Execute("insert into [Activity Drugs] ([Case ID], DrugsID, Qty, Charge, Ppn, TransactionDate) values (@caseId, @caseId, 10, 50000, 5500, @date)", new { caseId, date });
-            await fixture.Execute("insert into Payment ([Invoice ID], [Case ID], PatientName, PaidBy, AmountTotal, UserCreated, DateCreated) values (@invoice, @caseId, 'Budi Santoso', 'Siti Aminah', 1250000, 'kasir1', @date)", new { caseId, invoice = "INV-" + caseId, date });
-            return caseId;
-        }
-
         [Fact]
         public async Task CashierData_ReadsCasePaymentsAndLines()
         {
-            var caseId = await Visit(fixture);
+            var caseId = await fixture.ClinicVisit();
             var clinic = fixture.Service<IClinicService>();
 
             var visit = await clinic.GetCaseId(caseId);

@@ -1,12 +1,11 @@
 using CoreRepositories.Interfacases;
 using System.Security.Claims;
-using Dapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
-using SqlServerStandIn;
-using UglyToad.PdfPig;
 using Xunit;
+
+using static CoreRepositories.Tests.ServicesFixture;
 
 namespace CoreRepositories.Tests
 {
@@ -20,8 +19,6 @@ namespace CoreRepositories.Tests
             this.fixture = fixture;
         }
 
-        private static string Number() => Random.Shared.Next(100000000, int.MaxValue).ToString();
-
         /// <summary>A case of 15/03/2024 paid by the given company, with its patient, doctor, room and INA-CBG resume.</summary>
         private async Task<string> Case(string patient, string company, string status = "GROUPING")
         {
@@ -34,12 +31,6 @@ namespace CoreRepositories.Tests
             await fixture.Execute("insert into Room (CaseID, Category) values (@caseId, 'MAWAR')", new { caseId });
             await fixture.Execute("insert into ResumeINACBG ([case id], status) values (@caseId, @status)", new { caseId, status });
             return caseId;
-        }
-
-        private async Task<dynamic> Row(string sql, string caseId)
-        {
-            using var connection = new SqlServerStandInConnection(fixture.Database);
-            return await connection.QuerySingleAsync(sql, new { caseId });
         }
 
         [Fact]
@@ -111,16 +102,16 @@ namespace CoreRepositories.Tests
 
             Assert.True(await eklaim.FillClaim(sep, new JObject { ["nomor_kartu"] = "0001234567890", ["coder_nik"] = "3201" }));
             Assert.True(await eklaim.Grouping1(sep, caseId, "I21.0#E11.9", "36.06"));
-            var charge = await Row("select * from bpjs_charge where caseid = @caseId", caseId);
+            var charge = await fixture.Query<dynamic>("select * from bpjs_charge where caseid = @caseId", new { caseId });
             Assert.Equal("I-1-06-II", charge.KodeCBG);
             Assert.Equal(35000000L, charge.TarifHigh);
             Assert.Equal("YY-01-II", charge.special_prosthesis);
             Assert.Equal("", charge.special_drug);
-            Assert.Equal("I21.0#E11.9", (await Row("select diagnosa from ResumeINACBG where [case id] = @caseId", caseId)).diagnosa);
+            Assert.Equal("I21.0#E11.9", (await fixture.Query<dynamic>("select diagnosa from ResumeINACBG where [case id] = @caseId", new { caseId })).diagnosa);
 
             Assert.True(await eklaim.Send_Final(sep, "3201", caseId));
-            Assert.Equal(35000000L, (await Row("select BiayaINA from bpjs_charge where caseid = @caseId", caseId)).BiayaINA);
-            Assert.Equal("FINAL", (await Row("select status from ResumeINACBG where [case id] = @caseId", caseId)).status);
+            Assert.Equal(35000000L, (await fixture.Query<dynamic>("select BiayaINA from bpjs_charge where caseid = @caseId", new { caseId })).BiayaINA);
+            Assert.Equal("FINAL", (await fixture.Query<dynamic>("select status from ResumeINACBG where [case id] = @caseId", new { caseId })).status);
         }
 
         [Fact]
@@ -133,7 +124,7 @@ namespace CoreRepositories.Tests
             Assert.False(await eklaim.Grouping1(sep, caseId, "A01.0", ""));
             Assert.True(await eklaim.FillClaim(sep, new JObject()));
             Assert.False(await eklaim.Send_Final(sep, "3201", caseId));
-            Assert.Equal("GROUPING", (await Row("select status from ResumeINACBG where [case id] = @caseId", caseId)).status);
+            Assert.Equal("GROUPING", (await fixture.Query<dynamic>("select status from ResumeINACBG where [case id] = @caseId", new { caseId })).status);
             Assert.True(await eklaim.Grouping1(sep, caseId, "A01.0", ""));
             Assert.True(await eklaim.Send_Final(sep, "3201", caseId));
             Assert.False(await eklaim.FillClaim(sep, new JObject()));
@@ -153,15 +144,6 @@ namespace CoreRepositories.Tests
             return (caseId, patient, doctor);
         }
 
-        /// <summary>The text of a PDF, read from the stream as a caller reads it (from where it stands).</summary>
-        private static string Text(MemoryStream stream)
-        {
-            var bytes = new MemoryStream();
-            stream.CopyTo(bytes);
-            using var pdf = PdfDocument.Open(bytes.ToArray());
-            return string.Join("\n", pdf.GetPages().Select(p => p.Text));
-        }
-
         private async Task Signer(string doctorId) =>
             await fixture.Execute("insert into Doctor (DoctorID, FirstName, NoSIP, KeywordSign, EmailSign, PinSign) select @doctorId, 'dr. Lab', 'SIP-9', 'KW' || @doctorId, 'lab@rs.id', '9999' where not exists (select 1 from Doctor where DoctorID = @doctorId)", new { doctorId });
 
@@ -173,7 +155,7 @@ namespace CoreRepositories.Tests
 
             var (pdf, signText, keyword, email, pin) = await fixture.Service<IEklaimService>().GenerateSuratKontrolV2(caseId, "Y");
 
-            var text = Text(pdf);
+            var text = PdfText(pdf);
             Assert.Contains("SURAT KONTROL", text);
             Assert.Contains("SK" + caseId, text);
             Assert.Contains("29-03-2024 09:00", text);
@@ -185,10 +167,7 @@ namespace CoreRepositories.Tests
         /// <summary>A visit in a fresh database whose BPJS_ID points at the stand-in, with its SEP (participant of Klinik Pratama Melati) stored in VClaim.</summary>
         private async Task<(IServiceProvider services, string caseId, string database)> VclaimVisit()
         {
-            var database = ServicesFixture.NewDatabase();
-            var consId = ServicesFixture.Id();
-            Hosts.Bpjs.AddConsumer(consId, "rahasia");
-            await fixture.Execute("insert into BPJS_ID (ConsID, ConsSecret, URLVclaim) values (@consId, 'rahasia', @url)", new { consId, url = fixture.HostsUrl + "/bpjs/vclaim/" }, database);
+            var database = await fixture.BpjsDatabase();
             var (caseId, _, _) = await Visit(database);
             var services = fixture.Services(database: database);
             var sep = new
@@ -206,7 +185,7 @@ namespace CoreRepositories.Tests
         {
             var (services, caseId, _) = await VclaimVisit();
 
-            var text = Text(await services.GetRequiredService<IEklaimService>().GenerateSepPdf(caseId, "N"));
+            var text = PdfText(await services.GetRequiredService<IEklaimService>().GenerateSepPdf(caseId, "N"));
 
             Assert.Contains("SURAT ELEGIBILITAS PESERTA", text);
             Assert.Contains("0301R001" + caseId, text);
@@ -222,7 +201,7 @@ namespace CoreRepositories.Tests
             await fixture.Execute("insert into [Transaction] ([Case ID], Category, Description, Qty, Charge, DoctorID, TransactionDate) values (@caseId, 'KONSULTASI', 'Konsul spesialis', 1, 150000, @doctor, '2024-03-15'), (@caseId, 'LABORATORIUM', 'Darah lengkap', 2, 90000, null, '2024-03-15')", new { caseId, doctor });
             await fixture.Execute("insert into Payment ([Case ID], AmountTotal) values (@caseId, 200000)", new { caseId });
 
-            var text = Text(await fixture.Service<IEklaimService>().GenerateStatementReport(caseId, "N"));
+            var text = PdfText(await fixture.Service<IEklaimService>().GenerateStatementReport(caseId, "N"));
 
             Assert.Contains("STATEMENT OF ACCOUNT", text);
             Assert.Contains("Konsul spesialis dr. Sari", text);
@@ -237,7 +216,7 @@ namespace CoreRepositories.Tests
             var (caseId, _, _) = await Visit();
             await fixture.Execute("insert into FormulirTransfer (CaseID, ruang_asal, tujuan, diagnosa1, tanggal_pindah, jam_pindah, sep, ket_sep) values (@caseId, 'IGD', 'Mawar', 'Demam tifoid', '15/03/2024', '11:00', 1, 'SEP terbit'), (@caseId, 'Mawar', 'ICU', 'Sepsis', '16/03/2024', '02:00', 0, null)", new { caseId });
 
-            var text = Text(await fixture.Service<IEklaimService>().GenerateTransferPasien(caseId, "N"));
+            var text = PdfText(await fixture.Service<IEklaimService>().GenerateTransferPasien(caseId, "N"));
 
             var pages = text.Split("\n");
             Assert.Equal(2, pages.Length);
@@ -258,7 +237,7 @@ namespace CoreRepositories.Tests
 
             var result = await fixture.Service<IEklaimService>().CetakAnatomiPatholgy(caseId, "Y");
 
-            var text = Text(result.stream);
+            var text = PdfText(result.stream);
             Assert.Contains("ANATOMIC PATHOLOGY REPORT", text);
             Assert.Contains("Adenoma tubular", text);
             Assert.DoesNotContain("Tidak dicetak", text);
@@ -271,7 +250,7 @@ namespace CoreRepositories.Tests
         {
             var (caseId, patient, _) = await Visit();
 
-            var text = Text(await fixture.Service<IEklaimService>().HistoriKunjunganReport(caseId, patient));
+            var text = PdfText(await fixture.Service<IEklaimService>().HistoriKunjunganReport(caseId, patient));
 
             Assert.Contains("HISTORI KUNJUNGAN PASIEN", text);
             Assert.Contains($"{patient} / {caseId}", text);
@@ -288,7 +267,7 @@ namespace CoreRepositories.Tests
 
             var result = await fixture.Service<IEklaimService>().GetLaboratoriumReport(caseId, "N", "7");
 
-            var text = Text(result.stream);
+            var text = PdfText(result.stream);
             Assert.Contains("TRANSACTION ID #7", text);
             Assert.Contains("HEMATOLOGI", text);
             Assert.Contains("Hemoglobin10.2 Lg/dL13-17", text);
@@ -304,7 +283,7 @@ namespace CoreRepositories.Tests
 
             var result = await fixture.Service<IEklaimService>().CetakSuratOperasi(caseId, "N");
 
-            var text = Text(result.memoryStream);
+            var text = PdfText(result.memoryStream);
             Assert.Contains("LAPORAN OPERASI", text);
             Assert.Contains("Jenis Operasi: Apendektomi", text);
             Assert.Contains("Kesimpulan:", text);
@@ -326,7 +305,7 @@ namespace CoreRepositories.Tests
 
             var (pdf, signers) = await fixture.Service<IEklaimService>().GenerateRadiologiReport(caseId, "Y");
 
-            var pages = Text(pdf).Split("\n");
+            var pages = PdfText(pdf).Split("\n");
             Assert.Contains("Kesan: Thorax PA normal", pages[0]);
             Assert.Contains("KW" + doctor, pages[0]);
             Assert.Contains("Kesan: USG Abdomen normal", pages[1]);
@@ -344,7 +323,7 @@ namespace CoreRepositories.Tests
 
             var (pdf, _) = await fixture.Service<IEklaimService>().GetLaporanKlaimIndkes(patient, caseId, "RJ", "N", false);
 
-            var text = Text(pdf);
+            var text = PdfText(pdf);
             Assert.Contains("SURAT PERNYATAAN PENERIMAAN BERKAS LENGKAP", text);
             Assert.Contains("BUDI SANTOSO", text);
             Assert.Contains("0001112223334", text);
@@ -364,7 +343,7 @@ namespace CoreRepositories.Tests
 
             var result = await services.GetRequiredService<IEklaimService>().CetakResumeMedisRajalInap(caseId, "N", "IP");
 
-            var text = Text(result.Item1);
+            var text = PdfText(result.Item1);
             Assert.Contains("RESUME MEDISRAWAT INAP", text);
             Assert.Contains("Asal Ruangan : Klinik Pratama Melati", text);
             Assert.Contains("Demam 3 hari", text);
@@ -384,7 +363,7 @@ namespace CoreRepositories.Tests
 
             var result = await fixture.Service<IEklaimService>().GetSuratPengantarRuangInapPdf(int.Parse(caseId), "N");
 
-            var text = Text(result.memoryStream);
+            var text = PdfText(result.memoryStream);
             Assert.Contains("SPRI", text);
             Assert.Contains("Dehidrasi berat", text);
             Assert.Contains("Ruang Mawar", text);
@@ -410,15 +389,15 @@ namespace CoreRepositories.Tests
 
             var own = await eklaim.GenerateResumeJalanorInapPdfV1(caseId, "#TTD", "RJ");
             Assert.Equal(("Ani", "RM-9", "0009", "SEP-9"), (own.namaPasien, own.noRm, own.noBPJS, own.noSEP));
-            var text = Text(own.stream);
+            var text = PdfText(own.stream);
             Assert.Contains("RESUME resume-jalan", text);
             Assert.DoesNotContain("Ditandatangani", text);
             Assert.Contains("dr. Sari|SIGNED_EKLAIM_STRING_2024/03/15 10:00:00", text);
             accessor.HttpContext.User = As(doctorUser);
-            text = Text((await eklaim.GenerateResumeJalanorInapPdfV2(caseId, "#TTD", "RJ")).stream);
+            text = PdfText((await eklaim.GenerateResumeJalanorInapPdfV2(caseId, "#TTD", "RJ")).stream);
             Assert.Contains("Ditandatangani 2024-03-15 10:00:00", text);
             Assert.Contains("dr. Bima|SIGNED_EKLAIM_STRING_2024/03/15 10:00:00", text);
-            text = Text((await eklaim.GenerateResumeJalanorInapPdfV2(caseId, "#TTD", "IP", false)).stream);
+            text = PdfText((await eklaim.GenerateResumeJalanorInapPdfV2(caseId, "#TTD", "IP", false)).stream);
             Assert.Contains("RESUME resume-inap", text);
             Assert.Contains("dr. Bima", text);
         }
@@ -436,7 +415,7 @@ namespace CoreRepositories.Tests
             Assert.Equal("TRX-1", transactionId);
             Assert.EndsWith("_TRX-1_RM-5_Budi_RJ_2024-03-15_LAB_SPPA.pdf", filename);
             Assert.Equal(Convert.ToBase64String(pdf.ToArray()), base64);
-            var text = Text(pdf);
+            var text = PdfText(pdf);
             Assert.Contains($"Laporan LAB-RESULT LIS/{caseId}/TRX-1", text);
             Assert.Contains("patientName: Budi", text);
             Assert.Contains("Ditandatangani secara elektronik (Lis)", text);
@@ -454,11 +433,11 @@ namespace CoreRepositories.Tests
             var operasi = await eklaim.GenerateOperasiPdf(caseId, "N");
 
             Assert.Equal(("", "2024-03-15"), (spri.code, spri.tglSep));
-            var text = Text(spri.stream);
+            var text = PdfText(spri.stream);
             Assert.DoesNotContain("\n", text);
             Assert.Contains("Formulir Surat Perintah Rawat Inap (SPRI)", text);
             Assert.Contains("Indikasi: Dehidrasi berat", text);
-            text = Text(operasi.stream);
+            text = PdfText(operasi.stream);
             Assert.Contains("Formulir Laporan Pelaksanaan Operasi", text);
             Assert.Contains("Jenis Operasi: Apendektomi", text);
             Assert.Equal("502", (await eklaim.GenerateOperasiPdf((await Visit()).caseId, "N")).code);

@@ -1,8 +1,6 @@
 using CoreEntities.DTO.MobielJkn;
 using CoreRepositories.Interfacases;
-using Dapper;
 using Microsoft.Extensions.DependencyInjection;
-using SqlServerStandIn;
 using Xunit;
 
 namespace CoreRepositories.Tests
@@ -120,8 +118,7 @@ namespace CoreRepositories.Tests
             var url = "http://rs/" + ServicesFixture.Id();
             await fixture.Service<IMobileJknServiceHospital>().CreateLog("{\"a\":1}", "{\"ok\":true}", "POST", "ambilantrean", url, "x-token: t");
 
-            using var connection = new SqlServerStandInConnection(fixture.Database);
-            var log = await connection.QuerySingleAsync("select * from BPJS_log where url = @url", new { url });
+            var log = await fixture.Query<dynamic>("select * from BPJS_log where url = @url", new { url });
             Assert.Equal(("{\"a\":1}", "{\"ok\":true}", "POST", "ambilantrean", "x-token: t"), ((string)log.request, (string)log.response, (string)log.methodType, (string)log.module, (string)log.headerRequest));
             Assert.NotNull(log.createdDate);
         }

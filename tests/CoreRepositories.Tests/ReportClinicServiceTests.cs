@@ -1,6 +1,5 @@
 using System.Globalization;
 using CoreRepositories.Interfacases;
-using UglyToad.PdfPig;
 using Xunit;
 
 namespace CoreRepositories.Tests
@@ -18,20 +17,14 @@ namespace CoreRepositories.Tests
             File.WriteAllBytes(Path.Combine(img, "logo.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
         }
 
-        private static string Text(byte[] pdf)
-        {
-            using var document = PdfDocument.Open(pdf);
-            return string.Join("\n", document.GetPages().Select(page => page.Text));
-        }
-
         private static string Rupiah(decimal amount) => amount.ToString("C", new CultureInfo("id-ID"));
 
         [Fact]
         public async Task GetAccountStatement_ListsLinesByCategoryWithTotals()
         {
-            var caseId = await ClinicServiceTests.Visit(fixture);
+            var caseId = await fixture.ClinicVisit();
 
-            var text = Text(await fixture.Service<IReportClinicService>().GetAccountStatement(caseId));
+            var text = ServicesFixture.PdfText(new MemoryStream(await fixture.Service<IReportClinicService>().GetAccountStatement(caseId)));
 
             Assert.Contains("Klinik Sehat Sentosa", text);
             Assert.Contains("STATEMENT OF ACCOUNT", text);
@@ -47,9 +40,9 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task GetPaymentReceipt_SpellsTheAmount()
         {
-            var caseId = await ClinicServiceTests.Visit(fixture);
+            var caseId = await fixture.ClinicVisit();
 
-            var text = Text(await fixture.Service<IReportClinicService>().GetPaymentReceipt("INV-" + caseId));
+            var text = ServicesFixture.PdfText(new MemoryStream(await fixture.Service<IReportClinicService>().GetPaymentReceipt("INV-" + caseId)));
 
             Assert.Contains("Telp : 021-5550101", text);
             Assert.Contains("KWITANSI/RECEIPT", text);

@@ -19,27 +19,6 @@ namespace CoreRepositories.Tests
             this.fixture = fixture;
         }
 
-        private record Visit(IServiceProvider Services, string Database, string CaseId, string Nik, string NakesNik, string Room);
-
-        /// <summary>A visit of 15/03/2024 08:30 in a room of its own; its patient and doctor are known at SatuSehat.</summary>
-        private async Task<Visit> NewVisit(bool registerRoom = true)
-        {
-            var database = await fixture.SatuSehatDatabase();
-            var services = fixture.Services(database: database);
-            var visit = new Visit(services, database, ServicesFixture.Id(), "32" + ServicesFixture.Id(), "31" + ServicesFixture.Id(), "POLI " + ServicesFixture.Id());
-            await Person(services, "Patient", visit.Nik, "Ani");
-            await Person(services, "Practitioner", visit.NakesNik, "dr. Budi");
-            await fixture.Execute("insert into Patient (PatientCode, NIK) values (@CaseId, @Nik)", visit, database);
-            await fixture.Execute("insert into Cases ([Case ID], PatientCode, Category, [Intake Date], [Closed Date]) values (@CaseId, @CaseId, @Room, @intake, @intake)",
-                new { visit.CaseId, visit.Room, intake = new DateTime(2024, 3, 15, 8, 30, 0) }, database);
-            await fixture.Execute("insert into Category (ActivityClass) values (@Room)", visit, database);
-            if (registerRoom)
-            {
-                Assert.True(await services.GetRequiredService<ISatuSehatResourcesService>().SendRoomLocation(visit.Room, "tester"));
-            }
-            return visit;
-        }
-
         [Fact]
         public async Task LookUps_FindPatientPractitionerAndLocations()
         {
@@ -47,7 +26,7 @@ namespace CoreRepositories.Tests
             var resources = services.GetRequiredService<ISatuSehatResourcesService>();
             var nik = ServicesFixture.Id();
             var patient = await Person(services, "Patient", nik, "Ani");
-            var practitioner = await Person(services, "Practitioner", nik, "dr. Budi");
+            await Person(services, "Practitioner", nik, "dr. Budi");
             var location = await Post(services, new JObject { ["resourceType"] = "Location", ["name"] = "Ruang Poli", ["managingOrganization"] = new JObject { ["reference"] = "Organization/org-" + nik } });
 
             Assert.Equal((string)patient["id"], (string)(await resources.GetPatientByNik(nik)).entry[0].resource.id);
@@ -72,7 +51,7 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task SendRoomLocation_PostsTheRoomOnceAndStoresItsId()
         {
-            var visit = await NewVisit();
+            var visit = await fixture.SatuSehatVisit();
             var core = visit.Services.GetRequiredService<ICoreService>();
 
             var locationId = (await core.GetRuanganByActivityClass(visit.Room)).SatuSehatLocationId;
@@ -88,7 +67,7 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task SendEncounterToSatuSehat_PostsTheVisitOnceAndStoresItsId()
         {
-            var visit = await NewVisit();
+            var visit = await fixture.SatuSehatVisit();
             var resources = visit.Services.GetRequiredService<ISatuSehatResourcesService>();
             var core = visit.Services.GetRequiredService<ICoreService>();
 
@@ -109,7 +88,7 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task SendEncounterToSatuSehat_ThrowsForARoomNotRegistered()
         {
-            var visit = await NewVisit(registerRoom: false);
+            var visit = await fixture.SatuSehatVisit(room: false);
 
             var error = await Assert.ThrowsAsync<ArgumentException>(() => visit.Services.GetRequiredService<ISatuSehatResourcesService>().SendEncounterToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.Room, "tester"));
 
@@ -119,7 +98,7 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task Pharmacy_PostsDrugRequestStatementAndDispense()
         {
-            var visit = await NewVisit();
+            var visit = await fixture.SatuSehatVisit();
             var resources = visit.Services.GetRequiredService<ISatuSehatResourcesService>();
             var core = visit.Services.GetRequiredService<ICoreService>();
 
@@ -142,7 +121,7 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task GetMedication_ReadsTheDrugsAndThePrescriptionOfTheVisit()
         {
-            var visit = await NewVisit(registerRoom: false);
+            var visit = await fixture.SatuSehatVisit(room: false);
             var resources = visit.Services.GetRequiredService<ISatuSehatResourcesService>();
             await fixture.Execute("insert into Pharmacy (PharmacyCode, Description, BZACode) values ('PCT500', 'Paracetamol 500 mg', '93002313'); insert into [Activity Drugs] ([Case ID], DrugsID) values (@CaseId, 'PCT500')", visit, visit.Database);
 

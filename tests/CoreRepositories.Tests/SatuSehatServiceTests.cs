@@ -1,12 +1,10 @@
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
-using Dapper;
 using Hangfire;
 using Hangfire.AspNetCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SqlServerStandIn;
 using Xunit;
 
 using static CoreRepositories.Tests.ServicesFixture;
@@ -23,37 +21,8 @@ namespace CoreRepositories.Tests
             this.fixture = fixture;
         }
 
-        private record Visit(IServiceProvider Services, string Database, string CaseId, string Nik, string NakesNik, string Room)
-        {
-            public ISatuSehatService SatuSehat => Services.GetRequiredService<ISatuSehatService>();
-            public ICoreService Core => Services.GetRequiredService<ICoreService>();
-            public string EncounterId { get; set; }
-        }
-
-        /// <summary>A visit of 15/03/2024 08:30 in a registered room; patient and doctor are known at SatuSehat;
-        /// its encounter is registered unless <paramref name="encounter"/> is false.</summary>
-        private async Task<Visit> NewVisit(bool encounter = true, string room = null)
-        {
-            var database = await fixture.SatuSehatDatabase();
-            var services = fixture.Services(database: database);
-            var visit = new Visit(services, database, ServicesFixture.Id(), "32" + ServicesFixture.Id(), "31" + ServicesFixture.Id(), room ?? "POLI " + ServicesFixture.Id());
-            await Person(services, "Patient", visit.Nik, "Ani");
-            await Person(services, "Practitioner", visit.NakesNik, "dr. Budi");
-            await fixture.Execute("insert into Patient (PatientCode, NIK, FirstName) values (@CaseId, @Nik, 'Ani')", visit, database);
-            await fixture.Execute("insert into Cases ([Case ID], PatientCode, Category, [Intake Date], [Case Status], [Presenting Problem]) values (@CaseId, @CaseId, @Room, @intake, 'Closed', 'A15.0 - Tuberkulosis paru')",
-                new { visit.CaseId, visit.Room, intake = new DateTime(2024, 3, 15, 8, 30, 0) }, database);
-            await fixture.Execute("insert into Category (ActivityClass) values (@Room)", visit, database);
-            Assert.True(await services.GetRequiredService<ISatuSehatResourcesService>().SendRoomLocation(visit.Room, "tester"));
-            if (encounter)
-            {
-                Assert.True(await services.GetRequiredService<ISatuSehatResourcesService>().SendEncounterToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.Room, "tester"));
-                visit.EncounterId = (await visit.Core.GetKunjunganByCaseId(visit.CaseId)).EncounterSatusSehatId;
-            }
-            return visit;
-        }
-
         /// <summary>A complaint row of the visit, still to be sent (statusmeresume 0), with its anamnesa.</summary>
-        private Task Keluhan(Visit visit, int id, string subyektipe, object subject) => fixture.Execute(
+        private Task Keluhan(SatuSehatVisit visit, int id, string subyektipe, object subject) => fixture.Execute(
             "insert into keluhan (id, caseid, tanggal, waktu, keluhan, subyektipe, statusmeresume, ekstensi, updatedate) values (@id, @CaseId, @day, @time, @subject, @subyektipe, 0, '', @day);" +
             "insert into anamnesas (id, tanggal, waktu, subject, objective) values (@id, @day, @time, 'Batuk dua minggu', 'Ronki basah')",
             new { id, visit.CaseId, subyektipe, subject = JsonConvert.SerializeObject(subject), day = new DateTime(2024, 3, 15), time = new DateTime(2024, 3, 15, 14, 5, 0) }, visit.Database);
@@ -61,17 +30,11 @@ namespace CoreRepositories.Tests
         private static readonly object Diagnosa = new { patologiAnatomi = new { selected_diagnosis = "A15.0-#-Tuberkulosis paru" } };
         private static readonly object Hipertensi = new { assessmentHipertensi = new { skin_8 = "150/95", appendix15_1 = "Tinggi" } };
 
-        private async Task Mappings(Visit visit) => await fixture.Execute(
+        private async Task Mappings(SatuSehatVisit visit) => await fixture.Execute(
             "insert into SnomedIcd10 (icd10, snomedCode, snomedDisplay) values ('A15.0', '154283005', 'Pulmonary tuberculosis');" +
             "insert into SnomedObservation (status, interpretation, hasilukur, snomedCode, snomedDisplay) values ('risiko-bunuh-diri', 'Tinggi', '150/95', '38341003', 'Hypertensive disorder')", null, visit.Database);
 
-        private async Task<T> Scalar<T>(Visit visit, string sql, object param = null)
-        {
-            using var connection = new SqlServerStandInConnection(visit.Database);
-            return await connection.QuerySingleAsync<T>(sql, param);
-        }
-
-        private async Task<JObject> Logged(Visit visit, string module, string type)
+        private async Task<JObject> Logged(SatuSehatVisit visit, string module, string type)
         {
             var log = await visit.Core.GetSatuSehatLogByCaseIdModule(visit.CaseId, module);
             Assert.NotNull(log);
@@ -83,7 +46,7 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task SendRiwayatPenyakit_SendsConditionAndObservationOfUnsentComplaintsAndMarksThem()
         {
-            var visit = await NewVisit();
+            var visit = await fixture.SatuSehatVisit(encounter: true);
             await Mappings(visit);
             await Keluhan(visit, 1, "diagnosa", Diagnosa);
             await Keluhan(visit, 2, "diagnosatambahan", Hipertensi);
@@ -91,20 +54,20 @@ namespace CoreRepositories.Tests
             Assert.True(await visit.SatuSehat.SendRiwayatPenyakitToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, "Diagnosis", "condition", "tester", 0));
             Assert.True(await visit.SatuSehat.SendRiwayatPenyakitToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, "Diagnosis", "observation", "tester", 0));
 
-            Assert.Equal(10, await Scalar<int>(visit, "select statusmeresume from keluhan where id = 1"));
-            Assert.Equal(8, await Scalar<int>(visit, "select statusmeresume from keluhan where id = 2"));
+            Assert.Equal(10, await fixture.Query<int>("select statusmeresume from keluhan where id = 1", null, visit.Database));
+            Assert.Equal(8, await fixture.Query<int>("select statusmeresume from keluhan where id = 2", null, visit.Database));
             var condition = await Logged(visit, "condition", "Condition");
             Assert.Equal("154283005", (string)condition["code"]["coding"][0]["code"]);
             Assert.Equal("a15.0", (string)condition["code"]["text"]);
             Assert.Equal("2024-03-15T14:05:00.000Z", (string)condition["onsetDateTime"]);
-            var observations = await Scalar<int>(visit, "select count(*) from SatuSehatLog where caseId = @CaseId and module = 'observation' and status = 'SUCCESS'", visit);
+            var observations = await fixture.Query<int>("select count(*) from SatuSehatLog where caseId = @CaseId and module = 'observation' and status = 'SUCCESS'", visit, visit.Database);
             Assert.Equal(2, observations);
         }
 
         [Fact]
         public async Task SendRiwayatPenyakit_OtherModuleSchedulesBothJobsOnHangfire()
         {
-            var visit = await NewVisit();
+            var visit = await fixture.SatuSehatVisit(encounter: true);
             await Mappings(visit);
             await Keluhan(visit, 1, "keluhan", new { generic = new { selected_diagnosis = "A15.0-#-Tuberkulosis paru" } });
             await Keluhan(visit, 2, "diagnosa", Hipertensi);
@@ -113,21 +76,21 @@ namespace CoreRepositories.Tests
             using (new BackgroundJobServer(options, visit.Services.GetRequiredService<JobStorage>()))
             {
                 Assert.True(await visit.SatuSehat.SendRiwayatPenyakitToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, "Anamnesis", "all", "tester", 0));
-                for (var wait = 0; wait < 150 && await Scalar<int>(visit, "select count(*) from keluhan where statusmeresume = 0") > 0; wait++)
+                for (var wait = 0; wait < 150 && await fixture.Query<int>("select count(*) from keluhan where statusmeresume = 0", null, visit.Database) > 0; wait++)
                 {
                     await Task.Delay(200);
                 }
             }
 
-            Assert.Equal(9, await Scalar<int>(visit, "select statusmeresume from keluhan where id = 1"));
-            Assert.Equal(8, await Scalar<int>(visit, "select statusmeresume from keluhan where id = 2"));
+            Assert.Equal(9, await fixture.Query<int>("select statusmeresume from keluhan where id = 1", null, visit.Database));
+            Assert.Equal(8, await fixture.Query<int>("select statusmeresume from keluhan where id = 2", null, visit.Database));
             Assert.Equal("complaint", (string)(await Logged(visit, "condition", "Condition"))["category"][0]["coding"][0]["code"]);
         }
 
         [Fact]
         public async Task VisitResources_AreSentOnceEachAndRegisterTheEncounter()
         {
-            var visit = await NewVisit(encounter: false);
+            var visit = await fixture.SatuSehatVisit();
             var s = visit.SatuSehat;
             var (c, p, n, d) = (visit.CaseId, visit.Nik, visit.NakesNik, "2024-03-15 09:00");
             // An earlier failed send does not count as sent.
@@ -147,13 +110,13 @@ namespace CoreRepositories.Tests
             {
                 Assert.True(await job());
             }
-            var logs = await Scalar<int>(visit, "select count(*) from SatuSehatLog");
+            var logs = await fixture.Query<int>("select count(*) from SatuSehatLog", null, visit.Database);
             foreach (var job in jobs)
             {
                 Assert.True(await job());
             }
 
-            Assert.Equal(logs, await Scalar<int>(visit, "select count(*) from SatuSehatLog"));
+            Assert.Equal(logs, await fixture.Query<int>("select count(*) from SatuSehatLog", null, visit.Database));
             var encounter = "Encounter/" + (await visit.Core.GetKunjunganByCaseId(c)).EncounterSatusSehatId;
             Assert.Equal(encounter, (string)(await Logged(visit, "careplan", "CarePlan"))["encounter"]["reference"]);
             Assert.Equal("Kontrol satu minggu", (string)(await Logged(visit, "careplan", "CarePlan"))["description"]);
@@ -169,7 +132,7 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task LabReports_SendObservationSpecimenAndServiceRequestFirstOnce()
         {
-            var visit = await NewVisit();
+            var visit = await fixture.SatuSehatVisit(encounter: true);
             await Mappings(visit);
             await Keluhan(visit, 1, "diagnosa", Hipertensi);
             var s = visit.SatuSehat;
@@ -188,13 +151,13 @@ namespace CoreRepositories.Tests
             Assert.Equal(serviceRequest, (string)(await Logged(visit, "imagingstudy", "ImagingStudy"))["basedOn"][0]["reference"]);
             await Logged(visit, "episodeofcares", "EpisodeOfCare");
             await Logged(visit, "immunization", "Immunization");
-            Assert.Equal(1, await Scalar<int>(visit, "select count(*) from SatuSehatLog where module in ('observation', 'specimen', 'servicerequest') group by module order by count(*) desc limit 1"));
+            Assert.Equal(1, await fixture.Query<int>("select count(*) from SatuSehatLog where module in ('observation', 'specimen', 'servicerequest') group by module order by count(*) desc limit 1", null, visit.Database));
         }
 
         [Fact]
         public async Task PrimaryDiagnosisAndTemperature_AreSentOnce()
         {
-            var visit = await NewVisit();
+            var visit = await fixture.SatuSehatVisit(encounter: true);
             await fixture.Execute("insert into ICD9 (ICD_CODE, Alias, Descrption) values ('A15.0', 'A15', 'Tuberkulosis paru');" +
                 "insert into erm_header (case_id) values (@CaseId); insert into erm_pemeriksaan (id_erm) select id_header from erm_header where case_id = @CaseId;" +
                 "insert into erm_anamnesis (case_id, Suhu) values (@CaseId, '37.8')", visit, visit.Database);
@@ -211,27 +174,27 @@ namespace CoreRepositories.Tests
             var temperature = await Logged(visit, "observation", "Observation");
             Assert.Equal(37.8m, (decimal)temperature["valueQuantity"]["value"]);
             Assert.Equal("dr. Budi", (string)temperature["performer"][0]["display"]);
-            Assert.Equal(2, await Scalar<int>(visit, "select count(*) from SatuSehatLog where caseId = @CaseId and module in ('condition', 'observation')", visit));
+            Assert.Equal(2, await fixture.Query<int>("select count(*) from SatuSehatLog where caseId = @CaseId and module in ('condition', 'observation')", visit, visit.Database));
         }
 
         [Fact]
         public async Task StoreCaseSatuSehatData_StoresIdsLogsAndClearsTheFlag()
         {
-            var visit = await NewVisit(encounter: false);
+            var visit = await fixture.SatuSehatVisit();
             await fixture.Execute("insert into CaseRajal (CaseId, IsDeleted) values (@CaseId, 0); update Cases set JwtId = 'jwt-1', UpdateStatusCode = 1 where [Case ID] = @CaseId", visit, visit.Database);
 
             Assert.True(await visit.SatuSehat.StoreCaseSatuSehatDataAsync(visit.CaseId, "P-1", "E-1", "N-1", visit.Room, "tester"));
             Assert.False(await visit.SatuSehat.StoreCaseSatuSehatDataAsync("none", "P-1", "E-1", "N-1", visit.Room, "tester"));
 
-            Assert.Equal("E-1", await Scalar<string>(visit, "select IdSsEncounter from CaseRajal where CaseId = @CaseId", visit));
-            Assert.Equal("jwt-1|N-1|tester", await Scalar<string>(visit, "select JwtId || '|' || IdSsNikDokter || '|' || createdBy from SatuSehatLog where status = 'Proceeding' and caseId = @CaseId", visit));
-            Assert.False(await Scalar<bool>(visit, "select UpdateStatusCode from Cases where [Case ID] = @CaseId", visit));
+            Assert.Equal("E-1", await fixture.Query<string>("select IdSsEncounter from CaseRajal where CaseId = @CaseId", visit, visit.Database));
+            Assert.Equal("jwt-1|N-1|tester", await fixture.Query<string>("select JwtId || '|' || IdSsNikDokter || '|' || createdBy from SatuSehatLog where status = 'Proceeding' and caseId = @CaseId", visit, visit.Database));
+            Assert.False(await fixture.Query<bool>("select UpdateStatusCode from Cases where [Case ID] = @CaseId", visit, visit.Database));
         }
 
         [Fact]
         public async Task MonitoringLists_ReadLogsRoomsDrugsAndMedication()
         {
-            var visit = await NewVisit();
+            var visit = await fixture.SatuSehatVisit(encounter: true);
             await fixture.Execute("insert into Pharmacy (PharmacyCode, Description, BZACode) values ('OBT1', 'Rifampisin', '93001'); insert into [Activity Drugs] ([Case ID], DrugsID, Qty) values (@CaseId, 'OBT1', 2)", visit, visit.Database);
             Assert.True(await visit.Services.GetRequiredService<ISatuSehatResourcesService>().SendPharmacyDrug(visit.CaseId, "tester"));
             var s = visit.SatuSehat;

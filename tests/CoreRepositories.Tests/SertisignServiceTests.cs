@@ -3,10 +3,6 @@ using CoreRepositories.Interfacases;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
 using Xunit;
 
 namespace CoreRepositories.Tests
@@ -31,13 +27,7 @@ namespace CoreRepositories.Tests
             return fixture.Services(true, database).GetRequiredService<ISertisignService>();
         }
 
-        private static List<IFormFile> Resume(string text)
-        {
-            var builder = new PdfDocumentBuilder();
-            builder.AddPage(595, 842).AddText(text, 12, new PdfPoint(50, 780), builder.AddStandard14Font(Standard14Font.Helvetica));
-            var bytes = builder.Build();
-            return new List<IFormFile> { new FormFile(new MemoryStream(bytes), 0, bytes.Length, "document", "resume.pdf") { Headers = new HeaderDictionary(), ContentType = "application/pdf" } };
-        }
+        private static List<IFormFile> Resume(string text) => new List<IFormFile> { ServicesFixture.Pdf("resume.pdf", text) };
 
         private static readonly SertisignDto[] Signers = { new SertisignDto { Identifier = "dokter@rs.example", Keyword = "#FIND", Pin = "123456", SignValue = "dr. Ani" } };
 
@@ -72,7 +62,7 @@ namespace CoreRepositories.Tests
         public async Task TrackDocuments_ByCaseFlagAndReference()
         {
             var service = fixture.Service<ISertisignService>();
-            var caseId = Random.Shared.NextInt64(1, long.MaxValue);
+            var caseId = long.Parse(ServicesFixture.Number());
             var reference = ServicesFixture.Id();
             var configName = "SERTISIGN_" + reference;
             await fixture.Execute("INSERT INTO ThirdPartyConfiguration (Module, ConfigName, ConfigValue) VALUES ('SERTISIGN', @configName, 'value'), ('OTHER', @configName, 'other')", new { configName });
@@ -103,8 +93,8 @@ namespace CoreRepositories.Tests
 
             Assert.True(await service.DownloadPdfAsync("RS01", url, folder, "resume"));
 
-            using var pdf = PdfDocument.Open(Path.Combine(fixture.WebRootPath + "/RS01\\" + folder, "resume.pdf"));
-            Assert.Contains(text, pdf.GetPage(1).Text);
+            using var pdf = File.OpenRead(Path.Combine(fixture.WebRootPath + "/RS01\\" + folder, "resume.pdf"));
+            Assert.Contains(text, ServicesFixture.PdfText(pdf));
             Assert.False(await service.DownloadPdfAsync("RS01", url + "9", folder, "missing.pdf"));
         }
     }

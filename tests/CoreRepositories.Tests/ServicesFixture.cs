@@ -5,6 +5,7 @@ using Hangfire;
 using Hosts;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,6 +13,10 @@ using Microsoft.Extensions.FileProviders;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SqlServerStandIn;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 using Xunit;
 
 namespace CoreRepositories.Tests
@@ -116,7 +121,62 @@ namespace CoreRepositories.Tests
             await connection.ExecuteAsync(sql, param);
         }
 
+        /// <summary>Reads the one row (as dynamic) or value the SQL selects from the stand-in database.</summary>
+        public async Task<T> Query<T>(string sql, object param = null, string database = null)
+        {
+            using var connection = new SqlServerStandInConnection(database ?? Database);
+            return await connection.QuerySingleAsync<T>(sql, param);
+        }
+
         public static string Id() => Guid.NewGuid().ToString("N").Substring(0, 12);
+
+        /// <summary>A numeric id, as the hospital's case, doctor and user ids are.</summary>
+        public static string Number() => Random.Shared.Next(100000000, int.MaxValue).ToString();
+
+        /// <summary>The text of a PDF, its pages one a line, read from the stream as a caller reads it (from where it stands).</summary>
+        public static string PdfText(Stream stream)
+        {
+            var bytes = new MemoryStream();
+            stream.CopyTo(bytes);
+            using var pdf = PdfDocument.Open(bytes.ToArray());
+            return string.Join("\n", pdf.GetPages().Select(p => p.Text));
+        }
+
+        /// <summary>A one-page PDF holding the text, as an uploaded form file.</summary>
+        public static IFormFile Pdf(string name, string text)
+        {
+            var builder = new PdfDocumentBuilder();
+            builder.AddPage(595, 842).AddText(text, 12, new PdfPoint(50, 780), builder.AddStandard14Font(Standard14Font.Helvetica));
+            var bytes = builder.Build();
+            return new FormFile(new MemoryStream(bytes), 0, bytes.Length, "files", name) { Headers = new HeaderDictionary(), ContentType = "application/pdf" };
+        }
+
+        /// <summary>A closed visit of 15/03/2024 with a laboratory line, a drug of the pharmacy depot and its payment "INV-{caseId}".</summary>
+        public async Task<string> ClinicVisit()
+        {
+            var caseId = Id();
+            var date = new DateTime(2024, 3, 15);
+            await Execute("insert into Patient (PatientCode, CellPhone) values (@caseId, '081234567')", new { caseId });
+            await Execute("insert into Cases ([Case ID], PatientCode, Description, [Intake Date], [Intake Time], [Closed Date], [Closed Time], [Case Status], PatientSource) values (@caseId, @caseId, 'Budi Santoso', @date, '08:30', @date, '11:00', 'Closed', 'PT Asuransi Maju')", new { caseId, date });
+            await Execute("insert into MedicalProcedure ([Case ID], category, Description, Qty, Charge, Ppn, TransactionDate) values (@caseId, 'LABORATORIUM', 'Darah lengkap', 1, 150000, 16500, @date)", new { caseId, date });
+            await Execute("insert into Pharmacy (PharmacyCode, Description) values (@caseId, 'Paracetamol 500 mg')", new { caseId });
+            await Execute("insert into [Activity Drugs] ([Case ID], DrugsID, Qty, Charge, Ppn, TransactionDate) values (@caseId, @caseId, 10, 50000, 5500, @date)", new { caseId, date });
+            await Execute("insert into Payment ([Invoice ID], [Case ID], PatientName, PaidBy, AmountTotal, UserCreated, DateCreated) values (@invoice, @caseId, 'Budi Santoso', 'Siti Aminah', 1250000, 'kasir1', @date)", new { caseId, invoice = "INV-" + caseId, date });
+            return caseId;
+        }
+
+        /// <summary>A fresh database whose BPJS_ID row points at the stand-in, for a consumer the stand-in knows by the secret
+        /// "rahasia"; the row holds <paramref name="consSecret"/>, so another value there is a secret the stand-in refuses.</summary>
+        public async Task<string> BpjsDatabase(string consSecret = "rahasia")
+        {
+            var consId = Id();
+            Bpjs.AddConsumer(consId, "rahasia");
+            var database = NewDatabase();
+            var url = HostsUrl + "/bpjs/";
+            await Execute("insert into BPJS_ID (ConsID, ConsSecret, KodePPK, URLVclaim, UkVclaim, URLAntrean, UKAntrean, URLAplicares, URLApotek, UkApotek, URLICare) values (@consId, @consSecret, '0301R001', @vclaim, 'uk-v', @antrean, 'uk-a', @aplicares, @apotek, 'uk-ap', @icare)",
+                new { consId, consSecret, vclaim = url + "vclaim/", antrean = url + "antrean", aplicares = url + "aplicares", apotek = url + "apotek", icare = url + "icare" }, database);
+            return database;
+        }
 
         /// <summary>Posts a resource to the SatuSehat stand-in and answers what it stored.</summary>
         public static async Task<JObject> Post(IServiceProvider services, JObject resource)
@@ -153,6 +213,39 @@ namespace CoreRepositories.Tests
             }
             return database;
         }
+
+        /// <summary>A closed visit of 15/03/2024 08:30 (A15.0) in a room of its own, in a fresh SatuSehat database; patient Ani and
+        /// dr. Budi are known at SatuSehat; the room is registered unless <paramref name="room"/> is false, the encounter
+        /// when <paramref name="encounter"/> is true.</summary>
+        public async Task<SatuSehatVisit> SatuSehatVisit(bool room = true, bool encounter = false)
+        {
+            var database = await SatuSehatDatabase();
+            var services = Services(database: database);
+            var visit = new SatuSehatVisit(services, database, Id(), "32" + Id(), "31" + Id(), "POLI " + Id());
+            await Person(services, "Patient", visit.Nik, "Ani");
+            await Person(services, "Practitioner", visit.NakesNik, "dr. Budi");
+            await Execute("insert into Patient (PatientCode, NIK, FirstName) values (@CaseId, @Nik, 'Ani')", visit, database);
+            await Execute("insert into Cases ([Case ID], PatientCode, Category, [Intake Date], [Closed Date], [Case Status], [Presenting Problem]) values (@CaseId, @CaseId, @Room, @intake, @intake, 'Closed', 'A15.0 - Tuberkulosis paru')",
+                new { visit.CaseId, visit.Room, intake = new DateTime(2024, 3, 15, 8, 30, 0) }, database);
+            await Execute("insert into Category (ActivityClass) values (@Room)", visit, database);
+            if (room)
+            {
+                Assert.True(await services.GetRequiredService<ISatuSehatResourcesService>().SendRoomLocation(visit.Room, "tester"));
+            }
+            if (encounter)
+            {
+                Assert.True(await services.GetRequiredService<ISatuSehatResourcesService>().SendEncounterToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.Room, "tester"));
+                visit.EncounterId = (await visit.Core.GetKunjunganByCaseId(visit.CaseId)).EncounterSatusSehatId;
+            }
+            return visit;
+        }
+    }
+
+    public record SatuSehatVisit(IServiceProvider Services, string Database, string CaseId, string Nik, string NakesNik, string Room)
+    {
+        public ISatuSehatService SatuSehat => Services.GetRequiredService<ISatuSehatService>();
+        public ICoreService Core => Services.GetRequiredService<ICoreService>();
+        public string EncounterId { get; set; }
     }
 
     /// <summary>The host's environment, which the web API hands in.</summary>
