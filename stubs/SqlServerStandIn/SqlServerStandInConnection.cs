@@ -3,7 +3,7 @@
 // each stored procedure from procedures/<Name>.sql. CreateDatabase builds a database from
 // db/schema.sql. Text columns compare case-insensitively, as SQL Server's default collation does;
 // datetime, decimal and bit columns read as DateTime, decimal and bool;
-// int columns read as Int32.
+// int columns (identity ones too) read as Int32.
 using System.Collections;
 using System.Data;
 using System.Data.Common;
@@ -70,20 +70,13 @@ namespace SqlServerStandIn
 
         public override SqliteDataReader ExecuteReader(CommandBehavior behavior)
         {
-            CommandText = commandType == CommandType.StoredProcedure
-                ? TSql.Procedure(CommandText.Trim(), null)
-                : TSql.Rewrite(CommandText);
             if (commandType == CommandType.StoredProcedure)
             {
-                // A declared parameter that the caller leaves out takes its default, NULL.
-                foreach (Match declared in Regex.Matches(CommandText.Split('\n')[0], @"@\w+"))
-                {
-                    if (Find(declared.Value) == null)
-                    {
-                        Parameters.AddWithValue(declared.Value, DBNull.Value);
-                    }
-                }
+                // A procedure called by name takes the command's parameters as named arguments: exec Name @a = @a, ...
+                CommandText = "exec " + CommandText.Trim() + " " + string.Join(", ", Parameters.Cast<SqliteParameter>()
+                    .Select(p => "@" + p.ParameterName.TrimStart('@', '$', ':')).Select(name => name + " = " + name));
             }
+            CommandText = TSql.Rewrite(CommandText);
             commandType = CommandType.Text;
             // SQL Server matches parameter names whatever their case: use the caller's spelling.
             CommandText = Regex.Replace(CommandText, @"@\w+", m => Find(m.Value) is SqliteParameter p ? "@" + p.ParameterName.TrimStart('@', '$', ':') : m.Value);
@@ -130,10 +123,12 @@ namespace SqlServerStandIn
 
         private Type Declared(int ordinal)
         {
-            var type = reader.GetDataTypeName(ordinal).ToLowerInvariant();
+            // An identity column is declared "integer" (Schema); an expression's whole numbers read as "INTEGER" and stay Int64.
+            var name = reader.GetDataTypeName(ordinal);
+            var type = name.ToLowerInvariant();
             return type.StartsWith("datetime") || type == "date" ? typeof(DateTime)
                 : type.StartsWith("decimal") || type.StartsWith("numeric") || type.StartsWith("money") ? typeof(decimal)
-                : type == "bit" ? typeof(bool) : type == "int" ? typeof(int) : null;
+                : type == "bit" ? typeof(bool) : type == "int" || name == "integer" ? typeof(int) : null;
         }
 
         public override object GetValue(int ordinal)
@@ -219,23 +214,22 @@ namespace SqlServerStandIn
 
         public static string Schema(string ddl)
         {
-            ddl = Regex.Replace(ddl, @"\b(?:big)?int\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s+PRIMARY\s+KEY", "INTEGER PRIMARY KEY AUTOINCREMENT", Options);
+            ddl = Regex.Replace(ddl, @"\bint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s+PRIMARY\s+KEY", "integer PRIMARY KEY AUTOINCREMENT", Options);
             ddl = Regex.Replace(ddl, @"\bn?(?:var)?char\s*\(\s*(?:\d+|max)\s*\)|\bn?text\b", "TEXT COLLATE NOCASE", Options);
-            ddl = Regex.Replace(ddl, @"DEFAULT\s+GETDATE\(\)", "DEFAULT (datetime('now','localtime'))", Options);
             return Rewrite(ddl);
         }
 
         public static string Rewrite(string sql)
         {
-            var exec = Regex.Match(sql, @"^\s*exec(?:ute)?\s+(?:dbo\.)?\[?(\w+)\]?(.*)$", Options);
+            // The procedure's name without schema (dbo., sppa., ...) or brackets.
+            var exec = Regex.Match(sql, @"^\s*exec(?:ute)?\s+(?:\[?\w+\]?\.)*\[?(\w+)\]?(.*)$", Options);
             if (exec.Success)
             {
                 return Procedure(exec.Groups[1].Value, Arguments(exec.Groups[2].Value));
             }
             sql = Regex.Replace(sql, @"\s*(?:WITH\s*)?\(\s*NOLOCK\s*\)", "", Options);
-            sql = Regex.Replace(sql, @"\bGETDATE\s*\(\s*\)", "datetime('now','localtime')", Options);
+            sql = Regex.Replace(sql, @"\bGETDATE\s*\(\s*\)", "(datetime('now','localtime'))", Options);
             sql = Regex.Replace(sql, @"\bISNULL\s*\(", "IFNULL(", Options);
-            sql = Regex.Replace(sql, @"\bLEN\s*\(", "LENGTH(", Options);
             sql = Regex.Replace(sql, @"\bOFFSET\s+(\S+)\s+ROWS?\s+FETCH\s+(?:NEXT|FIRST)\s+(\S+)\s+ROWS?\s+ONLY", "LIMIT $2 OFFSET $1", Options);
             sql = Convert(sql);
             sql = DateDiff(sql);
@@ -243,25 +237,24 @@ namespace SqlServerStandIn
             return Top(sql);
         }
 
-        /// <summary>The body of procedures/&lt;name&gt;.sql; positional arguments replace its declared parameters.</summary>
+        /// <summary>
+        /// The body of procedures/&lt;name&gt;.sql with its declared parameters replaced, in one pass, by the arguments
+        /// (positional or @name = value); a parameter left out takes its default, NULL.
+        /// </summary>
         public static string Procedure(string name, List<string> arguments)
         {
             var body = SqlServerStandInConnection.Resource("procedures." + name + ".sql")
                 ?? throw new InvalidOperationException("Could not find stored procedure '" + name + "'.");
-            if (arguments != null && arguments.Count > 0)
+            // The first line declares the parameters in order: "-- parameters: @a, @b".
+            var declared = Regex.Matches(body.Split('\n')[0], @"@\w+").Select(m => m.Value).ToList();
+            var values = declared.ToDictionary(parameter => parameter, parameter => "NULL", StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i < arguments.Count; i++)
             {
-                // The first line declares the parameters in order: "-- parameters: @a, @b".
-                var declared = Regex.Matches(body.Split('\n')[0], @"@\w+").Select(m => m.Value).ToList();
-                for (int i = 0; i < arguments.Count && i < declared.Count; i++)
-                {
-                    var argument = arguments[i];
-                    var named = Regex.Match(argument, @"^(@\w+)\s*=\s*(.+)$", Options);
-                    var parameter = named.Success ? named.Groups[1].Value : declared[i];
-                    var value = named.Success ? named.Groups[2].Value : argument;
-                    body = Regex.Replace(body, Regex.Escape(parameter) + @"\b", value.Replace("$", "$$"), RegexOptions.IgnoreCase);
-                }
+                var named = Regex.Match(arguments[i], @"^(@\w+)\s*=\s*(.+)$", Options);
+                if (named.Success) values[named.Groups[1].Value] = named.Groups[2].Value;
+                else if (i < declared.Count) values[declared[i]] = arguments[i];
             }
-            return Rewrite(body);
+            return Rewrite(Regex.Replace(body, @"@\w+", m => values.TryGetValue(m.Value, out var value) ? value : m.Value));
         }
 
         private static List<string> Arguments(string text)
@@ -355,14 +348,10 @@ namespace SqlServerStandIn
         {
             ["23"] = "%Y-%m-%d",
             ["103"] = "%d/%m/%Y",
-            ["105"] = "%d-%m-%Y",
-            ["108"] = "%H:%M:%S",
-            ["112"] = "%Y%m%d",
-            ["120"] = "%Y-%m-%d %H:%M:%S",
             ["126"] = "%Y-%m-%dT%H:%M:%f",
         };
 
-        /// <summary>CONVERT(type, value[, style]) and CAST(value AS type) for the types and styles the SQL uses.</summary>
+        /// <summary>CONVERT(varchar[(n)], value[, style]) for the styles the SQL uses.</summary>
         private static string Convert(string sql)
         {
             var convert = new Regex(@"\bCONVERT\s*\(", Options);
@@ -371,35 +360,14 @@ namespace SqlServerStandIn
             {
                 int end = ScopeEnd(sql, match.Index + match.Length);
                 var arguments = Arguments(sql.Substring(match.Index + match.Length, end - match.Index - match.Length));
-                var type = arguments[0].ToLowerInvariant();
                 var value = arguments[1];
-                var size = Regex.Match(type, @"\((\d+)\)");
-                string replacement;
-                if (type.Contains("char"))
+                var size = Regex.Match(arguments[0], @"\((\d+)\)");
+                var replacement = arguments.Count > 2 && Styles.TryGetValue(arguments[2].Trim(), out var format)
+                    ? "strftime('" + format + "', " + value + ")"
+                    : "CAST(" + value + " AS TEXT)";
+                if (size.Success)
                 {
-                    replacement = arguments.Count > 2 && Styles.TryGetValue(arguments[2].Trim(), out var format)
-                        ? "strftime('" + format + "', " + value + ")"
-                        : "CAST(" + value + " AS TEXT)";
-                    if (size.Success)
-                    {
-                        replacement = "substr(" + replacement + ", 1, " + size.Groups[1].Value + ")";
-                    }
-                }
-                else if (type == "date")
-                {
-                    replacement = "date(" + value + ")";
-                }
-                else if (type.StartsWith("datetime"))
-                {
-                    replacement = "datetime(" + value + ")";
-                }
-                else if (type.Contains("int") || type == "bit")
-                {
-                    replacement = "CAST(" + value + " AS INTEGER)";
-                }
-                else
-                {
-                    replacement = "CAST(" + value + " AS REAL)";
+                    replacement = "substr(" + replacement + ", 1, " + size.Groups[1].Value + ")";
                 }
                 sql = sql.Substring(0, match.Index) + replacement + sql.Substring(end + 1);
             }
