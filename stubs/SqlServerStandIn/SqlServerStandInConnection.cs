@@ -115,6 +115,7 @@ namespace SqlServerStandIn
     {
         private readonly SqliteDataReader reader;
         private readonly Dictionary<int, Type> fieldTypes = new Dictionary<int, Type>();
+        private DataTable schema;
 
         public SqlServerTypedReader(SqliteDataReader reader)
         {
@@ -123,13 +124,14 @@ namespace SqlServerStandIn
 
         private Type Declared(int ordinal)
         {
-            // An identity column is declared "integer" (Schema); an expression's whole numbers read as "INTEGER" and stay Int64.
-            var name = reader.GetDataTypeName(ordinal);
-            var type = name.ToLowerInvariant();
+            var type = reader.GetDataTypeName(ordinal).ToLowerInvariant();
             return type.StartsWith("datetime") || type == "date" ? typeof(DateTime)
                 : type.StartsWith("decimal") || type.StartsWith("numeric") || type.StartsWith("money") ? typeof(decimal)
-                : type == "bit" ? typeof(bool) : type == "int" || name == "integer" ? typeof(int) : null;
+                : type == "bit" ? typeof(bool) : type == "int" || type == "integer" && IsIdentity(ordinal) ? typeof(int) : null;
         }
+
+        // An identity column is declared INTEGER (TSql.Schema); an expression's whole numbers read as INTEGER too and stay Int64.
+        private bool IsIdentity(int ordinal) => (schema ??= reader.GetSchemaTable()).Rows[ordinal]["IsAutoIncrement"] is true;
 
         public override object GetValue(int ordinal)
         {
@@ -193,6 +195,7 @@ namespace SqlServerStandIn
         public override bool NextResult()
         {
             fieldTypes.Clear();
+            schema = null;
             return reader.NextResult();
         }
 
@@ -214,7 +217,7 @@ namespace SqlServerStandIn
 
         public static string Schema(string ddl)
         {
-            ddl = Regex.Replace(ddl, @"\bint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s+PRIMARY\s+KEY", "integer PRIMARY KEY AUTOINCREMENT", Options);
+            ddl = Regex.Replace(ddl, @"\bint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s+PRIMARY\s+KEY", "INTEGER PRIMARY KEY AUTOINCREMENT", Options);
             ddl = Regex.Replace(ddl, @"\bn?(?:var)?char\s*\(\s*(?:\d+|max)\s*\)|\bn?text\b", "TEXT COLLATE NOCASE", Options);
             return Rewrite(ddl);
         }
