@@ -28,9 +28,6 @@ namespace CoreRepositories.Services
             string practitionerId = practitioner.entry[0].resource.id;
             string practitionerName = practitioner.entry[0].resource.name[0].text;
 
-            Case kunjungan = await coreService.GetKunjunganByCaseId(caseId);
-            string encounterId = kunjungan.EncounterSatusSehatId;
-
             dynamic encounter = await GetEncounter(patientNik, caseId, type);
             if (encounter == null)
             {
@@ -63,6 +60,9 @@ namespace CoreRepositories.Services
                     apiPatient2 = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "drugrequest");
                 }
             }
+
+            Case kunjungan = await coreService.GetKunjunganByCaseId(caseId);
+            string encounterId = kunjungan.EncounterSatusSehatId;
 
             JObject medicationDispense = new JObject
             {

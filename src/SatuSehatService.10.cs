@@ -49,6 +49,14 @@ namespace CoreRepositories.Services
                 }
             }
 
+            // The visit record is read after the encounter step, so an encounter created above is
+            // included.
+            var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
+            var waktuKunjungan = kunjungan.IntakeDate;
+            // Overwrites the argument, so the Encounter reference always comes from the stored
+            // visit, not from the caller.
+            encounterSatuSehatId = kunjungan.EncounterSatusSehatId;
+
             // The report references the observation, specimen and service request by their
             // exchange ids, so each must be registered first. Each one is sent only when no log
             // row exists yet for the case.
@@ -97,14 +105,6 @@ namespace CoreRepositories.Services
             dynamic Practitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
             string nakesId = Practitioner.entry[0].resource.id;
             string nakesName = Practitioner.entry[0].resource.name[0].text;
-
-            // The visit record is read after the encounter step, so an encounter created above is
-            // included.
-            var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
-            var waktuKunjungan = kunjungan.IntakeDate;
-            // Overwrites the argument, so the Encounter reference always comes from the stored
-            // visit, not from the caller.
-            encounterSatuSehatId = kunjungan.EncounterSatusSehatId;
 
             var credential = await coreService.GetCredentialSatuSehat(false);
             var organizationId = credential.OrganizationId;

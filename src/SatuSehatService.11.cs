@@ -54,6 +54,12 @@ namespace CoreRepositories.Services
                 }
             }
 
+            var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
+            DateTime? createAt = kunjungan.IntakeDate;
+
+            var encounter = kunjungan.EncounterSatusSehatId;
+            encounterSatuSehatId = encounter;
+
             // Observation, specimen and service request are each sent only when no log exists for
             // their module. They are sent in this order, before the episode itself.
             var observation = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
@@ -92,12 +98,6 @@ namespace CoreRepositories.Services
             // Assumes the practitioner lookup returns at least one entry and takes the first one.
             string practitionerId = getPractitionerResource.entry[0].resource.id;
             string practitionerName = getPractitionerResource.entry[0].resource.name[0].text;
-
-            var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
-            DateTime? createAt = kunjungan.IntakeDate;
-
-            var encounter = kunjungan.EncounterSatusSehatId;
-            encounterSatuSehatId = encounter;
 
             var credential = await coreService.GetCredentialSatuSehat(false);
             string organizationId = credential.OrganizationId;

@@ -73,6 +73,12 @@ namespace CoreRepositories.Services
                 }
             }
 
+            var dataEncounter = await coreService.GetKunjunganByCaseId(caseId);
+            var encounterDate = dataEncounter.IntakeDate;
+            // This replaces the id passed in with the one stored on the visit, so the observation,
+            // specimen and service request sends below reference it too.
+            encounterSatuSehatId = dataEncounter.EncounterSatusSehatId;
+
             // Each dependent resource is sent only when no log exists for its module. A failed
             // observation or specimen send does not stop the flow.
             var logSatuSehatObservation = await coreService.GetSatuSehatLogByCaseIdModule(caseId, module: "observation");
@@ -121,12 +127,6 @@ namespace CoreRepositories.Services
 
 
             #endregion
-
-            var dataEncounter = await coreService.GetKunjunganByCaseId(caseId);
-            var encounterDate = dataEncounter.IntakeDate;
-            // This replaces the id passed in with the one stored on the visit. The observation,
-            // specimen and service request sends above already ran with the original argument.
-            encounterSatuSehatId = dataEncounter.EncounterSatusSehatId;
 
 
             var credential = await coreService.GetCredentialSatuSehat();

@@ -52,6 +52,13 @@ public partial class SatuSehatService : ISatuSehatService
             }
         }
 
+        // Ambil tanggal kunjungan
+        var caseData = await coreService.GetKunjunganByCaseId(caseId);
+        DateTime? intakeDate = caseData.IntakeDate;
+        // The id is re-read from the case record after the encounter step, so an encounter
+        // registered above is referenced even though the passed-in id was empty.
+        encounterSatuSehatId = caseData.EncounterSatusSehatId;
+
         //--- kirim observation Send To Satu Sehat
         var observationLog = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
         // Each prerequisite is sent only when its module has no log for this case. Its outcome
@@ -95,13 +102,6 @@ public partial class SatuSehatService : ISatuSehatService
         var resP = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
         string nakesId = resP.entry[0].resource.id;
         string nakesName = resP.entry[0].resource.name[0].text;
-
-        // Ambil tanggal kunjungan
-        var caseData = await coreService.GetKunjunganByCaseId(caseId);
-        DateTime? intakeDate = caseData.IntakeDate;
-        // The id is re-read from the case record after the encounter step, so an encounter
-        // registered above is referenced even though the passed-in id was empty.
-        encounterSatuSehatId = caseData.EncounterSatusSehatId;
 
         var apiSetting = await coreService.GetCredentialSatuSehat();
         string satuSehatApiUrl = apiSetting.OrganizationId;

@@ -60,9 +60,10 @@ namespace CoreRepositories.Services
                 {
                     throw new ArgumentException("Kunjungan Pasien ini belum terdaftar pada satu sehat");
                 }
+                caseData = await coreService.GetKunjunganByCaseId(caseId);
             }
-            // The encounter reference always comes from the case record read at the start, not
-            // from the parameter.
+            // The encounter reference always comes from the case record, read again after an
+            // encounter was registered above, not from the parameter.
             encounterSatuSehatId = caseData.EncounterSatusSehatId;
             var json = @"
         {

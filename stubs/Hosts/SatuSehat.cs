@@ -61,6 +61,11 @@ namespace Hosts
                 {
                     return Outcome(400, "invalid", "resourceType must be " + type);
                 }
+                var reference = resource.SelectTokens("..reference").Select(r => r.ToString()).FirstOrDefault(r => r.EndsWith('/'));
+                if (reference != null)
+                {
+                    return Outcome(400, "invalid", $"Reference {reference} names no id");
+                }
                 var id = Guid.NewGuid().ToString();
                 resource["id"] = id;
                 resource["meta"] = new JObject { ["versionId"] = "1", ["lastUpdated"] = DateTime.UtcNow.ToString("o") };

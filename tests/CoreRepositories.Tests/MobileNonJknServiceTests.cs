@@ -19,7 +19,7 @@ namespace CoreRepositories.Tests
         public async Task Antrean_TakeStatusListAndCancel()
         {
             var poli = ServicesFixture.Id();
-            await fixture.Execute("insert into Antrian (KodePoli, NamaPoli, KodeDokter, NamaDokter, JamPraktek, Kuota, KuotaNonJkn) values (@poli, 'Poli Gigi', '303', 'drg. Rina', '09:00-11:00', 5, 2)", new { poli });
+            await fixture.Execute("insert into Antrian (KodePoli, NamaPoli, KodeDokter, NamaDokter, JamPraktek, Kuota, KuotaNonJkn) values (@poli, 'Poli Gigi', '303', 'drg. Rina', '13:00-15:00', 5, 2), (@poli, 'Poli Gigi', '303', 'drg. Rina', '09:00-11:00', 5, 2)", new { poli });
             var service = fixture.Service<IMobileNonJknService>();
             NonJknRequest Request(string norm) => new NonJknRequest { kodepoli = poli, tanggalperiksa = Tanggal, keluhan = "sakit gigi", kodedokter = 303, norm = norm, useridmobile = "u" + norm, keterangan = "tidak jadi" };
 

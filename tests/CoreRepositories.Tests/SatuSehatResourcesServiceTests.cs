@@ -102,9 +102,9 @@ namespace CoreRepositories.Tests
             var resources = visit.Services.GetRequiredService<ISatuSehatResourcesService>();
             var core = visit.Services.GetRequiredService<ICoreService>();
 
-            Assert.True(await resources.SendPharmacyDrugRequest(visit.CaseId, "tester", visit.Nik, visit.NakesNik));
-            Assert.True(await resources.SendPharmacyDrugStatement(visit.CaseId, "tester", visit.Nik, visit.NakesNik));
+            // The dispense of a visit not yet sent registers the drug, the request and with it the encounter.
             Assert.True(await resources.SendPharmacyDrugDispense(visit.CaseId, "tester", visit.Nik, visit.NakesNik, visit.Room));
+            Assert.True(await resources.SendPharmacyDrugStatement(visit.CaseId, "tester", visit.Nik, visit.NakesNik));
 
             var encounterId = (await core.GetKunjunganByCaseId(visit.CaseId)).EncounterSatusSehatId;
             var drug = (await core.GetSatuSehatLogByCaseIdModule(visit.CaseId, "drug")).SatuSehatId;

@@ -21,10 +21,11 @@ namespace CoreRepositories.Tests
             this.fixture = fixture;
         }
 
-        /// <summary>A complaint row of the visit, still to be sent (statusmeresume 0), with its anamnesa.</summary>
+        /// <summary>A complaint row of the visit, still to be sent (statusmeresume 0), with its anamnesa and the anamnesa's composer.</summary>
         private Task Keluhan(SatuSehatVisit visit, int id, string subyektipe, object subject) => fixture.Execute(
             "insert into keluhan (id, caseid, tanggal, waktu, keluhan, subyektipe, statusmeresume, ekstensi, updatedate) values (@id, @CaseId, @day, @time, @subject, @subyektipe, 0, '', @day);" +
-            "insert into anamnesas (id, tanggal, waktu, subject, objective) values (@id, @day, @time, 'Batuk dua minggu', 'Ronki basah')",
+            "insert into anamnesas (id, tanggal, waktu, subject, objective, compositorprintname) values (@id, @day, @time, 'Batuk dua minggu', 'Ronki basah', 'nik-' || @id);" +
+            "insert into practitioner (nik, ihsnumber) values ('nik-' || @id, 'ihs-' || @id)",
             new { id, visit.CaseId, subyektipe, subject = JsonConvert.SerializeObject(subject), day = new DateTime(2024, 3, 15), time = new DateTime(2024, 3, 15, 14, 5, 0) }, visit.Database);
 
         private static readonly object Diagnosa = new { patologiAnatomi = new { selected_diagnosis = "A15.0-#-Tuberkulosis paru" } };
@@ -132,7 +133,7 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task LabReports_SendObservationSpecimenAndServiceRequestFirstOnce()
         {
-            var visit = await fixture.SatuSehatVisit(encounter: true);
+            var visit = await fixture.SatuSehatVisit();
             await Mappings(visit);
             await Keluhan(visit, 1, "diagnosa", Hipertensi);
             var s = visit.SatuSehat;
@@ -144,7 +145,11 @@ namespace CoreRepositories.Tests
             Assert.True(await s.SendImmunizationReportSatuSehat(c, p, n, e, d, "tester", visit.Room));
 
             var report = await Logged(visit, "diagnosticreport", "DiagnosticReport");
-            Assert.Equal("Observation/" + (await Logged(visit, "observation", "Observation"))["id"], (string)report["result"][0]["reference"]);
+            var observation = await Logged(visit, "observation", "Observation");
+            Assert.Equal("Observation/" + observation["id"], (string)report["result"][0]["reference"]);
+            var encounter = "Encounter/" + (await visit.Core.GetKunjunganByCaseId(c)).EncounterSatusSehatId;
+            Assert.Equal(encounter, (string)observation["encounter"]["reference"]);
+            Assert.Equal(encounter, (string)report["encounter"]["reference"]);
             Assert.Equal("Specimen/" + (await Logged(visit, "specimen", "Specimen"))["id"], (string)report["specimen"][0]["reference"]);
             var serviceRequest = "ServiceRequest/" + (await Logged(visit, "servicerequest", "ServiceRequest"))["id"];
             Assert.Equal(serviceRequest, (string)report["basedOn"][0]["reference"]);
@@ -152,12 +157,13 @@ namespace CoreRepositories.Tests
             await Logged(visit, "episodeofcares", "EpisodeOfCare");
             await Logged(visit, "immunization", "Immunization");
             Assert.Equal(1, await fixture.Query<int>("select count(*) from SatuSehatLog where module in ('observation', 'specimen', 'servicerequest') group by module order by count(*) desc limit 1", null, visit.Database));
+            Assert.Equal(1, await fixture.Query<int>("select count(*) from SatuSehatLog where module = 'encounter'", null, visit.Database));
         }
 
         [Fact]
         public async Task PrimaryDiagnosisAndTemperature_AreSentOnce()
         {
-            var visit = await fixture.SatuSehatVisit(encounter: true);
+            var visit = await fixture.SatuSehatVisit();
             await fixture.Execute("insert into ICD9 (ICD_CODE, Alias, Descrption) values ('A15.0', 'A15', 'Tuberkulosis paru');" +
                 "insert into erm_header (case_id) values (@CaseId); insert into erm_pemeriksaan (id_erm) select id_header from erm_header where case_id = @CaseId;" +
                 "insert into erm_anamnesis (case_id, Suhu) values (@CaseId, '37.8')", visit, visit.Database);
@@ -170,7 +176,7 @@ namespace CoreRepositories.Tests
             var condition = await Logged(visit, "condition", "Condition");
             Assert.Equal("A15.0", (string)condition["code"]["coding"][0]["code"]);
             Assert.Equal("Tuberkulosis paru", (string)condition["code"]["coding"][0]["display"]);
-            Assert.Equal("Encounter/" + visit.EncounterId, (string)condition["encounter"]["reference"]);
+            Assert.Equal("Encounter/" + (await visit.Core.GetKunjunganByCaseId(visit.CaseId)).EncounterSatusSehatId, (string)condition["encounter"]["reference"]);
             var temperature = await Logged(visit, "observation", "Observation");
             Assert.Equal(37.8m, (decimal)temperature["valueQuantity"]["value"]);
             Assert.Equal("dr. Budi", (string)temperature["performer"][0]["display"]);
@@ -200,7 +206,10 @@ namespace CoreRepositories.Tests
             var s = visit.SatuSehat;
 
             Assert.Equal(visit.CaseId, (await s.GetListSatuSehatLog())[0].CaseId);
-            Assert.Contains(await s.GetListRuangan(), r => r.SatuSehatLocationId != null);
+            await fixture.Execute("insert into Category (ActivityClass) values ('GUDANG')", null, visit.Database);
+            var rooms = await s.GetListRuangan();
+            Assert.Contains(rooms, r => r.ActivityClass == visit.Room && r.SatuSehatLocationId != null);
+            Assert.Contains(rooms, r => r.ActivityClass == "GUDANG" && r.SatuSehatLocationId == null);
             Assert.Equal("Rifampisin", (string)((dynamic)await s.GetListPharmacy())[0].Description);
             dynamic cases = await s.GetListCasesModuleDrug("15/03/2024 - 15/03/2024", "Closed", visit.Room, "drug");
             Assert.Equal(1, (int)cases[0].statusSatuSehat);

@@ -6,5 +6,5 @@ SELECT *, sisaantrean * 600 AS waktutunggu FROM (
             AND c.WaktuCheckIn IS NULL AND c.AngkaAntrean < b.AngkaAntrean) AS sisaantrean,
            IFNULL((SELECT c.NomorAntrean FROM BPJS_Antrian c WHERE c.KodePoli = b.KodePoli AND c.TanggalPeriksa = b.TanggalPeriksa AND c.isBatal IS NULL
                    AND c.WaktuCheckIn IS NOT NULL ORDER BY c.AngkaAntrean DESC LIMIT 1), '-') AS antreanpanggil, '' AS keterangan
-    FROM BPJS_Antrian b LEFT JOIN Antrian a ON a.KodePoli = b.KodePoli AND a.KodeDokter = b.KodeDokter
+    FROM BPJS_Antrian b LEFT JOIN Antrian a ON a.KodePoli = b.KodePoli AND a.KodeDokter = b.KodeDokter AND a.JamPraktek = b.JamPraktek
     WHERE b.isBatal IS NULL AND (b.kodebooking = @kodeBooking OR (b.NomorKartu = @nomorkartu AND b.KodePoli = @kodePoli AND b.TanggalPeriksa = date(@tanggalPeriksa))));

@@ -6,5 +6,5 @@ SELECT b.kodebooking, b.NomorAntrean AS nomorantrean, b.AngkaAntrean AS angkaant
        (SELECT COUNT(*) FROM BPJS_Antrian c WHERE c.KodePoli = b.KodePoli AND c.TanggalPeriksa = b.TanggalPeriksa AND c.isBatal IS NULL AND c.WaktuCheckIn IS NULL) AS sisaantrean,
        IFNULL((SELECT c.NomorAntrean FROM BPJS_Antrian c WHERE c.KodePoli = b.KodePoli AND c.TanggalPeriksa = b.TanggalPeriksa AND c.isBatal IS NULL
                AND c.WaktuCheckIn IS NOT NULL ORDER BY c.AngkaAntrean DESC LIMIT 1), '-') AS antreanpanggil, '' AS keterangan
-FROM BPJS_Antrian b LEFT JOIN Antrian a ON a.KodePoli = b.KodePoli AND a.KodeDokter = b.KodeDokter
+FROM BPJS_Antrian b LEFT JOIN Antrian a ON a.KodePoli = b.KodePoli AND a.KodeDokter = b.KodeDokter AND a.JamPraktek = b.JamPraktek
 WHERE b.KodePoli = @kodePoli AND b.TanggalPeriksa = date(@tanggalPeriksa) AND b.NoRM = @norm AND b.UserIdMobile = @useridmobile AND b.isBatal IS NULL;
