@@ -354,7 +354,7 @@ namespace SqlServerStandIn
             ["126"] = "%Y-%m-%dT%H:%M:%f",
         };
 
-        /// <summary>CONVERT(varchar[(n)], value[, style]) for the styles the SQL uses.</summary>
+        /// <summary>CONVERT(varchar[(n)], value[, style]) and CONVERT(date, value[, 103]) for the styles the SQL uses.</summary>
         private static string Convert(string sql)
         {
             var convert = new Regex(@"\bCONVERT\s*\(", Options);
@@ -368,6 +368,13 @@ namespace SqlServerStandIn
                 var replacement = arguments.Count > 2 && Styles.TryGetValue(arguments[2].Trim(), out var format)
                     ? "strftime('" + format + "', " + value + ")"
                     : "CAST(" + value + " AS TEXT)";
+                if (arguments[0].Trim().Equals("date", StringComparison.OrdinalIgnoreCase))
+                {
+                    // CONVERT(date, x): the date of a datetime, or of dd/mm/yyyy text with style 103.
+                    replacement = arguments.Count > 2 && arguments[2].Trim() == "103"
+                        ? "date(substr(" + value + ", 7, 4) || '-' || substr(" + value + ", 4, 2) || '-' || substr(" + value + ", 1, 2))"
+                        : "date(" + value + ")";
+                }
                 if (size.Success)
                 {
                     replacement = "substr(" + replacement + ", 1, " + size.Groups[1].Value + ")";
