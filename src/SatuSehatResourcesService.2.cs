@@ -36,7 +36,7 @@ namespace CoreRepositories.Services
                                                     {
                                                         { "system", $"http://sys-ids.kemkes.go.id/medication/"+organizationId },
                                                         { "use", "official" },
-                                                        { "value", "MED-"+DateTime.Now.ToString("yyyyMMddHHmmss") }
+                                                        { "value", "MED-"+caseId+"-"+DateTime.Now.ToString("yyyyMMddHHmmss") }
                                                     }
                                             };
             #endregion

@@ -64,6 +64,11 @@ namespace CoreRepositories.Services
 					medication = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "drug")!;
 				}
 			}
+			if (medication == null)
+			{
+				await coreService.CreateSatuSehatLog("FAILED", endpoint, $"DrugsRequest :{caseId}", string.Empty, string.Empty, string.Empty, "drugrequest", caseId, string.Empty, createBy);
+				return false;
+			}
 
 			var medicationRequest = new JObject
 			{
@@ -74,13 +79,13 @@ namespace CoreRepositories.Services
 					{
 						["system"] = $"http://sys-ids.kemkes.go.id/prescription/{organizationId}",
 						["use"] = "official",
-						["value"] = "123456788"
+						["value"] = caseId
 					},
 					new JObject
 					{
 						["system"] = $"http://sys-ids.kemkes.go.id/prescription-item/{organizationId}",
 						["use"] = "official",
-						["value"] = "123456788-1"
+						["value"] = caseId + "-1"
 					}
 				},
 				["status"] = "completed",
@@ -204,7 +209,7 @@ namespace CoreRepositories.Services
 					},
 					["validityPeriod"] = new JObject{
 						["start"] = $"{DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssK")}",
-						["end"] = $"{DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssK")}"
+						["end"] = $"{DateTime.Now.AddDays(30).ToString("yyyy-MM-ddTHH:mm:ssK")}"
 					},
 					["numberOfRepeatsAllowed"] = 0,
 					["quantity"] = new JObject

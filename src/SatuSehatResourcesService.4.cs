@@ -40,6 +40,11 @@ namespace CoreRepositories.Services
                     medication = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "drug");
                 }
             }
+            if (medication == null)
+            {
+                await coreService.CreateSatuSehatLog("FAILED", endpoint, "DrugsStatement :" + caseId, string.Empty, string.Empty, string.Empty, "drugstatement", caseId, string.Empty, createBy);
+                return false;
+            }
             JObject jsonMedicationStatement = new JObject()
             {
                 ["resourceType"] = "MedicationStatement",

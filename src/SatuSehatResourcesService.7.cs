@@ -60,6 +60,11 @@ namespace CoreRepositories.Services
                     apiPatient2 = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "drugrequest");
                 }
             }
+            if (apiPatient == null || apiPatient2 == null)
+            {
+                await coreService.CreateSatuSehatLog("FAILED", resource, "DrugsDispense :" + caseId, string.Empty, string.Empty, string.Empty, "drugdispense", caseId, string.Empty, createBy);
+                return false;
+            }
 
             Case kunjungan = await coreService.GetKunjunganByCaseId(caseId);
             string encounterId = kunjungan.EncounterSatusSehatId;
@@ -73,13 +78,13 @@ namespace CoreRepositories.Services
                     {
                         ["system"] = "http://sys-ids.kemkes.go.id/prescription/"+organizationId,
                         ["use"] = "official",
-                        ["value"] = "123456788"
+                        ["value"] = caseId
                     },
                     new JObject()
                     {
                         ["system"] = "http://sys-ids.kemkes.go.id/prescription-item/"+organizationId,
                         ["use"] = "official",
-                        ["value"] = "123456788-1"
+                        ["value"] = caseId + "-1"
                     }
                 },
                 ["status"] = "completed",

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Reflection;
 using System.Threading.Tasks;
 using CoreEntities.Tool;
@@ -58,7 +59,7 @@ public partial class SatuSehatResourcesService : ISatuSehatResourcesService
                                 ["valueCode"] = credential.ProvincyCode.ToString()??""
                             },new JObject{
                                 ["url"] = "city",
-                                ["valueCode"] = credential.City??""
+                                ["valueCode"] = credential.CityCode??""
                             },new JObject{
                                 ["url"] = "district",
                                 ["valueCode"] = credential.DistrictCode.ToString()??""
@@ -83,8 +84,8 @@ public partial class SatuSehatResourcesService : ISatuSehatResourcesService
             },
             ["position"] = new JObject
             {
-                ["longitude"] = decimal.Parse(credential.Longitude),
-                ["latitude"] = decimal.Parse(credential.Latitude),
+                ["longitude"] = decimal.Parse(credential.Longitude, CultureInfo.InvariantCulture),
+                ["latitude"] = decimal.Parse(credential.Latitude, CultureInfo.InvariantCulture),
                 ["altitude"] = 0
             },
             ["managingOrganization"] = new JObject

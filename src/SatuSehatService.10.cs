@@ -102,6 +102,12 @@ namespace CoreRepositories.Services
                 }
             }
 
+            if (odservation == null || specimen == null || serviceRequest == null)
+            {
+                await coreService.CreateSatuSehatLog("FAILED", "DiagnosticReport", descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
+                return false;
+            }
+
             dynamic Practitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
             string nakesId = Practitioner.entry[0].resource.id;
             string nakesName = Practitioner.entry[0].resource.name[0].text;
@@ -119,7 +125,7 @@ namespace CoreRepositories.Services
                     // credential.
                     ["system"] = $"http://sys-ids.kemkes.go.id/diagnostic/{organizationId}/lab",
                     ["use"] = "official",
-                    ["value"] = "5234342"
+                    ["value"] = caseId
                 },
             };
             DiagnosticReportData["status"] = "final";

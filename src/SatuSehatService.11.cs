@@ -111,7 +111,7 @@ namespace CoreRepositories.Services
                         new JObject
                         {
                             ["system"] = $"http://sys-ids.kemkes.go.id/episode-of-care/{organizationId}",
-                            ["value"] = "EOC998803"
+                            ["value"] = caseId
                         }
                     },
                 ["status"] = "active",
@@ -147,7 +147,7 @@ namespace CoreRepositories.Services
                 ["patient"] = new JObject
                 {
                     ["reference"] = "Patient/" + patientId,
-                    ["display"] = "Jane Smith"
+                    ["display"] = patientName
                 },
                 ["managingOrganization"] = new JObject
                 {

@@ -25,6 +25,8 @@ using Task = System.Threading.Tasks.Task;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using FileStream = System.IO.FileStream;
+using System.Globalization;
+using System.Numerics;
 
 namespace CoreRepositories.Services
 {
@@ -32,8 +34,9 @@ namespace CoreRepositories.Services
     {
         /// <summary>
         /// Sends one ImagingStudy for a case. Returns true when it was already logged or the server
-        /// returned an id, and false when the request got no output or an empty id. It throws when
-        /// the patient has no visit and one can't be registered.
+        /// returned an id, and false when no service request is logged for the case or the request
+        /// got no output or an empty id. It throws when the patient has no visit and one can't be
+        /// registered.
         /// </summary>
         public async Task<bool> SendImagingStudyReportSatuSehat(string caseId, string patientNik, string nakesNik, string encounterSatuSehatId, string createdDate, string createBy, string kategori)
         {
@@ -118,6 +121,11 @@ namespace CoreRepositories.Services
 
                 }
             }
+            if (serviceRequest == null)
+            {
+                await coreService.CreateSatuSehatLog(status: "FAILED", api: "ImagingStudy", description: descriptionLog, ipAddress: string.Empty, request: string.Empty, response: string.Empty, module: module, caseId: caseId, satuSehatId: string.Empty, createBy: createBy);
+                return false;
+            }
 
             #region Practitionerrole
             var logPractitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
@@ -133,6 +141,8 @@ namespace CoreRepositories.Services
             // The organization id becomes part of the accession identifier system, for example
             // ".../acsn/" followed by that id.
             var organizationId = credential.OrganizationId;
+            // A new UID (2.25 form, from a UUID) per study; its series and instance UIDs extend it.
+            var studyUid = "2.25." + BigInteger.Parse("0" + Guid.NewGuid().ToString("N"), NumberStyles.HexNumber);
 
 
             var param = new JObject
@@ -155,12 +165,12 @@ namespace CoreRepositories.Services
                             }
                         },
                         ["system"] = $"http://sys-ids.kemkes.go.id/acsn/{organizationId}",
-                        ["value"] = "210610114146"
+                        ["value"] = caseId
                     },
                     new JObject
                     {
                         ["system"] = "urn:dicom:uid",
-                        ["value"] = "urn:oid:2.16.380.31256.1.2449191199178232.20210610114926906"
+                        ["value"] = "urn:oid:" + studyUid
                     }
                 },
                 ["status"] = "available",
@@ -192,7 +202,7 @@ namespace CoreRepositories.Services
                 {
                     new JObject
                     {
-                        ["uid"] = "2.16.380.31256.1.2449191199178232.20210610114926922.1",
+                        ["uid"] = studyUid + ".1",
                         ["number"] = 1,
                         ["modality"] = new JObject
                         {
@@ -205,7 +215,7 @@ namespace CoreRepositories.Services
                         {
                             new JObject
                             {
-                                ["uid"] = "2.16.380.31256.1.2449191199178232.20210610114930875.1.1",
+                                ["uid"] = studyUid + ".1.1",
                                 ["sopClass"] = new JObject
                                 {
                                     ["system"] = "urn:ietf:rfc:3986",

@@ -127,7 +127,7 @@ public partial class SatuSehatService : ISatuSehatService
             ["patient"] = new JObject
             {
                 ["reference"] = "Patient/" + patientId,
-                ["display"] = "Jane Smith"
+                ["display"] = patientName
             },
             ["encounter"] = new JObject
             {

@@ -112,10 +112,13 @@ namespace CoreRepositories.Tests
             var statement = await Read(visit.Services, "MedicationStatement/" + (await core.GetSatuSehatLogByCaseIdModule(visit.CaseId, "drugstatement")).SatuSehatId);
             var dispense = await Read(visit.Services, "MedicationDispense/" + (await core.GetSatuSehatLogByCaseIdModule(visit.CaseId, "drugdispense")).SatuSehatId);
             Assert.Equal("93001019", (string)(await Read(visit.Services, "Medication/" + drug))["code"]["coding"][0]["code"]);
-            Assert.Equal("Encounter/" + encounterId, (string)(await Read(visit.Services, "MedicationRequest/" + request))["encounter"]["reference"]);
+            var medicationRequest = await Read(visit.Services, "MedicationRequest/" + request);
+            Assert.Equal("Encounter/" + encounterId, (string)medicationRequest["encounter"]["reference"]);
+            Assert.Equal(visit.CaseId, (string)medicationRequest["identifier"][0]["value"]);
             Assert.Equal(Helper.ConvertToUtcDateFormat(new DateTime(2024, 3, 15, 8, 30, 0)), (string)statement["effectiveDateTime"]);
             Assert.Equal("MedicationRequest/" + request, (string)dispense["authorizingPrescription"][0]["reference"]);
             Assert.Equal("Encounter/" + encounterId, (string)dispense["context"]["reference"]);
+            Assert.Equal(visit.CaseId, (string)dispense["identifier"][0]["value"]);
         }
 
         [Fact]

@@ -145,6 +145,7 @@ namespace CoreRepositories.Tests
             Assert.True(await s.SendImmunizationReportSatuSehat(c, p, n, e, d, "tester", visit.Room));
 
             var report = await Logged(visit, "diagnosticreport", "DiagnosticReport");
+            Assert.Equal(c, (string)report["identifier"][0]["value"]);
             var observation = await Logged(visit, "observation", "Observation");
             Assert.Equal("Observation/" + observation["id"], (string)report["result"][0]["reference"]);
             var encounter = "Encounter/" + (await visit.Core.GetKunjunganByCaseId(c)).EncounterSatusSehatId;
@@ -153,11 +154,31 @@ namespace CoreRepositories.Tests
             Assert.Equal("Specimen/" + (await Logged(visit, "specimen", "Specimen"))["id"], (string)report["specimen"][0]["reference"]);
             var serviceRequest = "ServiceRequest/" + (await Logged(visit, "servicerequest", "ServiceRequest"))["id"];
             Assert.Equal(serviceRequest, (string)report["basedOn"][0]["reference"]);
-            Assert.Equal(serviceRequest, (string)(await Logged(visit, "imagingstudy", "ImagingStudy"))["basedOn"][0]["reference"]);
-            await Logged(visit, "episodeofcares", "EpisodeOfCare");
-            await Logged(visit, "immunization", "Immunization");
+            var imaging = await Logged(visit, "imagingstudy", "ImagingStudy");
+            Assert.Equal(serviceRequest, (string)imaging["basedOn"][0]["reference"]);
+            Assert.Equal(c, (string)imaging["identifier"][0]["value"]);
+            Assert.Equal((string)imaging["identifier"][1]["value"], "urn:oid:" + ((string)imaging["series"][0]["uid"])[..^2]);
+            var episode = await Logged(visit, "episodeofcares", "EpisodeOfCare");
+            Assert.Equal(c, (string)episode["identifier"][0]["value"]);
+            Assert.Equal("Ani", (string)episode["patient"]["display"]);
+            Assert.Equal("Ani", (string)(await Logged(visit, "immunization", "Immunization"))["patient"]["display"]);
             Assert.Equal(1, await fixture.Query<int>("select count(*) from SatuSehatLog where module in ('observation', 'specimen', 'servicerequest') group by module order by count(*) desc limit 1", null, visit.Database));
             Assert.Equal(1, await fixture.Query<int>("select count(*) from SatuSehatLog where module = 'encounter'", null, visit.Database));
+        }
+
+        [Fact]
+        public async Task LabReports_ReturnFalseWhenAPrerequisiteIsNotSent()
+        {
+            var visit = await fixture.SatuSehatVisit();
+            // The encounter counts as sent yet the visit holds no id, so the service request names no
+            // encounter and is refused; with no complaint row no observation is sent.
+            await fixture.Execute("insert into SatuSehatLog (status, description, module, caseId) values ('SUCCESS', 'NIK : ' || @Nik, 'encounter', @CaseId);" +
+                "insert into SatuSehatLog (status, module, caseId, satuSehatId) values ('SUCCESS', 'specimen', @CaseId, 'S-1')", new { visit.CaseId, visit.Nik }, visit.Database);
+            var (c, p, n, d) = (visit.CaseId, visit.Nik, visit.NakesNik, "2024-03-15 09:00");
+
+            Assert.False(await visit.SatuSehat.SendDiagnosticReportSatuSehat(c, p, n, null, d, "tester", visit.Room));
+            Assert.False(await visit.SatuSehat.SendImagingStudyReportSatuSehat(c, p, n, null, d, "tester", visit.Room));
+            Assert.Equal(2, await fixture.Query<int>("select count(*) from SatuSehatLog where module in ('diagnosticreport', 'imagingstudy') and status = 'FAILED'", null, visit.Database));
         }
 
         [Fact]
