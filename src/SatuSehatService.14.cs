@@ -64,9 +64,9 @@ namespace CoreRepositories.Services
                 endDate = dateRange.Split(" - ")[1];
             }
             // Every filter is always applied, so an empty category or status matches only rows
-            // holding an empty value. Intake dates are compared as dd/mm/yyyy text (style 103), so
-            // both bounds must use that form.
-            var statement = "where c.[Category] = @category and c.[Case Status] = @status and CONVERT(varchar(10), c.[Intake Date], 103) between @startDate AND @endDate ";
+            // holding an empty value. Both bounds are dd/mm/yyyy text (style 103), read as dates and
+            // compared with the intake date.
+            var statement = "where c.[Category] = @category and c.[Case Status] = @status and CONVERT(date, c.[Intake Date]) between CONVERT(date, @startDate, 103) AND CONVERT(date, @endDate, 103) ";
             // The left join keeps cases with no log for the module, with statusSatuSehat 0. A case
             // with several log rows for the module comes back once per row, and each row counts
             // toward the top 2000.

@@ -119,7 +119,7 @@ namespace CoreRepositories.Services
             rawjson["encounter"]["display"] = "Kunjungan Pasien Pada tanggal " + caseData.IntakeDate.ToString().Replace(" 00:00:00.000", string.Empty);
             var jsonValue = JsonConvert.SerializeObject(rawjson, Helper.CamelCaseSetting());
 
-            String methodName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            String methodName = nameof(SatuSehatService);
             var api = await curlService.SendRequest(jsonValue, resourceName, methodName);
             if(api == null)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
@@ -48,6 +49,9 @@ namespace CoreRepositories.Services
             Case kunjunganData = await coreService.GetKunjunganByCaseId(caseId);
             DateTime? date = kunjunganData.IntakeDate;
             encounterSatuSehatId = kunjunganData.EncounterSatusSehatId;
+            // The names go in as JSON strings and the temperature as a number (a comma decimal is
+            // read as a point; an empty value gives null), so neither can break the body below.
+            decimal? suhuValue = decimal.TryParse(((string)pemeriksaan.suhu)?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal parsedSuhu) ? parsedSuhu : null;
             
             string body = $@"
         {{
@@ -75,7 +79,7 @@ namespace CoreRepositories.Services
             }},
             'subject': {{
                 'reference': 'Patient/{patientSatuSehatId}',
-                'display': '{patientName}'
+                'display': {JsonConvert.ToString(patientName)}
             }},
             'encounter': {{
                 'reference': 'Encounter/{encounterSatuSehatId}'
@@ -85,11 +89,11 @@ namespace CoreRepositories.Services
             'performer': [
                 {{
                     'reference': 'Practitioner/{practitionerSatuSehatId}',
-                    'display': '{practitionerName}'
+                    'display': {JsonConvert.ToString(practitionerName)}
                 }}
             ],
             'valueQuantity': {{
-                'value': {pemeriksaan.suhu},
+                'value': {JsonConvert.SerializeObject(suhuValue)},
                 'unit': 'Cel',
                 'system': 'http://unitsofmeasure.org',
                 'code': 'Cel'
@@ -99,7 +103,7 @@ namespace CoreRepositories.Services
             string module1 = "Observation";
             var data= JsonConvert.DeserializeObject<dynamic>(body);   
             var jsonData = JsonConvert.SerializeObject(data, Helper.CamelCaseSetting());
-            var sys = MethodBase.GetCurrentMethod().DeclaringType.Name;
+            var sys = nameof(SatuSehatService);
             var content = await curlService.SendRequest(jsonData, module1, sys);
             if(content == null){
                 await coreService.CreateSatuSehatLog("FAILED", module1, suhu, string.Empty, string.Empty, string.Empty, "observation", caseId, string.Empty, createBy);

@@ -23,9 +23,9 @@ namespace CoreRepositories.Services
             // the text would stop earlier sends from being found.
             var descriptionLog = "Questionnaire Pengkajian Resep, Case ID:" + caseId;
             var module = "questionnaire";
-            // Any log found for this case, description and module ends the call with true and
-            // posts nothing. The FAILED logs written below use the same description and module as
-            // the SUCCESS log.
+            // A SUCCESS log found for this case, description and module ends the call with true and
+            // posts nothing. The FAILED logs written below use the same description and module, but
+            // the lookup skips them, so a failed send is retried.
             var logsSatuSehat = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
             if (logsSatuSehat != null)
             {
@@ -360,15 +360,15 @@ namespace CoreRepositories.Services
 
             string endpoint = "QuestionnaireResponse";
             var validateJson = JsonConvert.SerializeObject(root, Helper.CamelCaseSetting());
-            string taskName = MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string taskName = nameof(SatuSehatService);
             // The response body comes back as a string, and null is the only failure signal
             // checked here.
             string respons = await curlService.SendRequest(validateJson, endpoint, taskName, "POST");
             if (respons == null)
             {
                 // A missing response is logged as FAILED with an empty resource id and reported as
-                // false, not thrown. Because the log keys match the lookup at the top, this FAILED
-                // log is also what that lookup will find on the next call for this case.
+                // false, not thrown. The lookup at the top reads SUCCESS logs only, so the next call
+                // for this case sends again.
                 await coreService.CreateSatuSehatLog("FAILED", endpoint, descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
                 return false;
             }

@@ -20,8 +20,8 @@ namespace CoreRepositories.Services
             // duplicate check, so changing either stops earlier logs from matching.
             string descriptionLog = "AlergyIntolerance, Case ID:" + caseId;
             string module = "alergyintolerance";
-            // A log row for this case, description and module counts as already sent, so this
-            // returns true without posting again.
+            // A SUCCESS log row for this case, description and module counts as already sent, so
+            // this returns true without posting again; a FAILED row does not block a retry.
             if (await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module) != null)
             {
                 logger.LogWarning($"[Satu Sehat] Already Send To Satu Sehat caseId : {caseId} desc : {descriptionLog} module : {module}");
@@ -55,9 +55,10 @@ namespace CoreRepositories.Services
             var credentialSatuSehat = await coreService.GetCredentialSatuSehat(false);
             string organizationId = credentialSatuSehat.OrganizationId;
 
-            // Status and text come from alergi: empty, or containing "tidak" in any letter case,
-            // gives inactive and "Tidak Alergi". For example, "Tidak ada" gives inactive and
-            // "Udang" gives active.
+            // Status comes from alergi: empty, or containing "tidak" in any letter case, gives
+            // inactive and "Tidak Alergi". For example, "Tidak ada" gives inactive and "Udang"
+            // gives active. The text then names the recorded allergies (alergi, food, air and drug)
+            // that are neither empty nor "tidak ...".
             JObject alergyintoleranceData = new JObject
             {
                 { "resourceType", "AllergyIntolerance" },
@@ -65,7 +66,7 @@ namespace CoreRepositories.Services
                     new JObject {
                          { "system","http://sys-ids.kemkes.go.id/allergy/"+ organizationId },
                          { "use","official" },
-                         { "value","98457729" }
+                         { "value", caseId }
                     }
                 }},
                 { "clinicalStatus", new JObject{
@@ -85,12 +86,7 @@ namespace CoreRepositories.Services
                 { "category", new JArray { "food", "environment", "biologic" } },
                 { "code", new JObject
                 {
-                    { "coding", new JArray { new JObject {
-                            { "system", "http://snomed.info/sct" },
-                            { "code", "89811004" },
-                            { "display", "Gluten" }
-                        } } },
-                    { "text", (string.IsNullOrEmpty(alergi) || alergi.ToLower().Contains("tidak") ? "Tidak Alergi" : "Alergi") }
+                    { "text", (string.IsNullOrEmpty(alergi) || alergi.ToLower().Contains("tidak") ? "Tidak Alergi" : string.Join(", ", new[] { alergi, alergiMakan, alergiUdara, alergiObat }.Where(a => !string.IsNullOrEmpty(a) && !a.ToLower().Contains("tidak")))) }
                 } },
                 { "patient", new JObject{
                     { "reference", "Patient/" + patientId },
@@ -107,7 +103,7 @@ namespace CoreRepositories.Services
             };
             var endpoint = "AllergyIntolerance";
             var data = JsonConvert.SerializeObject(alergyintoleranceData, Helper.CamelCaseSetting());
-            var sender = MethodBase.GetCurrentMethod().DeclaringType.Name;
+            var sender = nameof(SatuSehatService);
 
             // A null response is logged as failed with an empty resource id.
             var response = await curlService.SendRequest(data, endpoint, sender, "POST");

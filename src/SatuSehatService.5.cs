@@ -22,9 +22,9 @@ namespace CoreRepositories.Services
             var descriptionLog = $"ClinicalImpression, Case ID:{caseId}";
             var module = "clinicalimpression";
 
-            // Any log matching this case, description and module counts as already sent and
-            // returns true without a request. The description and module must equal what
-            // CreateSatuSehatLog writes below, or earlier sends will not be found.
+            // A SUCCESS log matching this case, description and module counts as already sent and
+            // returns true without a request; a FAILED log does not. The description and module
+            // must equal what CreateSatuSehatLog writes below, or earlier sends will not be found.
             var logs = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId,descriptionLog,module);
             if (logs != null)
             {
@@ -143,7 +143,7 @@ namespace CoreRepositories.Services
 
             string endpoint = "ClinicalImpression";
             var jsonObjectCI = JsonConvert.SerializeObject(jsonObject, CoreEntities.Tool.Helper.CamelCaseSetting());
-            var code = MethodBase.GetCurrentMethod().DeclaringType.Name;
+            var code = nameof(SatuSehatService);
             var requestCI = await curlService.SendRequest(jsonObjectCI, endpoint, code);
             
             // A null response is logged as FAILED with no resource ID.

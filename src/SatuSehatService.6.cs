@@ -19,8 +19,8 @@ namespace CoreRepositories.Services
             string descriptionLog = $"ResumeDiet, Case ID:{caseId}";
             string module = "resumediet";
             var satuSehatLog = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
-            // Any log already stored under that key counts as sent, and the method reports success
-            // without posting again.
+            // A SUCCESS log already stored under that key counts as sent, and the method reports
+            // success without posting again; a FAILED log does not stop a resend.
             if (satuSehatLog != null)
             {
                 logger.LogWarning($"[Satu Sehat] Already Send To Satu Sehat caseId : {caseId} desc : {descriptionLog} module : {module}");
@@ -142,7 +142,7 @@ namespace CoreRepositories.Services
             string content = JsonConvert.SerializeObject(composition, Helper.CamelCaseSetting());
             // The declaring class name, here SatuSehatService, is passed to the request sender as
             // the file name.
-            string fileName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string fileName = nameof(SatuSehatService);
             var response = await curlService.SendRequest(content, endpoint, fileName, "POST");
             // A null response is recorded as FAILED with no resource id.
             if (response is null)

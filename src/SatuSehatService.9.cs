@@ -17,7 +17,8 @@ namespace CoreRepositories.Services
             string module = "specimen";
 
             // The idempotency check keys on both this description and module; the log entries
-            // written below use the same pair, so a later call for this case finds them here.
+            // written below use the same pair, so a later call for this case finds the SUCCESS one
+            // here (the lookup skips FAILED entries).
             var cekLogSatuSehat = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
 
             if (cekLogSatuSehat is not null)
@@ -60,6 +61,12 @@ namespace CoreRepositories.Services
                 } 
             }
 
+            // Without a logged service request there is nothing to link the specimen to.
+            if (serviceRequest is null)
+            {
+                return false;
+            }
+
             var nakes = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
             string nakesId = nakes.entry[0].resource.id;
             string nakesName = nakes.entry[0].resource.name[0].text;
@@ -81,7 +88,7 @@ namespace CoreRepositories.Services
                     new JObject
                     {
                         ["system"] = "http://sys-ids.kemkes.go.id/specimen/" + orgId,
-                        ["value"] = "00001",
+                        ["value"] = caseId,
                         ["assigner"] = new JObject
                         {
                             ["reference"] = "Organization/" + orgId
@@ -141,7 +148,7 @@ namespace CoreRepositories.Services
 
             var endpoint = "Specimen";
             var data = JsonConvert.SerializeObject(specimenBody, Helper.CamelCaseSetting());
-            var methodName = MethodBase.GetCurrentMethod()!.DeclaringType!.Name;
+            var methodName = nameof(SatuSehatService);
 
             var response = await curlService.SendRequest(data, endpoint, methodName, "POST");
             // A null response is logged as FAILED with no resource id.

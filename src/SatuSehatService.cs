@@ -1,5 +1,6 @@
 using CoreEntities.DBContext;
 using CoreEntities.DTO;
+using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
 using Dapper;
 using Microsoft.Extensions.Options;
@@ -86,21 +87,21 @@ namespace CoreRepositories.Services
             // value written after a successful send (9, 10 or 11), and the category code sent.
             if (kategori == "Anamnesis")
             {
-                paramsCategory = "'keluhan','penyakit','alergi'";
+                paramsCategory = "keluhan,penyakit,alergi";
                 statusCode = 9;
                 fhirCategory = "complaint";
 
             }
             else if (kategori == "Diagnosis")
             {
-                paramsCategory = "'diagnosa'";
+                paramsCategory = "diagnosa";
                 statusCode = 10;
                 fhirCategory = "encounter-diagnosis";
 
             }
             else if (kategori == "Utama")
             {
-                paramsCategory = "'diagnosatambahan'";
+                paramsCategory = "diagnosatambahan";
                 statusCode = 11;
                 fhirCategory = "complaint";
 
@@ -114,10 +115,11 @@ namespace CoreRepositories.Services
             select k.id as idkeluhan,k.tanggal as tanggalkeluhan,k.waktu as waktukeluhan,k.keluhan as subject,k.caseid as encounterId,kor.* from keluhan k
             left outer join keluhanobjekrelasi kor on kor.keluhanid = k.id 
             left outer join diagnosa db on db.id = kor.objekid
-                where k.caseId=@caseId  and k.subyektipe in ({paramsCategory}) and k.statusmeresume=0 and ekstensi<>'[DELETED]' order by k.updatedate desc";
+                where k.caseId=@caseId  and k.subyektipe in @subyekTipe and k.statusmeresume=0 and ekstensi<>'[DELETED]' order by k.updatedate desc";
             // Only rows still at statusmeresume 0 are picked up, newest update first. A row that
             // fails below keeps 0 and is picked up again on a later run.
-            var keluhans = connection.Query<RiwayatPenyakitForResume>(sqlKeluhan, new { caseId }).ToList();
+            var keluhans = connection.Query<RiwayatPenyakitForResume>(sqlKeluhan, new { caseId, subyekTipe = paramsCategory.Split(',') }).ToList();
+            var allSent = true;
 
             foreach (var keluhan in keluhans)
             {
@@ -129,7 +131,7 @@ namespace CoreRepositories.Services
 
                     // The JSON key read depends on the category: generic, patologiAnatomi or
                     // utama. Rows without that key are skipped and stay at 0.
-                    if (paramsCategory == "'keluhan','penyakit','alergi'")
+                    if (paramsCategory == "keluhan,penyakit,alergi")
                     {
                         subyek = subyek["generic"];
                         if (subyek == null)
@@ -137,7 +139,7 @@ namespace CoreRepositories.Services
                             continue; // skip the keluhan
                         }
                     }
-                    else if(paramsCategory == "'diagnosa'")
+                    else if(paramsCategory == "diagnosa")
                     {
                         subyek = subyek["patologiAnatomi"];
                         if (subyek == null)
@@ -229,29 +231,29 @@ namespace CoreRepositories.Services
                         },
                         subject = new
                         {
-                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/{pasien.returnValue}",
+                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.returnValue}",
                             display = pasien.IhsNumber
                         },
                         encounter = new
                         {
-                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/{encounterSatuSehatId}"
+                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Encounter/{encounterSatuSehatId}"
                         },
-                        onsetDateTime = $"{keluhan.TanggalKeluhan.ToString("yyyy-MM-dd")}T{keluhan.WaktuKeluhan.ToString("HH:mm:ss.fffZ")}",
-                        recordedDate = $"{keluhan.TanggalKeluhan.ToString("yyyy-MM-dd")}T{keluhan.WaktuKeluhan.ToString("HH:mm:ss.fffZ")}",
+                        onsetDateTime = Helper.ConvertToUtcDateFormat(keluhan.TanggalKeluhan.Date + keluhan.WaktuKeluhan.TimeOfDay),
+                        recordedDate = Helper.ConvertToUtcDateFormat(keluhan.TanggalKeluhan.Date + keluhan.WaktuKeluhan.TimeOfDay),
                         recorder = new
                         {
-                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/{nakes.returnValue}"
+                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Practitioner/{nakes.returnValue}"
                         },
                         asserter = new
                         {
-                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/{pasien.returnValue}",
+                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.returnValue}",
                             display = pasien.PatientName
                         }
                     };
                     // Only the diagnosa category keeps clinicalStatus, onsetDateTime and
                     // recordedDate. Every other category is rebuilt here without those three
                     // fields, while the rest of the body stays the same.
-                    if (paramsCategory != "'diagnosa'")
+                    if (paramsCategory != "diagnosa")
                     {
                         conditionRequestObject = new
                         {
@@ -294,20 +296,20 @@ namespace CoreRepositories.Services
                             },
                             subject = new
                             {
-                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/{pasien.returnValue}",
+                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.returnValue}",
                                 display = pasien.IhsNumber
                             },
                             encounter = new
                             {
-                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/{encounterSatuSehatId}"
+                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Encounter/{encounterSatuSehatId}"
                             },
                             recorder = new
                             {
-                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/{nakes.returnValue}"
+                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Practitioner/{nakes.returnValue}"
                             },
                             asserter = new
                             {
-                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/{pasien.returnValue}",
+                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.returnValue}",
                                 display = pasien.PatientName
                             }
                         };
@@ -385,7 +387,7 @@ namespace CoreRepositories.Services
                         {
                             reference = $"Encounter/{encounterSatuSehatId}"
                         },
-                        effectiveDateTime = $"{anamnesa.Tanggal.ToString("yyyy-MM-dd")}T{anamnesa.Waktu.ToString("HH:mm:ss.fffZ")}",
+                        effectiveDateTime = Helper.ConvertToUtcDateFormat(anamnesa.Tanggal.Date + anamnesa.Waktu.TimeOfDay),
                         performer = new[]
                         {
                 new {
@@ -408,17 +410,18 @@ namespace CoreRepositories.Services
                 catch (Exception ex)
                 {
                     // Failures are written only to the console, not to the logger, and the loop
-                    // moves on to the next row.
+                    // moves on to the next row; the method then returns false.
                     Console.WriteLine($"Error occurred: {ex.Message}");
+                    allSent = false;
                     continue;  // skip the keluhan if an error occurs
                 }
             }
 
-            // This is reached even when every row failed or was skipped, and the method always
-            // returns true.
+            // This is reached even when rows failed or were skipped. It returns false when a row
+            // failed with an error, and true otherwise (skipped rows included).
             logger.LogInformation($"{LogCategory.Processing}:: No more to send");
             #endregion
-            return true;
+            return allSent;
         }
         #endregion
 
@@ -434,7 +437,7 @@ namespace CoreRepositories.Services
             select k.id as idkeluhan,k.tanggal as tanggalkeluhan,k.waktu as waktukeluhan,k.keluhan as subject,k.caseid as encounterId,kor.* from keluhan k
             left outer join keluhanobjekrelasi kor on kor.keluhanid = k.id 
             left outer join diagnosa db on db.id = kor.objekid
-                where k.caseId=@caseId  and k.subyektipe in ('keluhan,penyakit,alergi','diagnosa','diagnosatambahan') and k.statusmeresume=0 and ekstensi<>'[DELETED]' order by k.updatedate desc";
+                where k.caseId=@caseId  and k.subyektipe in ('keluhan','penyakit','alergi','diagnosa','diagnosatambahan') and k.statusmeresume=0 and ekstensi<>'[DELETED]' order by k.updatedate desc";
             var keluhans = connection.Query<RiwayatPenyakitForResume>(sqlKeluhan, new { caseId }).ToList();
 
             foreach (var keluhan in keluhans)
@@ -497,7 +500,7 @@ namespace CoreRepositories.Services
                     }
                     else if (keluhan.Subject.Contains("Risiko Jatuh Asesmen Awal Keperawatan Rawat Jalan"))
                     {
-                        status = "risiko-bunuh-diri";
+                        status = "risiko-jatuh";
                         interpretation = subyek["appendix15_5"].ToString();
                         hasilukur = subyek["appendix15_6"].ToString();
                     }
@@ -509,7 +512,7 @@ namespace CoreRepositories.Services
                     }
                     else if (keluhan.Subject.Contains("assessmentHipertensi"))
                     {
-                        status = "risiko-bunuh-diri";
+                        status = "hipertensi";
                         interpretation = subyek["appendix15_1"].ToString();
                         hasilukur = subyek["skin_8"].ToString();
                     }
@@ -573,8 +576,8 @@ namespace CoreRepositories.Services
                         {
                             reference = $"Encounter/{encounterSatuSehatId}"
                         },
-                        effectiveDateTime = $"{keluhan.TanggalKeluhan.ToString("yyyy-MM-dd")}T{keluhan.WaktuKeluhan.ToString("HH:mm:ss.fffZ")}",
-                        issued = $"{keluhan.TanggalKeluhan.ToString("yyyy-MM-dd")}T{keluhan.WaktuKeluhan.ToString("HH:mm:ss.fffZ")}",
+                        effectiveDateTime = Helper.ConvertToUtcDateFormat(keluhan.TanggalKeluhan.Date + keluhan.WaktuKeluhan.TimeOfDay),
+                        issued = Helper.ConvertToUtcDateFormat(keluhan.TanggalKeluhan.Date + keluhan.WaktuKeluhan.TimeOfDay),
                         performer = new[]
                         {
                     new

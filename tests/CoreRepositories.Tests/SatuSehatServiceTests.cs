@@ -33,7 +33,7 @@ namespace CoreRepositories.Tests
 
         private async Task Mappings(SatuSehatVisit visit) => await fixture.Execute(
             "insert into SnomedIcd10 (icd10, snomedCode, snomedDisplay) values ('A15.0', '154283005', 'Pulmonary tuberculosis');" +
-            "insert into SnomedObservation (status, interpretation, hasilukur, snomedCode, snomedDisplay) values ('risiko-bunuh-diri', 'Tinggi', '150/95', '38341003', 'Hypertensive disorder')", null, visit.Database);
+            "insert into SnomedObservation (status, interpretation, hasilukur, snomedCode, snomedDisplay) values ('hipertensi', 'Tinggi', '150/95', '38341003', 'Hypertensive disorder')", null, visit.Database);
 
         private async Task<JObject> Logged(SatuSehatVisit visit, string module, string type)
         {
@@ -51,18 +51,23 @@ namespace CoreRepositories.Tests
             await Mappings(visit);
             await Keluhan(visit, 1, "diagnosa", Diagnosa);
             await Keluhan(visit, 2, "diagnosatambahan", Hipertensi);
+            await Keluhan(visit, 3, "alergi", Hipertensi);
 
             Assert.True(await visit.SatuSehat.SendRiwayatPenyakitToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, "Diagnosis", "condition", "tester", 0));
             Assert.True(await visit.SatuSehat.SendRiwayatPenyakitToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, "Diagnosis", "observation", "tester", 0));
 
             Assert.Equal(10, await fixture.Query<int>("select statusmeresume from keluhan where id = 1", null, visit.Database));
             Assert.Equal(8, await fixture.Query<int>("select statusmeresume from keluhan where id = 2", null, visit.Database));
+            Assert.Equal(8, await fixture.Query<int>("select statusmeresume from keluhan where id = 3", null, visit.Database));
             var condition = await Logged(visit, "condition", "Condition");
             Assert.Equal("154283005", (string)condition["code"]["coding"][0]["code"]);
             Assert.Equal("a15.0", (string)condition["code"]["text"]);
-            Assert.Equal("2024-03-15T14:05:00.000Z", (string)condition["onsetDateTime"]);
+            Assert.Equal(new DateTime(2024, 3, 15, 14, 5, 0).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'+00:00'"), (string)condition["onsetDateTime"]);
+            Assert.EndsWith("/Encounter/" + visit.EncounterId, (string)condition["encounter"]["reference"]);
+            var hipertensi = await Read(visit.Services, "Observation/" + await fixture.Query<string>("select satuSehatId from SatuSehatLog where description = 'Keluhan ID:2'", null, visit.Database));
+            Assert.Equal("38341003", (string)hipertensi["valueCodeableConcept"]["coding"][0]["code"]);
             var observations = await fixture.Query<int>("select count(*) from SatuSehatLog where caseId = @CaseId and module = 'observation' and status = 'SUCCESS'", visit, visit.Database);
-            Assert.Equal(2, observations);
+            Assert.Equal(3, observations);
         }
 
         [Fact]
@@ -94,13 +99,14 @@ namespace CoreRepositories.Tests
             var visit = await fixture.SatuSehatVisit();
             var s = visit.SatuSehat;
             var (c, p, n, d) = (visit.CaseId, visit.Nik, visit.NakesNik, "2024-03-15 09:00");
-            // An earlier failed send does not count as sent.
+            // An earlier failed send does not count as sent; a specimen whose service request cannot go (no encounter stored yet) is not sent.
+            Assert.False(await s.SendSpecimenSatuSehat(c, p, n, "E-1", d, "tester", visit.Room));
             await fixture.Execute("insert into SatuSehatLog (status, description, module, caseId) values ('FAILED', @description, 'careplan', @c)", new { description = "CarePlan, Case ID:" + c, c }, visit.Database);
             Func<Task<bool>>[] jobs =
             {
                 () => s.SendQuestionareSatuSehat(c, p, n, "", true, "tester", visit.Room),
                 () => s.SendCareplanSatuSehat(c, p, n, "", "Kontrol satu minggu", d, "tester", visit.Room),
-                () => s.SendAlergyIntoleranceSatuSehat(c, p, n, "", "Tidak ada", d, "tester", visit.Room, "", "", ""),
+                () => s.SendAlergyIntoleranceSatuSehat(c, p, n, "", "Udang", d, "tester", visit.Room, "", "tidak ada", "Amoxicillin"),
                 () => s.SendClinicalImpressionSatuSehat(c, p, n, "", "A15.0", d, "tester", visit.Room, "Batuk"),
                 () => s.SendResumeDietSatuSehat(c, p, n, "", d, "tester", visit.Room),
                 () => s.SendProcedureDietSatuSehat(c, p, n, "", d, "tester", visit.Room),
@@ -121,7 +127,10 @@ namespace CoreRepositories.Tests
             var encounter = "Encounter/" + (await visit.Core.GetKunjunganByCaseId(c)).EncounterSatusSehatId;
             Assert.Equal(encounter, (string)(await Logged(visit, "careplan", "CarePlan"))["encounter"]["reference"]);
             Assert.Equal("Kontrol satu minggu", (string)(await Logged(visit, "careplan", "CarePlan"))["description"]);
-            Assert.Equal("inactive", (string)(await Logged(visit, "alergyintolerance", "AllergyIntolerance"))["clinicalStatus"]["coding"][0]["code"]);
+            var allergy = await Logged(visit, "alergyintolerance", "AllergyIntolerance");
+            Assert.Equal("active", (string)allergy["clinicalStatus"]["coding"][0]["code"]);
+            Assert.Equal("Udang, Amoxicillin", (string)allergy["code"]["text"]);
+            Assert.Null(allergy["code"]["coding"]);
             await Logged(visit, "questionnaire", "QuestionnaireResponse");
             await Logged(visit, "clinicalimpression", "ClinicalImpression");
             await Logged(visit, "resumediet", "Composition");
@@ -166,12 +175,14 @@ namespace CoreRepositories.Tests
             var visit = await fixture.SatuSehatVisit();
             await fixture.Execute("insert into ICD9 (ICD_CODE, Alias, Descrption) values ('A15.0', 'A15', 'Tuberkulosis paru');" +
                 "insert into erm_header (case_id) values (@CaseId); insert into erm_pemeriksaan (id_erm) select id_header from erm_header where case_id = @CaseId;" +
-                "insert into erm_anamnesis (case_id, Suhu) values (@CaseId, '37.8')", visit, visit.Database);
+                "insert into erm_anamnesis (case_id, Suhu) values (@CaseId, '37,8')", visit, visit.Database);
+            var nakesNik = "33" + Id();
+            await Person(visit.Services, "Practitioner", nakesNik, "dr. Ma'ruf");
 
             Assert.True(await visit.SatuSehat.KirimKonsultasiMedisRanapSatuSehatAsync(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, Kategori.Diagnosis, "tester"));
-            Assert.True(await visit.SatuSehat.SendObservationSuhu(visit.CaseId, visit.Nik, visit.EncounterId, visit.NakesNik, visit.Room, "tester"));
+            Assert.True(await visit.SatuSehat.SendObservationSuhu(visit.CaseId, visit.Nik, visit.EncounterId, nakesNik, visit.Room, "tester"));
             Assert.True(await visit.SatuSehat.KirimKonsultasiMedisRanapSatuSehatAsync(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, Kategori.Diagnosis, "tester"));
-            Assert.True(await visit.SatuSehat.SendObservationSuhu(visit.CaseId, visit.Nik, visit.EncounterId, visit.NakesNik, visit.Room, "tester"));
+            Assert.True(await visit.SatuSehat.SendObservationSuhu(visit.CaseId, visit.Nik, visit.EncounterId, nakesNik, visit.Room, "tester"));
 
             var condition = await Logged(visit, "condition", "Condition");
             Assert.Equal("A15.0", (string)condition["code"]["coding"][0]["code"]);
@@ -179,7 +190,7 @@ namespace CoreRepositories.Tests
             Assert.Equal("Encounter/" + (await visit.Core.GetKunjunganByCaseId(visit.CaseId)).EncounterSatusSehatId, (string)condition["encounter"]["reference"]);
             var temperature = await Logged(visit, "observation", "Observation");
             Assert.Equal(37.8m, (decimal)temperature["valueQuantity"]["value"]);
-            Assert.Equal("dr. Budi", (string)temperature["performer"][0]["display"]);
+            Assert.Equal("dr. Ma'ruf", (string)temperature["performer"][0]["display"]);
             Assert.Equal(2, await fixture.Query<int>("select count(*) from SatuSehatLog where caseId = @CaseId and module in ('condition', 'observation')", visit, visit.Database));
         }
 
@@ -214,6 +225,7 @@ namespace CoreRepositories.Tests
             dynamic cases = await s.GetListCasesModuleDrug("15/03/2024 - 15/03/2024", "Closed", visit.Room, "drug");
             Assert.Equal(1, (int)cases[0].statusSatuSehat);
             Assert.Equal("15/03/2024", (string)cases[0].intakeDate);
+            Assert.Single((IEnumerable<object>)await s.GetListCasesModuleDrug("01/03/2024 - 01/04/2024", "Closed", visit.Room, "drug"));
             Assert.Equal("93001", (string)((dynamic)await s.GetMedication(visit.CaseId)).kfaCode);
             Assert.Equal(1, (int)((dynamic)await s.GetMedicationRequest(visit.CaseId)).drugCount);
             Assert.Null(await s.GetMedication("none"));
