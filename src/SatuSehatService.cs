@@ -117,8 +117,9 @@ namespace CoreRepositories.Services
             left outer join diagnosa db on db.id = kor.objekid
                 where k.caseId=@caseId  and k.subyektipe in @subyekTipe and k.statusmeresume=0 and ekstensi<>'[DELETED]' order by k.updatedate desc";
             // Only rows still at statusmeresume 0 are picked up, newest update first. A row that
-            // fails below keeps 0 and is picked up again on a later run.
-            var keluhans = connection.Query<RiwayatPenyakitForResume>(sqlKeluhan, new { caseId, subyekTipe = paramsCategory.Split(',') }).ToList();
+            // fails below keeps 0 and is picked up again on a later run. The join gives a row per
+            // relation, so each keluhan is kept once.
+            var keluhans = connection.Query<RiwayatPenyakitForResume>(sqlKeluhan, new { caseId, subyekTipe = paramsCategory.Split(',') }).DistinctBy(k => k.IdKeluhan).ToList();
             var allSent = true;
 
             foreach (var keluhan in keluhans)
@@ -438,7 +439,7 @@ namespace CoreRepositories.Services
             left outer join keluhanobjekrelasi kor on kor.keluhanid = k.id 
             left outer join diagnosa db on db.id = kor.objekid
                 where k.caseId=@caseId  and k.subyektipe in ('keluhan','penyakit','alergi','diagnosa','diagnosatambahan') and k.statusmeresume=0 and ekstensi<>'[DELETED]' order by k.updatedate desc";
-            var keluhans = connection.Query<RiwayatPenyakitForResume>(sqlKeluhan, new { caseId }).ToList();
+            var keluhans = connection.Query<RiwayatPenyakitForResume>(sqlKeluhan, new { caseId }).DistinctBy(k => k.IdKeluhan).ToList();
 
             foreach (var keluhan in keluhans)
             {

@@ -52,6 +52,7 @@ namespace CoreRepositories.Tests
             await Keluhan(visit, 1, "diagnosa", Diagnosa);
             await Keluhan(visit, 2, "diagnosatambahan", Hipertensi);
             await Keluhan(visit, 3, "alergi", Hipertensi);
+            await fixture.Execute("insert into keluhanobjekrelasi (keluhanid, objekid, statusmeresume) values (1, 1, 0), (1, 2, 0), (2, 1, 0), (2, 2, 0)", null, visit.Database);
 
             Assert.True(await visit.SatuSehat.SendRiwayatPenyakitToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, "Diagnosis", "condition", "tester", 0));
             Assert.True(await visit.SatuSehat.SendRiwayatPenyakitToSatuSehat(visit.CaseId, visit.Nik, visit.NakesNik, visit.EncounterId, "Diagnosis", "observation", "tester", 0));
@@ -68,6 +69,7 @@ namespace CoreRepositories.Tests
             Assert.Equal("38341003", (string)hipertensi["valueCodeableConcept"]["coding"][0]["code"]);
             var observations = await fixture.Query<int>("select count(*) from SatuSehatLog where caseId = @CaseId and module = 'observation' and status = 'SUCCESS'", visit, visit.Database);
             Assert.Equal(3, observations);
+            Assert.Equal(1, await fixture.Query<int>("select count(*) from SatuSehatLog where caseId = @CaseId and module = 'condition'", visit, visit.Database));
         }
 
         [Fact]
