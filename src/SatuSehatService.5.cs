@@ -77,7 +77,7 @@ namespace CoreRepositories.Services
                     // credential.
                     ["system"] = $"http://sys-ids.kemkes.go.id/clinicalimpression/{organizationId}",
                     ["use"] = "official",
-                    ["value"] = "ClinicalImpression_000123"
+                    ["value"] = caseId
                 }
             };
 

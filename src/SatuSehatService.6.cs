@@ -58,7 +58,7 @@ namespace CoreRepositories.Services
             composition["identifier"] = new JObject
             {
                 ["system"] = "http://sys-ids.kemkes.go.id/composition/" + organizationId,
-                ["value"] = "P20240001"
+                ["value"] = caseId
             };
             composition["status"] = "final";
             composition["type"] = new JObject
