@@ -83,9 +83,9 @@ namespace CoreRepositories.Services
                 DynamicParameters paramDynamic = new DynamicParameters();
                 paramDynamic.Add("username", username, DbType.String);
                 paramDynamic.Add("password", password, DbType.String);
-                await connection.ExecuteAsync(querySql, paramDynamic);
+                var updated = await connection.ExecuteAsync(querySql, paramDynamic);
 
-                return true;
+                return updated > 0;
             }
             catch (Exception ex)
             {

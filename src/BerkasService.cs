@@ -92,10 +92,12 @@ namespace CoreRepositories.Services
             }
             catch (Microsoft.Data.SqlClient.SqlException ex)
             {
+                logger.LogError(ex, "Gagal mengambil data kasus");
                 return null;
             }
             catch (Exception e)
             {
+                logger.LogError(e, "Gagal mengambil data kasus");
                 return null;
             }
         }
@@ -134,7 +136,8 @@ namespace CoreRepositories.Services
                 {
                     // Buat dokumen PDF baru untuk output
                     iTextSharp.text.Document document = new iTextSharp.text.Document();
-                    PdfCopy writer = new PdfCopy(document, new FileStream(finalOutputPath, FileMode.Create));
+                    using var output = new FileStream(finalOutputPath, FileMode.Create);
+                    PdfCopy writer = new PdfCopy(document, output);
                     document.Open();
 
                     // Untuk tracking total halaman
@@ -149,17 +152,17 @@ namespace CoreRepositories.Services
                             continue;
                         }
 
+                        // Simpan sementara file yang diupload
+                        string tempPath = Path.GetTempFileName();
                         try
                         {
-                            // Simpan sementara file yang diupload
-                            string tempPath = Path.GetTempFileName();
                             using (var stream = new FileStream(tempPath, FileMode.Create))
                             {
                                 await file.CopyToAsync(stream);
                             }
 
                             // Baca PDF yang diupload
-                            PdfReader reader = new PdfReader(tempPath);
+                            using PdfReader reader = new PdfReader(tempPath);
                             int pages = reader.NumberOfPages;
 
                             // Tambahkan halaman dari PDF ini ke dokumen final
@@ -173,9 +176,6 @@ namespace CoreRepositories.Services
                             // Tutup reader
                             reader.Close();
 
-                            // Hapus file temp
-                            System.IO.File.Delete(tempPath);
-
                             successfulFiles++;
                         }
                         catch (Exception fileEx)
@@ -183,15 +183,23 @@ namespace CoreRepositories.Services
                             logger.LogError(fileEx, $"Gagal memproses file {file.FileName}");
                             // Lanjutkan dengan file berikutnya
                         }
+                        finally
+                        {
+                            // Hapus file temp
+                            System.IO.File.Delete(tempPath);
+                        }
+                    }
+
+                    if (successfulFiles == 0)
+                    {
+                        // Dokumen tanpa halaman tidak bisa ditutup: buang file output
+                        output.Close();
+                        System.IO.File.Delete(finalOutputPath);
+                        return "Tidak ada file PDF yang valid untuk digabungkan";
                     }
 
                     // Tutup dokumen
                     document.Close();
-
-                    if (successfulFiles == 0)
-                    {
-                        return "Tidak ada file PDF yang valid untuk digabungkan";
-                    }
 
                   
 
@@ -199,6 +207,7 @@ namespace CoreRepositories.Services
                 }
                 catch (Exception mergeEx)
                 {
+                    System.IO.File.Delete(finalOutputPath);
                     logger.LogError(mergeEx, $"Gagal memproses file {mergeEx.Message}");
                     return $"Terjadi kesalahan saat menggabungkan file PDF: {mergeEx.Message}";
                 }
@@ -283,10 +292,12 @@ namespace CoreRepositories.Services
             }
             catch (Microsoft.Data.SqlClient.SqlException ex)
             {
+                logger.LogError(ex, "Gagal mengambil data kasus per halaman");
                 return null;
             }
             catch (Exception e)
             {
+                logger.LogError(e, "Gagal mengambil data kasus per halaman");
                 return null;
             }
         }
@@ -333,10 +344,12 @@ namespace CoreRepositories.Services
             }
             catch (Microsoft.Data.SqlClient.SqlException ex)
             {
+                logger.LogError(ex, "Gagal mengambil data dokumen tanda tangan");
                 return null;
             }
             catch (Exception e)
             {
+                logger.LogError(e, "Gagal mengambil data dokumen tanda tangan");
                 return null;
             }
         }
@@ -372,10 +385,12 @@ namespace CoreRepositories.Services
             }
             catch (Microsoft.Data.SqlClient.SqlException ex)
             {
+                logger.LogError(ex, "Gagal mengambil detail dokumen tanda tangan");
                 return null;
             }
             catch (Exception e)
             {
+                logger.LogError(e, "Gagal mengambil detail dokumen tanda tangan");
                 return null;
             }
         }

@@ -73,7 +73,7 @@ namespace CoreRepositories.Services
                 
                 if (httpRequest.StatusCode != System.Net.HttpStatusCode.OK)
                 {
-                    return DecompresBodyBpjs(responseContent, result.response.ToString(), decryptKey, result);
+                    return DecompresBodyBpjs(responseContent, result.response?.ToString(), decryptKey, result);
                 }
                 else
                 {

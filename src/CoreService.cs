@@ -62,7 +62,7 @@ namespace CoreRepositories.Services
 
                 if (isEdit == true)
                 {
-                    query = "Update SatuSehatCredential set organizationId = @OrganizationId, clientKey = @ClientKey, clientSecret = @ClientSecret, baseUrl = @BaseUrl, authUrl = @AuthUrl, latitude = @Latitude, longitude = @Longitude, postalCode = @PostalCode, addressLine = @AddressLine, city = @City, provincyCode = @ProvincyCode, cityCode = @CityCode, districtCode = @DistrictCode, villageCode = @VillageCode, country = 'ID' where id = @Id ";
+                    query = "Update SatuSehatCredential set organizationId = @OrganizationId, clientKey = @ClientKey, clientSecret = @ClientSecret, baseUrl = @BaseUrl, authUrl = @AuthUrl, environment = @Environment, latitude = @Latitude, longitude = @Longitude, postalCode = @PostalCode, addressLine = @AddressLine, city = @City, provincyCode = @ProvincyCode, cityCode = @CityCode, districtCode = @DistrictCode, villageCode = @VillageCode, country = 'ID' where id = @Id ";
                 }
 
                 await connection.ExecuteAsync(query, model);
@@ -99,7 +99,7 @@ namespace CoreRepositories.Services
             var startDate = dateRange.Split(" - ")[0];
             var endDate = dateRange.Split(" - ")[1];
 
-            string condition = "where c.[Category] = @category and c.[Case Status] = @status and CONVERT(varchar(10), c.[Intake Date], 103) between @startDate AND @endDate";
+            string condition = "where c.[Category] = @category and c.[Case Status] = @status and CONVERT(date, c.[Intake Date]) between CONVERT(date, @startDate, 103) AND CONVERT(date, @endDate, 103)";
             string query = @$"SELECT top 2000 c.[Case Id] as caseId, c.Room as room, c.Category as category, c.description, CONVERT(varchar(10), c.[Intake Date], 103) as intakeDate, CONVERT(varchar(10), c.[Closed Date], 103) as closedDate, c.[Case Status] as caseStatus, c.isSatuSehat,p.[NIK] as nik, p.[PatientCode] FROM [Cases] c join Patient p on c.[PatientCode] = p.[PatientCode] {condition} order by c.[Case ID] desc";
 
             var parameters = new DynamicParameters();
@@ -200,7 +200,7 @@ namespace CoreRepositories.Services
             var startDate = dateRange.Split(" - ")[0];
             var endDate = dateRange.Split(" - ")[1];
 
-            string condition = "where c.[Category] = @category and c.[Case Status] = @status and CONVERT(varchar(10), c.[Intake Date], 103) between @startDate AND @endDate ";
+            string condition = "where c.[Category] = @category and c.[Case Status] = @status and CONVERT(date, c.[Intake Date]) between CONVERT(date, @startDate, 103) AND CONVERT(date, @endDate, 103) ";
 
             string query = @$"select top 2000 c.[PatientCode] as patientCode, c.encounterSatusSehatId, p.[NIK] as patientNik, c.[Case ID] as caseId, c.Category as category, c.Description as description, c.[Case Status] as caseStatus, CONVERT(varchar(10), c.[Intake Date], 103) as intakeDate, CONVERT(varchar(10),c.[Closed Date], 103) as closedDate, cd.keluhan  as keluhanUtama, lsl.[status] as satuSehatStatus from erm_pemeriksaan cd join erm_header er on er.id_header = cd.id_erm join Cases c on c.[Case ID] = er.case_id join Patient p on c.[PatientCode] = p.[PatientCode] left join SatuSehatLog lsl on lsl.[caseId] = er.case_id AND lsl.module = @module AND lsl.[status] = @statusLog {condition}order by c.[Case ID] desc";
 
@@ -346,7 +346,7 @@ namespace CoreRepositories.Services
                 endDate = dateRange.Split(" - ")[1];
             }
 
-            string condition = "where c.[Category] = @category and c.[Case Status] = @status and CONVERT(varchar(10), c.[Intake Date], 103) between @startDate AND @endDate ";
+            string condition = "where (@category = '' or c.[Category] = @category) and (@status = '' or c.[Case Status] = @status) and (@startDate = '' or CONVERT(date, c.[Intake Date]) between CONVERT(date, @startDate, 103) AND CONVERT(date, @endDate, 103)) ";
 
             string query = @$"select top 2000 epf.diagnosa_primer as diagnosaPrimer, epf.keluhan_utama as keluhanUtama, epf.alergi, epf.alergiUdara, epf.alergiMakan, epf.instansi_tujuan as instansiTujuan, CONVERT(varchar(10),epf.createdDate, 126) as createdDate, epf.tindak_lanjut as tindakLanjut, c.[Case Status] as status, c.Category as category, c.encounterSatusSehatId, ssl.status as satuSehatStatus, p.NIK as nik, p.PatientCode as patientCode , c.[Case ID] as caseId, CONVERT(varchar(10),c.[Intake Date], 103) as intakeDate, CONVERT(varchar(10),c.[Closed Date], 103) as closedDate, epf.alergiObat from erm_pemeriksaan_fisik epf join cases c on c.[Case ID] = epf.case_id join Patient p on p.PatientCode = c.PatientCode and p.NIK is not null left join SatuSehatLog ssl on ssl.caseId = c.[Case ID] and ssl.module = @module {condition} order by c.[Case ID] desc ";
 

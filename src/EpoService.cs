@@ -50,7 +50,7 @@ namespace CoreRepositories.Services
             }
             if (isApproved & isConfirm)
             {
-                query = query.Replace(" and ", " or ");
+                query = query.Replace(" where ", " where (").Replace(" and ", " or ") + ") ";
             }
 
             if (!string.IsNullOrEmpty(poNo))

@@ -26,11 +26,14 @@ namespace Hosts
                 var request = context.Request;
                 string consId = request.Headers["X-Cons-ID"], timestamp = request.Headers["X-Timestamp"];
                 var metaKey = service is "antrean" or "aplicares" ? "metadata" : "metaData";
-                IResult Answer(object code, string message, JToken response, int status = 200) => Results.Content(new JObject
+                IResult Answer(object code, string message, JToken response, int status = 200)
                 {
-                    [metaKey] = new JObject { ["code"] = JToken.FromObject(code), ["message"] = message },
-                    ["response"] = response ?? JValue.CreateNull()
-                }.ToString(Formatting.None), "application/json", null, status);
+                    var answer = new JObject { [metaKey] = new JObject { ["code"] = JToken.FromObject(code), ["message"] = message } };
+                    // Antrean and Aplicares refuse with the metadata alone; VClaim and the others add "response": null.
+                    if (status == 200 || metaKey == "metaData")
+                        answer["response"] = response ?? JValue.CreateNull();
+                    return Results.Content(answer.ToString(Formatting.None), "application/json", null, status);
+                }
 
                 if (consId == null || !consumers.TryGetValue(consId, out var secret)
                     || request.Headers["X-Signature"] != Convert.ToBase64String(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(consId + "&" + timestamp))))

@@ -63,6 +63,10 @@ namespace CoreRepositories.Tests
 
             Assert.Equal("Silakan pilih file PDF terlebih dahulu", await berkas.UploadProcess(new FormFileCollection(), "1"));
             Assert.Equal("Path Berkas Upload Not Set", await berkas.UploadProcess(new FormFileCollection { Pdf("a.pdf", "A") }, "1"));
+
+            var caseId = Number();
+            Assert.Equal("Tidak ada file PDF yang valid untuk digabungkan", await fixture.Service<IBerkasService>().UploadProcess(new FormFileCollection { Pdf("catatan.txt", "A") }, caseId));
+            Assert.False(File.Exists(Path.Combine(fixture.WebRootPath, "berkas", caseId + ".pdf")));
         }
 
         [Fact]

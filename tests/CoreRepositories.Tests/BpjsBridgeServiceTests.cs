@@ -74,6 +74,8 @@ namespace CoreRepositories.Tests
             var refused = JObject.Parse(await (await Bridge(consSecret: "salah")).SendRequest("SEP/0301R001X", null, "GET", "application/json"));
             Assert.Equal("401", (string)refused["metaData"]["code"]);
             Assert.Equal(JTokenType.Null, refused["response"].Type);
+            var refusedAntrean = JObject.Parse(await (await Bridge(consSecret: "salah")).SendFingerprintRequest("antrean/updatewaktu", null, "GET", "application/json"));
+            Assert.Equal("Authentication failed", (string)refusedAntrean["metadata"]["message"]);
 
             var missing = JObject.Parse(await (await Bridge()).SendFingerprintRequest("antrean/tidak-ada", null, "GET", "application/json"));
             Assert.Equal("201", (string)missing["metadata"]["code"]);

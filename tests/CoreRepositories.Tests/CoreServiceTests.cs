@@ -15,17 +15,17 @@ namespace CoreRepositories.Tests
             this.fixture = fixture;
         }
 
-        /// <summary>A visit of 15/03/2024 with its patient, hospital and clinic examination rows.</summary>
-        private async Task<string> Visit()
+        /// <summary>A visit of 15/03/2024 (or of the 15th of the given month) with its patient, hospital and clinic examination rows.</summary>
+        private async Task<string> Visit(string category = null, int month = 3)
         {
             var caseId = ServicesFixture.Id();
-            var category = "POLI-" + caseId;
+            category ??= "POLI-" + caseId;
             await fixture.Execute("insert into Patient (PatientCode, NIK) values (@caseId, '3201010101010009')", new { caseId });
             await fixture.Execute("insert into Cases ([Case ID], PatientCode, Category, Room, Description, [Intake Date], [Closed Date], [Case Status], [Presenting Problem], encounterSatusSehatId) values (@caseId, @caseId, @category, 'Poli Umum', 'Demam', @intake, @intake, 'Closed', 'A01', 'enc-1')",
-                new { caseId, category, intake = new DateTime(2024, 3, 15, 8, 30, 0) });
+                new { caseId, category, intake = new DateTime(2024, month, 15, 8, 30, 0) });
             await fixture.Execute("insert into erm_header (case_id) values (@caseId)", new { caseId });
-            await fixture.Execute("insert into erm_pemeriksaan (id_erm, keluhan, pemeriksaan_fisik, diagnosa_primer, tanggal_post) select id_header, 'Demam tinggi', 'Suhu naik', 'A01', @date from erm_header where case_id = @caseId", new { caseId, date = new DateTime(2024, 3, 15) });
-            await fixture.Execute("insert into erm_pemeriksaan_fisik (case_id, diagnosa_primer, keluhan_utama, pemeriksaan_fisik, createdDate) values (@caseId, 'A09', 'Diare', 'Lemas', @date)", new { caseId, date = new DateTime(2024, 3, 15) });
+            await fixture.Execute("insert into erm_pemeriksaan (id_erm, keluhan, pemeriksaan_fisik, diagnosa_primer, tanggal_post) select id_header, 'Demam tinggi', 'Suhu naik', 'A01', @date from erm_header where case_id = @caseId", new { caseId, date = new DateTime(2024, month, 15) });
+            await fixture.Execute("insert into erm_pemeriksaan_fisik (case_id, diagnosa_primer, keluhan_utama, pemeriksaan_fisik, createdDate) values (@caseId, 'A09', 'Diare', 'Lemas', @date)", new { caseId, date = new DateTime(2024, month, 15) });
             await fixture.Execute("insert into erm_anamnesis (case_id, Suhu) values (@caseId, '38.5')", new { caseId });
             await fixture.Execute("insert into CaseDetail ([Case ID], Suhu) values (@caseId, '37.2')", new { caseId });
             return caseId;
@@ -43,11 +43,13 @@ namespace CoreRepositories.Tests
             Assert.True(await core.SaveCredentialSatuSehat(new SatuSehatCredential { OrganizationId = "org-1", ClientKey = "key", BaseUrl = "http://127.0.0.1/fhir", Latitude = "-6.2" }, isEdit: false));
             var saved = await core.GetCredentialSatuSehat();
             saved.OrganizationId = "org-2";
+            saved.Environment = "production";
             Assert.True(await core.SaveCredentialSatuSehat(saved, isEdit: true));
 
             var edited = await core.GetCredentialSatuSehat();
             Assert.Equal("org-2", edited.OrganizationId);
             Assert.Equal("-6.2", edited.Latitude);
+            Assert.Equal("production", edited.Environment);
         }
 
         [Fact]
@@ -92,6 +94,7 @@ namespace CoreRepositories.Tests
         {
             var caseId = await Visit();
             var category = "POLI-" + caseId;
+            await Visit(category, month: 4); // "15/04/2024" lies, as text, between "01/03/2024" and "31/03/2024"
             var core = fixture.Service<ICoreService>();
             await core.CreateSatuSehatLog("SUCCESS", "Condition", "keluhan", "", "", "", "condition", caseId, "cond-1", "tester");
 
@@ -104,6 +107,7 @@ namespace CoreRepositories.Tests
             Assert.Equal("SUCCESS", history.satuSehatStatus);
             dynamic exam = Assert.Single((IEnumerable<dynamic>)await core.GetListErmPemeriksaan("condition", "01/03/2024 - 31/03/2024", "Closed", category));
             Assert.Equal("2024-03-15", exam.createdDate);
+            Assert.Equal(2, ((IEnumerable<dynamic>)await core.GetListErmPemeriksaan("condition")).Count(e => e.category == category));
 
             var clinic = fixture.Service<ICoreService>(isRumahSakit: false);
             dynamic clinicExam = Assert.Single((IEnumerable<dynamic>)await clinic.GetListErmPemeriksaan("condition", "01/03/2024 - 31/03/2024", "Closed", category));

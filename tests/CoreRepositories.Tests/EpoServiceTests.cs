@@ -83,6 +83,7 @@ namespace CoreRepositories.Tests
             }
             var umum = Assert.Single(await epo.GetEpoUmum(null, null, "PU-1", isConfirm: true, isApproved: true));
             Assert.Equal(("manager", "gudang"), ((string)umum.UserApproved, (string)umum.UserConfirm));
+            Assert.Empty(await epo.GetEpoUmum(null, null, "PU-9", isConfirm: true, isApproved: true));
             var farmasi = Assert.Single(await epo.GetEpoFarmasi(null, null, "PF-1", isConfirm: true, isApproved: true));
             Assert.Equal(("manager", "gudang", true), ((string)farmasi.UserApproved, (string)farmasi.UserConfirm, (bool)farmasi.Approved));
             Assert.Empty(await epo.GetEpoFarmasi(null, null, "PF-1", isConfirm: false));
