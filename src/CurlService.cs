@@ -54,7 +54,7 @@ namespace CoreRepositories.Services
                 var credential = await coreService.GetCredentialSatuSehat(false);
                 var accessToken = await GetAccessToken(credential);
 
-                var url = credential.BaseUrl.TrimEnd('/') + $"/{endpoint}";
+                var url = credential.BaseUrl.TrimEnd().TrimEnd('/') + $"/{endpoint}";
 
                 httpClient.DefaultRequestHeaders.Clear();
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
@@ -149,7 +149,7 @@ namespace CoreRepositories.Services
             logger.LogInformation("[Satu Sehat] Request Get Token client_id " + credential?.ClientKey);
 
             var token = "accesstoken?grant_type=client_credentials";
-            var url = satuSehatSetting.Value.AuthUrl?.TrimEnd('/') + "/" + token;
+            var url = satuSehatSetting.Value.AuthUrl?.TrimEnd().TrimEnd('/') + "/" + token;
 
             logger.LogInformation("[Satu Sehat] URL Request Get Token " + url);
 
