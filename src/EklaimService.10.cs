@@ -100,8 +100,8 @@ namespace CoreRepositories.Services
                     qa("Tgl Kunjungan", (string)(DateTime.Parse(cases.intakeDate.ToString()).ToString("dd/MM/yyyy") + " " + cases.intakeTime));
                     qa("Tgl Lahir", string.Format("{0} / {1} th", (object)cases.tgl, (object)cases.UMUR));
                     qa("Jenis Kelamin", (string)sex);
-                    qa("Alamat", (string)cases.alamat.ToString());
-                    qa("No.Telp", (string)cases.noTelp.ToString());
+                    qa("Alamat", (string)cases.alamat?.ToString());
+                    qa("No.Telp", (string)cases.noTelp?.ToString());
                     cell4.AddElement(patientTable);
                     table.AddCell(cell4);
                     doc.Add(table);

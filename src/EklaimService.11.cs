@@ -145,7 +145,7 @@ namespace CoreRepositories.Services
 
                         string wwwrootPath = _env.WebRootPath; // Dapatkan path wwwroot dari IWebHostEnvironment
                         var relativePath = "layout/assets";
-                        var DocFilename = string.Format("{0}.png", doctor?.DoctorID?.ToString());
+                        var DocFilename = string.Format("{0}.png", (string)doctor?.DoctorID?.ToString());
 
                         var signature = Path.Combine(wwwrootPath, relativePath, eklaimSetting.Value.PathDoctorSign, DocFilename);
                         var docSigntable = new PdfPTable(1);
@@ -173,6 +173,7 @@ namespace CoreRepositories.Services
                             cell.VerticalAlignment = PdfPCell.ALIGN_MIDDLE;
                             cell.PaddingTop = 5f;
                             docSigntable.AddCell(cell);
+                            isDocSignFount = 1;
                             document.Add(docSigntable);
                         }
                         else if (File.Exists(signature))
@@ -186,6 +187,7 @@ namespace CoreRepositories.Services
                             cell.VerticalAlignment = PdfPCell.ALIGN_MIDDLE;
                             cell.PaddingTop = 5f;
                             docSigntable.AddCell(cell);
+                            isDocSignFount = 1;
                             document.Add(docSigntable);
                         }
 
@@ -202,7 +204,7 @@ namespace CoreRepositories.Services
                         else
                         {
                             string signRange = "{0}";
-                            var fontDoc = new Paragraph(string.Format(signRange, doctor?.FirstName?.ToString()), font8);
+                            var fontDoc = new Paragraph(string.Format(signRange, (string)doctor?.FirstName?.ToString()), font8);
                             fontDoc.Alignment = Element.ALIGN_RIGHT;
                             document.Add(fontDoc);
                         }

@@ -169,7 +169,7 @@ public partial class EklaimService
                 var signatureTable = new PdfPTable(1);
                 signatureTable.WidthPercentage = 100;
                 signatureTable.DefaultCell.Border = Rectangle.NO_BORDER;
-                string time = laboratoriumReportObj.tglSelesai.ToString("dd/MM/yyyy");
+                string time = laboratoriumReportObj?.tglSelesai?.ToString("dd/MM/yyyy");
                 var signatureDate = new PdfPCell(new Phrase($"{eklaimSetting.Value.SignCity}, {time}", normalFont));
                 signatureDate.HorizontalAlignment = Element.ALIGN_RIGHT;
                 signatureDate.Border = Rectangle.NO_BORDER;
@@ -223,7 +223,7 @@ public partial class EklaimService
                     signatureTable.AddCell(signatureLabel);
                 }
 
-                var signatureName = new PdfPCell(new Phrase($"{doctor.FirstName?.ToString()}", normalFont));
+                var signatureName = new PdfPCell(new Phrase($"{doctor?.FirstName?.ToString()}", normalFont));
                 signatureName.HorizontalAlignment = Element.ALIGN_RIGHT;
                 signatureName.Border = Rectangle.NO_BORDER;
                 signatureTable.AddCell(signatureName);

@@ -99,7 +99,7 @@ public partial class EklaimService : IEklaimService
                 document.Add(notes);
                 document.Add(new Chunk(new LineSeparator(0.5F, 100, BaseColor.BLACK, Element.ALIGN_CENTER, -1)));
 
-                Paragraph normal3 = new Paragraph($"TRANSACTION ID {transactionIdParam} - {result.Description}", titleFont);
+                Paragraph normal3 = new Paragraph($"TRANSACTION ID {result.TransactionID} - {result.Description}", titleFont);
                 document.Add(normal3);
                 document.Add(new Chunk("\n"));
 
@@ -107,7 +107,7 @@ public partial class EklaimService : IEklaimService
                 document.Add(kepada);
                 document.Add(new Chunk("\n"));
 
-                foreach (string line in ((string)notesData?.notes?.ToString()).Split('\n'))
+                foreach (string line in ((string)notesData?.notes?.ToString() ?? "").Split('\n'))
                 {
                     document.Add(new Paragraph(line.Trim(), normalFont) { SpacingAfter = 4 });
                 }
@@ -192,12 +192,12 @@ public partial class EklaimService : IEklaimService
             {
                 var doctor = await GetDoctorByDoctorId(item);
                 var dataDoctors = new SertisignDto();
-                dataDoctors.Keyword = doctor.KeywordSign;
-                dataDoctors.Pin = doctor.PinSign;
-                dataDoctors.Identifier = doctor.EmailSign;
+                dataDoctors.Keyword = doctor?.KeywordSign;
+                dataDoctors.Pin = doctor?.PinSign;
+                dataDoctors.Identifier = doctor?.EmailSign;
                 dataDoctors.SignValue = $"{eklaimSetting.Value.QrValueDigitalSign}\n{doctor?.FirstName}\nNo. SIP : {doctor?.NoSIP}";
                 listResult.Add(dataDoctors);
-                listIds.Add(doctor.KeywordSign);
+                listIds.Add(doctor?.KeywordSign ?? "");
             }
 
             return (CreateAbsoluteObject(memoryStream, writer, "#FIND", "", listIds), listResult);

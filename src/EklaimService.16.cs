@@ -43,6 +43,7 @@ namespace CoreRepositories.Services
             table.AddCell(cell);
 
 
+            cell = new PdfPCell(new Phrase(" ", normalTextFont));
             cell.HorizontalAlignment = 1;
             cell.Colspan = 4;
             cell.BorderColor = BaseColor.WHITE;
@@ -70,7 +71,7 @@ namespace CoreRepositories.Services
 
             cell = new PdfPCell(new Phrase(result.pasienSEP.jsProsesSep.respon.ToString() + "  " + result.namaRS, boldTextFont));
             cell.HorizontalAlignment = 0;
-            cell.Colspan = 1;
+            cell.Colspan = 3;
             cell.BackgroundColor = BaseColor.LIGHT_GRAY;
             cell.BorderColor = BaseColor.WHITE;
             table.AddCell(cell);
@@ -106,6 +107,7 @@ namespace CoreRepositories.Services
             cell.HorizontalAlignment = 0;
             cell.Colspan = 3;
             table.AddCell(cell);
+            document.Add(table);
 
             // Informasi Pasien
             int[] columnWidths = { 80, 20, 150, 20, 275 };

@@ -166,16 +166,16 @@ public partial class EklaimService : IEklaimService
 
             string doctorId = ruangan?.doctorId ?? "";
             var dokter = await GetDoctorByDoctorId(doctorId);
-            string namaDokter = dokter.FirstName;
-            string noSip = dokter.NoSIP ?? "";
+            string namaDokter = dokter?.FirstName;
+            string noSip = dokter?.NoSIP ?? "";
 
             AddPatientRow("Nama", caseIn.Description.ToString());
             AddPatientRow("No.MR", caseIn.PatientCode.ToString());
             AddPatientRow("Tgl Kunjungan", DateTime.Parse(caseIn.intakeDate.ToString()).ToString("dd/MM/yyyy") + " " + caseIn.intakeTime.ToString());
             AddPatientRow("Tgl Lahir", $"{caseIn.tgl} / {caseIn.UMUR.ToString()} th");
             AddPatientRow("Jenis Kelamin", (caseIn.jk.ToString() == "L") ? "Laki-laki" : "Perempuan");
-            AddPatientRow("Alamat", caseIn.alamat.ToString());
-            AddPatientRow("No.Telp", caseIn.noTelp.ToString());
+            AddPatientRow("Alamat", caseIn.alamat?.ToString());
+            AddPatientRow("No.Telp", caseIn.noTelp?.ToString());
             AddPatientRow("Dokter", namaDokter);
 
             cell.AddElement(patientTable);

@@ -20,7 +20,7 @@ namespace CoreRepositories.Services
     {
         #region eklaim resume medis
 
-        private async Task<(MemoryStream pdfStream, string base64Image, string DocCode, string WaNumber, string DocEmail)> CetakResumeMedisRawatJalanInapV2(int caseId, string sign = "N", bool isUseSign = false, string kategori = "RI")
+        private async Task<(MemoryStream pdfStream, string base64Image, string DocCode, string WaNumber, string DocEmail)> CetakResumeMedisRawatJalanInapV2(int caseId, string sign = "N", bool isUseSign = false, string kategori = "IP")
         {
             try
             {
@@ -111,17 +111,17 @@ namespace CoreRepositories.Services
 
                 string doctorId = ruangan?.doctorId ?? "";
                 dynamic? dokter = await GetDoctorByDoctorId(doctorId);
-                string dokterName = dokter.FirstName;
-                string dokterSip = dokter.NoSIP ?? "";
+                string dokterName = dokter?.FirstName;
+                string dokterSip = dokter?.NoSIP ?? "";
 
                 PasienDetail("Nama", pasienData.Description.ToString(), ref patientTable);
                 PasienDetail("No.MR", pasienData.PatientCode.ToString(), ref patientTable);
                 PasienDetail("Tgl Kunjungan", DateTime.Parse(pasienData.intakeDate.ToString()).ToString("dd/MM/yyyy") + " " + pasienData.intakeTime.ToString(), ref patientTable);
                 PasienDetail("Tgl Lahir", $"{pasienData.tgl} / {pasienData.UMUR.ToString()} th", ref patientTable);
                 PasienDetail("Jenis Kelamin", pasienData.jk.ToString() == "L" ? "Laki-laki" : "Perempuan", ref patientTable);
-                PasienDetail("Alamat", pasienData.alamat.ToString(), ref patientTable);
+                PasienDetail("Alamat", pasienData.alamat?.ToString(), ref patientTable);
 
-                PasienDetail("No.Telp", pasienData.noTelp.ToString(), ref patientTable);
+                PasienDetail("No.Telp", pasienData.noTelp?.ToString(), ref patientTable);
                 PasienDetail("Dokter", dokterName, ref patientTable);
 
                 cell1.AddElement(patientTable);
@@ -136,10 +136,10 @@ namespace CoreRepositories.Services
 
                 headerAsalTable.SetWidths(new float[] { 1, 1 });
 
-                string tglMasuk = string.Format("Tgl & Jam Masuk : {0}", infoPasien?.dateTimeIn?.ToString());
+                string tglMasuk = string.Format("Tgl & Jam Masuk : {0}", (string)infoPasien?.dateTimeIn?.ToString());
                 headerAsalTable.AddCell(new PdfPCell(new Phrase(tglMasuk, fontNormal)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = Element.ALIGN_LEFT, VerticalAlignment = Element.ALIGN_MIDDLE });
 
-                string tglKeluar = string.Format("Tgl & Jam Keluar : {0}", infoPasien?.dateTimeOut?.ToString());
+                string tglKeluar = string.Format("Tgl & Jam Keluar : {0}", (string)infoPasien?.dateTimeOut?.ToString());
                 headerAsalTable.AddCell(new PdfPCell(new Phrase(tglKeluar, fontNormal)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = Element.ALIGN_LEFT, VerticalAlignment = Element.ALIGN_MIDDLE });
 
 

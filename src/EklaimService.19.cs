@@ -121,8 +121,8 @@ namespace CoreRepositories.Services
                 addTableCell("Tgl Kunjungan", DateTime.Parse(data.intakeDate.ToString()).ToString("dd/MM/yyyy") + " " + data.intakeTime, ref patientTable);
                 addTableCell("Tgl Lahir", $"{data.tgl?.ToString()} / {data.UMUR?.ToString()} th", ref patientTable);
                 addTableCell("Jenis Kelamin", jk, ref patientTable);
-                addTableCell("Alamat", (data.alamat).ToString(), ref patientTable);
-                addTableCell("No.Telp", (data.noTelp).ToString(), ref patientTable);
+                addTableCell("Alamat", data.alamat?.ToString(), ref patientTable);
+                addTableCell("No.Telp", data.noTelp?.ToString(), ref patientTable);
                 patientProfile.AddElement(patientTable);
                 LokasiTable.AddCell(patientProfile);
                 // Add patient table to document
@@ -206,7 +206,7 @@ namespace CoreRepositories.Services
 
 
                 //File path to the dokter signature image
-                string dokterImagePath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathDoctorSign, string.Format("{0}.png", doctor.DoctorID?.ToString()));
+                string dokterImagePath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathDoctorSign, string.Format("{0}.png", (string)doctor?.DoctorID?.ToString()));
                 string dokterImagePathQR = string.Format("{0}\n{1}\nNo. SIP : {2}", eklaimSetting.Value.QrValueDigitalSign, doctor?.FirstName?.ToString(), doctor?.NoSIP?.ToString());
                 bool qrSign = false;
 
@@ -237,7 +237,7 @@ namespace CoreRepositories.Services
                 if (qrSign)
                 {
                     cellRight.AddElement(new Paragraph(doctor?.FirstName, fontBold));
-                    cellRight.AddElement(new Paragraph(string.Format("No.SIP : {0}", doctor?.NoSIP), fontNormal));
+                    cellRight.AddElement(new Paragraph(string.Format("No.SIP : {0}", (string)doctor?.NoSIP), fontNormal));
                 }
                 else
                 {

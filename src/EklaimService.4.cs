@@ -263,7 +263,7 @@ namespace CoreRepositories.Services
                 ms.Position = 0;
 
                 if (sign != "Y") return (ms, "", "", "", "");
-                else return (CreateAbsoluteObject(ms, writer, "#FIND", i.KeywordSign, null), textDigitalSign, i.KeywordSign, i.EmailSign, i.PinSign);
+                else return (CreateAbsoluteObject(ms, writer, "#FIND", i?.KeywordSign, null), textDigitalSign, i?.KeywordSign, i?.EmailSign, i?.PinSign);
             }
             catch (Exception ex)
             {

@@ -88,7 +88,7 @@ namespace CoreRepositories.Services  {
             List<string> keywordList = new List<string>();
 
             var userDokters = AHISService.GetDoctorById(Convert.ToInt32(caseRecord?.pje)) ?? AHISService.GetDoctorById(Convert.ToInt32(caseRecord.pje_operasi));
-            var userDok = AHISService.GetUserById((int)userDokters.user);
+            var userDok = AHISService.GetUserById(Convert.ToInt32(userDokters?.user));
 
             if (isUseSign) {
                 keywordList.Add(
@@ -145,7 +145,7 @@ namespace CoreRepositories.Services  {
             List<string> keywordList = new List<string>();
 
             var userDokters = AHISService.GetDoctorById(Convert.ToInt32(caseRecord?.pje)) ?? AHISService.GetDoctorById(Convert.ToInt32(caseRecord.pje_operasi));
-            var userDok = AHISService.GetUserById((int)userDokters.user);
+            var userDok = AHISService.GetUserById(Convert.ToInt32(userDokters?.user));
 
             if (isUseSign) {
                 keywordList.Add(

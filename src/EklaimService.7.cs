@@ -93,8 +93,8 @@ namespace CoreRepositories.Services
                 request.AddParameter("@transactionId", transactionId);
                 request.AddParameter("@filename", filename);
                 var result = await rClient.ExecuteAsync(request);
-                var rs = JsonConvert.DeserializeObject<GeneratePdfDto>(result.Content);
-                if (rs.success)
+                var rs = JsonConvert.DeserializeObject<GeneratePdfDto>(result.Content ?? "");
+                if (rs?.success == true)
                 {
                     rc = new RestClient(rs.data.downloadUrl);
                     var ress = await rc.GetAsync(new RestRequest());

@@ -213,7 +213,8 @@ namespace CoreRepositories.Tests
         [Fact]
         public async Task TransferPasien_PrintsOnePagePerTransfer()
         {
-            var (caseId, _, _) = await Visit();
+            var (caseId, patient, _) = await Visit();
+            await fixture.Execute("update Patient set Address = null, CellPhone = null where PatientCode = @patient", new { patient });
             await fixture.Execute("insert into FormulirTransfer (CaseID, ruang_asal, tujuan, diagnosa1, tanggal_pindah, jam_pindah, sep, ket_sep) values (@caseId, 'IGD', 'Mawar', 'Demam tifoid', '15/03/2024', '11:00', 1, 'SEP terbit'), (@caseId, 'Mawar', 'ICU', 'Sepsis', '16/03/2024', '02:00', 0, null)", new { caseId });
 
             var text = PdfText(await fixture.Service<IEklaimService>().GenerateTransferPasien(caseId, "N"));
@@ -243,6 +244,11 @@ namespace CoreRepositories.Tests
             Assert.DoesNotContain("Tidak dicetak", text);
             Assert.Contains("KW900002", text);
             Assert.Equal("lab@rs.id", result.docterName);
+
+            var database = NewDatabase();
+            (caseId, _, _) = await Visit(database);
+            await fixture.Execute("insert into UnitLab (ReffNo, NamaUnit) values (@caseId, 'PA'); insert into PatologiAnatomi (CaseID, noLab, ReffNo, kesimpulan) values (@caseId, 'PA-3', @caseId, 'Polip kolon')", new { caseId }, database);
+            Assert.Contains("Polip kolon", PdfText((await fixture.Services(database: database).GetRequiredService<IEklaimService>().CetakAnatomiPatholgy(caseId, "N")).stream));
         }
 
         [Fact]
@@ -273,6 +279,8 @@ namespace CoreRepositories.Tests
             Assert.Contains("Hemoglobin10.2 Lg/dL13-17", text);
             Assert.DoesNotContain("Glukosa", text);
             Assert.Contains("Jakarta, 16/03/2024", text);
+            await fixture.Execute("update HasilLaboratorium set tglSelesai = null where CaseID = @caseId and TransactionID = 8", new { caseId });
+            Assert.Contains("Glukosa90mg/dL70-110", PdfText((await fixture.Service<IEklaimService>().GetLaboratoriumReport(caseId, "N", "8")).stream));
         }
 
         [Fact]
@@ -311,6 +319,12 @@ namespace CoreRepositories.Tests
             Assert.Contains("Kesan: USG Abdomen normal", pages[1]);
             Assert.Contains("KWR" + reader, pages[1]);
             Assert.Equal(new[] { "sari@rs.id", "rad@rs.id" }, signers.Select(s => s.Identifier));
+
+            (caseId, _, _) = await Visit();
+            await fixture.Execute("insert into [Transaction] ([Case ID], Category, Description, RefNo, TransactionDate) values (@caseId, 'RADIOLOGI', 'CT Scan', 'RAD-2', '2024-03-15')", new { caseId });
+            (pdf, signers) = await fixture.Service<IEklaimService>().GenerateRadiologiReport(caseId, "Y");
+            Assert.Contains("CT Scan", PdfText(pdf));
+            Assert.Null(Assert.Single(signers).Identifier);
         }
 
         [Fact]
@@ -324,7 +338,9 @@ namespace CoreRepositories.Tests
             var (pdf, _) = await fixture.Service<IEklaimService>().GetLaporanKlaimIndkes(patient, caseId, "RJ", "N", false);
 
             var text = PdfText(pdf);
-            Assert.Contains("SURAT PERNYATAAN PENERIMAAN BERKAS LENGKAP", text);
+            Assert.Single(text.Split("SURAT PERNYATAAN PENERIMAAN BERKAS LENGKAP").Skip(1));
+            Assert.Contains("Kepada Yth.Sukses  RS Sehat Sentosa", text);
+            Assert.Contains("Pada Pelayanan pasien:", text);
             Assert.Contains("BUDI SANTOSO", text);
             Assert.Contains("0001112223334", text);
             Assert.Contains("2.500.000", text);
@@ -353,12 +369,14 @@ namespace CoreRepositories.Tests
             Assert.Contains("- Ceftriaxone 1 g", text);
             Assert.Contains("Laboratorium:- Widal", text);
             Assert.Contains("ProsedurTidak Ada", text.Replace(":", ""));
+            await fixture.Execute("update Patient set Address = null, CellPhone = null where PatientCode = (select PatientCode from Cases where [Case ID] = @caseId)", new { caseId }, database);
+            Assert.Contains("RESUME MEDISRAWAT JALAN", PdfText((await services.GetRequiredService<IEklaimService>().CetakResumeMedisRajalInap(caseId, "N", "OP")).Item1));
         }
 
         [Fact]
         public async Task SuratPengantarRuangInap_PrintsTheSpri()
         {
-            var (caseId, _, doctor) = await Visit();
+            var (caseId, patient, doctor) = await Visit();
             await fixture.Execute("insert into SPRI (CaseID, dokter_yang_mengirim, dirawatOleh, indikasi, diagnosa, rawatdi, kelasdiminta, diterima_oleh, tglPembuatan) values (@caseId, @doctor, @doctor, 'Dehidrasi berat', 'Demam tifoid', 'Ruang Mawar', '3', 'admisi1', '2024-03-15')", new { caseId, doctor });
 
             var result = await fixture.Service<IEklaimService>().GetSuratPengantarRuangInapPdf(int.Parse(caseId), "N");
@@ -369,6 +387,10 @@ namespace CoreRepositories.Tests
             Assert.Contains("Ruang Mawar", text);
             Assert.Contains("admisi1", text);
             Assert.Contains("dr. Sari", text);
+
+            (caseId, patient, _) = await Visit();
+            await fixture.Execute("update Patient set Address = null, CellPhone = null where PatientCode = @patient; insert into SPRI (CaseID, indikasi) values (@caseId, 'Observasi')", new { caseId, patient });
+            Assert.Contains("Observasi", PdfText((await fixture.Service<IEklaimService>().GetSuratPengantarRuangInapPdf(int.Parse(caseId), "N")).memoryStream));
         }
 
         [Fact]
@@ -400,6 +422,12 @@ namespace CoreRepositories.Tests
             text = PdfText((await eklaim.GenerateResumeJalanorInapPdfV2(caseId, "#TTD", "IP", false)).stream);
             Assert.Contains("RESUME resume-inap", text);
             Assert.Contains("dr. Bima", text);
+
+            var bare = int.Parse(Number());
+            await fixture.Execute("insert into ahis_case (id, pk_paciente, no_spr_jam) values (@bare, @patient, 'SEP-8')", new { bare, patient });
+            await http.PostAsync($"{fixture.HostsUrl}/anamnesis/cases/{bare}/resume-inap", new StringContent("{\"lines\":[\"RESUME TANPA DPJP\",\"Dokter: #TTD\"],\"signedAt\":\"2024-03-15 10:00:00\"}"));
+            Assert.Contains("RESUME TANPA DPJP", PdfText((await eklaim.GenerateResumeJalanorInapPdfV1(bare.ToString(), "#TTD", "IP", false)).stream));
+            Assert.Contains("RESUME TANPA DPJP", PdfText((await eklaim.GenerateResumeJalanorInapPdfV2(bare.ToString(), "#TTD", "IP", false)).stream));
         }
 
         [Fact]
