@@ -13,7 +13,7 @@ namespace CoreRepositories.Services
         public async Task<bool> SendPharmacyDrug(string caseId, string createBy)
         {
             string endpoint = "Medication";
-            string currentMethodName = MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string currentMethodName = nameof(SatuSehatResourcesService);
             var Cred = await coreService.GetCredentialSatuSehat();
 
             string organizationId = Cred.OrganizationId;

@@ -22,7 +22,7 @@ namespace CoreRepositories.Services
 		{
 			//membuat endpoint
 			string endpoint = "MedicationRequest";
-			string currentMethodName = System.Reflection.MethodBase.GetCurrentMethod()!.DeclaringType!.Name;
+			string currentMethodName = nameof(SatuSehatResourcesService);
 
 			// Dapakan organizationId dari credential
 			SatuSehatCredential ssCredentialData = await coreService.GetCredentialSatuSehat(false);

@@ -15,7 +15,7 @@ namespace CoreRepositories.Services
         public async Task<bool> SendPharmacyDrugStatement(string caseId, string createBy, string patientNik, string nakesNik)
         {
             string endpoint = "MedicationStatement";
-            var currentMethodName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            var currentMethodName = nameof(SatuSehatResourcesService);
             // Credential
             SatuSehatCredential credential = await coreService.GetCredentialSatuSehat(false);
             string organizationId = credential.OrganizationId;

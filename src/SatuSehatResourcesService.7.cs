@@ -17,7 +17,7 @@ namespace CoreRepositories.Services
         public async Task<bool> SendPharmacyDrugDispenses(string caseId, string patientNik, string nakesNik, string createBy, string type)
         {
             string resource = "MedicationDispense";
-            string methodName = MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string methodName = nameof(SatuSehatResourcesService);
             var credential = await coreService.GetCredentialSatuSehat(false);
             var organizationId = credential.OrganizationId;
             dynamic patient = await GetPatientByNik(patientNik);

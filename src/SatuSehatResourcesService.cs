@@ -16,7 +16,7 @@ public partial class SatuSehatResourcesService : ISatuSehatResourcesService
     public async Task<bool> SendRoomLocation(string activityClass, string createBy)
     {
         string Endpoint = "Location/";
-        string CurrentMethodName = MethodBase.GetCurrentMethod().DeclaringType.Name;
+        string CurrentMethodName = nameof(SatuSehatResourcesService);
 
         var current = await coreService.GetRuanganByActivityClass(activityClass);
         if (!string.IsNullOrEmpty(current.SatuSehatLocationId))

@@ -47,7 +47,7 @@ namespace CoreRepositories.Services
         public async Task<dynamic> GetPatientByNik(string nik)
         {
             string url = $"Patient?identifier=https://fhir.kemkes.go.id/id/nik|{nik}";
-            string moduleName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string moduleName = nameof(SatuSehatResourcesService);
             string response = await curlService.SendRequest(String.Empty, url, moduleName, "GET");
 
             if (response == null)
@@ -67,7 +67,7 @@ namespace CoreRepositories.Services
         public async Task<dynamic> GetPractitionerByNik(string nik)
         {
             string url = $"Practitioner?identifier=https://fhir.kemkes.go.id/id/nik|{nik}";
-            string moduleName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string moduleName = nameof(SatuSehatResourcesService);
             string response = await curlService.SendRequest(String.Empty, url, moduleName, "GET");
 
             if (response == null)
@@ -87,7 +87,7 @@ namespace CoreRepositories.Services
         public async Task<dynamic> GetLocationByOrgId(string orgId)
         {
             string url = $"Location?organization={orgId}";
-            string moduleName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string moduleName = nameof(SatuSehatResourcesService);
             string response = await curlService.SendRequest(String.Empty, url, moduleName, "GET");
 
             if (response == null)
@@ -108,7 +108,7 @@ namespace CoreRepositories.Services
         public async Task<dynamic> GetLocationById(string Id)
         {
             string url = $"Location/{Id}";
-            string moduleName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string moduleName = nameof(SatuSehatResourcesService);
             string response = await curlService.SendRequest(String.Empty, url, moduleName, "GET");
 
             if (response == null)

@@ -224,7 +224,7 @@ namespace CoreRepositories.Services
 
             var endpoint = "DiagnosticReport";
             var body = JsonConvert.SerializeObject(DiagnosticReportData, Helper.CamelCaseSetting());
-            var controllerName = MethodBase.GetCurrentMethod().DeclaringType.Name;
+            var controllerName = nameof(SatuSehatService);
             var responseSatuSehat = await curlService.SendRequest(body, endpoint, controllerName, "POST");
 
             // A null response is logged as FAILED with an empty exchange id, under the same

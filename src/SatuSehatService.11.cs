@@ -161,7 +161,7 @@ namespace CoreRepositories.Services
 
             var endpoint = "EpisodeOfCare";
             var postValue = JsonConvert.SerializeObject(postData, Helper.CamelCaseSetting());
-            var methodName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            var methodName = nameof(SatuSehatService);
             // Sent as a raw JSON string; the endpoint is the resource type name.
             var result = await curlService.SendRequest(postValue, endpoint, methodName, "POST");
             // An empty response is logged as FAILED with no resource id.

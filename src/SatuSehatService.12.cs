@@ -238,7 +238,7 @@ namespace CoreRepositories.Services
             string endpoint = "ImagingStudy";
 
             string payload = JsonConvert.SerializeObject(param, CoreEntities.Tool.Helper.CamelCaseSetting());
-            string method = MethodBase.GetCurrentMethod()!.DeclaringType!.Name;
+            string method = nameof(SatuSehatService);
 
 
             string output = await curlService.SendRequest(payload, endpoint, method, "POST");

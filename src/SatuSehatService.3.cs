@@ -104,7 +104,7 @@ public partial class SatuSehatService : ISatuSehatService
 
         string endpoint = "CarePlan";
         string requestBody = JsonConvert.SerializeObject(carePlanResource, Helper.CamelCaseSetting());
-        string operations = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+        string operations = nameof(SatuSehatService);
 
         string jsonResponseCarePlan = await curlService.SendRequest(requestBody, endpoint, operations, "POST");
         // A null response is logged as FAILED with no resource id.

@@ -162,7 +162,7 @@ namespace CoreRepositories.Services
 
             string endpoint = "Procedure";
             string postmsg = JsonConvert.SerializeObject(postData, Helper.CamelCaseSetting());
-            string serviceName = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name;
+            string serviceName = nameof(SatuSehatService);
             string msg = await curlService.SendRequest(postmsg, endpoint, serviceName, "POST");
 
             // A null response is logged as FAILED with no resource id.

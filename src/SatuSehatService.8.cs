@@ -72,7 +72,7 @@ namespace CoreRepositories.Services
                     {
                         // The identifier system is scoped to this organization's ID.
                         ["system"] = $"http://sys-ids.kemkes.go.id/servicerequest/{organizationId}",
-                        ["value"] = "00001",
+                        ["value"] = caseId,
                     },
                 },
                 ["status"] = "active",
@@ -139,7 +139,7 @@ namespace CoreRepositories.Services
             var endpoint = "ServiceRequest";
 
             var requestContent = JsonConvert.SerializeObject(serviceRequest, Helper.CamelCaseSetting());
-            var method = MethodBase.GetCurrentMethod()!.DeclaringType!.Name;
+            var method = nameof(SatuSehatService);
             var response = await curlService.SendRequest(requestContent, endpoint, method, "POST");
 
             if(response == null)
