@@ -1,8 +1,0 @@
-using CoreRepositories.Interfacases;
-
-namespace CoreRepositories.Services
-{
-    public partial class BpjsBridgeService : IBpjsBridgeService
-    {
-    }
-}
