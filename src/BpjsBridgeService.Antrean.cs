@@ -14,10 +14,8 @@ public partial class BpjsBridgeService : IBpjsBridgeService
         string consSecret = resBpjsId.ConsSecret?.ToString();
         string consId = resBpjsId.ConsID?.ToString();
         string userKey = resBpjsId.UKAntrean?.ToString();
-        string emptyValue = string.Empty;
+        string authorization = string.Empty;
 
-        string apiRes = await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", consId, consSecret, url, userKey, emptyValue, method, contentType);
-
-        return apiRes;
+        return await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", consId, consSecret, url, userKey, authorization, method, contentType);
     }
 }

@@ -7,13 +7,13 @@ namespace CoreRepositories.Services
     {
         public async Task<string> PostExternalAsync(string endpoint, dynamic jsonBody, string method = "POST", string contentType = "application/json")
         {
-            dynamic res = await GetBpjsId();
-            string url = res.URLAplicares?.ToString().TrimEnd('/') + "/" + endpoint;
-            string Secret = res.ConsSecret?.ToString();
-            string Key = res.ConsID?.ToString();
-            string urlEncrypt = res.UkVclaim?.ToString();
-            var contentTypes = string.Empty;
-            return await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", Key, Secret, url, urlEncrypt, contentTypes, method, contentType);
+            dynamic bpjsId = await GetBpjsId();
+            string url = bpjsId.URLAplicares?.ToString().TrimEnd('/') + "/" + endpoint;
+            string consSecret = bpjsId.ConsSecret?.ToString();
+            string consId = bpjsId.ConsID?.ToString();
+            string userKey = bpjsId.UkVclaim?.ToString();
+            var authorization = string.Empty;
+            return await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", consId, consSecret, url, userKey, authorization, method, contentType);
         }
     }
 }

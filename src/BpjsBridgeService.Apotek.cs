@@ -10,14 +10,13 @@ namespace CoreRepositories.Services
 	{
 		public virtual async Task<string> ApiRequest(string endpoint, dynamic jsonBody, string method, string contentType)
 		{
-			dynamic id = await this.GetBpjsId();
-			string x = id.URLApotek?.ToString().TrimEnd('/') + "/" + endpoint;
-			string y = id.ConsSecret?.ToString();
-			string i = id.ConsID?.ToString();
-			string @as = id.UkApotek?.ToString();
-			string by = string.Empty;
-			string arg = await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", i, y, x, @as, by, method, contentType);
-			return arg;
+			dynamic bpjsId = await this.GetBpjsId();
+			string url = bpjsId.URLApotek?.ToString().TrimEnd('/') + "/" + endpoint;
+			string consSecret = bpjsId.ConsSecret?.ToString();
+			string consId = bpjsId.ConsID?.ToString();
+			string userKey = bpjsId.UkApotek?.ToString();
+			string authorization = string.Empty;
+			return await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", consId, consSecret, url, userKey, authorization, method, contentType);
 		}
 	}
 }

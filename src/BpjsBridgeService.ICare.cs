@@ -15,13 +15,12 @@ namespace CoreRepositories.Services
         public async Task<string> SendICareRequest(string endpoint, dynamic jsonBody, string method, string contentType)
         {
             dynamic bpjsID = await GetBpjsId();
-            string urlBase = bpjsID.URLICare?.ToString().TrimEnd('/') + "/" + endpoint;
+            string url = bpjsID.URLICare?.ToString().TrimEnd('/') + "/" + endpoint;
             string consumerSecret = bpjsID.ConsSecret?.ToString();
             string consumerID = bpjsID.ConsID?.ToString();
             string userKey = bpjsID.UkVclaim?.ToString();
-            string token = string.Empty;
-            string dataResult = await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", consumerID, consumerSecret, urlBase, userKey, token, method, contentType);
-            return dataResult;
+            string authorization = string.Empty;
+            return await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", consumerID, consumerSecret, url, userKey, authorization, method, contentType);
         }
     }
 }

@@ -14,13 +14,13 @@ namespace CoreRepositories.Services
     {
         private async Task<string> SendBpjsRequest(string endpoint, dynamic jsonBody, string method, string contentType)
         {
-            var id = await GetBpjsId();
-            string url = id.LinkWS?.ToString().TrimEnd('/') + "/" + endpoint;
-            string secretKey = id.ConsSecret?.ToString();
-            string consId = id.ConsID?.ToString();
-            string additional = string.Empty;
-            string authorization = GetAuthorization(id.Username?.ToString(), id.Password?.ToString(), id.KodeAplikasi?.ToString());
-            return await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", consId, secretKey, url, additional, authorization, method, contentType);
+            var bpjsId = await GetBpjsId();
+            string url = bpjsId.LinkWS?.ToString().TrimEnd('/') + "/" + endpoint;
+            string secretKey = bpjsId.ConsSecret?.ToString();
+            string consId = bpjsId.ConsID?.ToString();
+            string userKey = string.Empty;
+            string authorization = GetAuthorization(bpjsId.Username?.ToString(), bpjsId.Password?.ToString(), bpjsId.KodeAplikasi?.ToString());
+            return await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", consId, secretKey, url, userKey, authorization, method, contentType);
         }
     }
 }

@@ -11,16 +11,14 @@ namespace CoreRepositories.Services
     {
         public async Task<string> SendRequest(string endpoint, dynamic jsonBody, string method = "POST", string contentType = "application/json")
         {
-            dynamic tmp = await GetBpjsId();
-            string url = tmp.URLVclaim?.ToString().TrimEnd('/') + "/" + endpoint;
-            string secretKey = tmp.ConsSecret?.ToString();
-            string consId = tmp.ConsID?.ToString();
-            string userKey = tmp.UkVclaim?.ToString();
-            string pcareCons = string.Empty;
+            dynamic bpjsId = await GetBpjsId();
+            string url = bpjsId.URLVclaim?.ToString().TrimEnd('/') + "/" + endpoint;
+            string secretKey = bpjsId.ConsSecret?.ToString();
+            string consId = bpjsId.ConsID?.ToString();
+            string userKey = bpjsId.UkVclaim?.ToString();
+            string authorization = string.Empty;
 
-            var response = await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", consId, secretKey, url, userKey, pcareCons, method, contentType);
-            string tmpSend = response;
-            return tmpSend;
+            return await SendRequest(JsonConvert.SerializeObject(jsonBody) ?? "", consId, secretKey, url, userKey, authorization, method, contentType);
         }
     }
 }
