@@ -55,11 +55,11 @@ namespace CoreRepositories.Services
                 Content = content
             };
 
-            var httpRequest = await _httpClient.SendAsync(httpRequestMessage);
+            var httpResponse = await _httpClient.SendAsync(httpRequestMessage);
 
             try
             {
-                var responseContent = await httpRequest.Content.ReadAsStringAsync();
+                var responseContent = await httpResponse.Content.ReadAsStringAsync();
                 _logger.LogInformation($"[BpjsService] Response BPJS {responseContent}");
                 if (string.IsNullOrWhiteSpace(responseContent))
                 {
@@ -71,7 +71,7 @@ namespace CoreRepositories.Services
                 }
                 dynamic result = JsonConvert.DeserializeObject(responseContent);
                 
-                if (httpRequest.StatusCode != System.Net.HttpStatusCode.OK)
+                if (httpResponse.StatusCode != System.Net.HttpStatusCode.OK)
                 {
                     return DecompresBodyBpjs(responseContent, result.response?.ToString(), decryptKey, result);
                 }
@@ -100,7 +100,7 @@ namespace CoreRepositories.Services
             }
             finally
             {
-                httpRequest?.Dispose();
+                httpResponse?.Dispose();
             }
         }
 
