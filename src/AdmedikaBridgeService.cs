@@ -102,10 +102,10 @@ namespace CoreRepositories.Services
         {
             var content = new StringContent(bodyRequest ?? string.Empty, System.Text.Encoding.UTF8, "application/json");
             _logger.LogInformation($"[AdmedikaService] Request Admedika URL :{fullUrl} Body : {bodyRequest ?? string.Empty}");
-            var httpRequest = await _httpClient.PostAsync(fullUrl, content);
+            var httpResponse = await _httpClient.PostAsync(fullUrl, content);
             try
             {
-                string responseBody = await httpRequest.Content.ReadAsStringAsync();
+                string responseBody = await httpResponse.Content.ReadAsStringAsync();
 
                 _logger.LogInformation($"[AdmedikaService] Response Admedika {responseBody}");
                 if (string.IsNullOrWhiteSpace(responseBody))
@@ -116,7 +116,7 @@ namespace CoreRepositories.Services
             }
             finally
             {
-                httpRequest?.Dispose();
+                httpResponse?.Dispose();
             }
         }
     }
