@@ -41,12 +41,12 @@ namespace CoreRepositories.Services
         {
             var requestDate = DateTime.Now.ToString("yyyyMMddHHmmss");
             var requestId =  Guid.NewGuid().ToString();
-            var tokenAut = Helper.GenerateHashSHA256($"{customerId}:{Helper.GenerateHashSHA256(admedikaBridgeSetting.Value.SecurityWord)}:{requestDate}:{requestId}:{serviceId}");
+            var tokenAuth = Helper.GenerateHashSHA256($"{customerId}:{Helper.GenerateHashSHA256(admedikaBridgeSetting.Value.SecurityWord)}:{requestDate}:{requestId}:{serviceId}");
             var bodyRequest = JsonConvert.SerializeObject(new JObject
             {
                 ["input"] = new JObject
                 {
-                    ["tokenAuth"] = tokenAut,
+                    ["tokenAuth"] = tokenAuth,
                     ["serviceID"] = serviceId,
                     ["customerID"] = customerId,
                     ["requestID"] = requestId,
@@ -68,7 +68,7 @@ namespace CoreRepositories.Services
         {
             var requestDate = DateTime.Now.ToString("yyyyMMddHHmmss");
             var requestId = Guid.NewGuid().ToString();
-            var tokenAut = Helper.GenerateHashSHA256($"{customerId}:{Helper.GenerateHashSHA256(admedikaBridgeSetting.Value.SecurityWord)}:{requestDate}:{requestId}:{serviceId}");
+            var tokenAuth = Helper.GenerateHashSHA256($"{customerId}:{Helper.GenerateHashSHA256(admedikaBridgeSetting.Value.SecurityWord)}:{requestDate}:{requestId}:{serviceId}");
             
             JObject jsonBody;
             try
@@ -83,7 +83,7 @@ namespace CoreRepositories.Services
             {
                 ["input"] = new JObject
                 {
-                    ["tokenAuth"] = tokenAut,
+                    ["tokenAuth"] = tokenAuth,
                     ["serviceID"] = serviceId,
                     ["customerID"] = customerId,
                     ["requestID"] = requestId,
