@@ -15,12 +15,12 @@ namespace CoreRepositories.Services
 {
     public partial class BpjsBridgeService : IBpjsBridgeService
     {
-        private string DecompresBodyBpjs(string htmlBodyBpjs, string response, string decryptKey, dynamic json)
+        private string DecompresBodyBpjs(string responseContent, string response, string decryptKey, dynamic json)
         {
             if (!IsCheckArray(response) && IsProbablyEncryptedBySpecialChar(response))
             {
                 string decryptedResponse = Helper.LzStringDecrypt(decryptKey, response);
-                var combo = new JObject
+                var decryptedBody = new JObject
                 {
                     ["metaData"] = new JObject {
                     ["code"] = json?.metaData?.code ?? json?.metadata?.code,
@@ -30,21 +30,21 @@ namespace CoreRepositories.Services
                     ["list"] = JsonConvert.DeserializeObject<dynamic>(decryptedResponse)
                 }
                 };
-                _logger.LogInformation("[BpjsService] Response Decrypt BPJS " + JsonConvert.SerializeObject(combo));
-                return JsonConvert.SerializeObject(combo);
+                _logger.LogInformation("[BpjsService] Response Decrypt BPJS " + JsonConvert.SerializeObject(decryptedBody));
+                return JsonConvert.SerializeObject(decryptedBody);
             }
 
-            return htmlBodyBpjs;
+            return responseContent;
         }
 
         private string GenerateSignature(string consId, string consSecret, string timeStamp)
         {
-            string str = consId + "&" + timeStamp;
+            string message = consId + "&" + timeStamp;
             var keyBytes = Encoding.UTF8.GetBytes(consSecret);
-            var stringBytes = Encoding.UTF8.GetBytes(str);
+            var messageBytes = Encoding.UTF8.GetBytes(message);
             using (var hmacsha256 = new HMACSHA256(keyBytes))
             {
-                return Convert.ToBase64String(hmacsha256.ComputeHash(stringBytes));
+                return Convert.ToBase64String(hmacsha256.ComputeHash(messageBytes));
             }
         }
 
@@ -94,8 +94,8 @@ namespace CoreRepositories.Services
 
         private string GetAuthorization(string username, string password, string kodeAplikasi)
         {
-            string str = $"{username}:{password}:{kodeAplikasi}";
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(str));
+            string credentials = $"{username}:{password}:{kodeAplikasi}";
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials));
         }
     }
 }
