@@ -82,7 +82,7 @@ namespace CoreRepositories.Services
         {
             string sql = @"select DISTINCT category from MedicalProcedure mp order by category asc";
 
-            var data = (await connection.QueryAsync<object>(sql)).ToList();;
+            var data = (await connection.QueryAsync<object>(sql)).ToList();
             
             return data;
         }
@@ -114,7 +114,7 @@ namespace CoreRepositories.Services
             parameters.Add("caseId", caseId, DbType.String);
 
             // Eksekusi query
-            var cases = ((await connection.QueryAsync<object>(sql, parameters))).ToList();
+            var cases = (await connection.QueryAsync<object>(sql, parameters)).ToList();
 
             return  cases;
         }
