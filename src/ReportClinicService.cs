@@ -117,9 +117,9 @@ namespace CoreRepositories.Services
             PdfPTable tableDetail = new PdfPTable(3);
             tableDetail.WidthPercentage = 100;
             tableDetail.SetWidths(new float[] { 3, 1, 1 });
-            tableDetail.AddCell(new PdfPCell(new Phrase("Description", boldFont)) { Border = 2 });
-            tableDetail.AddCell(new PdfPCell(new Phrase("Qty", boldFont)) { Border = 2 });
-            tableDetail.AddCell(new PdfPCell(new Phrase("Charge", boldFont)) { Border = 2 });
+            tableDetail.AddCell(new PdfPCell(new Phrase("Description", boldFont)) { Border = Rectangle.BOTTOM_BORDER });
+            tableDetail.AddCell(new PdfPCell(new Phrase("Qty", boldFont)) { Border = Rectangle.BOTTOM_BORDER });
+            tableDetail.AddCell(new PdfPCell(new Phrase("Charge", boldFont)) { Border = Rectangle.BOTTOM_BORDER });
 
             HashSet<string> categorySet = new HashSet<string>();
             medicalProcedures.Add(new { category = "PHARMACY DEPO" });
@@ -141,17 +141,17 @@ namespace CoreRepositories.Services
                             categorySet.Add(category.category);
                         }
                         tableDetail.AddCell(new PdfPCell(new Phrase($"{tr.Transaction_Date.ToString("dd-MM-yyyy")} {tr.Description}", normalFont)));
-                        tableDetail.AddCell(new PdfPCell(new Phrase(tr.Qty.ToString(), normalFont)) { HorizontalAlignment = 1 });
-                        tableDetail.AddCell(new PdfPCell(new Phrase(tr.Charge.ToString("C", new CultureInfo("id-ID")), normalFont)) { HorizontalAlignment = 2 });
+                        tableDetail.AddCell(new PdfPCell(new Phrase(tr.Qty.ToString(), normalFont)) { HorizontalAlignment = Element.ALIGN_CENTER });
+                        tableDetail.AddCell(new PdfPCell(new Phrase(tr.Charge.ToString("C", new CultureInfo("id-ID")), normalFont)) { HorizontalAlignment = Element.ALIGN_RIGHT });
 
                         grandTotal += tr.Charge;
                         ppn += tr.Ppn;
                     }
                 }
             }
-            var subtotalCell = new PdfPCell(new Phrase("Subtotal", boldFont)) { Colspan = 2, HorizontalAlignment = 2 };
+            var subtotalCell = new PdfPCell(new Phrase("Subtotal", boldFont)) { Colspan = 2, HorizontalAlignment = Element.ALIGN_RIGHT };
             tableDetail.AddCell(subtotalCell);
-            tableDetail.AddCell(new PdfPCell(new Phrase($"{grandTotal.ToString("C", new CultureInfo("id-ID"))}", boldFont)) { HorizontalAlignment = 2 });
+            tableDetail.AddCell(new PdfPCell(new Phrase($"{grandTotal.ToString("C", new CultureInfo("id-ID"))}", boldFont)) { HorizontalAlignment = Element.ALIGN_RIGHT });
             document.Add(tableDetail);
             document.Add(new Paragraph("\n"));
 
@@ -277,9 +277,9 @@ namespace CoreRepositories.Services
             PdfPTable tbl = new PdfPTable(1); // 1 kolom
             tbl.WidthPercentage = 100;
             tbl.DefaultCell.Border = Rectangle.NO_BORDER;
-            tbl.AddCell(new PdfPCell(new Phrase($"\nJakarta, {cek}\nDiterima Oleh", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = 2 });
-            tbl.AddCell(new PdfPCell(new Phrase("\n\n______________________", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = 2 });
-            tbl.AddCell(new PdfPCell(new Phrase($"{payment.UserCreated}\nPetugas Kasir", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = 2 });
+            tbl.AddCell(new PdfPCell(new Phrase($"\nJakarta, {cek}\nDiterima Oleh", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = Element.ALIGN_RIGHT });
+            tbl.AddCell(new PdfPCell(new Phrase("\n\n______________________", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = Element.ALIGN_RIGHT });
+            tbl.AddCell(new PdfPCell(new Phrase($"{payment.UserCreated}\nPetugas Kasir", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = Element.ALIGN_RIGHT });
 
             document.Add(tbl);
 
