@@ -85,32 +85,32 @@ namespace CoreRepositories.Services
             document.Add(heading);
 
 
-            PdfPTable tbl2 = new PdfPTable(2);
-            tbl2.WidthPercentage = 100;
-            tbl2.SetWidths(new float[] { 1, 2 });
-            tbl2.AddCell(new PdfPCell(new Phrase("Case ID:", boldFont)) { Border = Rectangle.NO_BORDER });
-            tbl2.AddCell(new PdfPCell(new Phrase(caseId, normalFont)) { Border = Rectangle.NO_BORDER });
+            PdfPTable caseTable = new PdfPTable(2);
+            caseTable.WidthPercentage = 100;
+            caseTable.SetWidths(new float[] { 1, 2 });
+            caseTable.AddCell(new PdfPCell(new Phrase("Case ID:", boldFont)) { Border = Rectangle.NO_BORDER });
+            caseTable.AddCell(new PdfPCell(new Phrase(caseId, normalFont)) { Border = Rectangle.NO_BORDER });
 
-            tbl2.AddCell(new PdfPCell(new Phrase("MR ID:", boldFont)) { Border = Rectangle.NO_BORDER });
-            tbl2.AddCell(new PdfPCell(new Phrase(cases.PatientCode, normalFont)) { Border = Rectangle.NO_BORDER });
-
-
-            tbl2.AddCell(new PdfPCell(new Phrase("Patient Name:", boldFont)) { Border = Rectangle.NO_BORDER });
-            tbl2.AddCell(new PdfPCell(new Phrase(cases.Description, normalFont)) { Border = Rectangle.NO_BORDER });
+            caseTable.AddCell(new PdfPCell(new Phrase("MR ID:", boldFont)) { Border = Rectangle.NO_BORDER });
+            caseTable.AddCell(new PdfPCell(new Phrase(cases.PatientCode, normalFont)) { Border = Rectangle.NO_BORDER });
 
 
-            tbl2.AddCell(new PdfPCell(new Phrase("Intake Date:", boldFont)) { Border = Rectangle.NO_BORDER });
-            tbl2.AddCell(new PdfPCell(new Phrase(intakeDate, normalFont)) { Border = Rectangle.NO_BORDER });
+            caseTable.AddCell(new PdfPCell(new Phrase("Patient Name:", boldFont)) { Border = Rectangle.NO_BORDER });
+            caseTable.AddCell(new PdfPCell(new Phrase(cases.Description, normalFont)) { Border = Rectangle.NO_BORDER });
 
 
-            tbl2.AddCell(new PdfPCell(new Phrase("Closed Date:", boldFont)) { Border = Rectangle.NO_BORDER });
-            tbl2.AddCell(new PdfPCell(new Phrase(closedDate, normalFont)) { Border = Rectangle.NO_BORDER });
+            caseTable.AddCell(new PdfPCell(new Phrase("Intake Date:", boldFont)) { Border = Rectangle.NO_BORDER });
+            caseTable.AddCell(new PdfPCell(new Phrase(intakeDate, normalFont)) { Border = Rectangle.NO_BORDER });
 
 
-            tbl2.AddCell(new PdfPCell(new Phrase("Company Name:", boldFont)) { Border = Rectangle.NO_BORDER });
-            tbl2.AddCell(new PdfPCell(new Phrase(cases.PatientSource, normalFont)) { Border = Rectangle.NO_BORDER });
+            caseTable.AddCell(new PdfPCell(new Phrase("Closed Date:", boldFont)) { Border = Rectangle.NO_BORDER });
+            caseTable.AddCell(new PdfPCell(new Phrase(closedDate, normalFont)) { Border = Rectangle.NO_BORDER });
 
-            document.Add(tbl2);
+
+            caseTable.AddCell(new PdfPCell(new Phrase("Company Name:", boldFont)) { Border = Rectangle.NO_BORDER });
+            caseTable.AddCell(new PdfPCell(new Phrase(cases.PatientSource, normalFont)) { Border = Rectangle.NO_BORDER });
+
+            document.Add(caseTable);
 
             document.Add(new Paragraph("\n"));
 
@@ -163,8 +163,8 @@ namespace CoreRepositories.Services
             totalPpn.Alignment = Element.ALIGN_RIGHT;
             document.Add(totalPpn);
 
-            decimal grandTotal2 = grandTotal + ppn;
-            var toBePaid = new Paragraph("To be paid: " + $"{grandTotal2.ToString("C", new CultureInfo("id-ID"))}", boldFont);
+            decimal amountToBePaid = grandTotal + ppn;
+            var toBePaid = new Paragraph("To be paid: " + $"{amountToBePaid.ToString("C", new CultureInfo("id-ID"))}", boldFont);
             toBePaid.Alignment = Element.ALIGN_RIGHT;
             document.Add(toBePaid);
 
@@ -180,9 +180,9 @@ namespace CoreRepositories.Services
         {
 
             var payment = await this.clinicService.GetPaymentByInvoiceId(invoiceId);
-            var caseId = await clinicService.GetCaseId(payment.caseId.ToString());
+            var cases = await clinicService.GetCaseId(payment.caseId.ToString());
 
-            string cek = payment.DateCreated != null ? ((DateTime)payment.DateCreated).ToString("yyyy-MM-dd") : string.Empty;
+            string paymentDate = payment.DateCreated != null ? ((DateTime)payment.DateCreated).ToString("yyyy-MM-dd") : string.Empty;
             
             
 
@@ -221,67 +221,67 @@ namespace CoreRepositories.Services
 
 
             // Tabel persegi di sebelah kiri
-            PdfPTable tbl3 = new PdfPTable(3);
-            tbl3.WidthPercentage = 60;
-            tbl3.SetWidths(new float[] { 3, 0.5f, 5 }); // Menentukan persentase lebar setiap kolom
-            tbl3.DefaultCell.Border = Rectangle.NO_BORDER;
+            PdfPTable paymentTable = new PdfPTable(3);
+            paymentTable.WidthPercentage = 60;
+            paymentTable.SetWidths(new float[] { 3, 0.5f, 5 }); // Menentukan persentase lebar setiap kolom
+            paymentTable.DefaultCell.Border = Rectangle.NO_BORDER;
             // Baris tabel
-            tbl3.AddCell(new Phrase("Tanggal", boldFont));
-            tbl3.AddCell(new Phrase(":", boldFont));
-            tbl3.AddCell(new Phrase($"{cek}", normalFont));
+            paymentTable.AddCell(new Phrase("Tanggal", boldFont));
+            paymentTable.AddCell(new Phrase(":", boldFont));
+            paymentTable.AddCell(new Phrase($"{paymentDate}", normalFont));
 
-            tbl3.AddCell(new Phrase("Terima Dari", boldFont));
-            tbl3.AddCell(new Phrase(":", boldFont));
-            tbl3.AddCell(new Phrase(payment.PaidBy, normalFont));
+            paymentTable.AddCell(new Phrase("Terima Dari", boldFont));
+            paymentTable.AddCell(new Phrase(":", boldFont));
+            paymentTable.AddCell(new Phrase(payment.PaidBy, normalFont));
 
-            tbl3.AddCell(new Phrase("Nama Pasien", boldFont));
-            tbl3.AddCell(new Phrase(":", boldFont));
-            tbl3.AddCell(new Phrase(payment.PatientName, normalFont));
+            paymentTable.AddCell(new Phrase("Nama Pasien", boldFont));
+            paymentTable.AddCell(new Phrase(":", boldFont));
+            paymentTable.AddCell(new Phrase(payment.PatientName, normalFont));
 
-            tbl3.AddCell(new Phrase("Total", boldFont));
-            tbl3.AddCell(new Phrase(":", boldFont));
-            tbl3.AddCell(new Phrase(payment.AmountTotal.ToString("C", new CultureInfo("id-ID")), normalFont));
+            paymentTable.AddCell(new Phrase("Total", boldFont));
+            paymentTable.AddCell(new Phrase(":", boldFont));
+            paymentTable.AddCell(new Phrase(payment.AmountTotal.ToString("C", new CultureInfo("id-ID")), normalFont));
 
-            tbl3.AddCell(new Phrase("", normalFont));
-            tbl3.AddCell(new Phrase("", normalFont));
-            tbl3.AddCell(new Phrase($"{Helper.ToIndonesianWords(Convert.ToInt64(payment.AmountTotal))} Rupiah", boldFont));
+            paymentTable.AddCell(new Phrase("", normalFont));
+            paymentTable.AddCell(new Phrase("", normalFont));
+            paymentTable.AddCell(new Phrase($"{Helper.ToIndonesianWords(Convert.ToInt64(payment.AmountTotal))} Rupiah", boldFont));
 
 
             // Tabel kanan
-            PdfPTable tbl1 = new PdfPTable(3);
-            tbl1.WidthPercentage = 30;
-            tbl1.SetWidths(new float[] { 5, 0.5f, 5 });
-            tbl1.DefaultCell.Border = Rectangle.NO_BORDER;
+            PdfPTable idTable = new PdfPTable(3);
+            idTable.WidthPercentage = 30;
+            idTable.SetWidths(new float[] { 5, 0.5f, 5 });
+            idTable.DefaultCell.Border = Rectangle.NO_BORDER;
             // Baris tabel
-            tbl1.AddCell(new Phrase("MR ID", boldFont));
-            tbl1.AddCell(new Phrase(":", boldFont));
-            tbl1.AddCell(new Phrase(caseId.PatientCode, normalFont));
-            tbl1.AddCell(new Phrase("Case ID", boldFont));
-            tbl1.AddCell(new Phrase(":", boldFont));
-            tbl1.AddCell(new Phrase(caseId.caseId.ToString(), normalFont));
-            tbl1.AddCell(new Phrase("No", boldFont));
-            tbl1.AddCell(new Phrase(":", boldFont));
-            tbl1.AddCell(new Phrase(payment.invoiceId.ToString(), normalFont));
+            idTable.AddCell(new Phrase("MR ID", boldFont));
+            idTable.AddCell(new Phrase(":", boldFont));
+            idTable.AddCell(new Phrase(cases.PatientCode, normalFont));
+            idTable.AddCell(new Phrase("Case ID", boldFont));
+            idTable.AddCell(new Phrase(":", boldFont));
+            idTable.AddCell(new Phrase(cases.caseId.ToString(), normalFont));
+            idTable.AddCell(new Phrase("No", boldFont));
+            idTable.AddCell(new Phrase(":", boldFont));
+            idTable.AddCell(new Phrase(payment.invoiceId.ToString(), normalFont));
 
-            PdfPTable tbl2 = new PdfPTable(2);
-            tbl2.WidthPercentage = 100;
-            tbl2.SetWidths(new float[] { 3, 2 });
-            tbl2.DefaultCell.Border = Rectangle.NO_BORDER;
-            tbl2.AddCell(tbl3);
-            tbl2.AddCell(tbl1);
-            document.Add(tbl2);
+            PdfPTable headerTable = new PdfPTable(2);
+            headerTable.WidthPercentage = 100;
+            headerTable.SetWidths(new float[] { 3, 2 });
+            headerTable.DefaultCell.Border = Rectangle.NO_BORDER;
+            headerTable.AddCell(paymentTable);
+            headerTable.AddCell(idTable);
+            document.Add(headerTable);
 
 
             document.Add(new Paragraph("\nUntuk Pembayaran :", boldFont));
 
-            PdfPTable tbl = new PdfPTable(1); // 1 kolom
-            tbl.WidthPercentage = 100;
-            tbl.DefaultCell.Border = Rectangle.NO_BORDER;
-            tbl.AddCell(new PdfPCell(new Phrase($"\nJakarta, {cek}\nDiterima Oleh", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = Element.ALIGN_RIGHT });
-            tbl.AddCell(new PdfPCell(new Phrase("\n\n______________________", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = Element.ALIGN_RIGHT });
-            tbl.AddCell(new PdfPCell(new Phrase($"{payment.UserCreated}\nPetugas Kasir", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = Element.ALIGN_RIGHT });
+            PdfPTable signatureTable = new PdfPTable(1); // 1 kolom
+            signatureTable.WidthPercentage = 100;
+            signatureTable.DefaultCell.Border = Rectangle.NO_BORDER;
+            signatureTable.AddCell(new PdfPCell(new Phrase($"\nJakarta, {paymentDate}\nDiterima Oleh", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = Element.ALIGN_RIGHT });
+            signatureTable.AddCell(new PdfPCell(new Phrase("\n\n______________________", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = Element.ALIGN_RIGHT });
+            signatureTable.AddCell(new PdfPCell(new Phrase($"{payment.UserCreated}\nPetugas Kasir", normalFont)) { Border = Rectangle.NO_BORDER, HorizontalAlignment = Element.ALIGN_RIGHT });
 
-            document.Add(tbl);
+            document.Add(signatureTable);
 
             document.Close();
             byte[] fileBytes = stream.ToArray();
