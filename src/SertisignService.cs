@@ -33,7 +33,7 @@ namespace CoreRepositories.Services
     string description,string flag)
 {
     string signer = JsonConvert.SerializeObject(signerArray);
-    string flegging = JsonConvert.SerializeObject(new JArray
+    string flagging = JsonConvert.SerializeObject(new JArray
     {
         new JObject { ["flag1"] = dbconnection }
     });
@@ -49,8 +49,8 @@ namespace CoreRepositories.Services
     form.Add(new StringContent("50"), "h");
     _logger.LogInformation("[SertiSignService] Add Form Param h: 50");
 
-    form.Add(new StringContent(flegging), "flagging");
-    _logger.LogInformation("[SertiSignService] Add Form Param flagging: {flagging}", flegging);
+    form.Add(new StringContent(flagging), "flagging");
+    _logger.LogInformation("[SertiSignService] Add Form Param flagging: {flagging}", flagging);
 
     foreach (var doc in dokumenList)
     {
