@@ -106,8 +106,7 @@ namespace CoreRepositories.Services
         }
         else
         {
-            var insertCase = CreateDocumentSign(dbconnection,caseId, result?.data?.transaction_id.ToString(), "PROCESS", description,flag);
-            if (!await insertCase)
+            if (!await CreateDocumentSign(dbconnection,caseId, result?.data?.transaction_id.ToString(), "PROCESS", description,flag))
             {
                 _logger.LogError("[SertiSignService] Failed insert table DocumentSign");
                 return $"Error: {response.StatusCode} - {responseBody}";
