@@ -192,7 +192,7 @@ public async Task<bool> CreateDocumentSign(string dbconnection,long caseId, stri
     }
 }
 
-public async Task<object> GetDocumenSignByReference(string dbconnection,string refe)
+public async Task<object> GetDocumenSignByReference(string dbconnection,string reference)
     {
         using (var connection = dbTaltenexContext.CreateConnection(dbconnection))
             {
@@ -201,7 +201,7 @@ public async Task<object> GetDocumenSignByReference(string dbconnection,string r
                 * From DocumentSign where reference = @refe";
 
                 var parameters = new DynamicParameters();
-                parameters.Add("@refe", refe, System.Data.DbType.String);
+                parameters.Add("@refe", reference, System.Data.DbType.String);
 
                 var response = await connection.QueryFirstOrDefaultAsync<object>(sql, parameters);
 
