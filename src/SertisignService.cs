@@ -167,9 +167,7 @@ public async Task<bool> CreateDocumentSign(string dbconnection,long caseId, stri
                 parameters.Add("@caseId", caseId, System.Data.DbType.Int64);
                 parameters.Add("@flag", flag, System.Data.DbType.String);
 
-                var response = await connection.QueryFirstOrDefaultAsync<object>(sql, parameters);
-
-                return response;
+                return await connection.QueryFirstOrDefaultAsync<object>(sql, parameters);
             }
     }
 
@@ -203,9 +201,7 @@ public async Task<object> GetDocumenSignByReference(string dbconnection,string r
                 var parameters = new DynamicParameters();
                 parameters.Add("@refe", reference, System.Data.DbType.String);
 
-                var response = await connection.QueryFirstOrDefaultAsync<object>(sql, parameters);
-
-                return response;
+                return await connection.QueryFirstOrDefaultAsync<object>(sql, parameters);
             }
     }
 
