@@ -138,7 +138,7 @@ namespace CoreRepositories.Services
                 parameters.Add("@namakel", request.namakel);
                 parameters.Add("@rw", request.rw);
                 parameters.Add("@rt", request.rt);
-                var result = await connection.ExecuteAsync("WsBpjs_PasienBaru", parameters, commandType: CommandType.StoredProcedure);
+                await connection.ExecuteAsync("WsBpjs_PasienBaru", parameters, commandType: CommandType.StoredProcedure);
                 return true;
             }
             catch (Exception ex)
