@@ -14,7 +14,6 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using System;
 using System.Data;
-using System.Data;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
