@@ -33,7 +33,7 @@ namespace CoreRepositories.Services
     string description,string flag)
 {
     string signer = JsonConvert.SerializeObject(signerArray);
-    string flegging = JsonConvert.SerializeObject(new JArray
+    string flagging = JsonConvert.SerializeObject(new JArray
     {
         new JObject { ["flag1"] = dbconnection }
     });
@@ -49,8 +49,8 @@ namespace CoreRepositories.Services
     form.Add(new StringContent("50"), "h");
     _logger.LogInformation("[SertiSignService] Add Form Param h: 50");
 
-    form.Add(new StringContent(flegging), "flagging");
-    _logger.LogInformation("[SertiSignService] Add Form Param flagging: {flagging}", flegging);
+    form.Add(new StringContent(flagging), "flagging");
+    _logger.LogInformation("[SertiSignService] Add Form Param flagging: {flagging}", flagging);
 
     foreach (var doc in dokumenList)
     {
@@ -106,8 +106,7 @@ namespace CoreRepositories.Services
         }
         else
         {
-            var insertCase = CreateDocumentSign(dbconnection,caseId, result?.data?.transaction_id.ToString(), "PROCESS", description,flag);
-            if (!await insertCase)
+            if (!await CreateDocumentSign(dbconnection,caseId, result?.data?.transaction_id.ToString(), "PROCESS", description,flag))
             {
                 _logger.LogError("[SertiSignService] Failed insert table DocumentSign");
                 return $"Error: {response.StatusCode} - {responseBody}";
@@ -168,9 +167,7 @@ public async Task<bool> CreateDocumentSign(string dbconnection,long caseId, stri
                 parameters.Add("@caseId", caseId, System.Data.DbType.Int64);
                 parameters.Add("@flag", flag, System.Data.DbType.String);
 
-                var response = await connection.QueryFirstOrDefaultAsync<object>(sql, parameters);
-
-                return response;
+                return await connection.QueryFirstOrDefaultAsync<object>(sql, parameters);
             }
     }
 
@@ -193,7 +190,7 @@ public async Task<bool> CreateDocumentSign(string dbconnection,long caseId, stri
     }
 }
 
-public async Task<object> GetDocumenSignByReference(string dbconnection,string refe)
+public async Task<object> GetDocumenSignByReference(string dbconnection,string reference)
     {
         using (var connection = dbTaltenexContext.CreateConnection(dbconnection))
             {
@@ -202,11 +199,9 @@ public async Task<object> GetDocumenSignByReference(string dbconnection,string r
                 * From DocumentSign where reference = @refe";
 
                 var parameters = new DynamicParameters();
-                parameters.Add("@refe", refe, System.Data.DbType.String);
+                parameters.Add("@refe", reference, System.Data.DbType.String);
 
-                var response = await connection.QueryFirstOrDefaultAsync<object>(sql, parameters);
-
-                return response;
+                return await connection.QueryFirstOrDefaultAsync<object>(sql, parameters);
             }
     }
 
