@@ -21,7 +21,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using static CoreEntities.Tool.Helper;
-using CoreEntities.DTO.Token;
 using CoreRepositories.Interfacases;
 
 namespace CoreRepositories.Services
@@ -63,18 +62,18 @@ namespace CoreRepositories.Services
 
                 logger.LogInformation($"[Satu Sehat] {setting.Value.LoginAppName} Current Method Name [{currentMethodName}] URL Send Request {bodyJson} Url : {url} Method : {method}");
 
-                var httpRequest = new HttpResponseMessage();
+                var httpResponse = new HttpResponseMessage();
 
                 if (method == "GET") {
 
-                    httpRequest = await httpClient.GetAsync(url);
+                    httpResponse = await httpClient.GetAsync(url);
                 }
                 else
                 {
-                    httpRequest = await httpClient.PostAsync(url, requestContent);
+                    httpResponse = await httpClient.PostAsync(url, requestContent);
                 }
 
-                var responseJson = await httpRequest.Content.ReadAsStringAsync();
+                var responseJson = await httpResponse.Content.ReadAsStringAsync();
 
                 logger.LogInformation($"[Satu Sehat] {setting.Value.LoginAppName}  Current Method Name [{currentMethodName}] URL Response {responseJson} Method : {method}");
 
@@ -148,18 +147,18 @@ namespace CoreRepositories.Services
 
             logger.LogInformation("[Satu Sehat] Request Get Token client_id " + credential?.ClientKey);
 
-            var token = "accesstoken?grant_type=client_credentials";
-            var url = satuSehatSetting.Value.AuthUrl?.TrimEnd().TrimEnd('/') + "/" + token;
+            var tokenPath = "accesstoken?grant_type=client_credentials";
+            var url = satuSehatSetting.Value.AuthUrl?.TrimEnd().TrimEnd('/') + "/" + tokenPath;
 
             logger.LogInformation("[Satu Sehat] URL Request Get Token " + url);
 
-            var httpRequest = await httpClient.PostAsync(url, requestContent);
+            var httpResponse = await httpClient.PostAsync(url, requestContent);
 
-            var resultContent = await httpRequest.Content.ReadAsStringAsync();
+            var resultContent = await httpResponse.Content.ReadAsStringAsync();
 
-            logger.LogInformation("[Satu Sehat] Response Get Token " + httpRequest.StatusCode);
+            logger.LogInformation("[Satu Sehat] Response Get Token " + httpResponse.StatusCode);
 
-            if (httpRequest.StatusCode != HttpStatusCode.OK)
+            if (httpResponse.StatusCode != HttpStatusCode.OK)
             {
                 throw new ArgumentException("Invalid to get token..");
             }
@@ -210,15 +209,15 @@ namespace CoreRepositories.Services
 
                 var request = new StringContent(bodyJson, Encoding.UTF8, "application/json");
 
-                var httpRequest = await httpClient.PostAsync(url, request);
+                var httpResponse = await httpClient.PostAsync(url, request);
 
                 logger.LogInformation("[TTE.API] Request Send TTE " + bodyJson + " Url " + url);
 
-                var resultContent = await httpRequest.Content.ReadAsStringAsync();
+                var resultContent = await httpResponse.Content.ReadAsStringAsync();
 
                 logger.LogInformation("[TTE.API] Response Send TTE " + resultContent);
 
-                if (httpRequest.StatusCode != HttpStatusCode.OK)
+                if (httpResponse.StatusCode != HttpStatusCode.OK)
                 {
                     throw new ArgumentException("Invalid to send TTE..");
                 }
@@ -267,20 +266,20 @@ namespace CoreRepositories.Services
 
                 var request = new StringContent(bodyJson, Encoding.UTF8, "application/json");
 
-                var httpRequest = await httpClient.PostAsync(url, request);
-                var resultContent = await httpRequest.Content.ReadAsStringAsync();
+                var httpResponse = await httpClient.PostAsync(url, request);
+                var resultContent = await httpResponse.Content.ReadAsStringAsync();
 
                 if (resultContent.Length < 500)
                 {
                     logger.LogInformation("[TTE.API] Response TTE " + resultContent);
                 }
 
-                if (httpRequest.StatusCode != HttpStatusCode.OK)
+                if (httpResponse.StatusCode != HttpStatusCode.OK)
                 {
                     throw new ArgumentException("Invalid Send / Report TTE / NOT FOUND..");
                 }
 
-                var resultFile = await httpRequest.Content.ReadAsByteArrayAsync();
+                var resultFile = await httpResponse.Content.ReadAsByteArrayAsync();
 
                 return resultFile;
             }
