@@ -36,11 +36,11 @@ namespace CoreRepositories.Services
             var organizationId = getCredential.OrganizationId;
 
             var getPatient = await this.GetPatientByNik(patientNik);
-            string patientResponse = getPatient.entry[0].resource.id;
+            string patientId = getPatient.entry[0].resource.id;
             string getPatientName = getPatient.entry[0].resource.name[0].text;
 
             var getPractitioner = await this.GetPractitionerByNik(nakesNik);
-            string practitionerResponse = getPractitioner.entry[0].resource.id;
+            string practitionerId = getPractitioner.entry[0].resource.id;
             string getPractitionerName = getPractitioner.entry[0].resource.name[0].text;
 
             dynamic encounter = await this.GetEncounter(patientNik, caseId, type);
@@ -74,7 +74,7 @@ namespace CoreRepositories.Services
                     new Identifier
                     {
                         system = $"http://sys-ids.kemkes.go.id/encounter/{organizationId}",
-                        value = patientResponse
+                        value = patientId
                     }
                 },
                 status = "arrived",
@@ -86,7 +86,7 @@ namespace CoreRepositories.Services
                 },
                 subject = new CoreEntities.DTO.Subject
                 {
-                    reference = $"Patient/{patientResponse}",
+                    reference = $"Patient/{patientId}",
                     display = getPatientName,
                 },
                 participant = new List<Participant>
@@ -111,7 +111,7 @@ namespace CoreRepositories.Services
                         },
                         individual = new Individual
                         {
-                            reference = $"Practitioner/{practitionerResponse}",
+                            reference = $"Practitioner/{practitionerId}",
                             display = getPractitionerName
                         }
                     }
@@ -195,26 +195,26 @@ namespace CoreRepositories.Services
                 }
             };
 
-            var tittle = "Encounter";
+            var endpoint = "Encounter";
             var requestString = JsonConvert.SerializeObject(requestEncounter, Helper.CamelCaseSetting());
             var source = MethodInfo.GetCurrentMethod().DeclaringType.Name;
 
-            var callService = await this.curlService.SendRequest(requestString, tittle, source, "POST");
+            var response = await this.curlService.SendRequest(requestString, endpoint, source, "POST");
 
-            if (callService == null)
+            if (response == null)
             {
-                await this.coreService.CreateSatuSehatLog("FAILED", tittle, $"{desc}", string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
+                await this.coreService.CreateSatuSehatLog("FAILED", endpoint, $"{desc}", string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
                 return false;
             }
 
-            var convertResponse = JsonConvert.DeserializeObject<dynamic>(callService);
+            var convertResponse = JsonConvert.DeserializeObject<dynamic>(response);
 
-            string getResult = convertResponse.status;
+            string getStatus = convertResponse.status;
             string getId = convertResponse.id;
 
-            if (!string.IsNullOrEmpty(getResult) && !string.IsNullOrEmpty(getId))
+            if (!string.IsNullOrEmpty(getStatus) && !string.IsNullOrEmpty(getId))
             {
-                await this.coreService.CreateSatuSehatLog("SUCCESS", tittle, $"{desc}", string.Empty, string.Empty, string.Empty, module, caseId, getId, createBy);
+                await this.coreService.CreateSatuSehatLog("SUCCESS", endpoint, $"{desc}", string.Empty, string.Empty, string.Empty, module, caseId, getId, createBy);
 
                 var queryUpdate = "UPDATE [Cases] set [encounterSatusSehatId] = @encounterSatusSehatId, [isSatuSehat] = @isSatuSehat where [Case ID] = @caseId";
                 var parameter = new DynamicParameters();
@@ -228,7 +228,7 @@ namespace CoreRepositories.Services
             }
             else
             {
-                await this.coreService.CreateSatuSehatLog("FAILED", tittle, $"{desc}", string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
+                await this.coreService.CreateSatuSehatLog("FAILED", endpoint, $"{desc}", string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
                 return false;
             }
         }

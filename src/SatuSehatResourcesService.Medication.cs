@@ -18,19 +18,19 @@ namespace CoreRepositories.Services
 
             string organizationId = Cred.OrganizationId;
 
-            dynamic innerResponse = new JObject();
-            innerResponse.resourceType = "Medication";
+            dynamic medication = new JObject();
+            medication.resourceType = "Medication";
 
             #region meta
-            innerResponse.meta = new JObject();
-            innerResponse.meta.profile = new JArray
+            medication.meta = new JObject();
+            medication.meta.profile = new JArray
                                                 {
                                                     "https://fhir.kemkes.go.id/r4/StructureDefinition/Medication"
                                                 };
             #endregion
 
             #region identifier
-            innerResponse.identifier = new JArray
+            medication.identifier = new JArray
                                             {
                                                     new JObject
                                                     {
@@ -42,7 +42,7 @@ namespace CoreRepositories.Services
             #endregion
 
             #region code
-            innerResponse.code = new JObject
+            medication.code = new JObject
             {
                 { "coding", new JArray
                     {
@@ -57,14 +57,14 @@ namespace CoreRepositories.Services
             };
             #endregion
 
-            innerResponse.status = "active";
-            innerResponse.manufacturer = new JObject
+            medication.status = "active";
+            medication.manufacturer = new JObject
                 {
                     { "reference", "Organization/"+organizationId }
                 };
 
             #region form
-            innerResponse.form = new JObject
+            medication.form = new JObject
             {
                 { "coding", new JArray
                     {
@@ -81,7 +81,7 @@ namespace CoreRepositories.Services
 
             #region ingredient
 
-            innerResponse.ingredient = new JArray{
+            medication.ingredient = new JArray{
                                         // 1
                                         new JObject
                                         {
@@ -241,7 +241,7 @@ namespace CoreRepositories.Services
             #endregion
 
             #region extension
-            innerResponse.extension = new JArray
+            medication.extension = new JArray
             {
                 new JObject
                 {
@@ -267,8 +267,8 @@ namespace CoreRepositories.Services
             #endregion
 
             // send to SS
-            Console.WriteLine(innerResponse.ToString());
-            string bodySatuSehat = JsonConvert.SerializeObject(innerResponse, CoreEntities.Tool.Helper.CamelCaseSetting());
+            Console.WriteLine(medication.ToString());
+            string bodySatuSehat = JsonConvert.SerializeObject(medication, CoreEntities.Tool.Helper.CamelCaseSetting());
             string curlResponse;
 
             curlResponse = await curlService.SendRequest(bodySatuSehat, endpoint, currentMethodName, "POST");

@@ -41,26 +41,26 @@ namespace CoreRepositories.Services
             string locationId = location.id;
             string locationName = location.name;
 
-            SatuSehatLog apiPatient = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "drug");
+            SatuSehatLog medicationLog = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "drug");
             // if the medication is not registered at satu sehat yet
-            if (apiPatient == null)
+            if (medicationLog == null)
             {
                 if (await SendPharmacyDrug(caseId, createBy))
                 {
-                    apiPatient = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "drug");
+                    medicationLog = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "drug");
                 }
             }
 
-            SatuSehatLog apiPatient2 = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "drugrequest");
+            SatuSehatLog medicationRequestLog = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "drugrequest");
             // if the medication request is not registered at satu sehat yet
-            if (apiPatient2 == null)
+            if (medicationRequestLog == null)
             {
                 if (await SendPharmacyDrugRequest(caseId, createBy, patientNik, nakesNik))
                 {
-                    apiPatient2 = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "drugrequest");
+                    medicationRequestLog = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "drugrequest");
                 }
             }
-            if (apiPatient == null || apiPatient2 == null)
+            if (medicationLog == null || medicationRequestLog == null)
             {
                 await coreService.CreateSatuSehatLog("FAILED", resource, "DrugsDispense :" + caseId, string.Empty, string.Empty, string.Empty, "drugdispense", caseId, string.Empty, createBy);
                 return false;
@@ -102,7 +102,7 @@ namespace CoreRepositories.Services
                 },
                 ["medicationReference"] = new JObject
                 {
-                    ["reference"] = "Medication/"+apiPatient.SatuSehatId,
+                    ["reference"] = "Medication/"+medicationLog.SatuSehatId,
                     ["display"] = "Obat Anti Tuberculosis / Rifampicin 150 mg / Isoniazid 75 mg / Pyrazinamide 400 mg / Ethambutol 275 mg Kaplet Salut Selaput (KIMIA FARMA)"
                 },
                 ["subject"] = new JObject
@@ -136,7 +136,7 @@ namespace CoreRepositories.Services
                 {
                     new JObject
                     {
-                        ["reference"] = "MedicationRequest/"+apiPatient2.SatuSehatId
+                        ["reference"] = "MedicationRequest/"+medicationRequestLog.SatuSehatId
                     }
                 },
                 ["quantity"] = new JObject

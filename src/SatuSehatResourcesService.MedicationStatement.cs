@@ -214,7 +214,7 @@ namespace CoreRepositories.Services
             // Check Status
             string status = resultDictionary.status;
             // Save medication statement id
-            string idMedication = resultDictionary.id;
+            string medicationStatementId = resultDictionary.id;
             if (!string.IsNullOrEmpty(status))
             {
                 await coreService.CreateSatuSehatLog(
@@ -226,7 +226,7 @@ namespace CoreRepositories.Services
                    string.Empty,
                    "drugstatement",
                    caseId,
-                   idMedication,
+                   medicationStatementId,
                    createBy
                 );
                 return true;

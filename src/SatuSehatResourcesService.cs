@@ -104,9 +104,9 @@ public partial class SatuSehatResourcesService : ISatuSehatResourcesService
         }
 
         dynamic content = JsonConvert.DeserializeObject<dynamic>(strresult);
-        string resourceType = content.status;
+        string status = content.status;
         string locationId = content.id;
-        if (!string.IsNullOrEmpty(resourceType))
+        if (!string.IsNullOrEmpty(status))
         {
             await coreService.CreateSatuSehatLog("SUCCESS", Endpoint, "Room Location :" + activityClass, string.Empty, string.Empty, string.Empty, "location", string.Empty, locationId, createBy);
 
