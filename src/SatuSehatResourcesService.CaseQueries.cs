@@ -17,16 +17,7 @@ namespace CoreRepositories.Services
     {
         public async Task<bool> SendPharmacyDrugDispense(string caseId, string createBy, string patientNik, string nakesNik, string type)
         {
-            string creadential = "";
-            string baseUrlSatuSehat = "";
-            string baseSatuSehat = "";
-            string urlParam = "";
-            string urlsatuSehat = "";
-            string tokenKey = "";
-            bool status = await SendPharmacyDrugDispenses(caseId, patientNik, nakesNik, createBy, type);
-            string dataAprove = "";
-
-            return status;
+            return await SendPharmacyDrugDispenses(caseId, patientNik, nakesNik, createBy, type);
         }
 
         public async Task<List<object>> GetMedication(string kodeKunjungan)
@@ -62,16 +53,7 @@ namespace CoreRepositories.Services
 
         public async Task<bool> SendEncounterToSatuSehat(string caseId, string patientNik, string nakesNik, string type, string createBy)
         {
-            string creadential = "";
-            string urlToken = "";
-            string baseUrlSatuSehat = "";
-            string baseSatuSehat = "";
-            string urlParam = "";
-            string urlSatuSehat = "";
-            string tokenKey = "";
-            bool status = await PostEncounterAsync(patientNik, caseId, createBy, nakesNik, type);
-            string dataAprove = "";
-            return status;
+            return await PostEncounterAsync(patientNik, caseId, createBy, nakesNik, type);
         }
         public async Task<object> GetEncounter(string patientNik, string kodeKunjungan, string type)
         {

@@ -39,7 +39,6 @@ namespace CoreRepositories.Services
 			//generateKunjungan
 			var caseResult = await coreService.GetKunjunganByCaseId(caseId);
 			string encounterSatuSehatId = caseResult.EncounterSatusSehatId!;
-			var intakeDate = caseResult.IntakeDate;
 			if (string.IsNullOrEmpty(encounterSatuSehatId))
 			{
 				string category = caseResult.Category;
