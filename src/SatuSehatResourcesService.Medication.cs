@@ -269,9 +269,7 @@ namespace CoreRepositories.Services
             // send to SS
             Console.WriteLine(medication.ToString());
             string bodySatuSehat = JsonConvert.SerializeObject(medication, CoreEntities.Tool.Helper.CamelCaseSetting());
-            string curlResponse;
-
-            curlResponse = await curlService.SendRequest(bodySatuSehat, endpoint, currentMethodName, "POST");
+            string curlResponse = await curlService.SendRequest(bodySatuSehat, endpoint, currentMethodName, "POST");
             if (curlResponse == null)
             {
                 await coreService.CreateSatuSehatLog("FAILED", endpoint, "Drugs :" + caseId, string.Empty, string.Empty, string.Empty, "drug", caseId, string.Empty, createBy);
