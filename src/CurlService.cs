@@ -279,9 +279,7 @@ namespace CoreRepositories.Services
                     throw new ArgumentException("Invalid Send / Report TTE / NOT FOUND..");
                 }
 
-                var resultFile = await httpResponse.Content.ReadAsByteArrayAsync();
-
-                return resultFile;
+                return await httpResponse.Content.ReadAsByteArrayAsync();
             }
             catch (ArgumentException ex)
             {
