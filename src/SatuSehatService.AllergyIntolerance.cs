@@ -103,10 +103,9 @@ namespace CoreRepositories.Services
             };
             var endpoint = "AllergyIntolerance";
             var data = JsonConvert.SerializeObject(alergyintoleranceData, Helper.CamelCaseSetting());
-            var sender = nameof(SatuSehatService);
 
             // A null response is logged as failed with an empty resource id.
-            var response = await curlService.SendRequest(data, endpoint, sender, "POST");
+            var response = await curlService.SendRequest(data, endpoint, nameof(SatuSehatService), "POST");
             if (response == null)
             {
                 await coreService.CreateSatuSehatLog("FAILED", endpoint, descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);

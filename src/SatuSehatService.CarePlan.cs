@@ -104,9 +104,8 @@ public partial class SatuSehatService : ISatuSehatService
 
         string endpoint = "CarePlan";
         string requestBody = JsonConvert.SerializeObject(carePlanResource, Helper.CamelCaseSetting());
-        string operations = nameof(SatuSehatService);
 
-        string jsonResponseCarePlan = await curlService.SendRequest(requestBody, endpoint, operations, "POST");
+        string jsonResponseCarePlan = await curlService.SendRequest(requestBody, endpoint, nameof(SatuSehatService), "POST");
         // A null response is logged as FAILED with no resource id.
         if (jsonResponseCarePlan is null)
         {

@@ -143,8 +143,7 @@ namespace CoreRepositories.Services
 
             string endpoint = "ClinicalImpression";
             var jsonObjectCI = JsonConvert.SerializeObject(jsonObject, CoreEntities.Tool.Helper.CamelCaseSetting());
-            var code = nameof(SatuSehatService);
-            var requestCI = await curlService.SendRequest(jsonObjectCI, endpoint, code);
+            var requestCI = await curlService.SendRequest(jsonObjectCI, endpoint, nameof(SatuSehatService));
             
             // A null response is logged as FAILED with no resource ID.
             if (requestCI == null)

@@ -140,10 +140,9 @@ namespace CoreRepositories.Services
             };
             string endpoint = "Composition";
             string content = JsonConvert.SerializeObject(composition, Helper.CamelCaseSetting());
-            // The declaring class name, here SatuSehatService, is passed to the request sender as
-            // the file name.
-            string fileName = nameof(SatuSehatService);
-            var response = await curlService.SendRequest(content, endpoint, fileName, "POST");
+            // The class name, SatuSehatService, is passed to the request sender as the name it logs
+            // the request under.
+            var response = await curlService.SendRequest(content, endpoint, nameof(SatuSehatService), "POST");
             // A null response is recorded as FAILED with no resource id.
             if (response is null)
             {

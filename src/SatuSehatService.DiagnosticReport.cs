@@ -224,8 +224,7 @@ namespace CoreRepositories.Services
 
             var endpoint = "DiagnosticReport";
             var body = JsonConvert.SerializeObject(DiagnosticReportData, Helper.CamelCaseSetting());
-            var controllerName = nameof(SatuSehatService);
-            var responseSatuSehat = await curlService.SendRequest(body, endpoint, controllerName, "POST");
+            var responseSatuSehat = await curlService.SendRequest(body, endpoint, nameof(SatuSehatService), "POST");
 
             // A null response is logged as FAILED with an empty exchange id, under the same
             // description and module used by the lookup above.

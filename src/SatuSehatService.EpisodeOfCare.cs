@@ -161,9 +161,8 @@ namespace CoreRepositories.Services
 
             var endpoint = "EpisodeOfCare";
             var postValue = JsonConvert.SerializeObject(postData, Helper.CamelCaseSetting());
-            var methodName = nameof(SatuSehatService);
             // Sent as a raw JSON string; the endpoint is the resource type name.
-            var result = await curlService.SendRequest(postValue, endpoint, methodName, "POST");
+            var result = await curlService.SendRequest(postValue, endpoint, nameof(SatuSehatService), "POST");
             // An empty response is logged as FAILED with no resource id.
             if (result == null)
             {

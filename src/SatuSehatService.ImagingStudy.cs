@@ -238,10 +238,8 @@ namespace CoreRepositories.Services
             string endpoint = "ImagingStudy";
 
             string payload = JsonConvert.SerializeObject(param, CoreEntities.Tool.Helper.CamelCaseSetting());
-            string method = nameof(SatuSehatService);
 
-
-            string output = await curlService.SendRequest(payload, endpoint, method, "POST");
+            string output = await curlService.SendRequest(payload, endpoint, nameof(SatuSehatService), "POST");
             // With no output, a FAILED log with an empty SatuSehatId is stored and false is
             // returned. No exception is raised.
             if (output == null)

@@ -199,9 +199,8 @@ public partial class SatuSehatService : ISatuSehatService
         };
         // Agar response dari ss bisa masuk pada body request maka json harus di Serialize menjadi camelcase
         var json = JsonConvert.SerializeObject(jsonData, Helper.CamelCaseSetting());
-        var methodName = nameof(SatuSehatService);
         // kirim ke satu sehat
-        var resResponse = await curlService.SendRequest(json, endpoint, methodName, "POST");
+        var resResponse = await curlService.SendRequest(json, endpoint, nameof(SatuSehatService), "POST");
         // A missing response and a response without an id are both logged as FAILED with an empty
         // resource id.
         if (resResponse == null)

@@ -119,8 +119,7 @@ namespace CoreRepositories.Services
             rawjson["encounter"]["display"] = "Kunjungan Pasien Pada tanggal " + caseData.IntakeDate.ToString().Replace(" 00:00:00.000", string.Empty);
             var jsonValue = JsonConvert.SerializeObject(rawjson, Helper.CamelCaseSetting());
 
-            String methodName = nameof(SatuSehatService);
-            var api = await curlService.SendRequest(jsonValue, resourceName, methodName);
+            var api = await curlService.SendRequest(jsonValue, resourceName, nameof(SatuSehatService));
             if(api == null)
             {
                 await coreService.CreateSatuSehatLog("FAILED", resourceName, desc, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);

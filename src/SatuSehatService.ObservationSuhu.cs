@@ -103,8 +103,7 @@ namespace CoreRepositories.Services
             string module1 = "Observation";
             var data= JsonConvert.DeserializeObject<dynamic>(body);   
             var jsonData = JsonConvert.SerializeObject(data, Helper.CamelCaseSetting());
-            var sys = nameof(SatuSehatService);
-            var content = await curlService.SendRequest(jsonData, module1, sys);
+            var content = await curlService.SendRequest(jsonData, module1, nameof(SatuSehatService));
             if(content == null){
                 await coreService.CreateSatuSehatLog("FAILED", module1, suhu, string.Empty, string.Empty, string.Empty, "observation", caseId, string.Empty, createBy);
                 return false;

@@ -162,8 +162,7 @@ namespace CoreRepositories.Services
 
             string endpoint = "Procedure";
             string postmsg = JsonConvert.SerializeObject(postData, Helper.CamelCaseSetting());
-            string serviceName = nameof(SatuSehatService);
-            string msg = await curlService.SendRequest(postmsg, endpoint, serviceName, "POST");
+            string msg = await curlService.SendRequest(postmsg, endpoint, nameof(SatuSehatService), "POST");
 
             // A null response is logged as FAILED with no resource id.
             if (msg == null)

@@ -360,10 +360,9 @@ namespace CoreRepositories.Services
 
             string endpoint = "QuestionnaireResponse";
             var validateJson = JsonConvert.SerializeObject(root, Helper.CamelCaseSetting());
-            string taskName = nameof(SatuSehatService);
             // The response body comes back as a string, and null is the only failure signal
             // checked here.
-            string respons = await curlService.SendRequest(validateJson, endpoint, taskName, "POST");
+            string respons = await curlService.SendRequest(validateJson, endpoint, nameof(SatuSehatService), "POST");
             if (respons == null)
             {
                 // A missing response is logged as FAILED with an empty resource id and reported as

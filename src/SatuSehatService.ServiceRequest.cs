@@ -139,8 +139,7 @@ namespace CoreRepositories.Services
             var endpoint = "ServiceRequest";
 
             var requestContent = JsonConvert.SerializeObject(serviceRequest, Helper.CamelCaseSetting());
-            var method = nameof(SatuSehatService);
-            var response = await curlService.SendRequest(requestContent, endpoint, method, "POST");
+            var response = await curlService.SendRequest(requestContent, endpoint, nameof(SatuSehatService), "POST");
 
             if(response == null)
             {

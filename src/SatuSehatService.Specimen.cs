@@ -148,9 +148,8 @@ namespace CoreRepositories.Services
 
             var endpoint = "Specimen";
             var data = JsonConvert.SerializeObject(specimenBody, Helper.CamelCaseSetting());
-            var methodName = nameof(SatuSehatService);
 
-            var response = await curlService.SendRequest(data, endpoint, methodName, "POST");
+            var response = await curlService.SendRequest(data, endpoint, nameof(SatuSehatService), "POST");
             // A null response is logged as FAILED with no resource id.
             if (response is null)
             {
