@@ -47,7 +47,6 @@ namespace CoreRepositories.Services
             string nakesName = nakes.entry[0].resource.name[0].text;
 
             var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
-            DateTime? IntakeDate = kunjungan.IntakeDate;
             // The encounter id passed in is replaced by the one stored on the visit, so the
             // caller's value only decides whether registration is attempted first.
             encounterSatuSehatId = kunjungan.EncounterSatusSehatId;

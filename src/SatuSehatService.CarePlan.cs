@@ -45,14 +45,12 @@ public partial class SatuSehatService : ISatuSehatService
             }
         }
 
-        string nakesId = null;
         var nakes = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
-        nakesId = nakes.entry[0].resource.id;
+        string nakesId = nakes.entry[0].resource.id;
         string nakesName = nakes.entry[0].resource.name[0].text;
 
         var @case = await coreService.GetKunjunganByCaseId(caseId);
 
-        var createdDateStr = @case.IntakeDate;
         // Read after the registration step so a visit registered just above supplies its new
         // exchange id.
         encounterSatuSehatId = @case.EncounterSatusSehatId;

@@ -53,7 +53,6 @@ namespace CoreRepositories.Services
             string nakesName = practitioner.entry[0].resource.name[0].text;
 
             var result = await coreService.GetKunjunganByCaseId(caseId);
-            _ = result.IntakeDate;
             // The encounter ID is always re-read from the visit record, replacing the argument.
             // This picks up an encounter registered just above, so this read must stay after that
             // registration step.

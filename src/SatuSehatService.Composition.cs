@@ -45,7 +45,6 @@ namespace CoreRepositories.Services
             string nakesId = practitioner.entry[0].resource.id;
             string nakesName = practitioner.entry[0].resource.name[0].text;
             var dataCase = await coreService.GetKunjunganByCaseId(caseId);
-            var admissionDate = dataCase.IntakeDate;
             // The encounter id is reloaded from the visit record, replacing the argument, so an
             // encounter registered just above is used. This must stay after the registration step.
             encounterSatuSehatId = dataCase.EncounterSatusSehatId;

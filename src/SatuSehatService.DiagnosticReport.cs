@@ -52,7 +52,6 @@ namespace CoreRepositories.Services
             // The visit record is read after the encounter step, so an encounter created above is
             // included.
             var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
-            var waktuKunjungan = kunjungan.IntakeDate;
             // Overwrites the argument, so the Encounter reference always comes from the stored
             // visit, not from the caller.
             encounterSatuSehatId = kunjungan.EncounterSatusSehatId;

@@ -55,10 +55,8 @@ namespace CoreRepositories.Services
             }
 
             var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
-            DateTime? createAt = kunjungan.IntakeDate;
 
-            var encounter = kunjungan.EncounterSatusSehatId;
-            encounterSatuSehatId = encounter;
+            encounterSatuSehatId = kunjungan.EncounterSatusSehatId;
 
             // Observation, specimen and service request are each sent only when no log exists for
             // their module. They are sent in this order, before the episode itself.
@@ -69,7 +67,7 @@ namespace CoreRepositories.Services
                 var sendObservation = await SendObservationSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, kategori, createBy);
                 if (sendObservation)
                 {
-                    var obj2 = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
+                    await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
                 }
             }
 
@@ -79,7 +77,7 @@ namespace CoreRepositories.Services
                 var sendSpecimen = await SendSpecimenSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
                 if (sendSpecimen)
                 {
-                    var obj2 = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "specimen");
+                    await coreService.GetSatuSehatLogByCaseIdModule(caseId, "specimen");
                 }
             }
 
@@ -89,7 +87,7 @@ namespace CoreRepositories.Services
                 var sendSpecimen = await SendServiceRequestSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
                 if (sendSpecimen)
                 {
-                    var obj2 = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
+                    await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
                 }
             }
 

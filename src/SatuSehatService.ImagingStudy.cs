@@ -77,7 +77,6 @@ namespace CoreRepositories.Services
             }
 
             var dataEncounter = await coreService.GetKunjunganByCaseId(caseId);
-            var encounterDate = dataEncounter.IntakeDate;
             // This replaces the id passed in with the one stored on the visit, so the observation,
             // specimen and service request sends below reference it too.
             encounterSatuSehatId = dataEncounter.EncounterSatusSehatId;

@@ -54,7 +54,6 @@ public partial class SatuSehatService : ISatuSehatService
 
         // Ambil tanggal kunjungan
         var caseData = await coreService.GetKunjunganByCaseId(caseId);
-        DateTime? intakeDate = caseData.IntakeDate;
         // The id is re-read from the case record after the encounter step, so an encounter
         // registered above is referenced even though the passed-in id was empty.
         encounterSatuSehatId = caseData.EncounterSatusSehatId;
@@ -69,7 +68,7 @@ public partial class SatuSehatService : ISatuSehatService
             var observation = await SendObservationSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, kategori, createBy);
             if (observation)
             {
-                var dataObservation = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
+                await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
             }
         }
         //--- kirim Specimen Send To Satu Sehat
@@ -79,7 +78,7 @@ public partial class SatuSehatService : ISatuSehatService
             var specimen = await SendSpecimenSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
             if (specimen)
             {
-                var dataSpecimen = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "specimen");
+                await coreService.GetSatuSehatLogByCaseIdModule(caseId, "specimen");
             }
         }
         //--- kirim ServiceRequest Send To Satu Sehat
@@ -89,7 +88,7 @@ public partial class SatuSehatService : ISatuSehatService
             var servicerequest = await SendServiceRequestSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
             if (servicerequest)
             {
-                var dataServiceRequest = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
+                await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
             }
         }
 

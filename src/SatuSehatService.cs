@@ -521,9 +521,7 @@ namespace CoreRepositories.Services
                     // status, interpretation and hasilukur together are the lookup key for the
                     // SNOMED value. interpretation is also sent as the coded value's text, and
                     // hasilukur as valueString.
-                    var (snomedCode1, snomedDisplay2) = await GetSnomedCodeFromJsonAsync(status, interpretation, hasilukur);
-                    snomedCode = snomedCode1;
-                    snomedDisplay = snomedDisplay2;
+                    (snomedCode, snomedDisplay) = await GetSnomedCodeFromJsonAsync(status, interpretation, hasilukur);
 
 
 
