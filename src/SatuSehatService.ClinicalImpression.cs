@@ -121,24 +121,20 @@ namespace CoreRepositories.Services
             jsonObject["summary"] = $"Pasien datang dengan keluhan utama {keluhanUtama}";
 
             // Menambahkan prognosisCodeableConcept
-            JObject ObjectPrognosisCodeableConcept = jsonObject;
             // The prognosisCodeableConcept value is an array holding one concept with its own
-            // coding array: [{"coding":[{"system":…,"code":"170968001",…}]}]. The aliases share
-            // references, so they mutate jsonObject directly.
-            JArray ArrayPrognosisCodeableConcept = new JArray();
-            JArray ArrayPrognosisCodeableConceptCoding = ArrayPrognosisCodeableConcept;
-            JObject ObjectPrognosisCodeableConceptCoding = new JObject();
-            JObject ObjectPrognosisCodeableConceptCodingCoding = ObjectPrognosisCodeableConceptCoding;
-            JArray codingArrayCoding = new JArray();
-            codingArrayCoding.Add(new JObject
+            // coding array: [{"coding":[{"system":…,"code":"170968001",…}]}].
+            JArray prognosisCodeableConcepts = new JArray();
+            JObject prognosisCodeableConcept = new JObject();
+            JArray prognosisCoding = new JArray();
+            prognosisCoding.Add(new JObject
         {
             ["system"] = "http://snomed.info/sct",
             ["code"] = "170968001",
             ["display"] = "Prognosis good"
         });
-            ObjectPrognosisCodeableConceptCodingCoding["coding"] = codingArrayCoding;
-            ArrayPrognosisCodeableConceptCoding.Add(ObjectPrognosisCodeableConceptCoding);
-            ObjectPrognosisCodeableConcept["prognosisCodeableConcept"] = ArrayPrognosisCodeableConcept;
+            prognosisCodeableConcept["coding"] = prognosisCoding;
+            prognosisCodeableConcepts.Add(prognosisCodeableConcept);
+            jsonObject["prognosisCodeableConcept"] = prognosisCodeableConcepts;
 
             string endpoint = "ClinicalImpression";
             var jsonObjectCI = JsonConvert.SerializeObject(jsonObject, CoreEntities.Tool.Helper.CamelCaseSetting());
