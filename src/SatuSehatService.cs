@@ -160,10 +160,10 @@ namespace CoreRepositories.Services
                     // Patient and practitioner lookups run again for every row, even though
                     // patientNik and nakesNik never change inside the loop.
                     var pasien = await GetPasienSatuSehatProcess(patientNik);
-                    logger.LogDebug(@$"{LogCategory.Processing}:: Success get Patient IHS: {pasien.returnValue} -> {pasien.IhsNumber}");
+                    logger.LogDebug(@$"{LogCategory.Processing}:: Success get Patient IHS: {pasien.Id} -> {pasien.IhsNumber}");
 
                     var nakes = await GetNakesSatuSehatProcess(nakesNik);
-                    logger.LogDebug(@$"{LogCategory.Processing}:: Success get  Practitoner IHS: {nakes.returnValue} -> {nakes.IhsNumber}");
+                    logger.LogDebug(@$"{LogCategory.Processing}:: Success get  Practitoner IHS: {nakes.Id} -> {nakes.IhsNumber}");
 
                     // selected_diagnosis must hold "code-#-name". For example, "X-#-Y" gives kode
                     // "X" and diagnosis "Y". If the separator is missing, index 1 throws. If the
@@ -232,7 +232,7 @@ namespace CoreRepositories.Services
                         },
                         subject = new
                         {
-                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.returnValue}",
+                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.Id}",
                             display = pasien.IhsNumber
                         },
                         encounter = new
@@ -243,11 +243,11 @@ namespace CoreRepositories.Services
                         recordedDate = Helper.ConvertToUtcDateFormat(keluhan.TanggalKeluhan.Date + keluhan.WaktuKeluhan.TimeOfDay),
                         recorder = new
                         {
-                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Practitioner/{nakes.returnValue}"
+                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Practitioner/{nakes.Id}"
                         },
                         asserter = new
                         {
-                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.returnValue}",
+                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.Id}",
                             display = pasien.PatientName
                         }
                     };
@@ -297,7 +297,7 @@ namespace CoreRepositories.Services
                             },
                             subject = new
                             {
-                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.returnValue}",
+                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.Id}",
                                 display = pasien.IhsNumber
                             },
                             encounter = new
@@ -306,11 +306,11 @@ namespace CoreRepositories.Services
                             },
                             recorder = new
                             {
-                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Practitioner/{nakes.returnValue}"
+                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Practitioner/{nakes.Id}"
                             },
                             asserter = new
                             {
-                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.returnValue}",
+                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.Id}",
                                 display = pasien.PatientName
                             }
                         };
@@ -382,7 +382,7 @@ namespace CoreRepositories.Services
                         },
                         subject = new
                         {
-                            reference = $"Patient/{pasien.returnValue}"
+                            reference = $"Patient/{pasien.Id}"
                         },
                         encounter = new
                         {
@@ -392,7 +392,7 @@ namespace CoreRepositories.Services
                         performer = new[]
                         {
                 new {
-                    reference = $"Practitioner/{nakes.returnValue}"
+                    reference = $"Practitioner/{nakes.Id}"
                 },
                 new
                 {
@@ -525,7 +525,7 @@ namespace CoreRepositories.Services
 
 
 
-                    #region Condition
+                    #region Observation
                     var observationRequestObject = new
                     {
                         resourceType = "Observation",
@@ -569,7 +569,7 @@ namespace CoreRepositories.Services
                         },
                         subject = new
                         {
-                            reference = $"Patient/{pasien.returnValue}"
+                            reference = $"Patient/{pasien.Id}"
                         },
                         encounter = new
                         {
@@ -581,7 +581,7 @@ namespace CoreRepositories.Services
                         {
                     new
                     {
-                        reference = $"Practitioner/{nakes.returnValue}"
+                        reference = $"Practitioner/{nakes.Id}"
                     }
                 },
                         valueCodeableConcept = new
@@ -655,14 +655,14 @@ namespace CoreRepositories.Services
 
         #region Lookups
         /// <summary>The patient's SatuSehat id (its IHS number) and name, by NIK.</summary>
-        private async Task<(string returnValue, string IhsNumber, string PatientName)> GetPasienSatuSehatProcess(string nik)
+        private async Task<(string Id, string IhsNumber, string PatientName)> GetPasienSatuSehatProcess(string nik)
         {
             dynamic patient = await satuSehatResourcesService.GetPatientByNik(nik);
             return ((string)patient.entry[0].resource.id, (string)patient.entry[0].resource.id, (string)patient.entry[0].resource.name[0].text);
         }
 
         /// <summary>The practitioner's SatuSehat id (its IHS number), by NIK.</summary>
-        private async Task<(string returnValue, string IhsNumber)> GetNakesSatuSehatProcess(string nik)
+        private async Task<(string Id, string IhsNumber)> GetNakesSatuSehatProcess(string nik)
         {
             dynamic practitioner = await satuSehatResourcesService.GetPractitionerByNik(nik);
             return ((string)practitioner.entry[0].resource.id, (string)practitioner.entry[0].resource.id);
