@@ -359,10 +359,10 @@ namespace CoreRepositories.Services
             };
 
             string endpoint = "QuestionnaireResponse";
-            var validateJson = JsonConvert.SerializeObject(root, Helper.CamelCaseSetting());
+            var requestBody = JsonConvert.SerializeObject(root, Helper.CamelCaseSetting());
             // The response body comes back as a string, and null is the only failure signal
             // checked here.
-            string respons = await curlService.SendRequest(validateJson, endpoint, nameof(SatuSehatService), "POST");
+            string respons = await curlService.SendRequest(requestBody, endpoint, nameof(SatuSehatService), "POST");
             if (respons == null)
             {
                 // A missing response is logged as FAILED with an empty resource id and reported as
