@@ -39,8 +39,8 @@ namespace CoreRepositories.Services
 
             if (string.IsNullOrEmpty(encounterSatuSehatId))
             {
-                var kunjungan = await satuSehatResourcesService.SendEncounterToSatuSehat(caseId, patientNik, nakesNik, kategori, createBy);
-                if (!kunjungan)
+                var encounterSent = await satuSehatResourcesService.SendEncounterToSatuSehat(caseId, patientNik, nakesNik, kategori, createBy);
+                if (!encounterSent)
                 {
                     // A visit with no encounter ID that cannot be registered fails with an
                     // exception, not false, so callers must catch it.
@@ -52,11 +52,11 @@ namespace CoreRepositories.Services
             string nakesId = practitioner.entry[0].resource.id;
             string nakesName = practitioner.entry[0].resource.name[0].text;
 
-            var result = await coreService.GetKunjunganByCaseId(caseId);
+            var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
             // The encounter ID is always re-read from the visit record, replacing the argument.
             // This picks up an encounter registered just above, so this read must stay after that
             // registration step.
-            encounterSatuSehatId = result.EncounterSatusSehatId;
+            encounterSatuSehatId = kunjungan.EncounterSatusSehatId;
 
             var credential = await coreService.GetCredentialSatuSehat();
             var organizationId = credential.OrganizationId;
@@ -137,23 +137,23 @@ namespace CoreRepositories.Services
             jsonObject["prognosisCodeableConcept"] = prognosisCodeableConcepts;
 
             string endpoint = "ClinicalImpression";
-            var jsonObjectCI = JsonConvert.SerializeObject(jsonObject, CoreEntities.Tool.Helper.CamelCaseSetting());
-            var requestCI = await curlService.SendRequest(jsonObjectCI, endpoint, nameof(SatuSehatService));
+            var requestBody = JsonConvert.SerializeObject(jsonObject, CoreEntities.Tool.Helper.CamelCaseSetting());
+            var responseCI = await curlService.SendRequest(requestBody, endpoint, nameof(SatuSehatService));
             
             // A null response is logged as FAILED with no resource ID.
-            if (requestCI == null)
+            if (responseCI == null)
             {
                 await coreService.CreateSatuSehatLog("FAILED", endpoint, descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
                 return false;
             }
 
-            var resultCI = JsonConvert.DeserializeObject<dynamic>(requestCI);
+            var resultCI = JsonConvert.DeserializeObject<dynamic>(responseCI);
             string id = resultCI.id;
             // The request counts as successful only when the response carries an id, which is
             // stored in the log.
             if(!string.IsNullOrEmpty(id))
             {
-                await coreService.CreateSatuSehatLog("SUCCESS", endpoint, descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, id.ToString(), createBy);
+                await coreService.CreateSatuSehatLog("SUCCESS", endpoint, descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, id, createBy);
                 return true;
             }
             await coreService.CreateSatuSehatLog("FAILED", endpoint, descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
