@@ -59,12 +59,12 @@ namespace CoreRepositories.Services
             string nakesName = practitioner.entry[0].resource.name[0].text;
 
 
-            CoreEntities.Model.Case pengunjungs = await coreService.GetKunjunganByCaseId(caseId);
+            CoreEntities.Model.Case kunjungan = await coreService.GetKunjunganByCaseId(caseId);
 
             // The encounter reference always uses the id stored on the case. This picks up an
             // encounter registered just above. The passed-in id only decides whether registration
             // runs.
-            encounterSatuSehatId = pengunjungs.EncounterSatusSehatId;
+            encounterSatuSehatId = kunjungan.EncounterSatusSehatId;
 
             SatuSehatCredential credential = await coreService.GetCredentialSatuSehat(false);
 
@@ -161,18 +161,18 @@ namespace CoreRepositories.Services
             };
 
             string endpoint = "Procedure";
-            string postmsg = JsonConvert.SerializeObject(postData, Helper.CamelCaseSetting());
-            string msg = await curlService.SendRequest(postmsg, endpoint, nameof(SatuSehatService), "POST");
+            string requestBody = JsonConvert.SerializeObject(postData, Helper.CamelCaseSetting());
+            string response = await curlService.SendRequest(requestBody, endpoint, nameof(SatuSehatService), "POST");
 
             // A null response is logged as FAILED with no resource id.
-            if (msg == null)
+            if (response == null)
             {
                 await coreService.CreateSatuSehatLog("FAILED", endpoint, descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
                 return false;
             }
 
             // Menggunakan 'dynamic' untuk mengakses properti di objek json.
-            dynamic json = JsonConvert.DeserializeObject(msg);
+            dynamic json = JsonConvert.DeserializeObject(response);
 
             string id = json.id;
 
