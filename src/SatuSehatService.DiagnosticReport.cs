@@ -22,9 +22,9 @@ namespace CoreRepositories.Services
 
             // Any log row found for this case, description and module makes the call return true
             // without posting again, so repeated calls for one case do not resend.
-            var diagnosticReport = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
+            var satuSehatLog = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
 
-            if (diagnosticReport != null)
+            if (satuSehatLog != null)
             {
                 logger.LogWarning($"[Satu Sehat] Already Send To Satu Sehat caseId : {caseId} desc : {descriptionLog} module : {module}");
                 return true;
@@ -33,9 +33,9 @@ namespace CoreRepositories.Services
 
             // Only the first search match is used; its id becomes the Patient reference in the
             // report.
-            dynamic Patient = await satuSehatResourcesService.GetPatientByNik(patientNik);
-            string patientId = Patient.entry[0].resource.id;
-            string patientName = Patient.entry[0].resource.name[0].text;
+            dynamic patient = await satuSehatResourcesService.GetPatientByNik(patientNik);
+            string patientId = patient.entry[0].resource.id;
+            string patientName = patient.entry[0].resource.name[0].text;
 
 
             // An encounter is created only when the caller passes no encounter id. Failure here
@@ -59,10 +59,10 @@ namespace CoreRepositories.Services
             // The report references the observation, specimen and service request by their
             // exchange ids, so each must be registered first. Each one is sent only when no log
             // row exists yet for the case.
-            var odservation = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
+            var observation = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
 
 
-            if (odservation == null)
+            if (observation == null)
             {
                 var result = await SendObservationSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, kategori, createBy);
 
@@ -70,7 +70,7 @@ namespace CoreRepositories.Services
                 {
                     // Read again after a successful send so the id used below comes from the
                     // stored log row.
-                    odservation = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
+                    observation = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
                 }
             }
 
@@ -101,22 +101,22 @@ namespace CoreRepositories.Services
                 }
             }
 
-            if (odservation == null || specimen == null || serviceRequest == null)
+            if (observation == null || specimen == null || serviceRequest == null)
             {
                 await coreService.CreateSatuSehatLog("FAILED", "DiagnosticReport", descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
                 return false;
             }
 
-            dynamic Practitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
-            string nakesId = Practitioner.entry[0].resource.id;
-            string nakesName = Practitioner.entry[0].resource.name[0].text;
+            dynamic practitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
+            string nakesId = practitioner.entry[0].resource.id;
+            string nakesName = practitioner.entry[0].resource.name[0].text;
 
             var credential = await coreService.GetCredentialSatuSehat(false);
             var organizationId = credential.OrganizationId;
 
-            JObject DiagnosticReportData = new JObject();
-            DiagnosticReportData["resourceType"] = "DiagnosticReport";
-            DiagnosticReportData["identifier"] = new JArray()
+            JObject diagnosticReportData = new JObject();
+            diagnosticReportData["resourceType"] = "DiagnosticReport";
+            diagnosticReportData["identifier"] = new JArray()
             {
                 new JObject()
                 {
@@ -127,8 +127,8 @@ namespace CoreRepositories.Services
                     ["value"] = caseId
                 },
             };
-            DiagnosticReportData["status"] = "final";
-            DiagnosticReportData["category"] = new JArray()
+            diagnosticReportData["status"] = "final";
+            diagnosticReportData["category"] = new JArray()
             {
                 new JObject()
                 {
@@ -143,7 +143,7 @@ namespace CoreRepositories.Services
                     }
                 },
             };
-            DiagnosticReportData["code"] = new JObject()
+            diagnosticReportData["code"] = new JObject()
             {
                 ["coding"] = new JArray()
                 {
@@ -155,19 +155,19 @@ namespace CoreRepositories.Services
                     }
                 }
             };
-            DiagnosticReportData["subject"] = new JObject()
+            diagnosticReportData["subject"] = new JObject()
             {
                 ["reference"] = $"Patient/{patientId}"
             };
-            DiagnosticReportData["encounter"] = new JObject()
+            diagnosticReportData["encounter"] = new JObject()
             {
                 ["reference"] = $"Encounter/{encounterSatuSehatId}"
             };
             // Both timestamps come from the same parsed createdDate, so effective and issued times
             // are equal.
-            DiagnosticReportData["effectiveDateTime"] = Helper.ConvertToUtcDateFormat(DateTime.Parse(createdDate));
-            DiagnosticReportData["issued"] = Helper.ConvertToUtcDateFormat(DateTime.Parse(createdDate));
-            DiagnosticReportData["performer"] = new JArray()
+            diagnosticReportData["effectiveDateTime"] = Helper.ConvertToUtcDateFormat(DateTime.Parse(createdDate));
+            diagnosticReportData["issued"] = Helper.ConvertToUtcDateFormat(DateTime.Parse(createdDate));
+            diagnosticReportData["performer"] = new JArray()
             {
                 new JObject()
                 {
@@ -179,15 +179,15 @@ namespace CoreRepositories.Services
                 }
             };
 
-            DiagnosticReportData["result"] = new JArray()
+            diagnosticReportData["result"] = new JArray()
             {
                 new JObject()
                 {
-                    ["reference"] = $"Observation/{odservation.SatuSehatId}"
+                    ["reference"] = $"Observation/{observation.SatuSehatId}"
                 }
             };
 
-            DiagnosticReportData["specimen"] = new JArray()
+            diagnosticReportData["specimen"] = new JArray()
             {
                 new JObject()
                 {
@@ -195,7 +195,7 @@ namespace CoreRepositories.Services
                 }
             };
 
-            DiagnosticReportData["basedOn"] = new JArray()
+            diagnosticReportData["basedOn"] = new JArray()
             {
                 new JObject()
                 {
@@ -204,7 +204,7 @@ namespace CoreRepositories.Services
             };
 
 
-            DiagnosticReportData["conclusionCode"] = new JArray()
+            diagnosticReportData["conclusionCode"] = new JArray()
             {
                 new JObject()
                 {
@@ -222,7 +222,7 @@ namespace CoreRepositories.Services
 
 
             var endpoint = "DiagnosticReport";
-            var body = JsonConvert.SerializeObject(DiagnosticReportData, Helper.CamelCaseSetting());
+            var body = JsonConvert.SerializeObject(diagnosticReportData, Helper.CamelCaseSetting());
             var responseSatuSehat = await curlService.SendRequest(body, endpoint, nameof(SatuSehatService), "POST");
 
             // A null response is logged as FAILED with an empty exchange id, under the same
@@ -233,10 +233,10 @@ namespace CoreRepositories.Services
                 return false;
             }
 
-            var options = JsonConvert.DeserializeObject<dynamic>(responseSatuSehat);
+            var responseObject = JsonConvert.DeserializeObject<dynamic>(responseSatuSehat);
 
             // A reply without an id counts as a failure even when a response body was returned.
-            string id = options.id;
+            string id = responseObject.id;
 
             if (!string.IsNullOrEmpty(id))
             {
