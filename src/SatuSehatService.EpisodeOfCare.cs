@@ -25,11 +25,11 @@ namespace CoreRepositories.Services
             var module = "episodeofcares";
 
             // Check if already exists
-            var isRegistered = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
+            var registeredLog = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
 
             // Any log the lookup returns counts as already sent: the method returns true without
             // posting again.
-            if (isRegistered is not null)
+            if (registeredLog is not null)
             {
                 logger.LogWarning($"[Satu Sehat] Already Send To Satu Sehat caseId : {caseId} desc : {descriptionLog} module : {module}");
                 return true;
@@ -84,8 +84,8 @@ namespace CoreRepositories.Services
             var servicerequest = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
             if (servicerequest == null)
             {
-                var sendSpecimen = await SendServiceRequestSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
-                if (sendSpecimen)
+                var sendServiceRequest = await SendServiceRequestSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
+                if (sendServiceRequest)
                 {
                     await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
                 }
@@ -158,9 +158,9 @@ namespace CoreRepositories.Services
             };
 
             var endpoint = "EpisodeOfCare";
-            var postValue = JsonConvert.SerializeObject(postData, Helper.CamelCaseSetting());
+            var requestBody = JsonConvert.SerializeObject(postData, Helper.CamelCaseSetting());
             // Sent as a raw JSON string; the endpoint is the resource type name.
-            var result = await curlService.SendRequest(postValue, endpoint, nameof(SatuSehatService), "POST");
+            var result = await curlService.SendRequest(requestBody, endpoint, nameof(SatuSehatService), "POST");
             // An empty response is logged as FAILED with no resource id.
             if (result == null)
             {
