@@ -44,7 +44,7 @@ namespace CoreRepositories.Services
 
             // The description and module together form the duplicate-check key, and both are also
             // written into every log below. Changing either string makes earlier sends invisible
-            // to the check at line 60.
+            // to the check below.
             var descriptionLog = $"ImagingStudy, Case ID:{caseId}";
             var module = "imagingstudy";
 
@@ -58,11 +58,11 @@ namespace CoreRepositories.Services
             }
 
 
-            var logPatient = await satuSehatResourcesService.GetPatientByNik(patientNik);
+            var patient = await satuSehatResourcesService.GetPatientByNik(patientNik);
             // Needs at least one patient match for the NIK. With an empty entry list, indexing [0]
             // throws before anything is sent.
-            string patientId = logPatient.entry[0].resource.id;
-            string patientName = logPatient.entry[0].resource.name[0].text;
+            string patientId = patient.entry[0].resource.id;
+            string patientName = patient.entry[0].resource.name[0].text;
 
 
             // A visit is registered only when no encounter id is passed in. If that fails, the
@@ -126,10 +126,10 @@ namespace CoreRepositories.Services
                 return false;
             }
 
-            #region Practitionerrole
-            var logPractitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
-            string practitionerId = logPractitioner.entry[0].resource.id;
-            string practitionerName = logPractitioner.entry[0].resource.name[0].text;
+            #region Practitioner
+            var practitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
+            string practitionerId = practitioner.entry[0].resource.id;
+            string practitionerName = practitioner.entry[0].resource.name[0].text;
 
 
 
@@ -144,7 +144,7 @@ namespace CoreRepositories.Services
             var studyUid = "2.25." + BigInteger.Parse("0" + Guid.NewGuid().ToString("N"), NumberStyles.HexNumber);
 
 
-            var param = new JObject
+            var imagingStudy = new JObject
             {
                 ["resourceType"] = "ImagingStudy",
                 ["identifier"] = new JArray
@@ -236,7 +236,7 @@ namespace CoreRepositories.Services
             // in every log.
             string endpoint = "ImagingStudy";
 
-            string payload = JsonConvert.SerializeObject(param, CoreEntities.Tool.Helper.CamelCaseSetting());
+            string payload = JsonConvert.SerializeObject(imagingStudy, CoreEntities.Tool.Helper.CamelCaseSetting());
 
             string output = await curlService.SendRequest(payload, endpoint, nameof(SatuSehatService), "POST");
             // With no output, a FAILED log with an empty SatuSehatId is stored and false is
@@ -263,9 +263,9 @@ namespace CoreRepositories.Services
             var resultToken = JsonConvert.DeserializeObject<dynamic>(output);
             // The id comes from the top-level "id" of the response. If it is missing or empty, the
             // send is logged as FAILED.
-            string sId = resultToken!.id;
+            string id = resultToken!.id;
 
-            if (!string.IsNullOrEmpty(sId))
+            if (!string.IsNullOrEmpty(id))
             {
                 await coreService.CreateSatuSehatLog(
                                            status: "SUCCESS",
@@ -276,13 +276,13 @@ namespace CoreRepositories.Services
                                            response: string.Empty,
                                            module: module,
                                            caseId: caseId,
-                                           satuSehatId: sId,
+                                           satuSehatId: id,
                                            createBy: createBy);
 
                 return true;
             }
             // A response without an id still counts as a failure, so the next call will not be
-            // skipped because of this entry unless the lookup at line 60 matches FAILED logs too.
+            // skipped because of this entry unless the lookup at the top matches FAILED logs too.
             await coreService.CreateSatuSehatLog(
                                                status: "FAILED",
                                                api: endpoint,
