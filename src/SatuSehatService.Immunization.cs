@@ -29,17 +29,17 @@ public partial class SatuSehatService : ISatuSehatService
         string module = "immunization";
         // Any log found for this case, description and module counts as already sent, so the
         // method returns true without posting again.
-        var datasatuSehat = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
-        if (datasatuSehat != null)
+        var satuSehatLog = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
+        if (satuSehatLog != null)
         {
             logger.LogWarning($"[Satu Sehat] Already Send To Satu Sehat caseId : {caseId} desc : {descriptionLog} module : {module}");
             return true;
         }
         // Telusuri Subyek
-        var res = await satuSehatResourcesService.GetPatientByNik(patientNik);
+        var patient = await satuSehatResourcesService.GetPatientByNik(patientNik);
         // The first match for the NIK is used, and an empty entry list throws on the index.
-        string patientId = res.entry[0].resource.id;
-        string patientName = res.entry[0].resource.name[0].text;
+        string patientId = patient.entry[0].resource.id;
+        string patientName = patient.entry[0].resource.name[0].text;
 
         // The encounter is registered only when no id was passed in. A failed registration aborts
         // with an exception rather than a FAILED log.
@@ -98,12 +98,12 @@ public partial class SatuSehatService : ISatuSehatService
 
         // The first practitioner match for the NIK becomes the performer reference, and an empty
         // entry list throws here as well.
-        var resP = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
-        string nakesId = resP.entry[0].resource.id;
-        string nakesName = resP.entry[0].resource.name[0].text;
+        var practitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
+        string nakesId = practitioner.entry[0].resource.id;
+        string nakesName = practitioner.entry[0].resource.name[0].text;
 
-        var apiSetting = await coreService.GetCredentialSatuSehat();
-        string satuSehatApiUrl = apiSetting.OrganizationId;
+        var credential = await coreService.GetCredentialSatuSehat();
+        string organizationId = credential.OrganizationId;
         // The status "not-done" pairs with the statusReason below to record a refusal rather than
         // a given dose.
         var jsonData = new JObject
@@ -199,15 +199,15 @@ public partial class SatuSehatService : ISatuSehatService
         // Agar response dari ss bisa masuk pada body request maka json harus di Serialize menjadi camelcase
         var json = JsonConvert.SerializeObject(jsonData, Helper.CamelCaseSetting());
         // kirim ke satu sehat
-        var resResponse = await curlService.SendRequest(json, endpoint, nameof(SatuSehatService), "POST");
+        var response = await curlService.SendRequest(json, endpoint, nameof(SatuSehatService), "POST");
         // A missing response and a response without an id are both logged as FAILED with an empty
         // resource id.
-        if (resResponse == null)
+        if (response == null)
         {
             await coreService.CreateSatuSehatLog("FAILED", endpoint, descriptionLog, String.Empty, String.Empty, String.Empty, module, caseId, string.Empty, createBy);
             return false;
         }
-        var resData = JsonConvert.DeserializeObject<dynamic>(resResponse);
+        var resData = JsonConvert.DeserializeObject<dynamic>(response);
         string immunizationId = resData.id;
         if (!string.IsNullOrEmpty(immunizationId))
         {
