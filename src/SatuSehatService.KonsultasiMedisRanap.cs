@@ -119,13 +119,13 @@ namespace CoreRepositories.Services
             rawjson["encounter"]["display"] = "Kunjungan Pasien Pada tanggal " + caseData.IntakeDate.ToString().Replace(" 00:00:00.000", string.Empty);
             var jsonValue = JsonConvert.SerializeObject(rawjson, Helper.CamelCaseSetting());
 
-            var api = await curlService.SendRequest(jsonValue, resourceName, nameof(SatuSehatService));
-            if(api == null)
+            var response = await curlService.SendRequest(jsonValue, resourceName, nameof(SatuSehatService));
+            if(response == null)
             {
                 await coreService.CreateSatuSehatLog("FAILED", resourceName, desc, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
                 return false;
             }
-            var result = JsonConvert.DeserializeObject<dynamic>(api);
+            var result = JsonConvert.DeserializeObject<dynamic>(response);
             string id = result.id;
 
             // A send counts as a success only when the response carries a non-empty id.
