@@ -35,8 +35,8 @@ namespace CoreRepositories.Services
 
             if (string.IsNullOrEmpty(encounterSatuSehatId))
             {
-                var resultSendObservation = await satuSehatResourcesService.SendEncounterToSatuSehat(caseId, patientNik, nakesNik, kategori, createBy);
-                if (!resultSendObservation)
+                var encounterSent = await satuSehatResourcesService.SendEncounterToSatuSehat(caseId, patientNik, nakesNik, kategori, createBy);
+                if (!encounterSent)
                 {
                     throw new ArgumentException("Kunjungan Pasien ini belum terdaftar pada satu sehat");
                 }
@@ -100,23 +100,23 @@ namespace CoreRepositories.Services
             }}
         }}"; 
 
-            string module1 = "Observation";
+            string endpoint = "Observation";
             var data= JsonConvert.DeserializeObject<dynamic>(body);   
             var jsonData = JsonConvert.SerializeObject(data, Helper.CamelCaseSetting());
-            var content = await curlService.SendRequest(jsonData, module1, nameof(SatuSehatService));
+            var content = await curlService.SendRequest(jsonData, endpoint, nameof(SatuSehatService));
             if(content == null){
-                await coreService.CreateSatuSehatLog("FAILED", module1, suhu, string.Empty, string.Empty, string.Empty, "observation", caseId, string.Empty, createBy);
+                await coreService.CreateSatuSehatLog("FAILED", endpoint, suhu, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
                 return false;
             }
             else{
                 dynamic jsonObject = JsonConvert.DeserializeObject<dynamic>(content);
-                string source = jsonObject.id;
-                if (!string.IsNullOrEmpty(source))
+                string id = jsonObject.id;
+                if (!string.IsNullOrEmpty(id))
                 {
-                    await coreService.CreateSatuSehatLog("SUCCESS", module1, suhu, string.Empty, string.Empty, string.Empty, "observation", caseId, source, createBy);
+                    await coreService.CreateSatuSehatLog("SUCCESS", endpoint, suhu, string.Empty, string.Empty, string.Empty, module, caseId, id, createBy);
                     return true;
                 }else{
-                    await coreService.CreateSatuSehatLog("FAILED", module1, suhu, string.Empty, string.Empty, string.Empty, "observation", caseId, string.Empty, createBy);
+                    await coreService.CreateSatuSehatLog("FAILED", endpoint, suhu, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
                     return false;
                 }
             }
