@@ -157,9 +157,9 @@ namespace CoreRepositories.Services
                 return false;
             }
 
-            var responses = JsonConvert.DeserializeObject<dynamic>(response);
+            var responseObject = JsonConvert.DeserializeObject<dynamic>(response);
 
-            string id = responses.id;
+            string id = responseObject.id;
 
             // Success is judged only by a non-empty id in the response body; any other reply is
             // logged as FAILED.
