@@ -11,9 +11,6 @@ using Hangfire;
 using Newtonsoft.Json;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Net.Http.Headers;
-using System.Linq.Expressions;
-using System.Collections.Immutable;
 using System.Net.Http;
 
 using System;
@@ -160,10 +157,10 @@ namespace CoreRepositories.Services
                     // Patient and practitioner lookups run again for every row, even though
                     // patientNik and nakesNik never change inside the loop.
                     var pasien = await GetPasienSatuSehatProcess(patientNik);
-                    logger.LogDebug(@$"{LogCategory.Processing}:: Success get Patient IHS: {pasien.returnValue} -> {pasien.IhsNumber}");
+                    logger.LogDebug(@$"{LogCategory.Processing}:: Success get Patient IHS: {pasien.Id} -> {pasien.IhsNumber}");
 
                     var nakes = await GetNakesSatuSehatProcess(nakesNik);
-                    logger.LogDebug(@$"{LogCategory.Processing}:: Success get  Practitoner IHS: {nakes.returnValue} -> {nakes.IhsNumber}");
+                    logger.LogDebug(@$"{LogCategory.Processing}:: Success get  Practitoner IHS: {nakes.Id} -> {nakes.IhsNumber}");
 
                     // selected_diagnosis must hold "code-#-name". For example, "X-#-Y" gives kode
                     // "X" and diagnosis "Y". If the separator is missing, index 1 throws. If the
@@ -232,7 +229,7 @@ namespace CoreRepositories.Services
                         },
                         subject = new
                         {
-                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.returnValue}",
+                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.Id}",
                             display = pasien.IhsNumber
                         },
                         encounter = new
@@ -243,11 +240,11 @@ namespace CoreRepositories.Services
                         recordedDate = Helper.ConvertToUtcDateFormat(keluhan.TanggalKeluhan.Date + keluhan.WaktuKeluhan.TimeOfDay),
                         recorder = new
                         {
-                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Practitioner/{nakes.returnValue}"
+                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Practitioner/{nakes.Id}"
                         },
                         asserter = new
                         {
-                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.returnValue}",
+                            reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.Id}",
                             display = pasien.PatientName
                         }
                     };
@@ -297,7 +294,7 @@ namespace CoreRepositories.Services
                             },
                             subject = new
                             {
-                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.returnValue}",
+                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.Id}",
                                 display = pasien.IhsNumber
                             },
                             encounter = new
@@ -306,11 +303,11 @@ namespace CoreRepositories.Services
                             },
                             recorder = new
                             {
-                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Practitioner/{nakes.returnValue}"
+                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Practitioner/{nakes.Id}"
                             },
                             asserter = new
                             {
-                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.returnValue}",
+                                reference = $"{satuSehatSetting.Value.BaseUrlFhir}/Patient/{pasien.Id}",
                                 display = pasien.PatientName
                             }
                         };
@@ -382,7 +379,7 @@ namespace CoreRepositories.Services
                         },
                         subject = new
                         {
-                            reference = $"Patient/{pasien.returnValue}"
+                            reference = $"Patient/{pasien.Id}"
                         },
                         encounter = new
                         {
@@ -392,7 +389,7 @@ namespace CoreRepositories.Services
                         performer = new[]
                         {
                 new {
-                    reference = $"Practitioner/{nakes.returnValue}"
+                    reference = $"Practitioner/{nakes.Id}"
                 },
                 new
                 {
@@ -521,13 +518,11 @@ namespace CoreRepositories.Services
                     // status, interpretation and hasilukur together are the lookup key for the
                     // SNOMED value. interpretation is also sent as the coded value's text, and
                     // hasilukur as valueString.
-                    var (snomedCode1, snomedDisplay2) = await GetSnomedCodeFromJsonAsync(status, interpretation, hasilukur);
-                    snomedCode = snomedCode1;
-                    snomedDisplay = snomedDisplay2;
+                    (snomedCode, snomedDisplay) = await GetSnomedCodeFromJsonAsync(status, interpretation, hasilukur);
 
 
 
-                    #region Condition
+                    #region Observation
                     var observationRequestObject = new
                     {
                         resourceType = "Observation",
@@ -571,7 +566,7 @@ namespace CoreRepositories.Services
                         },
                         subject = new
                         {
-                            reference = $"Patient/{pasien.returnValue}"
+                            reference = $"Patient/{pasien.Id}"
                         },
                         encounter = new
                         {
@@ -583,7 +578,7 @@ namespace CoreRepositories.Services
                         {
                     new
                     {
-                        reference = $"Practitioner/{nakes.returnValue}"
+                        reference = $"Practitioner/{nakes.Id}"
                     }
                 },
                         valueCodeableConcept = new
@@ -657,14 +652,14 @@ namespace CoreRepositories.Services
 
         #region Lookups
         /// <summary>The patient's SatuSehat id (its IHS number) and name, by NIK.</summary>
-        private async Task<(string returnValue, string IhsNumber, string PatientName)> GetPasienSatuSehatProcess(string nik)
+        private async Task<(string Id, string IhsNumber, string PatientName)> GetPasienSatuSehatProcess(string nik)
         {
             dynamic patient = await satuSehatResourcesService.GetPatientByNik(nik);
             return ((string)patient.entry[0].resource.id, (string)patient.entry[0].resource.id, (string)patient.entry[0].resource.name[0].text);
         }
 
         /// <summary>The practitioner's SatuSehat id (its IHS number), by NIK.</summary>
-        private async Task<(string returnValue, string IhsNumber)> GetNakesSatuSehatProcess(string nik)
+        private async Task<(string Id, string IhsNumber)> GetNakesSatuSehatProcess(string nik)
         {
             dynamic practitioner = await satuSehatResourcesService.GetPractitionerByNik(nik);
             return ((string)practitioner.entry[0].resource.id, (string)practitioner.entry[0].resource.id);

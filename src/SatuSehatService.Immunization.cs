@@ -1,18 +1,11 @@
 using System;
 using System.Threading.Tasks;
-using CoreEntities.Model;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
-using Dapper;
 
-using Microsoft.AspNetCore.Http;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Model = CoreEntities.Model;
-using System.Reflection;
 
 namespace CoreRepositories.Services;
 
@@ -29,17 +22,17 @@ public partial class SatuSehatService : ISatuSehatService
         string module = "immunization";
         // Any log found for this case, description and module counts as already sent, so the
         // method returns true without posting again.
-        var datasatuSehat = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
-        if (datasatuSehat != null)
+        var satuSehatLog = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
+        if (satuSehatLog != null)
         {
             logger.LogWarning($"[Satu Sehat] Already Send To Satu Sehat caseId : {caseId} desc : {descriptionLog} module : {module}");
             return true;
         }
         // Telusuri Subyek
-        var res = await satuSehatResourcesService.GetPatientByNik(patientNik);
+        var patient = await satuSehatResourcesService.GetPatientByNik(patientNik);
         // The first match for the NIK is used, and an empty entry list throws on the index.
-        string patientId = res.entry[0].resource.id;
-        string patientName = res.entry[0].resource.name[0].text;
+        string patientId = patient.entry[0].resource.id;
+        string patientName = patient.entry[0].resource.name[0].text;
 
         // The encounter is registered only when no id was passed in. A failed registration aborts
         // with an exception rather than a FAILED log.
@@ -54,7 +47,6 @@ public partial class SatuSehatService : ISatuSehatService
 
         // Ambil tanggal kunjungan
         var caseData = await coreService.GetKunjunganByCaseId(caseId);
-        DateTime? intakeDate = caseData.IntakeDate;
         // The id is re-read from the case record after the encounter step, so an encounter
         // registered above is referenced even though the passed-in id was empty.
         encounterSatuSehatId = caseData.EncounterSatusSehatId;
@@ -69,7 +61,7 @@ public partial class SatuSehatService : ISatuSehatService
             var observation = await SendObservationSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, kategori, createBy);
             if (observation)
             {
-                var dataObservation = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
+                await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
             }
         }
         //--- kirim Specimen Send To Satu Sehat
@@ -79,7 +71,7 @@ public partial class SatuSehatService : ISatuSehatService
             var specimen = await SendSpecimenSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
             if (specimen)
             {
-                var dataSpecimen = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "specimen");
+                await coreService.GetSatuSehatLogByCaseIdModule(caseId, "specimen");
             }
         }
         //--- kirim ServiceRequest Send To Satu Sehat
@@ -89,7 +81,7 @@ public partial class SatuSehatService : ISatuSehatService
             var servicerequest = await SendServiceRequestSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
             if (servicerequest)
             {
-                var dataServiceRequest = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
+                await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
             }
         }
 
@@ -99,12 +91,12 @@ public partial class SatuSehatService : ISatuSehatService
 
         // The first practitioner match for the NIK becomes the performer reference, and an empty
         // entry list throws here as well.
-        var resP = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
-        string nakesId = resP.entry[0].resource.id;
-        string nakesName = resP.entry[0].resource.name[0].text;
+        var practitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
+        string nakesId = practitioner.entry[0].resource.id;
+        string nakesName = practitioner.entry[0].resource.name[0].text;
 
-        var apiSetting = await coreService.GetCredentialSatuSehat();
-        string satuSehatApiUrl = apiSetting.OrganizationId;
+        var credential = await coreService.GetCredentialSatuSehat();
+        string organizationId = credential.OrganizationId;
         // The status "not-done" pairs with the statusReason below to record a refusal rather than
         // a given dose.
         var jsonData = new JObject
@@ -199,17 +191,16 @@ public partial class SatuSehatService : ISatuSehatService
         };
         // Agar response dari ss bisa masuk pada body request maka json harus di Serialize menjadi camelcase
         var json = JsonConvert.SerializeObject(jsonData, Helper.CamelCaseSetting());
-        var methodName = nameof(SatuSehatService);
         // kirim ke satu sehat
-        var resResponse = await curlService.SendRequest(json, endpoint, methodName, "POST");
+        var response = await curlService.SendRequest(json, endpoint, nameof(SatuSehatService), "POST");
         // A missing response and a response without an id are both logged as FAILED with an empty
         // resource id.
-        if (resResponse == null)
+        if (response == null)
         {
             await coreService.CreateSatuSehatLog("FAILED", endpoint, descriptionLog, String.Empty, String.Empty, String.Empty, module, caseId, string.Empty, createBy);
             return false;
         }
-        var resData = JsonConvert.DeserializeObject<dynamic>(resResponse);
+        var resData = JsonConvert.DeserializeObject<dynamic>(response);
         string immunizationId = resData.id;
         if (!string.IsNullOrEmpty(immunizationId))
         {

@@ -2,9 +2,7 @@ using CoreRepositories.Interfacases;
 using CoreEntities.Tool;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
-using System.Reflection;
 
 namespace CoreRepositories.Services
 {
@@ -139,8 +137,7 @@ namespace CoreRepositories.Services
             var endpoint = "ServiceRequest";
 
             var requestContent = JsonConvert.SerializeObject(serviceRequest, Helper.CamelCaseSetting());
-            var method = nameof(SatuSehatService);
-            var response = await curlService.SendRequest(requestContent, endpoint, method, "POST");
+            var response = await curlService.SendRequest(requestContent, endpoint, nameof(SatuSehatService), "POST");
 
             if(response == null)
             {

@@ -1,16 +1,7 @@
-using CoreEntities.Model;
 using CoreRepositories.Interfacases;
-using Dapper;
-using Hangfire.Server;
-using Hangfire.States;
-using Microsoft.Data.SqlClient;
-using Microsoft.EntityFrameworkCore.Metadata.Internal;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Net.Http.Headers;
-using System.Reflection;
-using static Microsoft.EntityFrameworkCore.DbLoggerCategory;
 
 namespace CoreRepositories.Services
 {
@@ -39,8 +30,8 @@ namespace CoreRepositories.Services
 
             if (string.IsNullOrEmpty(encounterSatuSehatId))
             {
-                var kunjungan = await satuSehatResourcesService.SendEncounterToSatuSehat(caseId, patientNik, nakesNik, kategori, createBy);
-                if (!kunjungan)
+                var encounterSent = await satuSehatResourcesService.SendEncounterToSatuSehat(caseId, patientNik, nakesNik, kategori, createBy);
+                if (!encounterSent)
                 {
                     // A visit with no encounter ID that cannot be registered fails with an
                     // exception, not false, so callers must catch it.
@@ -52,12 +43,11 @@ namespace CoreRepositories.Services
             string nakesId = practitioner.entry[0].resource.id;
             string nakesName = practitioner.entry[0].resource.name[0].text;
 
-            var result = await coreService.GetKunjunganByCaseId(caseId);
-            _ = result.IntakeDate;
+            var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
             // The encounter ID is always re-read from the visit record, replacing the argument.
             // This picks up an encounter registered just above, so this read must stay after that
             // registration step.
-            encounterSatuSehatId = result.EncounterSatusSehatId;
+            encounterSatuSehatId = kunjungan.EncounterSatusSehatId;
 
             var credential = await coreService.GetCredentialSatuSehat();
             var organizationId = credential.OrganizationId;
@@ -122,44 +112,39 @@ namespace CoreRepositories.Services
             jsonObject["summary"] = $"Pasien datang dengan keluhan utama {keluhanUtama}";
 
             // Menambahkan prognosisCodeableConcept
-            JObject ObjectPrognosisCodeableConcept = jsonObject;
             // The prognosisCodeableConcept value is an array holding one concept with its own
-            // coding array: [{"coding":[{"system":…,"code":"170968001",…}]}]. The aliases share
-            // references, so they mutate jsonObject directly.
-            JArray ArrayPrognosisCodeableConcept = new JArray();
-            JArray ArrayPrognosisCodeableConceptCoding = ArrayPrognosisCodeableConcept;
-            JObject ObjectPrognosisCodeableConceptCoding = new JObject();
-            JObject ObjectPrognosisCodeableConceptCodingCoding = ObjectPrognosisCodeableConceptCoding;
-            JArray codingArrayCoding = new JArray();
-            codingArrayCoding.Add(new JObject
+            // coding array: [{"coding":[{"system":…,"code":"170968001",…}]}].
+            JArray prognosisCodeableConcepts = new JArray();
+            JObject prognosisCodeableConcept = new JObject();
+            JArray prognosisCoding = new JArray();
+            prognosisCoding.Add(new JObject
         {
             ["system"] = "http://snomed.info/sct",
             ["code"] = "170968001",
             ["display"] = "Prognosis good"
         });
-            ObjectPrognosisCodeableConceptCodingCoding["coding"] = codingArrayCoding;
-            ArrayPrognosisCodeableConceptCoding.Add(ObjectPrognosisCodeableConceptCoding);
-            ObjectPrognosisCodeableConcept["prognosisCodeableConcept"] = ArrayPrognosisCodeableConcept;
+            prognosisCodeableConcept["coding"] = prognosisCoding;
+            prognosisCodeableConcepts.Add(prognosisCodeableConcept);
+            jsonObject["prognosisCodeableConcept"] = prognosisCodeableConcepts;
 
             string endpoint = "ClinicalImpression";
-            var jsonObjectCI = JsonConvert.SerializeObject(jsonObject, CoreEntities.Tool.Helper.CamelCaseSetting());
-            var code = nameof(SatuSehatService);
-            var requestCI = await curlService.SendRequest(jsonObjectCI, endpoint, code);
+            var requestBody = JsonConvert.SerializeObject(jsonObject, CoreEntities.Tool.Helper.CamelCaseSetting());
+            var responseCI = await curlService.SendRequest(requestBody, endpoint, nameof(SatuSehatService));
             
             // A null response is logged as FAILED with no resource ID.
-            if (requestCI == null)
+            if (responseCI == null)
             {
                 await coreService.CreateSatuSehatLog("FAILED", endpoint, descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
                 return false;
             }
 
-            var resultCI = JsonConvert.DeserializeObject<dynamic>(requestCI);
+            var resultCI = JsonConvert.DeserializeObject<dynamic>(responseCI);
             string id = resultCI.id;
             // The request counts as successful only when the response carries an id, which is
             // stored in the log.
             if(!string.IsNullOrEmpty(id))
             {
-                await coreService.CreateSatuSehatLog("SUCCESS", endpoint, descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, id.ToString(), createBy);
+                await coreService.CreateSatuSehatLog("SUCCESS", endpoint, descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, id, createBy);
                 return true;
             }
             await coreService.CreateSatuSehatLog("FAILED", endpoint, descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);

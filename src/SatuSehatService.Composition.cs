@@ -1,9 +1,7 @@
 using System;
 using System.Threading.Tasks;
-using CoreEntities.Model;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -45,7 +43,6 @@ namespace CoreRepositories.Services
             string nakesId = practitioner.entry[0].resource.id;
             string nakesName = practitioner.entry[0].resource.name[0].text;
             var dataCase = await coreService.GetKunjunganByCaseId(caseId);
-            var admissionDate = dataCase.IntakeDate;
             // The encounter id is reloaded from the visit record, replacing the argument, so an
             // encounter registered just above is used. This must stay after the registration step.
             encounterSatuSehatId = dataCase.EncounterSatusSehatId;
@@ -140,10 +137,9 @@ namespace CoreRepositories.Services
             };
             string endpoint = "Composition";
             string content = JsonConvert.SerializeObject(composition, Helper.CamelCaseSetting());
-            // The declaring class name, here SatuSehatService, is passed to the request sender as
-            // the file name.
-            string fileName = nameof(SatuSehatService);
-            var response = await curlService.SendRequest(content, endpoint, fileName, "POST");
+            // The class name, SatuSehatService, is passed to the request sender as the name it logs
+            // the request under.
+            var response = await curlService.SendRequest(content, endpoint, nameof(SatuSehatService), "POST");
             // A null response is recorded as FAILED with no resource id.
             if (response is null)
             {

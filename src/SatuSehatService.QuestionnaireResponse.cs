@@ -4,7 +4,6 @@ using CoreRepositories.Interfacases;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Reflection;
 
 namespace CoreRepositories.Services
 {
@@ -359,11 +358,10 @@ namespace CoreRepositories.Services
             };
 
             string endpoint = "QuestionnaireResponse";
-            var validateJson = JsonConvert.SerializeObject(root, Helper.CamelCaseSetting());
-            string taskName = nameof(SatuSehatService);
+            var requestBody = JsonConvert.SerializeObject(root, Helper.CamelCaseSetting());
             // The response body comes back as a string, and null is the only failure signal
             // checked here.
-            string respons = await curlService.SendRequest(validateJson, endpoint, taskName, "POST");
+            string respons = await curlService.SendRequest(requestBody, endpoint, nameof(SatuSehatService), "POST");
             if (respons == null)
             {
                 // A missing response is logged as FAILED with an empty resource id and reported as

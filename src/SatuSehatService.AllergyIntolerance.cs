@@ -1,12 +1,9 @@
 using System;
-using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using CoreRepositories.Interfacases;
-using CoreEntities.Model;
 using CoreEntities.Tool;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using System.Reflection;
 using Microsoft.Extensions.Logging;
 using System.Linq;
 
@@ -47,7 +44,6 @@ namespace CoreRepositories.Services
             string nakesName = nakes.entry[0].resource.name[0].text;
 
             var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
-            DateTime? IntakeDate = kunjungan.IntakeDate;
             // The encounter id passed in is replaced by the one stored on the visit, so the
             // caller's value only decides whether registration is attempted first.
             encounterSatuSehatId = kunjungan.EncounterSatusSehatId;
@@ -103,10 +99,9 @@ namespace CoreRepositories.Services
             };
             var endpoint = "AllergyIntolerance";
             var data = JsonConvert.SerializeObject(alergyintoleranceData, Helper.CamelCaseSetting());
-            var sender = nameof(SatuSehatService);
 
             // A null response is logged as failed with an empty resource id.
-            var response = await curlService.SendRequest(data, endpoint, sender, "POST");
+            var response = await curlService.SendRequest(data, endpoint, nameof(SatuSehatService), "POST");
             if (response == null)
             {
                 await coreService.CreateSatuSehatLog("FAILED", endpoint, descriptionLog, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);

@@ -3,7 +3,6 @@ using CoreRepositories.Interfacases;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Reflection;
 
 namespace CoreRepositories.Services
 {
@@ -148,9 +147,8 @@ namespace CoreRepositories.Services
 
             var endpoint = "Specimen";
             var data = JsonConvert.SerializeObject(specimenBody, Helper.CamelCaseSetting());
-            var methodName = nameof(SatuSehatService);
 
-            var response = await curlService.SendRequest(data, endpoint, methodName, "POST");
+            var response = await curlService.SendRequest(data, endpoint, nameof(SatuSehatService), "POST");
             // A null response is logged as FAILED with no resource id.
             if (response is null)
             {
@@ -158,9 +156,9 @@ namespace CoreRepositories.Services
                 return false;
             }
 
-            var responses = JsonConvert.DeserializeObject<dynamic>(response);
+            var responseObject = JsonConvert.DeserializeObject<dynamic>(response);
 
-            string id = responses.id;
+            string id = responseObject.id;
 
             // Success is judged only by a non-empty id in the response body; any other reply is
             // logged as FAILED.

@@ -45,14 +45,12 @@ public partial class SatuSehatService : ISatuSehatService
             }
         }
 
-        string nakesId = null;
         var nakes = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
-        nakesId = nakes.entry[0].resource.id;
+        string nakesId = nakes.entry[0].resource.id;
         string nakesName = nakes.entry[0].resource.name[0].text;
 
         var @case = await coreService.GetKunjunganByCaseId(caseId);
 
-        var createdDateStr = @case.IntakeDate;
         // Read after the registration step so a visit registered just above supplies its new
         // exchange id.
         encounterSatuSehatId = @case.EncounterSatusSehatId;
@@ -104,9 +102,8 @@ public partial class SatuSehatService : ISatuSehatService
 
         string endpoint = "CarePlan";
         string requestBody = JsonConvert.SerializeObject(carePlanResource, Helper.CamelCaseSetting());
-        string operations = nameof(SatuSehatService);
 
-        string jsonResponseCarePlan = await curlService.SendRequest(requestBody, endpoint, operations, "POST");
+        string jsonResponseCarePlan = await curlService.SendRequest(requestBody, endpoint, nameof(SatuSehatService), "POST");
         // A null response is logged as FAILED with no resource id.
         if (jsonResponseCarePlan is null)
         {

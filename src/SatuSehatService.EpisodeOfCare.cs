@@ -1,7 +1,5 @@
-using CoreEntities.Model;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
-using Dapper;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -25,11 +23,11 @@ namespace CoreRepositories.Services
             var module = "episodeofcares";
 
             // Check if already exists
-            var isRegistered = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
+            var registeredLog = await coreService.GetSatuSehatLogByCaseIdDescModule(caseId, descriptionLog, module);
 
             // Any log the lookup returns counts as already sent: the method returns true without
             // posting again.
-            if (isRegistered is not null)
+            if (registeredLog is not null)
             {
                 logger.LogWarning($"[Satu Sehat] Already Send To Satu Sehat caseId : {caseId} desc : {descriptionLog} module : {module}");
                 return true;
@@ -55,10 +53,8 @@ namespace CoreRepositories.Services
             }
 
             var kunjungan = await coreService.GetKunjunganByCaseId(caseId);
-            DateTime? createAt = kunjungan.IntakeDate;
 
-            var encounter = kunjungan.EncounterSatusSehatId;
-            encounterSatuSehatId = encounter;
+            encounterSatuSehatId = kunjungan.EncounterSatusSehatId;
 
             // Observation, specimen and service request are each sent only when no log exists for
             // their module. They are sent in this order, before the episode itself.
@@ -69,7 +65,7 @@ namespace CoreRepositories.Services
                 var sendObservation = await SendObservationSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, kategori, createBy);
                 if (sendObservation)
                 {
-                    var obj2 = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
+                    await coreService.GetSatuSehatLogByCaseIdModule(caseId, "observation");
                 }
             }
 
@@ -79,17 +75,17 @@ namespace CoreRepositories.Services
                 var sendSpecimen = await SendSpecimenSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
                 if (sendSpecimen)
                 {
-                    var obj2 = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "specimen");
+                    await coreService.GetSatuSehatLogByCaseIdModule(caseId, "specimen");
                 }
             }
 
             var servicerequest = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
             if (servicerequest == null)
             {
-                var sendSpecimen = await SendServiceRequestSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
-                if (sendSpecimen)
+                var sendServiceRequest = await SendServiceRequestSatuSehat(caseId, patientNik, nakesNik, encounterSatuSehatId, createdDate, createBy, kategori);
+                if (sendServiceRequest)
                 {
-                    var obj2 = await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
+                    await coreService.GetSatuSehatLogByCaseIdModule(caseId, "servicerequest");
                 }
             }
 
@@ -160,10 +156,9 @@ namespace CoreRepositories.Services
             };
 
             var endpoint = "EpisodeOfCare";
-            var postValue = JsonConvert.SerializeObject(postData, Helper.CamelCaseSetting());
-            var methodName = nameof(SatuSehatService);
+            var requestBody = JsonConvert.SerializeObject(postData, Helper.CamelCaseSetting());
             // Sent as a raw JSON string; the endpoint is the resource type name.
-            var result = await curlService.SendRequest(postValue, endpoint, methodName, "POST");
+            var result = await curlService.SendRequest(requestBody, endpoint, nameof(SatuSehatService), "POST");
             // An empty response is logged as FAILED with no resource id.
             if (result == null)
             {

@@ -1,30 +1,10 @@
 using System;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Http;
 using CoreRepositories.Interfacases;
-using CoreRepositories.Services;
-using System.Net.Http.Headers;
 using System.Net.Http;
-using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
-using Microsoft.VisualBasic;
-using Hangfire;
 using Newtonsoft.Json.Linq;
-using System.Security.Cryptography;
-using System.Net.Sockets;
 using Microsoft.Extensions.Logging;
-using System.Data.SqlTypes;
-using static System.Net.Mime.MediaTypeNames;
-using System.Reflection;
-using CoreEntities.Model;
-using System.Security.Cryptography.Xml;
-using System.Security.Cryptography.X509Certificates;
-using System.IO.Pipelines;
-using File = System.IO.File;
-using Task = System.Threading.Tasks.Task;
-using iTextSharp.text;
-using iTextSharp.text.pdf;
-using FileStream = System.IO.FileStream;
 using System.Globalization;
 using System.Numerics;
 
@@ -44,7 +24,7 @@ namespace CoreRepositories.Services
 
             // The description and module together form the duplicate-check key, and both are also
             // written into every log below. Changing either string makes earlier sends invisible
-            // to the check at line 60.
+            // to the check below.
             var descriptionLog = $"ImagingStudy, Case ID:{caseId}";
             var module = "imagingstudy";
 
@@ -58,11 +38,11 @@ namespace CoreRepositories.Services
             }
 
 
-            var logPatient = await satuSehatResourcesService.GetPatientByNik(patientNik);
+            var patient = await satuSehatResourcesService.GetPatientByNik(patientNik);
             // Needs at least one patient match for the NIK. With an empty entry list, indexing [0]
             // throws before anything is sent.
-            string patientId = logPatient.entry[0].resource.id;
-            string patientName = logPatient.entry[0].resource.name[0].text;
+            string patientId = patient.entry[0].resource.id;
+            string patientName = patient.entry[0].resource.name[0].text;
 
 
             // A visit is registered only when no encounter id is passed in. If that fails, the
@@ -77,7 +57,6 @@ namespace CoreRepositories.Services
             }
 
             var dataEncounter = await coreService.GetKunjunganByCaseId(caseId);
-            var encounterDate = dataEncounter.IntakeDate;
             // This replaces the id passed in with the one stored on the visit, so the observation,
             // specimen and service request sends below reference it too.
             encounterSatuSehatId = dataEncounter.EncounterSatusSehatId;
@@ -127,10 +106,10 @@ namespace CoreRepositories.Services
                 return false;
             }
 
-            #region Practitionerrole
-            var logPractitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
-            string practitionerId = logPractitioner.entry[0].resource.id;
-            string practitionerName = logPractitioner.entry[0].resource.name[0].text;
+            #region Practitioner
+            var practitioner = await satuSehatResourcesService.GetPractitionerByNik(nakesNik);
+            string practitionerId = practitioner.entry[0].resource.id;
+            string practitionerName = practitioner.entry[0].resource.name[0].text;
 
 
 
@@ -145,7 +124,7 @@ namespace CoreRepositories.Services
             var studyUid = "2.25." + BigInteger.Parse("0" + Guid.NewGuid().ToString("N"), NumberStyles.HexNumber);
 
 
-            var param = new JObject
+            var imagingStudy = new JObject
             {
                 ["resourceType"] = "ImagingStudy",
                 ["identifier"] = new JArray
@@ -237,11 +216,9 @@ namespace CoreRepositories.Services
             // in every log.
             string endpoint = "ImagingStudy";
 
-            string payload = JsonConvert.SerializeObject(param, CoreEntities.Tool.Helper.CamelCaseSetting());
-            string method = nameof(SatuSehatService);
+            string payload = JsonConvert.SerializeObject(imagingStudy, CoreEntities.Tool.Helper.CamelCaseSetting());
 
-
-            string output = await curlService.SendRequest(payload, endpoint, method, "POST");
+            string output = await curlService.SendRequest(payload, endpoint, nameof(SatuSehatService), "POST");
             // With no output, a FAILED log with an empty SatuSehatId is stored and false is
             // returned. No exception is raised.
             if (output == null)
@@ -266,9 +243,9 @@ namespace CoreRepositories.Services
             var resultToken = JsonConvert.DeserializeObject<dynamic>(output);
             // The id comes from the top-level "id" of the response. If it is missing or empty, the
             // send is logged as FAILED.
-            string sId = resultToken!.id;
+            string id = resultToken!.id;
 
-            if (!string.IsNullOrEmpty(sId))
+            if (!string.IsNullOrEmpty(id))
             {
                 await coreService.CreateSatuSehatLog(
                                            status: "SUCCESS",
@@ -279,13 +256,13 @@ namespace CoreRepositories.Services
                                            response: string.Empty,
                                            module: module,
                                            caseId: caseId,
-                                           satuSehatId: sId,
+                                           satuSehatId: id,
                                            createBy: createBy);
 
                 return true;
             }
             // A response without an id still counts as a failure, so the next call will not be
-            // skipped because of this entry unless the lookup at line 60 matches FAILED logs too.
+            // skipped because of this entry unless the lookup at the top matches FAILED logs too.
             await coreService.CreateSatuSehatLog(
                                                status: "FAILED",
                                                api: endpoint,

@@ -1,15 +1,12 @@
 using System;
 using System.Globalization;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Reflection;
 using System.Threading.Tasks;
 using CoreEntities.Model;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace CoreRepositories.Services
 {
@@ -35,8 +32,8 @@ namespace CoreRepositories.Services
 
             if (string.IsNullOrEmpty(encounterSatuSehatId))
             {
-                var resultSendObservation = await satuSehatResourcesService.SendEncounterToSatuSehat(caseId, patientNik, nakesNik, kategori, createBy);
-                if (!resultSendObservation)
+                var encounterSent = await satuSehatResourcesService.SendEncounterToSatuSehat(caseId, patientNik, nakesNik, kategori, createBy);
+                if (!encounterSent)
                 {
                     throw new ArgumentException("Kunjungan Pasien ini belum terdaftar pada satu sehat");
                 }
@@ -100,24 +97,23 @@ namespace CoreRepositories.Services
             }}
         }}"; 
 
-            string module1 = "Observation";
+            string endpoint = "Observation";
             var data= JsonConvert.DeserializeObject<dynamic>(body);   
             var jsonData = JsonConvert.SerializeObject(data, Helper.CamelCaseSetting());
-            var sys = nameof(SatuSehatService);
-            var content = await curlService.SendRequest(jsonData, module1, sys);
+            var content = await curlService.SendRequest(jsonData, endpoint, nameof(SatuSehatService));
             if(content == null){
-                await coreService.CreateSatuSehatLog("FAILED", module1, suhu, string.Empty, string.Empty, string.Empty, "observation", caseId, string.Empty, createBy);
+                await coreService.CreateSatuSehatLog("FAILED", endpoint, suhu, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
                 return false;
             }
             else{
                 dynamic jsonObject = JsonConvert.DeserializeObject<dynamic>(content);
-                string source = jsonObject.id;
-                if (!string.IsNullOrEmpty(source))
+                string id = jsonObject.id;
+                if (!string.IsNullOrEmpty(id))
                 {
-                    await coreService.CreateSatuSehatLog("SUCCESS", module1, suhu, string.Empty, string.Empty, string.Empty, "observation", caseId, source, createBy);
+                    await coreService.CreateSatuSehatLog("SUCCESS", endpoint, suhu, string.Empty, string.Empty, string.Empty, module, caseId, id, createBy);
                     return true;
                 }else{
-                    await coreService.CreateSatuSehatLog("FAILED", module1, suhu, string.Empty, string.Empty, string.Empty, "observation", caseId, string.Empty, createBy);
+                    await coreService.CreateSatuSehatLog("FAILED", endpoint, suhu, string.Empty, string.Empty, string.Empty, module, caseId, string.Empty, createBy);
                     return false;
                 }
             }
