@@ -24,8 +24,8 @@ namespace CoreRepositories.Services
             { "data", data }
         };
 
-                var request = await InacbgRequest(requestData);
-                var result = request.metadata.code;
+                var response = await InacbgRequest(requestData);
+                var result = response.metadata.code;
                 if (result == 200)
                 {
                     return true;

@@ -60,11 +60,11 @@ namespace CoreRepositories.Services
 
         public async Task<dynamic> GetListInacbg(bool resume, bool isList, string caseId = "", string noPasien = "", string kategori = "", string tanggalAwal = "", string tanggalAkhir = "", string statusGrouper = "")
         {
-            bool waktuCasubnyaHariIni = false;
+            bool waktuKasusnyaHariIni = false;
             if (string.IsNullOrEmpty(caseId) && string.IsNullOrEmpty(noPasien) && string.IsNullOrEmpty(kategori) 
                 && string.IsNullOrEmpty(tanggalAwal) && string.IsNullOrEmpty(tanggalAkhir) && string.IsNullOrEmpty(statusGrouper))
             {
-                waktuCasubnyaHariIni = true;
+                waktuKasusnyaHariIni = true;
             }
 
 
@@ -95,7 +95,7 @@ namespace CoreRepositories.Services
 
             DynamicParameters dynamicParameters = new DynamicParameters();
 
-            if (waktuCasubnyaHariIni)
+            if (waktuKasusnyaHariIni)
             {
                 query += " and C.[Intake Date] between  @tanggalAwal  and  @tanggalAkhir ";
                 dynamicParameters.Add("tanggalAwal", DateTime.Now.ToString("yyyy-MM-dd"), DbType.String);
@@ -153,13 +153,13 @@ namespace CoreRepositories.Services
             string query = @"
             	select top 5000 ";
 
-            bool waktuCasubnyaHariIni = false;
+            bool waktuKasusnyaHariIni = false;
             if (string.IsNullOrEmpty(caseId) && string.IsNullOrEmpty(noPasien) && string.IsNullOrEmpty(kategori)
                 && string.IsNullOrEmpty(tanggalAwal) && string.IsNullOrEmpty(tanggalAkhir) && string.IsNullOrEmpty(doctorId))
             {
                 query = @"
             	select top 1000 ";
-                waktuCasubnyaHariIni = true;
+                waktuKasusnyaHariIni = true;
             }
 
             query += @"
@@ -187,7 +187,7 @@ namespace CoreRepositories.Services
 
             DynamicParameters dynamicParameters = new DynamicParameters();
 
-            if (waktuCasubnyaHariIni)
+            if (waktuKasusnyaHariIni)
             {
                 query += " and C.[Intake Date] between  @tanggalAwal  and  @tanggalAkhir ";
                 dynamicParameters.Add("tanggalAwal", DateTime.Now.ToString("yyyy-MM-dd"), DbType.String);
