@@ -21,11 +21,11 @@ namespace CoreRepositories.Services  {
             var templateBytes = ms.ToArray();
 
 
-            var msBuv2 = new MemoryStream();
+            var stampedStream = new MemoryStream();
             // Membaca template PDF
             var pdfTemplate = new iTextSharp.text.pdf.PdfReader(templateBytes);
-            var writerTemplate = new iTextSharp.text.pdf.PdfStamper(pdfTemplate, msBuv2, '\0', true);
-            writerTemplate.Writer.CloseStream = false;
+            var stamper = new iTextSharp.text.pdf.PdfStamper(pdfTemplate, stampedStream, '\0', true);
+            stamper.Writer.CloseStream = false;
 
             // Menambahkan teks di atas template PDF
             iTextSharp.text.pdf.BaseFont baseFont = iTextSharp.text.pdf.BaseFont.CreateFont(
@@ -33,25 +33,25 @@ namespace CoreRepositories.Services  {
                 iTextSharp.text.pdf.BaseFont.CP1252,
                 iTextSharp.text.pdf.BaseFont.NOT_EMBEDDED);
 
-            int indexs = 0;
+            int index = 0;
             
             foreach (var pos in textList)
             {
-                var contentByte = writerTemplate.GetOverContent(pos.PageNumber);
+                var contentByte = stamper.GetOverContent(pos.PageNumber);
                 contentByte.BeginText();
                 contentByte.SetFontAndSize(baseFont, 9);
                 contentByte.SetColorFill(iTextSharp.text.BaseColor.GRAY);
                 contentByte.ShowTextAligned(
                     iTextSharp.text.pdf.PdfContentByte.ALIGN_LEFT,
-                     keywordList != null ? keywordList[indexs] : keyword, 
+                     keywordList != null ? keywordList[index] : keyword, 
                     pos.X, pos.Y, 0);
                 contentByte.EndText();
-                indexs += 1;
+                index += 1;
             }
-            writerTemplate.Close();
+            stamper.Close();
             pdfTemplate.Close();
-            msBuv2.Position = 0;
-            return msBuv2;
+            stampedStream.Position = 0;
+            return stampedStream;
         }
 
         public async Task<(MemoryStream stream, string namaPasien, string noRm, string noBPJS, string noSEP)> GenerateResumeJalanorInapPdfV1(string caseId, string sign, string kategori = "", bool isUseSign = true) {
@@ -87,8 +87,8 @@ namespace CoreRepositories.Services  {
 
             List<string> keywordList = new List<string>();
 
-            var userDokters = AHISService.GetDoctorById(Convert.ToInt32(caseRecord?.pje)) ?? AHISService.GetDoctorById(Convert.ToInt32(caseRecord.pje_operasi));
-            var userDok = AHISService.GetUserById(Convert.ToInt32(userDokters?.user));
+            var dokter = AHISService.GetDoctorById(Convert.ToInt32(caseRecord?.pje)) ?? AHISService.GetDoctorById(Convert.ToInt32(caseRecord.pje_operasi));
+            var userDok = AHISService.GetUserById(Convert.ToInt32(dokter?.user));
 
             if (isUseSign) {
                 keywordList.Add(
@@ -144,8 +144,8 @@ namespace CoreRepositories.Services  {
 
             List<string> keywordList = new List<string>();
 
-            var userDokters = AHISService.GetDoctorById(Convert.ToInt32(caseRecord?.pje)) ?? AHISService.GetDoctorById(Convert.ToInt32(caseRecord.pje_operasi));
-            var userDok = AHISService.GetUserById(Convert.ToInt32(userDokters?.user));
+            var dokter = AHISService.GetDoctorById(Convert.ToInt32(caseRecord?.pje)) ?? AHISService.GetDoctorById(Convert.ToInt32(caseRecord.pje_operasi));
+            var userDok = AHISService.GetUserById(Convert.ToInt32(dokter?.user));
 
             if (isUseSign) {
                 keywordList.Add(

@@ -33,7 +33,7 @@ namespace CoreRepositories.Services
                 string noSuratKontrol = surkon.NoSuratKontrol.ToString();
                 string drId = surkon.DoctorID.ToString();
 
-                var i = await GetTtdDokter(drId);
+                var ttdDokter = await GetTtdDokter(drId);
 
                 // Initialize File Path
                 string logoHeaderPath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathLogoHeader, eklaimSetting.Value.LogoHeader);
@@ -163,9 +163,9 @@ namespace CoreRepositories.Services
                 footerSign.AddCell(doctorHeader);
 
                 // Initialize File Path
-                var filePath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathDoctorSign, $"{i?.DoctorID}.png");
+                var filePath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathDoctorSign, $"{ttdDokter?.DoctorID}.png");
                 
-                string textDigitalSign = string.Format("{0}\n{1}\nNo. SIP : {2}", eklaimSetting.Value.QrValueDigitalSign, surkon?.DoctorName, i?.NoSIP);
+                string textDigitalSign = string.Format("{0}\n{1}\nNo. SIP : {2}", eklaimSetting.Value.QrValueDigitalSign, surkon?.DoctorName, ttdDokter?.NoSIP);
 
                 bool fileExist = false;
 
@@ -222,7 +222,7 @@ namespace CoreRepositories.Services
                         HorizontalAlignment = Element.ALIGN_LEFT,
                     });
 
-                    dsDoctor.AddCell(new PdfPCell(new Phrase($"SIP: {i?.NoSIP}\n", regularFont))
+                    dsDoctor.AddCell(new PdfPCell(new Phrase($"SIP: {ttdDokter?.NoSIP}\n", regularFont))
                     {
                         Border = PdfPCell.NO_BORDER,
                         HorizontalAlignment = Element.ALIGN_LEFT
@@ -263,7 +263,7 @@ namespace CoreRepositories.Services
                 ms.Position = 0;
 
                 if (sign != "Y") return (ms, "", "", "", "");
-                else return (CreateAbsoluteObject(ms, writer, "#FIND", i?.KeywordSign, null), textDigitalSign, i?.KeywordSign, i?.EmailSign, i?.PinSign);
+                else return (CreateAbsoluteObject(ms, writer, "#FIND", ttdDokter?.KeywordSign, null), textDigitalSign, ttdDokter?.KeywordSign, ttdDokter?.EmailSign, ttdDokter?.PinSign);
             }
             catch (Exception ex)
             {
