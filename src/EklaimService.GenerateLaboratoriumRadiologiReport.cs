@@ -44,7 +44,7 @@ namespace CoreRepositories.Services
             if (list_Lab != null && list_Lab.Any())
             {
                 var transactionId = string.IsNullOrEmpty(transactionIdParam) ? System.Guid.NewGuid().ToString() : transactionIdParam;
-                var pat = list_Lab.FirstOrDefault();
+                var firstLab = list_Lab.FirstOrDefault();
                 string formatMeasure = JsonConvert.SerializeObject(new
                 {
                     PAGE_SIZE = "A4",
@@ -56,14 +56,14 @@ namespace CoreRepositories.Services
                 });
                 var dataContext = JsonConvert.SerializeObject(list_Lab);
 
-                string documentId = $"LIS/{pat.caseID}/{transactionId}";
+                string documentId = $"LIS/{firstLab.caseID}/{transactionId}";
                 var p = new DynamicParameters();
                 p.Add("@type", "SppaReportProvider");
                 p.Add("@source", "Lis");
                 p.Add("@documentId", documentId);
                 p.Add("@documentType", "application/pdf");
                 p.Add("@referenceEntity", "-");
-                p.Add("@referenceEntityId", pat.caseID);
+                p.Add("@referenceEntityId", firstLab.caseID);
                 p.Add("@transactionId", transactionId);
                 p.Add("@providerName", "-");
                 p.Add("@sppaManagementCode", LaboratoriumTemplate);
@@ -79,10 +79,10 @@ namespace CoreRepositories.Services
                 p.Add("@Logs", dbType: DbType.String, direction: ParameterDirection.Output, size: 512);
                 using (var conn = dbTaltenexContext.CreateConnection("VVIP"))
                 {
-                    var res = await conn.ExecuteAsync("sppa.Sp_SaveDocumentOutputAndOutboxAndStimulsoftNew", p, null, 30, CommandType.StoredProcedure);
+                    await conn.ExecuteAsync("sppa.Sp_SaveDocumentOutputAndOutboxAndStimulsoftNew", p, null, 30, CommandType.StoredProcedure);
                 }
-                var filename = $"{DateTime.Now.ToString("yyyy-MM-dd")}_{transactionId}_{pat.noMedicalRecord}_{pat.patientName}_{pat.caseType}_{pat.admissionDate}_LAB_SPPA.pdf";
-                var rClient = new RestClient($"{_iconfiguration["UrlSetting:EklaimLocalUrl"]}signing/manual-sign-and-stamp");
+                var filename = $"{DateTime.Now.ToString("yyyy-MM-dd")}_{transactionId}_{firstLab.noMedicalRecord}_{firstLab.patientName}_{firstLab.caseType}_{firstLab.admissionDate}_LAB_SPPA.pdf";
+                var signClient = new RestClient($"{_iconfiguration["UrlSetting:EklaimLocalUrl"]}signing/manual-sign-and-stamp");
                 var request = new RestRequest();
                 request.Timeout = 9000000;
                 request.AddHeader("Content-Type", "application/json");
@@ -92,13 +92,13 @@ namespace CoreRepositories.Services
                 request.AddParameter("@documentId", documentId);
                 request.AddParameter("@transactionId", transactionId);
                 request.AddParameter("@filename", filename);
-                var result = await rClient.ExecuteAsync(request);
-                var rs = JsonConvert.DeserializeObject<GeneratePdfDto>(result.Content ?? "");
-                if (rs?.success == true)
+                var result = await signClient.ExecuteAsync(request);
+                var signResult = JsonConvert.DeserializeObject<GeneratePdfDto>(result.Content ?? "");
+                if (signResult?.success == true)
                 {
-                    rc = new RestClient(rs.data.downloadUrl);
-                    var ress = await rc.GetAsync(new RestRequest());
-                    return (new MemoryStream(ress.RawBytes), rs.data.filename, rs.data.sha1, rs.data.string64, transactionId);
+                    rc = new RestClient(signResult.data.downloadUrl);
+                    var downloaded = await rc.GetAsync(new RestRequest());
+                    return (new MemoryStream(downloaded.RawBytes), signResult.data.filename, signResult.data.sha1, signResult.data.string64, transactionId);
                 }
             }
             return (new MemoryStream(), "", "", "", "");
@@ -106,9 +106,7 @@ namespace CoreRepositories.Services
 
         public async Task<(MemoryStream, List<SertisignDto>)> GenerateRadiologiReport(string caseId, string sign, string transactionIdParam = "")
         {
-            var resultSertisign = await RadiologiReport(caseId, transactionIdParam, sign);
-
-            return resultSertisign;
+            return await RadiologiReport(caseId, transactionIdParam, sign);
         }
     }
 }

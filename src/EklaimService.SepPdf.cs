@@ -39,14 +39,14 @@ namespace CoreRepositories.Services
                 Font fontBold = FontFactory.GetFont("Helvetica-Bold", 9);
                 Font fontNormal = FontFactory.GetFont("Helvetica", 9);
 
-                String imageURL = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathLogoHeader, eklaimSetting.Value.LogoHeader);
-                if (File.Exists(imageURL))
+                String logoPath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathLogoHeader, eklaimSetting.Value.LogoHeader);
+                if (File.Exists(logoPath))
                 {
-                    Image gif = Image.GetInstance(imageURL);
-                    gif.ScaleToFit(120f, 120f);
-                    gif.Alignment = Image.ALIGN_LEFT;
-                    gif.SetAbsolutePosition(50f, document.PageSize.Height - 70f);
-                    document.Add(gif);
+                    Image logo = Image.GetInstance(logoPath);
+                    logo.ScaleToFit(120f, 120f);
+                    logo.Alignment = Image.ALIGN_LEFT;
+                    logo.SetAbsolutePosition(50f, document.PageSize.Height - 70f);
+                    document.Add(logo);
                 }
 
                 //----------------------------------------------------------------------------------------------------------------------
