@@ -130,7 +130,7 @@ namespace CoreRepositories.Services
                     {
 
                         decimal qty = (decimal)item.Qty;
-                        decimal charge = Convert.ToDecimal(Convert.ToDecimal(Convert.ToDecimal(item.Charge).ToString("0.##")));
+                        decimal charge = Convert.ToDecimal(Convert.ToDecimal(item.Charge).ToString("0.##"));
 
                         var description = $"{item.Description?.ToString()} {item.doctorname?.ToString()}";
                         string itemDate = DateTime.Parse(item.Transaction_Date.ToString()).ToString("dd-MM-yyyy");
@@ -139,7 +139,7 @@ namespace CoreRepositories.Services
                         totalPerCategory += Convert.ToDecimal(item.Charge);
                         totalCharge += Convert.ToDecimal(item.Charge);
                     }
-                    AddBillingItem(billingTable, "", "", "", decimal.Parse(Convert.ToDecimal(totalPerCategory).ToString("0.##")), boldFont);
+                    AddBillingItem(billingTable, "", "", "", decimal.Parse(totalPerCategory.ToString("0.##")), boldFont);
                 }
                 document.Add(billingTable);
 
@@ -148,7 +148,7 @@ namespace CoreRepositories.Services
 
 
                 var totalPayment = await GetPaymentOkAsync(caseId, true);
-                decimal ReceiveTotal = decimal.Parse((string)totalPayment.ToString() ?? "0");
+                decimal ReceiveTotal = decimal.Parse(totalPayment.ToString() ?? "0");
 
 
                 AddFooterSummary(document, totalCharge, ReceiveTotal);
