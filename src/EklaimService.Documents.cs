@@ -363,10 +363,10 @@ namespace CoreRepositories.Services
         }
 
         /// <summary>A "label : value" row of the transfer form's patient table.</summary>
-        private void qa(string label, string value) => PasienDetail(label, value, ref patientTable);
+        private void AddPatientTableRow(string label, string value) => PasienDetail(label, value, ref patientTable);
 
         /// <summary>Two "label : value" pairs of the transfer form's top table (label, value, gap, label, value).</summary>
-        private void qb(string label1, string value1, string label2, string value2)
+        private void AddTopTableRow(string label1, string value1, string label2, string value2)
         {
             var font = FontFactory.GetFont(FontFactory.HELVETICA, 9);
             foreach (var text in new[] { label1, ": " + value1, "", label2, ": " + value2 })
@@ -376,7 +376,7 @@ namespace CoreRepositories.Services
         }
 
         /// <summary>A bordered cell of the checklist; align 0 left, 1 center.</summary>
-        private PdfPCell qc(string text, Font f, int align)
+        private PdfPCell ChecklistCell(string text, Font f, int align)
         {
             return new PdfPCell(new Phrase(text ?? "", f)) { HorizontalAlignment = align == 1 ? Element.ALIGN_CENTER : Element.ALIGN_LEFT };
         }
@@ -384,7 +384,7 @@ namespace CoreRepositories.Services
         /// <summary>The checklist mark: a tick when the item is done (bit column, "True").</summary>
         private PdfPCell CheckCell(string flag)
         {
-            return qc(flag == "True" ? "V" : "", FontFactory.GetFont(FontFactory.HELVETICA_BOLD, 9), 1);
+            return ChecklistCell(flag == "True" ? "V" : "", FontFactory.GetFont(FontFactory.HELVETICA_BOLD, 9), 1);
         }
     }
 }

@@ -41,7 +41,7 @@ namespace CoreRepositories.Services
                     message = "Sukses membuka dokumen";
                     tglSep = spriDetail.spriModel.tglSep;
 
-                    using (PdfReader main = new PdfReader(path))
+                    using (PdfReader formReader = new PdfReader(path))
                     {
                         using (var outStream = new MemoryStream())
                         {
@@ -50,12 +50,12 @@ namespace CoreRepositories.Services
 
                             stream = new MemoryStream();
 
-                            PdfImportedPage header = wr.GetImportedPage(main, 1);
+                            PdfImportedPage formPage = wr.GetImportedPage(formReader, 1);
                             wr.CloseStream = false;
 
                             document.Open();
 
-                            wr.DirectContent.AddTemplate(header, 0, 0);
+                            wr.DirectContent.AddTemplate(formPage, 0, 0);
                             document.SetMargins(30, 30, 100, 160);
 
 
@@ -80,7 +80,7 @@ namespace CoreRepositories.Services
                                 );
                             }
 
-                            AddFormContent((await GetSuratPengantarRuangInapPdf(int.Parse(caseId), sign)).memoryStream, header);
+                            AddFormContent((await GetSuratPengantarRuangInapPdf(int.Parse(caseId), sign)).memoryStream, formPage);
 
                             this.logger.WriteLog(MyLogLevel.Debug, $"{nameof(GenerateSpriPdf)} C: {DateTime.Now}");
                             await MiscellaneousC.TimeCounter(this.logger, nameof(GenerateSpriPdf), 2, timer, caseId);
@@ -117,7 +117,7 @@ namespace CoreRepositories.Services
             var path = "";
             var code = "";
             var message = "";
-            var tgllSep = "";
+            var tglSep = "";
             try
             {
                 // get data pasien & klaim
@@ -135,9 +135,9 @@ namespace CoreRepositories.Services
 
                     code = "";
                     message = "Sukses membuka dokumen";
-                    tgllSep = operasiDetail.operasiModel.tglSep;
+                    tglSep = operasiDetail.operasiModel.tglSep;
 
-                    using (PdfReader main = new PdfReader(path))
+                    using (PdfReader formReader = new PdfReader(path))
                     {
                         using (var outStream = new MemoryStream())
                         {
@@ -146,12 +146,12 @@ namespace CoreRepositories.Services
 
                             stream = new MemoryStream();
 
-                            PdfImportedPage header = wr.GetImportedPage(main, 1);
+                            PdfImportedPage formPage = wr.GetImportedPage(formReader, 1);
                             wr.CloseStream = false;
 
                             document.Open();
 
-                            wr.DirectContent.AddTemplate(header, 0, 0);
+                            wr.DirectContent.AddTemplate(formPage, 0, 0);
                             document.SetMargins(30, 30, 100, 160);
 
 
@@ -176,7 +176,7 @@ namespace CoreRepositories.Services
                                 );
                             }
 
-                            AddFormContent((await CetakSuratOperasi(caseId, sign)).memoryStream, header);
+                            AddFormContent((await CetakSuratOperasi(caseId, sign)).memoryStream, formPage);
 
                             this.logger.WriteLog(MyLogLevel.Debug, $"{nameof(GenerateOperasiPdf)} C: {DateTime.Now}");
                             await MiscellaneousC.TimeCounter(this.logger, nameof(GenerateOperasiPdf), 2, timer, caseId);
@@ -198,7 +198,7 @@ namespace CoreRepositories.Services
                 await MiscellaneousC.TimeCounter(this.logger, nameof(GenerateOperasiPdf), 3, timer, caseId);
             }
 
-            return (stream, path, code, message, tgllSep);
+            return (stream, path, code, message, tglSep);
         }
     }
 }

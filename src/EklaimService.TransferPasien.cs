@@ -31,17 +31,17 @@ namespace CoreRepositories.Services
 
                 dynamic cases = await GetCaseId(caseId);
 
-                var j_transfer = await GetFormulirTransfer(caseId);
+                var transfers = await GetFormulirTransfer(caseId);
 
-                if (j_transfer == null) { throw new Exception("Data Formulir Transfer Pasien Not Found"); }
-                if (j_transfer.Count() == 0) { throw new Exception("Data Formulir Transfer Pasien Not Found"); }
+                if (transfers == null) { throw new Exception("Data Formulir Transfer Pasien Not Found"); }
+                if (transfers.Count() == 0) { throw new Exception("Data Formulir Transfer Pasien Not Found"); }
 
-                var q = j_transfer.ToList();
+                var transferList = transfers.ToList();
 
-                foreach (var item in q)
+                foreach (var item in transferList)
                 {
                     // PAGE 1
-                    if (q.IndexOf(item) > 0)
+                    if (transferList.IndexOf(item) > 0)
                     {
                         doc.NewPage();
                     }
@@ -95,13 +95,13 @@ namespace CoreRepositories.Services
                     patientTable.SetWidths(new float[] { 2f, 0.3f, 4f });
 
                     var sex = cases.jk.ToString() == "L" ? "Laki-laki" : "Perempuan";
-                    qa("Nama", (string)cases.Description.ToString());
-                    qa("No.MR", (string)cases.PatientCode.ToString());
-                    qa("Tgl Kunjungan", (string)(DateTime.Parse(cases.intakeDate.ToString()).ToString("dd/MM/yyyy") + " " + cases.intakeTime));
-                    qa("Tgl Lahir", string.Format("{0} / {1} th", (object)cases.tgl, (object)cases.UMUR));
-                    qa("Jenis Kelamin", (string)sex);
-                    qa("Alamat", (string)cases.alamat?.ToString());
-                    qa("No.Telp", (string)cases.noTelp?.ToString());
+                    AddPatientTableRow("Nama", (string)cases.Description.ToString());
+                    AddPatientTableRow("No.MR", (string)cases.PatientCode.ToString());
+                    AddPatientTableRow("Tgl Kunjungan", (string)(DateTime.Parse(cases.intakeDate.ToString()).ToString("dd/MM/yyyy") + " " + cases.intakeTime));
+                    AddPatientTableRow("Tgl Lahir", string.Format("{0} / {1} th", (object)cases.tgl, (object)cases.UMUR));
+                    AddPatientTableRow("Jenis Kelamin", sex);
+                    AddPatientTableRow("Alamat", (string)cases.alamat?.ToString());
+                    AddPatientTableRow("No.Telp", (string)cases.noTelp?.ToString());
                     cell4.AddElement(patientTable);
                     table.AddCell(cell4);
                     doc.Add(table);
@@ -113,9 +113,9 @@ namespace CoreRepositories.Services
                     topTable.SetWidths(new float[] { 2f, 3, 0.2f, 1.5f, 3f });
 
                     doc.Add(new iTextSharp.text.Paragraph(" "));
-                    qb("Unit Asal", (string)item.ruang_asal?.ToString(), "Unit Tujuan", (string)item.tujuan?.ToString());
-                    qb("Dokter yang merawat", (string)item.ket_konsul_dpjp?.ToString(), "Dokter Konsulan", (string)item.ket_konsulan_dokter?.ToString());
-                    qb("Diagnosa", (string)item.diagnosa1?.ToString(), "Tanggal / Jam", string.Format("{0} / {1}", (object)item.tanggal_pindah?.ToString(), (object)item.jam_pindah?.ToString()));
+                    AddTopTableRow("Unit Asal", (string)item.ruang_asal?.ToString(), "Unit Tujuan", (string)item.tujuan?.ToString());
+                    AddTopTableRow("Dokter yang merawat", (string)item.ket_konsul_dpjp?.ToString(), "Dokter Konsulan", (string)item.ket_konsulan_dokter?.ToString());
+                    AddTopTableRow("Diagnosa", (string)item.diagnosa1?.ToString(), "Tanggal / Jam", string.Format("{0} / {1}", (object)item.tanggal_pindah?.ToString(), (object)item.jam_pindah?.ToString()));
                     doc.Add(topTable);
                     doc.Add(new iTextSharp.text.Paragraph(" "));
 
@@ -123,107 +123,107 @@ namespace CoreRepositories.Services
                     var tabel = new PdfPTable(4);
                     tabel.WidthPercentage = 100;
                     tabel.SetWidths(new float[] { 0.5f, 5, 1, 3 });
-                    tabel.AddCell(qc("NO.", fontBold, 0));
-                    tabel.AddCell(qc("PELAKSANAAN", fontBold, 0));
-                    tabel.AddCell(qc("CEKLIS", fontBold, 1));
-                    tabel.AddCell(qc("KET", fontBold, 0));
+                    tabel.AddCell(ChecklistCell("NO.", fontBold, 0));
+                    tabel.AddCell(ChecklistCell("PELAKSANAAN", fontBold, 0));
+                    tabel.AddCell(ChecklistCell("CEKLIS", fontBold, 1));
+                    tabel.AddCell(ChecklistCell("KET", fontBold, 0));
 
-                    tabel.AddCell(qc("1", fontNormal, 0));
-                    tabel.AddCell(qc("Persiapan administratif", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("1", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("Persiapan administratif", fontNormal, 0));
                     tabel.AddCell("");
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Pengantar Rawat", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Pengantar Rawat", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.pengantar_rawat?.ToString()));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- SEP", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- SEP", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.sep?.ToString()));
-                    tabel.AddCell(qc(item.ket_sep?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Resep", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_sep?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Resep", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.resep?.ToString()));
-                    tabel.AddCell(qc(item.ket_resep?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- DEPO", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_resep?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- DEPO", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.depo?.ToString()));
-                    tabel.AddCell(qc(item.ket_depo?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Gelang Identitas", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_depo?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Gelang Identitas", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.gelang?.ToString()));
-                    tabel.AddCell(qc(item.ket_gelang?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Dll", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_gelang?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Dll", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.persiapan_lain?.ToString()));
-                    tabel.AddCell(qc(item.ket_persiapan_lain?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("2", fontNormal, 0));
-                    tabel.AddCell(qc("ACC / konsul DPJP", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_persiapan_lain?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("2", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("ACC / konsul DPJP", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.konsul_dpjp?.ToString()));
-                    tabel.AddCell(qc(item.ket_konsul_dpjp?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("3", fontNormal, 0));
-                    tabel.AddCell(qc("ACC / konsul dokter konsulan", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_konsul_dpjp?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("3", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("ACC / konsul dokter konsulan", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.konsulan_dokter?.ToString()));
-                    tabel.AddCell(qc(item.ket_konsulan_dokter?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("4", fontNormal, 0));
-                    tabel.AddCell(qc("Komunikasi awal dengan tempat tujuan transfer", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_konsulan_dokter?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("4", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("Komunikasi awal dengan tempat tujuan transfer", fontNormal, 0));
                     tabel.AddCell("");
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Kesiapan Ruangan...", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Kesiapan Ruangan...", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.kesiapan_ruangan?.ToString()));
-                    tabel.AddCell(qc(item.ket_kesiapan_ruangan?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Fasilitas tambahan yang perlu disiapkan di tempat tujuan transfer (02 / matras keras dll)", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_kesiapan_ruangan?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Fasilitas tambahan yang perlu disiapkan di tempat tujuan transfer (02 / matras keras dll)", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.o2?.ToString()));
-                    tabel.AddCell(qc(item.ket_o2?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Yang menerima telepon di ruangan", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_o2?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Yang menerima telepon di ruangan", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.nerima_telpon?.ToString()));
-                    tabel.AddCell(qc(item.ket_nerima_telpon?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("5", fontNormal, 0));
-                    tabel.AddCell(qc("Persiapan peralatan transfer - Oksigen portable", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_nerima_telpon?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("5", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("Persiapan peralatan transfer - Oksigen portable", fontNormal, 0));
                     tabel.AddCell("");
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Oksigen Portable", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Oksigen Portable", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.oksigen_portable?.ToString()));
-                    tabel.AddCell(qc(item.ket_oksigen_portable?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Monitor Portable", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_oksigen_portable?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Monitor Portable", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.monitor_portable?.ToString()));
-                    tabel.AddCell(qc(item.ket_monitor_portable?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Alkes yang melekat pada pasien : IV line / NGT / urine catherer / spalk / collar neck, dll", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_monitor_portable?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Alkes yang melekat pada pasien : IV line / NGT / urine catherer / spalk / collar neck, dll", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.alkes?.ToString()));
-                    tabel.AddCell(qc(item.ket_alkes?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Transfer menggunakan bed / kursi roda", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_alkes?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Transfer menggunakan bed / kursi roda", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.kursi_roda?.ToString()));
-                    tabel.AddCell(qc(item.ket_kursi_roda?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("6", fontNormal, 0));
-                    tabel.AddCell(qc("Hasil pemeriksaan penunjang - EKG", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_kursi_roda?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("6", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("Hasil pemeriksaan penunjang - EKG", fontNormal, 0));
                     tabel.AddCell("");
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- EKG", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- EKG", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.ekg?.ToString()));
-                    tabel.AddCell(qc(item.ket_ekg?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Rontgen", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_ekg?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Rontgen", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.rontgen?.ToString()));
-                    tabel.AddCell(qc(item.ket_rontgen?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- Laboratorium", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_rontgen?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- Laboratorium", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.lab?.ToString()));
-                    tabel.AddCell(qc(item.ket_lab?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- USG", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_lab?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- USG", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.usg?.ToString()));
-                    tabel.AddCell(qc(item.ket_usg?.ToString(), fontNormal, 0));
-                    tabel.AddCell(qc("", fontNormal, 0));
-                    tabel.AddCell(qc("- DLL", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_usg?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("", fontNormal, 0));
+                    tabel.AddCell(ChecklistCell("- DLL", fontNormal, 0));
                     tabel.AddCell(CheckCell(item.hasil_lain?.ToString()));
-                    tabel.AddCell(qc(item.ket_hasil_lain?.ToString(), fontNormal, 0));
+                    tabel.AddCell(ChecklistCell(item.ket_hasil_lain?.ToString(), fontNormal, 0));
 
                     doc.Add(tabel);
                 }
