@@ -138,9 +138,9 @@ namespace CoreRepositories.Services
 
                         // Lokasi dan tanggal + Nama dokter
                         string locdate = string.Format("{0}, {1}\nPenanggung Jawab Patologi Anatomi", eklaimSetting.Value.SignCity, header.tglRilisHasil?.ToString() ?? "-");
-                        var fontDocBottom = new Paragraph(locdate, font8);
-                        fontDocBottom.Alignment = Element.ALIGN_RIGHT;
-                        document.Add(fontDocBottom);
+                        var locationDateParagraph = new Paragraph(locdate, font8);
+                        locationDateParagraph.Alignment = Element.ALIGN_RIGHT;
+                        document.Add(locationDateParagraph);
 
 
                         string wwwrootPath = _env.WebRootPath; // Dapatkan path wwwroot dari IWebHostEnvironment
@@ -151,7 +151,7 @@ namespace CoreRepositories.Services
                         var docSigntable = new PdfPTable(1);
                         docSigntable.WidthPercentage = 100;
                         docSigntable.DefaultCell.Border = 0;
-                        int isDocSignFount = 0;
+                        int isDocSignFound = 0;
                         if (sign == "Y")
                         {
                             // Menyisipkan tandatangan digital
@@ -173,7 +173,7 @@ namespace CoreRepositories.Services
                             cell.VerticalAlignment = PdfPCell.ALIGN_MIDDLE;
                             cell.PaddingTop = 5f;
                             docSigntable.AddCell(cell);
-                            isDocSignFount = 1;
+                            isDocSignFound = 1;
                             document.Add(docSigntable);
                         }
                         else if (File.Exists(signature))
@@ -187,26 +187,26 @@ namespace CoreRepositories.Services
                             cell.VerticalAlignment = PdfPCell.ALIGN_MIDDLE;
                             cell.PaddingTop = 5f;
                             docSigntable.AddCell(cell);
-                            isDocSignFount = 1;
+                            isDocSignFound = 1;
                             document.Add(docSigntable);
                         }
 
                         // Menambahkan signature di bawah Nama Dokter
-                        if (isDocSignFount != 0)
+                        if (isDocSignFound != 0)
                         {
-                            string signRange = "{0}\nSIP : {1}";
+                            string signFormat = "{0}\nSIP : {1}";
 
-                            var fontDoc = new Paragraph(string.Format(signRange, doctor?.FirstName?.ToString(), doctor?.NoSIP?.ToString()), font8);
-                            fontDoc.Alignment = Element.ALIGN_RIGHT;
-                            document.Add(fontDoc);
+                            var doctorParagraph = new Paragraph(string.Format(signFormat, doctor?.FirstName?.ToString(), doctor?.NoSIP?.ToString()), font8);
+                            doctorParagraph.Alignment = Element.ALIGN_RIGHT;
+                            document.Add(doctorParagraph);
 
                         }
                         else
                         {
-                            string signRange = "{0}";
-                            var fontDoc = new Paragraph(string.Format(signRange, (string)doctor?.FirstName?.ToString()), font8);
-                            fontDoc.Alignment = Element.ALIGN_RIGHT;
-                            document.Add(fontDoc);
+                            string signFormat = "{0}";
+                            var doctorParagraph = new Paragraph(string.Format(signFormat, (string)doctor?.FirstName?.ToString()), font8);
+                            doctorParagraph.Alignment = Element.ALIGN_RIGHT;
+                            document.Add(doctorParagraph);
                         }
                     }
 

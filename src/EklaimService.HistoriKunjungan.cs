@@ -48,7 +48,7 @@ namespace CoreRepositories.Services
 
                     if (transactions.IndexOf(current) > 0) doc.NewPage();
 
-                    dynamic d = await GetCaseId(current.caseId.ToString());
+                    dynamic caseData = await GetCaseId(current.caseId.ToString());
 
                     var fontTitle  = FontFactory.GetFont("Helvetica-Bold", 11, new BaseColor(4, 59, 171));
                     var fontNormal = FontFactory.GetFont("Helvetica", 9, BaseColor.BLACK);
@@ -76,15 +76,15 @@ namespace CoreRepositories.Services
                     PdfPTable infoTable   = new PdfPTable(6);
                     infoTable.WidthPercentage = 100;
                     infoTable.SetWidths(new float[] { 2f, 0.3f, 3f, 2f, 0.3f, 3f });
-                    var tgl_keluar        = d.closedDate != null ? DateTime.Parse(d.closedDate.ToString()).ToString("dd-MM-yyyy") : "";
+                    var tgl_keluar        = caseData.closedDate != null ? DateTime.Parse(caseData.closedDate.ToString()).ToString("dd-MM-yyyy") : "";
 
-                    AddTableRow(infoTable, "No RM/No Kunjungan", $"{d.PatientCode} / {d.caseId}", "Tgl Masuk", $"{DateTime.Parse(d.intakeDate.ToString()).ToString("dd-MM-yyyy")}", fontNormal);
-                    AddTableRow(infoTable, "Nama Pasien", $"{d.Description}", "Tgl Keluar", $"{tgl_keluar}", fontNormal);
+                    AddTableRow(infoTable, "No RM/No Kunjungan", $"{caseData.PatientCode} / {caseData.caseId}", "Tgl Masuk", $"{DateTime.Parse(caseData.intakeDate.ToString()).ToString("dd-MM-yyyy")}", fontNormal);
+                    AddTableRow(infoTable, "Nama Pasien", $"{caseData.Description}", "Tgl Keluar", $"{tgl_keluar}", fontNormal);
 
-                    string gender = d.jk == "L" ? "Laki-laki" : "Perempuan";
-                    string drName = d.NameDoctor != null ? d.NameDoctor.ToString() : "";
-                    AddTableRow(infoTable, "Umur/J.Kelamin", $"{d.UMUR.ToString()} th / {gender}", "Dokter", drName ?? "", fontNormal);
-                    AddTableRow(infoTable, "Tgl Lahir", $"{d.tgl}", "Alamat", $"{d.alamat}", fontNormal);
+                    string gender = caseData.jk == "L" ? "Laki-laki" : "Perempuan";
+                    string drName = caseData.NameDoctor != null ? caseData.NameDoctor.ToString() : "";
+                    AddTableRow(infoTable, "Umur/J.Kelamin", $"{caseData.UMUR.ToString()} th / {gender}", "Dokter", drName ?? "", fontNormal);
+                    AddTableRow(infoTable, "Tgl Lahir", $"{caseData.tgl}", "Alamat", $"{caseData.alamat}", fontNormal);
                     doc.Add(infoTable);
                     doc.Add(Chunk.NEWLINE);
 
@@ -101,7 +101,7 @@ namespace CoreRepositories.Services
                     transTable.SetWidths(new float[] { 1f, 3f });
                     transTable.DefaultCell.Border = 0;
                     
-                    AddInfoRow(transTable, "Diagnosa", d.diagnosa, fontNormal);
+                    AddInfoRow(transTable, "Diagnosa", caseData.diagnosa, fontNormal);
                     AddInfoRow(transTable, "Alasan Pulang", current.ReasonBPJS, fontNormal);
                     doc.Add(transTable);
                     doc.Add(Chunk.NEWLINE);
