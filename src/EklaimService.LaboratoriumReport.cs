@@ -29,17 +29,17 @@ public partial class EklaimService
             {
                 throw new Exception("No transaction data found");
             }
-            var test = getDataResult.ToList();
+            var labTransactions = getDataResult.ToList();
             
             if (!string.IsNullOrEmpty(transactionIdParam))
             {
                 var trxId = decimal.Parse(transactionIdParam);
-                test = test.Where(x => x.TransactionID == trxId).ToList();
+                labTransactions = labTransactions.Where(x => x.TransactionID == trxId).ToList();
             }
 
-            foreach (var laboratorium in test)
+            foreach (var laboratorium in labTransactions)
             {
-                if (test.IndexOf(laboratorium) > 0)
+                if (labTransactions.IndexOf(laboratorium) > 0)
                 {
                     document.NewPage();
                 }
@@ -54,7 +54,7 @@ public partial class EklaimService
                 var normalFont = FontFactory.GetFont("Helvetica", 9, BaseColor.BLACK);
                 var boldFont = FontFactory.GetFont("Helvetica-Bold", 9, BaseColor.BLACK);
                 var smallFont = FontFactory.GetFont("Helvetica", 7, BaseColor.DARK_GRAY);
-                var redFont = FontFactory.GetFont("Helvetica-Bold", 9, BaseColor.BLUE);
+                var kelPemeriksaanFont = FontFactory.GetFont("Helvetica-Bold", 9, BaseColor.BLUE);
 
                 var imagePath = Path.Combine(_env.WebRootPath, "layout/assets",
                     eklaimSetting.Value.PathLogoHeader,
@@ -119,7 +119,7 @@ public partial class EklaimService
 
                 foreach (var pemeriksaan in kelPemeriksaans)
                 {
-                    AddLabSectionHeader(labTable, pemeriksaan.kelPemeriksaan, redFont);
+                    AddLabSectionHeader(labTable, pemeriksaan.kelPemeriksaan, kelPemeriksaanFont);
                     var trfGroups = pemeriksaans.Where(x => x.kelPemeriksaan == pemeriksaan.kelPemeriksaan);
                     foreach (var trfName in trfGroups)
                     {
@@ -175,7 +175,7 @@ public partial class EklaimService
                 signatureDate.Border = Rectangle.NO_BORDER;
                 signatureTable.AddCell(signatureDate);
 
-                var pathQrCode = Path.Combine(_env.WebRootPath, "layout/assets",
+                var signImagePath = Path.Combine(_env.WebRootPath, "layout/assets",
                     eklaimSetting.Value.PathDoctorSign,
                     eklaimSetting.Value.IdDokterLab+".png");
                 
@@ -202,10 +202,10 @@ public partial class EklaimService
                     qrCap.PaddingTop = 2;
                     signatureTable.AddCell(qrCap);
                 }
-                else if (File.Exists(pathQrCode))
+                else if (File.Exists(signImagePath))
                 {
                     availableSign = true;
-                    var image = iTextSharp.text.Image.GetInstance(pathQrCode);
+                    var image = iTextSharp.text.Image.GetInstance(signImagePath);
                     image.ScaleToFit(200, 100);
                     var imageCell = new PdfPCell(image);
                     imageCell.Border = Rectangle.NO_BORDER;

@@ -58,10 +58,10 @@ namespace CoreRepositories.Services
                 document.Add(headerTable);
                 document.Add(new Paragraph(new string('.', 209), fontNormal));
 
-                dynamic mainQuery = await GetCaseId(caseId);
-                dynamic mainOperasiQuery = await GetOperasi(caseId); ;
+                dynamic caseData = await GetCaseId(caseId);
+                dynamic operasiData = await GetOperasi(caseId);
 
-                if (mainOperasiQuery == null)
+                if (operasiData == null)
                 {
                     throw new Exception("Data Operasi Not Found");
                 }
@@ -79,14 +79,14 @@ namespace CoreRepositories.Services
                 patientTable.DefaultCell.Border = 0;
                 patientTable.SetWidths(new float[] { 3f, 7 });
                 
-                var gender = mainQuery.jk?.ToString() == "L" ? "Laki-laki" : "Perempuan";
-                AddRow("Nama", mainQuery.Description?.ToString(), ref patientTable);
-                AddRow("No.MR", mainQuery.PatientCode?.ToString(), ref patientTable);
-                AddRow("Tgl Operasi", mainOperasiQuery?.tanggalOperasi?.ToString(), ref patientTable);
-                AddRow("Tgl Lahir", String.Format("{0} / {1} th", mainQuery.tgl?.ToString(), mainQuery.UMUR?.ToString()), ref patientTable);
+                var gender = caseData.jk?.ToString() == "L" ? "Laki-laki" : "Perempuan";
+                AddRow("Nama", caseData.Description?.ToString(), ref patientTable);
+                AddRow("No.MR", caseData.PatientCode?.ToString(), ref patientTable);
+                AddRow("Tgl Operasi", operasiData?.tanggalOperasi?.ToString(), ref patientTable);
+                AddRow("Tgl Lahir", String.Format("{0} / {1} th", caseData.tgl?.ToString(), caseData.UMUR?.ToString()), ref patientTable);
                 AddRow("Jenis Kelamin", gender, ref patientTable);
-                AddRow("Alamat", mainQuery.alamat?.ToString(), ref patientTable);
-                AddRow("No.Telp", mainQuery.noTelp?.ToString(), ref patientTable);
+                AddRow("Alamat", caseData.alamat?.ToString(), ref patientTable);
+                AddRow("No.Telp", caseData.noTelp?.ToString(), ref patientTable);
 
                 pasienCells.AddElement(patientTable);
                 pasienTable.AddCell(pasienCells);
@@ -105,14 +105,14 @@ namespace CoreRepositories.Services
                 dataTable.DefaultCell.Border = 0;
                 dataTable.SetWidths(new float[] { 3, 7 });
 
-                var queryOperasi = await GetDoctorByDoctorId(mainOperasiQuery?.dokterTtd?.ToString());
+                var doctor = await GetDoctorByDoctorId(operasiData?.dokterTtd?.ToString());
 
-                AddRow("Tanggal", mainOperasiQuery?.tanggal?.ToString(), ref dataTable);
-                AddRow("Estimasi Operasi", mainOperasiQuery?.estimasi?.ToString(), ref dataTable);
-                AddRow("Diagnosa", mainOperasiQuery?.diagnosa?.ToString(), ref dataTable);
-                AddRow("Tanggal Selesai", mainOperasiQuery?.tanggalSelesai?.ToString(), ref dataTable);
-                AddRow("Jenis Operasi", mainOperasiQuery?.jenisOperasi?.ToString(), ref dataTable);
-                AddRow("Team Pelaksana", mainOperasiQuery?.teamPelaksana?.ToString(), ref dataTable);
+                AddRow("Tanggal", operasiData?.tanggal?.ToString(), ref dataTable);
+                AddRow("Estimasi Operasi", operasiData?.estimasi?.ToString(), ref dataTable);
+                AddRow("Diagnosa", operasiData?.diagnosa?.ToString(), ref dataTable);
+                AddRow("Tanggal Selesai", operasiData?.tanggalSelesai?.ToString(), ref dataTable);
+                AddRow("Jenis Operasi", operasiData?.jenisOperasi?.ToString(), ref dataTable);
+                AddRow("Team Pelaksana", operasiData?.teamPelaksana?.ToString(), ref dataTable);
 
                 AddRow("Kesimpulan", "", ref dataTable);
 
@@ -121,7 +121,7 @@ namespace CoreRepositories.Services
 
 
 
-                foreach (var paragraph in ((string)Helper.CleanHtml(mainOperasiQuery?.kesimpulan?.ToString())).Split('\n'))
+                foreach (var paragraph in ((string)Helper.CleanHtml(operasiData?.kesimpulan?.ToString())).Split('\n'))
                 {
                     document.Add(new Paragraph(paragraph.Trim(), fontNormal) { SpacingAfter = 4 });
                 }
@@ -138,12 +138,12 @@ namespace CoreRepositories.Services
                 signeTable.AddCell(leftSigne);
 
                 var rightSigne = new PdfPCell { Border = 0 };
-                var date = mainOperasiQuery?.tanggal?.ToString() == null ? "" : DateTime.Parse(mainOperasiQuery?.tanggal?.ToString()).ToString("MM/d/yyyy");
+                var date = operasiData?.tanggal?.ToString() == null ? "" : DateTime.Parse(operasiData?.tanggal?.ToString()).ToString("MM/d/yyyy");
                 rightSigne.AddElement(new Paragraph($"{eklaimSetting.Value.SignCity}, {date}", fontNormal));
                 rightSigne.AddElement(new Paragraph("\n"));
-                var path_ttd = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathDoctorSign, $"{queryOperasi?.DoctorID?.ToString()}.png");
-                var dataQuerySipDigital = $"{eklaimSetting.Value.QrValueDigitalSign}\n{queryOperasi?.FirstName?.ToString()}\nNo. SIP : {queryOperasi?.NoSIP?.ToString()}";
-                var dataQuerySipDigitalResult = false;
+                var path_ttd = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathDoctorSign, $"{doctor?.DoctorID?.ToString()}.png");
+                var digitalSignData = $"{eklaimSetting.Value.QrValueDigitalSign}\n{doctor?.FirstName?.ToString()}\nNo. SIP : {doctor?.NoSIP?.ToString()}";
+                var signImageFound = false;
 
                 if (sign == "Y")
                 {
@@ -153,7 +153,7 @@ namespace CoreRepositories.Services
                 }
                 else if (sign == "QR")
                 {
-                    var qr_code = CreateQrCode(dataQuerySipDigital,writer);
+                    var qr_code = CreateQrCode(digitalSignData,writer);
                     Image img = Image.GetInstance(qr_code);
                     img.ScaleToFit(70, 70);
                     rightSigne.AddElement(img);
@@ -162,21 +162,21 @@ namespace CoreRepositories.Services
                 {
                     if (File.Exists(path_ttd))
                     {
-                        dataQuerySipDigitalResult = true;
+                        signImageFound = true;
                         Image img = Image.GetInstance(path_ttd);
                         img.ScaleToFit(70, 70);
                         rightSigne.AddElement(img);
                     }
                 }
 
-                if (dataQuerySipDigitalResult)
+                if (signImageFound)
                 {
-                    rightSigne.AddElement(new Paragraph(queryOperasi?.FirstName, sectionTitleFont));
-                    rightSigne.AddElement(new Paragraph($"No.SIP : {queryOperasi?.NoSIP}", fontNormal));
+                    rightSigne.AddElement(new Paragraph(doctor?.FirstName, sectionTitleFont));
+                    rightSigne.AddElement(new Paragraph($"No.SIP : {doctor?.NoSIP}", fontNormal));
                 }
                 else
                 {
-                    rightSigne.AddElement(new Paragraph(queryOperasi?.FirstName, sectionTitleFont));
+                    rightSigne.AddElement(new Paragraph(doctor?.FirstName, sectionTitleFont));
 
                 }
 
@@ -193,13 +193,13 @@ namespace CoreRepositories.Services
                     return (ms, String.Empty, String.Empty, String.Empty, String.Empty);
                 }
 
-                var keywordSign = (string)queryOperasi?.KeywordSign;
-                var emailSign = (string)queryOperasi?.EmailSign;
-                var pinSign = (string)queryOperasi?.PinSign;
+                var keywordSign = (string)doctor?.KeywordSign;
+                var emailSign = (string)doctor?.EmailSign;
+                var pinSign = (string)doctor?.PinSign;
 
                 var newMemoryStream = EklaimService.CreateAbsoluteObject(ms, writer, "#FIND", keywordSign);
 
-                return (newMemoryStream, dataQuerySipDigital, keywordSign, emailSign, pinSign);
+                return (newMemoryStream, digitalSignData, keywordSign, emailSign, pinSign);
             }
             catch (Exception e)
             {
