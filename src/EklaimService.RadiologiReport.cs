@@ -59,7 +59,7 @@ public partial class EklaimService : IEklaimService
                 iTextSharp.text.Font italicFont = FontFactory.GetFont("Helvetica", 8);
                 string logoPath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathLogoHeader, eklaimSetting.Value.LogoHeader);
                 doctorIds.Add(dokter_pemeriksa);
-                string digitalSign = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathDoctorSign, $"{dokter_pemeriksa}.png");
+                string signImagePath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathDoctorSign, $"{dokter_pemeriksa}.png");
                 if (File.Exists(logoPath))
                 {
                     iTextSharp.text.Image logo = iTextSharp.text.Image.GetInstance(logoPath);
@@ -81,17 +81,17 @@ public partial class EklaimService : IEklaimService
                 var dokter = await GetDoctorByDoctorId(dokter_pemeriksa);
                 AddTableRow(table, "No RM/No Rad", $"{result.PatientCode} / {result.RefNo}", "Tgl Registrasi", $"{DateTime.Parse(result.Transaction_Date.ToString()):dd-MM-yyyy}", normalFont);
                 AddTableRow(table, "Nama Pasien", $"{result.FirstName}", "Tgl Hasil Selesai", $"{DateTime.Parse(result.Transaction_Date.ToString()):dd-MM-yyyy}", normalFont);
-                var CJK = result.jk == "L" ? "Laki-laki" : "Perempuan";
-                AddTableRow(table, "Umur/J.Kelamin", $"{result.UMUR} th / {CJK}", "Dokter Reader", $"{dokter?.FirstName?.ToString()}", normalFont);
+                var gender = result.jk == "L" ? "Laki-laki" : "Perempuan";
+                AddTableRow(table, "Umur/J.Kelamin", $"{result.UMUR} th / {gender}", "Dokter Reader", $"{dokter?.FirstName?.ToString()}", normalFont);
                 AddTableRow(table, "Tgl Lahir", $"{result.tgl}", "Alamat", $"{result.alamat}", normalFont);
 
                 document.Add(table);
                 document.Add(new Chunk("\n"));
 
 
-                Paragraph normal = new Paragraph("Hasil Pemeriksaan Radiologi", titleFont);
-                normal.Alignment = Element.ALIGN_CENTER;
-                document.Add(normal);
+                Paragraph title = new Paragraph("Hasil Pemeriksaan Radiologi", titleFont);
+                title.Alignment = Element.ALIGN_CENTER;
+                document.Add(title);
                 document.Add(new Chunk(new LineSeparator(0.5F, 100, BaseColor.BLACK, Element.ALIGN_CENTER, -1)));
 
                 Paragraph notes = new Paragraph("Notes", boldFont);
@@ -99,8 +99,8 @@ public partial class EklaimService : IEklaimService
                 document.Add(notes);
                 document.Add(new Chunk(new LineSeparator(0.5F, 100, BaseColor.BLACK, Element.ALIGN_CENTER, -1)));
 
-                Paragraph normal3 = new Paragraph($"TRANSACTION ID {result.TransactionID} - {result.Description}", titleFont);
-                document.Add(normal3);
+                Paragraph transactionTitle = new Paragraph($"TRANSACTION ID {result.TransactionID} - {result.Description}", titleFont);
+                document.Add(transactionTitle);
                 document.Add(new Chunk("\n"));
 
                 Paragraph kepada = new Paragraph("Ts. Yth", normalFont);
@@ -124,11 +124,11 @@ public partial class EklaimService : IEklaimService
                 PdfPTable kolomBawah = new PdfPTable(1);
                 kolomBawah.WidthPercentage = 100;
                 kolomBawah.DefaultCell.Border = 0;
-                PdfPCell em = new PdfPCell(new iTextSharp.text.Phrase($"{eklaimSetting.Value.SignCity}, {DateTime.Parse(result.Transaction_Date.ToString()):dd/MM/yyyy}", normalFont));
-                em.HorizontalAlignment = Element.ALIGN_RIGHT;
-                em.Border = 0;
-                kolomBawah.AddCell(em);
-                var EmailSign = $"{eklaimSetting.Value.QrValueDigitalSign}\n{dokter?.FirstName}\nNo. SIP : {dokter?.NoSIP}";
+                PdfPCell signDateCell = new PdfPCell(new iTextSharp.text.Phrase($"{eklaimSetting.Value.SignCity}, {DateTime.Parse(result.Transaction_Date.ToString()):dd/MM/yyyy}", normalFont));
+                signDateCell.HorizontalAlignment = Element.ALIGN_RIGHT;
+                signDateCell.Border = 0;
+                kolomBawah.AddCell(signDateCell);
+                var digitalSignData = $"{eklaimSetting.Value.QrValueDigitalSign}\n{dokter?.FirstName}\nNo. SIP : {dokter?.NoSIP}";
                 var checked_sign = false;
                 if (sign == "Y")
                 {
@@ -143,17 +143,17 @@ public partial class EklaimService : IEklaimService
                 }
                 else if (sign == "QR")
                 {
-                    var qrCell = new PdfPCell(CreateQrCode(EmailSign, writer));
+                    var qrCell = new PdfPCell(CreateQrCode(digitalSignData, writer));
                     qrCell.Border = 0;
                     qrCell.HorizontalAlignment = Element.ALIGN_RIGHT;
                     qrCell.VerticalAlignment = Element.ALIGN_MIDDLE;
                     qrCell.PaddingTop = 10f;
                     kolomBawah.AddCell(qrCell);
                 }
-                else if (File.Exists(digitalSign))
+                else if (File.Exists(signImagePath))
                 {
                     checked_sign = true;
-                    iTextSharp.text.Image signatureImage = iTextSharp.text.Image.GetInstance(digitalSign);
+                    iTextSharp.text.Image signatureImage = iTextSharp.text.Image.GetInstance(signImagePath);
                     signatureImage.ScaleToFit(200f, 100f);
                     PdfPCell signatureCell = new PdfPCell(signatureImage);
                     signatureCell.Border = 0;
@@ -187,20 +187,20 @@ public partial class EklaimService : IEklaimService
             }
 
             var listResult = new List<SertisignDto>();
-            var listIds = new List<string>();
+            var keywords = new List<string>();
             foreach (var item in doctorIds)
             {
                 var doctor = await GetDoctorByDoctorId(item);
-                var dataDoctors = new SertisignDto();
-                dataDoctors.Keyword = doctor?.KeywordSign;
-                dataDoctors.Pin = doctor?.PinSign;
-                dataDoctors.Identifier = doctor?.EmailSign;
-                dataDoctors.SignValue = $"{eklaimSetting.Value.QrValueDigitalSign}\n{doctor?.FirstName}\nNo. SIP : {doctor?.NoSIP}";
-                listResult.Add(dataDoctors);
-                listIds.Add(doctor?.KeywordSign ?? "");
+                var sertisign = new SertisignDto();
+                sertisign.Keyword = doctor?.KeywordSign;
+                sertisign.Pin = doctor?.PinSign;
+                sertisign.Identifier = doctor?.EmailSign;
+                sertisign.SignValue = $"{eklaimSetting.Value.QrValueDigitalSign}\n{doctor?.FirstName}\nNo. SIP : {doctor?.NoSIP}";
+                listResult.Add(sertisign);
+                keywords.Add(doctor?.KeywordSign ?? "");
             }
 
-            return (CreateAbsoluteObject(memoryStream, writer, "#FIND", "", listIds), listResult);
+            return (CreateAbsoluteObject(memoryStream, writer, "#FIND", "", keywords), listResult);
         }
         catch (Exception ex)
         {
