@@ -50,10 +50,10 @@ public partial class EklaimService : IEklaimService
                 PaddingRight = 15
             };
 
-            var myImgPath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathLogoHeader, eklaimSetting.Value.LogoHeader);
-            if (File.Exists(myImgPath))
+            var logoPath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathLogoHeader, eklaimSetting.Value.LogoHeader);
+            if (File.Exists(logoPath))
             {
-                Image logo = Image.GetInstance(myImgPath);
+                Image logo = Image.GetInstance(logoPath);
                 logo.ScaleToFit(120, 120);
                 cellLogo.AddElement(logo);
             }
@@ -70,26 +70,26 @@ public partial class EklaimService : IEklaimService
                 HorizontalAlignment = Element.ALIGN_LEFT
             };
 
-            var intnsiName = new Paragraph(eklaimSetting.Value.CompanyHeader, fontTitle)
+            var instansiName = new Paragraph(eklaimSetting.Value.CompanyHeader, fontTitle)
             {
                 Alignment = Element.ALIGN_LEFT
             };
-            cellInstansiInfo.AddElement(intnsiName);
+            cellInstansiInfo.AddElement(instansiName);
 
-            var intnsiAddress = new Paragraph(projectSetting.Value.Address, fontNormal)
+            var instansiAddress = new Paragraph(projectSetting.Value.Address, fontNormal)
             {
                 Alignment = Element.ALIGN_LEFT
             };
-            cellInstansiInfo.AddElement(intnsiAddress);
+            cellInstansiInfo.AddElement(instansiAddress);
 
-            var intnsiLain = new Paragraph()
+            var instansiTelp = new Paragraph()
             {
                 new Chunk("Telp: " + projectSetting.Value.Telp, fontNormal),
             };
 
-            intnsiLain.Alignment = Element.ALIGN_LEFT;
+            instansiTelp.Alignment = Element.ALIGN_LEFT;
 
-            cellInstansiInfo.AddElement(intnsiLain);
+            cellInstansiInfo.AddElement(instansiTelp);
             layout.AddCell(cellInstansiInfo);
 
             document.Add(layout);
@@ -113,16 +113,16 @@ public partial class EklaimService : IEklaimService
             {
                 Border = 0
             };
-            var t = new Paragraph("RESUME MEDIS", fontTitle)
+            var titleResume = new Paragraph("RESUME MEDIS", fontTitle)
             {
                 Alignment = Element.ALIGN_CENTER,
             };
-            var th = new Paragraph(judul, fontTitle)
+            var titleKategori = new Paragraph(judul, fontTitle)
             {
                 Alignment = Element.ALIGN_CENTER,
             };
-            cellTitle.AddElement(t);
-            cellTitle.AddElement(th);
+            cellTitle.AddElement(titleResume);
+            cellTitle.AddElement(titleKategori);
             cellTitle.HorizontalAlignment = Element.ALIGN_CENTER;
             cellTitle.VerticalAlignment = Element.ALIGN_MIDDLE;
             titleTable.AddCell(cellTitle);
@@ -153,8 +153,8 @@ public partial class EklaimService : IEklaimService
 
             var ruangan = await GetResumeReport(caseId, "ruangan", kategori);
             var riwayatkesehatan = await GetResumeReport(caseId, "riwayatkesehatan", kategori);
-            var anamnesamasuk = await GetResumeReport(caseId, "pemeriksaanfisikmasuk", kategori);
-            var anamnesa = await GetResumeReport(caseId, "pemeriksaanfisik", kategori);
+            var pemeriksaanfisikmasuk = await GetResumeReport(caseId, "pemeriksaanfisikmasuk", kategori);
+            var pemeriksaanfisik = await GetResumeReport(caseId, "pemeriksaanfisik", kategori);
             var tandavitalmasuk = await GetResumeReport(caseId, "tandavitalmasuk", kategori);
             var tandavitalkeluar = await GetResumeReport(caseId, "tandavitalkeluar", kategori);
             var kondisipulang = await GetResumeReport(caseId, "kondancarapulang", kategori);
@@ -264,14 +264,14 @@ public partial class EklaimService : IEklaimService
             };
             analisa.SetWidths(new float[] { 2f, .1f, 5f });
 
-            var pacat = new PdfPCell(new Phrase("Riwayat Kesehatan & Keluhan", fontCaption))
+            var riwayatHeader = new PdfPCell(new Phrase("Riwayat Kesehatan & Keluhan", fontCaption))
             {
                 Colspan = 3,
                 BackgroundColor = BaseColor.LIGHT_GRAY,
                 Padding = 5,
                 Border = 0
             };
-            analisa.AddCell(pacat);
+            analisa.AddCell(riwayatHeader);
             AddRow(analisa, "Pernah dirawat sebelumnya", $"{riwayatkesehatan?.pernahDirawat ?? "-"} ,");
             AddRow(analisa, "Sakit yang sama", $"{riwayatkesehatan?.SakitYangSama ?? "-"}");
             AddRow(analisa, "Riwayat operasi", $"{riwayatkesehatan?.Operasi ?? "-"},");
@@ -293,26 +293,26 @@ public partial class EklaimService : IEklaimService
 
             }
 
-            string isthis = "";
+            string saatMasuk = "";
             if (kategori == "IP")
             {
-                isthis = " Saat Masuk";
+                saatMasuk = " Saat Masuk";
             }
 
-            PdfPCell anamnesa_aa = new PdfPCell(new Phrase($"Pemeriksaan Fisik{isthis}", fontCaption))
+            PdfPCell pemeriksaanFisikHeader = new PdfPCell(new Phrase($"Pemeriksaan Fisik{saatMasuk}", fontCaption))
             {
                 Colspan = 3,
                 BackgroundColor = BaseColor.LIGHT_GRAY,
                 Padding = 5,
                 Border = 0
             };
-            analisa.AddCell(anamnesa_aa);
+            analisa.AddCell(pemeriksaanFisikHeader);
 
 
             string GcsM = tandavitalmasuk?.gcs_saat_masuk;
-            var gcsmskM = GetKesadaran(GcsM);
+            var kesadaranMasuk = GetKesadaran(GcsM);
 
-            AddRow(analisa, "Pemeriksaan Fisik", $"{Helper.CleanHtml(anamnesamasuk?.pemeriksaanFisik ?? "")}");
+            AddRow(analisa, "Pemeriksaan Fisik", $"{Helper.CleanHtml(pemeriksaanfisikmasuk?.pemeriksaanFisik ?? "")}");
 
             string tandaMasuk = string.Format(@"GCS: {0} - {1}
 Tekanan Darah: {2} mmHg
@@ -323,7 +323,7 @@ Tinggi Badan: {6} cm
 Berat Badan: {7} kg
 SpO2: {8} %",
              new object[] {GcsM ?? "",
-                gcsmskM ?? "",
+                kesadaranMasuk ?? "",
                  tandavitalmasuk?.td_saat_masuk ?? "",
                  tandavitalmasuk?.fnadi_saat_masuk ?? "",
                  tandavitalmasuk?.fnafas_saat_masuk ?? "",
@@ -347,15 +347,15 @@ SpO2: {8} %",
 
             analisa.AddCell(diagnosa);
 
-            var responseDu = String.Empty;
+            var diagnosaText = String.Empty;
             List<dynamic> diagnosanya = await GetDiagnosaMedisAsync(caseId, kategori);
             if (diagnosanya.Count > 0)
             {
                 foreach (var i in diagnosanya)
                 {
-                    responseDu = $"{i.deskripsi_teks} {i.deskripsi_icd} - {i.icdCode}";
+                    diagnosaText = $"{i.deskripsi_teks} {i.deskripsi_icd} - {i.icdCode}";
 
-                    AddRow(analisa, i?.kategori?.ToString(), responseDu);
+                    AddRow(analisa, i?.kategori?.ToString(), diagnosaText);
                 }
 
             }
@@ -372,12 +372,12 @@ SpO2: {8} %",
 
             var obat = "";
 
-            var terObt = await GetTerapiObay(caseId, kategori);
-            if (terObt.Count() == 0)
+            var terapiObat = await GetTerapiObay(caseId, kategori);
+            if (terapiObat.Count() == 0)
             {
                 obat = "Tidak Ada";
             }
-            foreach (var i in terObt)
+            foreach (var i in terapiObat)
             {
                 obat = obat  + string.Format(@"- {0}
 ", i.Description);
@@ -425,9 +425,9 @@ SpO2: {8} %",
             analisa.AddCell(prosedur);
             var tindakan = await GetProsedurTindakan(caseId, kategori);
 
-            var outputRad = $"{(tindakan is null || string.IsNullOrEmpty(tindakan?.tindakan?.ToString()) ? "Tidak Ada" : tindakan.tindakan)}";
+            var prosedurText = $"{(tindakan is null || string.IsNullOrEmpty(tindakan?.tindakan?.ToString()) ? "Tidak Ada" : tindakan.tindakan)}";
 
-            AddRow(analisa, $"Prosedur", Helper.CleanHtml(outputRad));
+            AddRow(analisa, $"Prosedur", Helper.CleanHtml(prosedurText));
 
             // Evaluasi
             if (kategori == "IP")
@@ -442,9 +442,9 @@ SpO2: {8} %",
                 analisa.AddCell(pemeriksaanFisiskeluar);
 
                 string GcsK = tandavitalkeluar?.gcs_saat_keluar;
-                var gcsmsk = GetKesadaran(GcsK);
+                var kesadaranKeluar = GetKesadaran(GcsK);
 
-                AddRow(analisa, "Pemeriksaan Fisik", $"{Helper.CleanHtml(anamnesa?.pemeriksaanFisik ?? "")}");
+                AddRow(analisa, "Pemeriksaan Fisik", $"{Helper.CleanHtml(pemeriksaanfisik?.pemeriksaanFisik ?? "")}");
 
                 string tandaKeluar = string.Format(@"GCS: {0} - {1}
 Tekanan Darah: {2} mmHg
@@ -455,7 +455,7 @@ Tinggi Badan: {6} cm
 Berat Badan: {7} kg
 SpO2: {8} %",
                  new object[] { GcsK ?? "",
-                gcsmsk ?? "",
+                kesadaranKeluar ?? "",
                  tandavitalkeluar?.td_saat_keluar ?? "",
                  tandavitalkeluar?.fnadi_saat_keluar ?? "",
                  tandavitalkeluar?.fnafas_saat_keluar ?? "",
@@ -502,12 +502,12 @@ SpO2: {8} %",
 
 
             var posisiCurr = writer.GetVerticalPosition(true);
-            var l = document.BottomMargin + 70;
-            if (posisiCurr < l)
+            var minPosition = document.BottomMargin + 70;
+            if (posisiCurr < minPosition)
             {
                 document.NewPage();
             }
-            PdfPTable tableTTV = new PdfPTable(1)
+            PdfPTable tableTtd = new PdfPTable(1)
             {
                 WidthPercentage = 100,
                 DefaultCell = { Border = 0 }
@@ -521,7 +521,7 @@ SpO2: {8} %",
                 HorizontalAlignment = Element.ALIGN_RIGHT,
                 PaddingTop = 0f,
             };
-            tableTTV.AddCell(ttdRight);
+            tableTtd.AddCell(ttdRight);
 
             var ttdB = new PdfPCell(new Phrase("Dokter Penanggung Jawab Pelayanan", fontNormal))
             {
@@ -529,7 +529,7 @@ SpO2: {8} %",
                 HorizontalAlignment = Element.ALIGN_RIGHT,
                 PaddingTop = 3f,
             };
-            tableTTV.AddCell(ttdB);
+            tableTtd.AddCell(ttdB);
 
             bool useText = false;
             string ttdPath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathDoctorSign, doctorId + ".png");
@@ -548,7 +548,7 @@ SpO2: {8} %",
                     HorizontalAlignment = Element.ALIGN_RIGHT,
                     VerticalAlignment = Element.ALIGN_MIDDLE
                 };
-                tableTTV.AddCell(cell1);
+                tableTtd.AddCell(cell1);
             }
             // QR
             else if (sign == "QR")
@@ -560,7 +560,7 @@ SpO2: {8} %",
                     VerticalAlignment = Element.ALIGN_MIDDLE,
                     PaddingTop = 5
                 };
-                tableTTV.AddCell(cell1);
+                tableTtd.AddCell(cell1);
             }
 
             else if (File.Exists(ttdPath) & isUseSign)
@@ -576,7 +576,7 @@ SpO2: {8} %",
                     VerticalAlignment = Element.ALIGN_MIDDLE,
                     PaddingTop = 5
                 };
-                tableTTV.AddCell(cell1);
+                tableTtd.AddCell(cell1);
             }
             else
             {
@@ -586,7 +586,7 @@ SpO2: {8} %",
                     Border = 0,
                     FixedHeight = 40f
                 };
-                tableTTV.AddCell(cell1);
+                tableTtd.AddCell(cell1);
             }
 
             if (useText)
@@ -597,13 +597,13 @@ SpO2: {8} %",
                     HorizontalAlignment = Element.ALIGN_RIGHT,
                     PaddingTop = 5
                 };
-                tableTTV.AddCell(cell1);
+                tableTtd.AddCell(cell1);
                 var cell2 = new PdfPCell(new Phrase(noSip, fontNormal))
                 {
                     Border = 0,
                     HorizontalAlignment = Element.ALIGN_RIGHT,
                 };
-                tableTTV.AddCell(cell2);
+                tableTtd.AddCell(cell2);
 
             }
             else
@@ -615,10 +615,10 @@ SpO2: {8} %",
                     HorizontalAlignment = Element.ALIGN_RIGHT,
                     PaddingTop = 5
                 };
-                tableTTV.AddCell(cell1);
+                tableTtd.AddCell(cell1);
             }
 
-            document.Add(tableTTV);
+            document.Add(tableTtd);
             document.Close();
 
             memoryStream.Position = 0;
