@@ -20,14 +20,14 @@ namespace CoreRepositories.Services
     {
         #region eklaim resume medis
 
-        private async Task<(MemoryStream pdfStream, string base64Image, string DocCode, string WaNumber, string DocEmail)> CetakResumeMedisRawatJalanInapV2(int caseId, string sign = "N", bool isUseSign = false, string kategori = "IP")
+        private async Task<(MemoryStream pdfStream, string digitalSignData, string keywordSign, string emailSign, string pinSign)> CetakResumeMedisRawatJalanInapV2(int caseId, string sign = "N", bool isUseSign = false, string kategori = "IP")
         {
             try
             {
 
-                MemoryStream pdfStreams = new();
+                MemoryStream pdfStream = new();
                 Document doc = new(PageSize.A4, 36f, 36f, 36f, 36f);
-                PdfWriter writer = PdfWriter.GetInstance(doc, pdfStreams);
+                PdfWriter writer = PdfWriter.GetInstance(doc, pdfStream);
                 writer.CloseStream = false;
                 doc.Open();
                 Font fonttitletable = FontFactory.GetFont("Helvetica-Bold", 11);
@@ -242,14 +242,14 @@ namespace CoreRepositories.Services
                     Border = Rectangle.NO_BORDER
                 };
                 table3.AddCell(pemeriksaanFisikMasuk);
-                string noRegistration = dataTandaVitalMasuk?.gcs_saat_masuk;
-                string kesadaranMasuk = GetKesadaran(noRegistration);
+                string gcsMasuk = dataTandaVitalMasuk?.gcs_saat_masuk;
+                string kesadaranMasuk = GetKesadaran(gcsMasuk);
                 string pemeriksaanFisikMasukTxt = $"{CoreEntities.Tool.Helper.CleanHtml(dataPemeriksaanFisikMasuk?.pemeriksaanFisik ?? "")}";
                 emrReportTable(table3, $"Pemeriksaan Fisik", $"{pemeriksaanFisikMasukTxt}", ref patientTable);
 
-                string tandaVitalMasuk = "GCS: {0} - {1}\nTekanan Darah: {2} mmHg\nFrekuensi Nadi: {3} x/mnt\nFrekuensi Nafas: {4} x/mnt\nSuhu: {5} °C\nTinggi Badan: {6} cm\nBerat Badan: {7} kg\nSpO2: {8} %";
-                string ttvSaatMasukTxt = string.Format(tandaVitalMasuk,
-                 noRegistration ?? "",
+                string tandaVitalFormat = "GCS: {0} - {1}\nTekanan Darah: {2} mmHg\nFrekuensi Nadi: {3} x/mnt\nFrekuensi Nafas: {4} x/mnt\nSuhu: {5} °C\nTinggi Badan: {6} cm\nBerat Badan: {7} kg\nSpO2: {8} %";
+                string ttvSaatMasukTxt = string.Format(tandaVitalFormat,
+                 gcsMasuk ?? "",
                  kesadaranMasuk ?? "",
                  dataTandaVitalMasuk?.td_saat_masuk ?? "",
                  dataTandaVitalMasuk?.fnadi_saat_masuk ?? "",
@@ -270,16 +270,16 @@ namespace CoreRepositories.Services
                     Border = Rectangle.NO_BORDER
                 };
                 table3.AddCell(cell9);
-                var strDiagnosaTerapi = string.Empty;
+                var strDiagnosa = string.Empty;
 
-                List<dynamic> diagnosaMedisAsync = await GetDiagnosaMedisAsync(caseId, kategori, "");
+                List<dynamic> diagnosaMedis = await GetDiagnosaMedisAsync(caseId, kategori, "");
 
-                if (diagnosaMedisAsync.Count() > 0)
+                if (diagnosaMedis.Count() > 0)
                 {
-                    foreach (var item in diagnosaMedisAsync)
+                    foreach (var item in diagnosaMedis)
                     {
-                        strDiagnosaTerapi = $"{item.deskripsi_teks} {item.deskripsi_icd} - {item.icdCode}";
-                        emrReportTable(table3, (string)item?.kategori?.ToString(), strDiagnosaTerapi, ref patientTable);
+                        strDiagnosa = $"{item.deskripsi_teks} {item.deskripsi_icd} - {item.icdCode}";
+                        emrReportTable(table3, (string)item?.kategori?.ToString(), strDiagnosa, ref patientTable);
                     }
                 }
 
@@ -292,12 +292,12 @@ namespace CoreRepositories.Services
                 };
                 table3.AddCell(terapiCell);
                 var strObat = "";
-                var terapiObayAsync = await GetTerapiObay(caseId, kategori);
-                if (terapiObayAsync.Count() == 0)
+                var terapiObat = await GetTerapiObay(caseId, kategori);
+                if (terapiObat.Count() == 0)
                 {
                     strObat = "Tidak Ada";
                 }
-                foreach (var item in terapiObayAsync)
+                foreach (var item in terapiObat)
                 {
                     strObat = strObat + $"- {item.Description}\n";
                 }
@@ -312,22 +312,22 @@ namespace CoreRepositories.Services
                     Border = Rectangle.NO_BORDER
                 };
                 table3.AddCell(penunjangCell);
-                var labReportAsync = await GetLabDetailsAsync(caseId, kategori);
+                var labReport = await GetLabDetailsAsync(caseId, kategori);
                 var strLab = "";
 
-                var radReportAsync = await GetRadDetailsAsync(caseId, kategori);
+                var radReport = await GetRadDetailsAsync(caseId, kategori);
                 var strRad = "";
 
                 //Laboratorium
                 strLab = "Tidak Ada";
 
-                var grupLabReportAsync = labReportAsync?.GroupBy(x => (string)x.Description).Select(g => new
+                var grupLabReport = labReport?.GroupBy(x => (string)x.Description).Select(g => new
                 {
                     Description = g.Key,
                     Count = g.Count()
                 });
-                strLab = grupLabReportAsync.Count() == 0 ? strLab : "";
-                foreach (var item in grupLabReportAsync)
+                strLab = grupLabReport.Count() == 0 ? strLab : "";
+                foreach (var item in grupLabReport)
                 {
                     strLab = strLab + "- " + item.Description + "\n";
                 }
@@ -335,13 +335,13 @@ namespace CoreRepositories.Services
                 //Radiologi
                 strRad = "Tidak Ada";
 
-                var grupRadReportAsync = radReportAsync?.GroupBy(x => (string)x.Description).Select(g => new
+                var grupRadReport = radReport?.GroupBy(x => (string)x.Description).Select(g => new
                 {
                     Description = g.Key,
                     Count = g.Count()
                 });
-                strRad = grupRadReportAsync.Count() == 0 ? strRad : "";
-                foreach (var item in grupRadReportAsync)
+                strRad = grupRadReport.Count() == 0 ? strRad : "";
+                foreach (var item in grupRadReport)
                 {
                     strRad = strRad + "- " + item.Description + "\n";
                 }
@@ -374,13 +374,13 @@ namespace CoreRepositories.Services
                         Border = Rectangle.NO_BORDER
                     };
                     table3.AddCell(cell9Keluar);
-                    string noRegistrationKeluar = dataTandaVitalKeluar?.gcs_saat_keluar;
-                    var kesadaranKeluar = GetKesadaran(noRegistrationKeluar);
+                    string gcsKeluar = dataTandaVitalKeluar?.gcs_saat_keluar;
+                    var kesadaranKeluar = GetKesadaran(gcsKeluar);
                     string teksPemeriksaanFisikKeluar = $"Pemeriksaan Fisik";
                     emrReportTable(table3, $"{teksPemeriksaanFisikKeluar}", $"{CoreEntities.Tool.Helper.CleanHtml(pemeriksaanFisik?.pemeriksaanFisik ?? "")}", ref patientTable);
 
-                    string ttvSaatKeluarTxt = string.Format(tandaVitalMasuk,
-                    noRegistrationKeluar ?? "",
+                    string ttvSaatKeluarTxt = string.Format(tandaVitalFormat,
+                    gcsKeluar ?? "",
                     kesadaranKeluar ?? "",
                     dataTandaVitalKeluar?.td_saat_keluar ?? "",
                     dataTandaVitalKeluar?.fnadi_saat_keluar ?? "",
@@ -413,9 +413,9 @@ namespace CoreRepositories.Services
                 };
                 table3.AddCell(rencanaCell);
 
-                string tlJalSrt = tindakLanjut?.tanggal_tindak_lanjut?.ToString();
-                string tlJal = tindakLanjut?.tindak_lanjut + " " + tlJalSrt;
-                emrReportTable(table3, $"Tindak lanjut", tlJal, ref patientTable);
+                string tanggalTindakLanjut = tindakLanjut?.tanggal_tindak_lanjut?.ToString();
+                string tindakLanjutText = tindakLanjut?.tindak_lanjut + " " + tanggalTindakLanjut;
+                emrReportTable(table3, $"Tindak lanjut", tindakLanjutText, ref patientTable);
 
                 doc.Add(table3);
                 doc.Add(new Paragraph("\n"));
@@ -449,8 +449,8 @@ namespace CoreRepositories.Services
                 };
                 tableFoot.AddCell(footer2);
                 string pathTtd = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathDoctorSign, $"{doctorId}.png");
-                string qr = $"{eklaimSetting.Value.QrValueDigitalSign}\n{dokterName}\nNo. SIP : {dokterSip}";
-                bool isTtdTrue = false;
+                string digitalSignData = $"{eklaimSetting.Value.QrValueDigitalSign}\n{dokterName}\nNo. SIP : {dokterSip}";
+                bool isTtdImage = false;
 
                 if (sign == "Y")
                 {
@@ -467,7 +467,7 @@ namespace CoreRepositories.Services
                 }
                 else if (sign == "QR")
                 {
-                    PdfPCell ttdQr = new PdfPCell(CreateQrCode(qr, writer));
+                    PdfPCell ttdQr = new PdfPCell(CreateQrCode(digitalSignData, writer));
                     ttdQr.Border = Rectangle.NO_BORDER;
                     ttdQr.HorizontalAlignment = Element.ALIGN_RIGHT;
                     ttdQr.VerticalAlignment = Element.ALIGN_MIDDLE;
@@ -476,7 +476,7 @@ namespace CoreRepositories.Services
                 }
                 else if (File.Exists(pathTtd) & isUseSign)
                 {
-                    isTtdTrue = true;
+                    isTtdImage = true;
                     iTextSharp.text.Image png = iTextSharp.text.Image.GetInstance(pathTtd);
                     png.ScaleToFit(140, 70);
                     PdfPCell ttdImg = new PdfPCell(png)
@@ -497,7 +497,7 @@ namespace CoreRepositories.Services
                     ttdVoid.FixedHeight = 40f;
                     tableFoot.AddCell(ttdVoid);
                 }
-                if (isTtdTrue)
+                if (isTtdImage)
                 {
                     PdfPCell footer3 = new(new Phrase($"{dokterName}", fontNormal))
                     {
@@ -526,16 +526,16 @@ namespace CoreRepositories.Services
                 }
                 doc.Add(tableFoot);
                 doc.Close();
-                pdfStreams.Position = 0;
+                pdfStream.Position = 0;
 
                 if (sign != "Y")
                 {
-                    return (pdfStream: pdfStreams, base64Image: "", DocCode: "", WaNumber: "", DocEmail: "");
+                    return (pdfStream: pdfStream, digitalSignData: "", keywordSign: "", emailSign: "", pinSign: "");
                 }
-                string KeywordSign = dokter?.KeywordSign;
+                string keywordSign = dokter?.KeywordSign;
                 string emailSign = dokter?.EmailSign;
                 string pinSign = dokter?.PinSign;
-                return (pdfStream: CreateAbsoluteObject(pdfStreams, writer, "#FIND", KeywordSign, null), base64Image: qr, DocCode: KeywordSign, WaNumber: emailSign, DocEmail: pinSign);
+                return (pdfStream: CreateAbsoluteObject(pdfStream, writer, "#FIND", keywordSign, null), digitalSignData: digitalSignData, keywordSign: keywordSign, emailSign: emailSign, pinSign: pinSign);
             }
             catch (Exception e)
             {
