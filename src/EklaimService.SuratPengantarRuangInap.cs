@@ -72,10 +72,8 @@ namespace CoreRepositories.Services
                 // Add line
                 document.Add(new Paragraph(new string('.', 209), fontNormal));
 
-                var result = await GetCaseId(caseId);
-                var data = result;
-                result = await GetSuratPengantarRuangInap(caseId);
-                var dataSPRI = result;
+                var data = await GetCaseId(caseId);
+                var dataSPRI = await GetSuratPengantarRuangInap(caseId);
 
 
 
@@ -171,14 +169,14 @@ namespace CoreRepositories.Services
                 };
                 // Admission officer
                 cellLeft.AddElement(new Paragraph(string.Format($"Petugas Admission"), fontNormal));
-                var doctor2 = await GetUserV2ByName(dataSPRI.diterima_oleh?.ToString() ?? "");
-                string userId = doctor2?.UserName.ToString() ?? "";
+                var petugas = await GetUserV2ByName(dataSPRI.diterima_oleh?.ToString() ?? "");
+                string userName = petugas?.UserName.ToString() ?? "";
                 if (string.IsNullOrEmpty(eklaimSetting.Value.PathPetugasSign))
                 {
                     throw new Exception("Path Petugas Sign Not Set");
                 }
                 // File path to the petugas signature image
-                string adminImagePath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathPetugasSign, $"{userId}.png");
+                string adminImagePath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathPetugasSign, $"{userName}.png");
                 logger.LogInformation("Eklaim.PATH PETUGAS :"+adminImagePath);
                 if (sign == "QR")
                 {
@@ -207,13 +205,13 @@ namespace CoreRepositories.Services
 
                 //File path to the dokter signature image
                 string dokterImagePath = Path.Combine(_env.WebRootPath, "layout/assets", eklaimSetting.Value.PathDoctorSign, string.Format("{0}.png", (string)doctor?.DoctorID?.ToString()));
-                string dokterImagePathQR = string.Format("{0}\n{1}\nNo. SIP : {2}", eklaimSetting.Value.QrValueDigitalSign, doctor?.FirstName?.ToString(), doctor?.NoSIP?.ToString());
-                bool qrSign = false;
+                string digitalSignData = string.Format("{0}\n{1}\nNo. SIP : {2}", eklaimSetting.Value.QrValueDigitalSign, doctor?.FirstName?.ToString(), doctor?.NoSIP?.ToString());
+                bool doctorImageFound = false;
 
                 if (sign == "Y")
                 {
-                    Font qrFont = new Font(fontSmall.BaseFont, fontSmall.Size, fontSmall.Style, BaseColor.WHITE);
-                    Paragraph paragraph = new Paragraph("#FIND", qrFont)
+                    Font hiddenFont = new Font(fontSmall.BaseFont, fontSmall.Size, fontSmall.Style, BaseColor.WHITE);
+                    Paragraph paragraph = new Paragraph("#FIND", hiddenFont)
                     {
                         Alignment = Element.ALIGN_CENTER,
                         SpacingBefore = 20f, // Adjust this value to set the space above the paragraph
@@ -223,18 +221,18 @@ namespace CoreRepositories.Services
                 }
                 else if (sign == "QR")
                 {
-                    var doctorImage = Image.GetInstance(CreateQrCode(dokterImagePathQR, writer));
+                    var doctorImage = Image.GetInstance(CreateQrCode(digitalSignData, writer));
                     doctorImage.ScaleToFit(70, 70);
                     cellRight.AddElement(doctorImage);
                 }
                 else if (File.Exists(dokterImagePath))
                 {
-                    qrSign = true;
+                    doctorImageFound = true;
                     Image doctorImage = Image.GetInstance(dokterImagePath);
                     doctorImage.ScaleToFit(70, 70);
                     cellRight.AddElement(doctorImage);
                 }
-                if (qrSign)
+                if (doctorImageFound)
                 {
                     cellRight.AddElement(new Paragraph(doctor?.FirstName, fontBold));
                     cellRight.AddElement(new Paragraph(string.Format("No.SIP : {0}", (string)doctor?.NoSIP), fontNormal));
@@ -266,7 +264,7 @@ namespace CoreRepositories.Services
                 string docemail = doctor?.EmailSign;
                 string pin = doctor?.PinSign;
 
-                return (CreateAbsoluteObject(memoryStream, writer, "#FIND", keyword, null), dokterImagePathQR, keyword, docemail, pin);
+                return (CreateAbsoluteObject(memoryStream, writer, "#FIND", keyword, null), digitalSignData, keyword, docemail, pin);
             }
             catch(Exception ex)
             {
