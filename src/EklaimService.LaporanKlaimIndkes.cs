@@ -37,40 +37,40 @@ namespace CoreRepositories.Services
             table.SetWidths(new float[] { 8, 85, 10 });
 
             cell = new PdfPCell(new Phrase("SURAT PERNYATAAN PENERIMAAN BERKAS LENGKAP", boldTextFont));
-            cell.HorizontalAlignment = 1;
+            cell.HorizontalAlignment = Element.ALIGN_CENTER;
             cell.Colspan = 3;
             cell.BackgroundColor = BaseColor.LIGHT_GRAY;
             table.AddCell(cell);
 
 
             cell = new PdfPCell(new Phrase(" ", normalTextFont));
-            cell.HorizontalAlignment = 1;
+            cell.HorizontalAlignment = Element.ALIGN_CENTER;
             cell.Colspan = 4;
             cell.BorderColor = BaseColor.WHITE;
             table.AddCell(cell);
 
             // Header 1
             cell = new PdfPCell(new Phrase("No Sep", boldTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             cell.BackgroundColor = BaseColor.LIGHT_GRAY;
             table.AddCell(cell);
 
             cell = new PdfPCell(new Phrase(result.pasienSEP.jsProsesSep.respon.ToString(), normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             table.AddCell(cell);
 
             // Nama RS
             cell = new PdfPCell(new Phrase("Kepada Yth. ", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             cell.BackgroundColor = BaseColor.LIGHT_GRAY;
             cell.BorderColor = BaseColor.WHITE;
             table.AddCell(cell);
 
             cell = new PdfPCell(new Phrase(result.pasienSEP.jsProsesSep.respon.ToString() + "  " + result.namaRS, boldTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 3;
             cell.BackgroundColor = BaseColor.LIGHT_GRAY;
             cell.BorderColor = BaseColor.WHITE;
@@ -85,12 +85,12 @@ namespace CoreRepositories.Services
 
             // Informasi KC PT ASKES
             cell = new PdfPCell(new Phrase("Bersama ini kami sampaikan dengan sebenar-benarnya dan tanggung jawab sepenuhnya bahwa berkas klaiM untuk", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 3;
             table.AddCell(cell);
 
             cell = new PdfPCell(new Phrase("KC PT ASKES INDONESIA ", boldTextFont));
-            cell.HorizontalAlignment = 1;
+            cell.HorizontalAlignment = Element.ALIGN_CENTER;
             cell.Colspan = 3;
             cell.BackgroundColor = BaseColor.LIGHT_GRAY;
             table.AddCell(cell);
@@ -104,7 +104,7 @@ namespace CoreRepositories.Services
 
 
             cell = new PdfPCell(new Phrase("Pada Pelayanan pasien: ", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 3;
             table.AddCell(cell);
             document.Add(table);
@@ -119,134 +119,134 @@ namespace CoreRepositories.Services
 
 
             cell = new PdfPCell(new Phrase("Nama", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 4;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase(result.pasienSEP.biodataPesertaSep.jsSep.nama.ToString(), normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 4;
             tablePasien.AddCell(cell);
 
 
             cell = new PdfPCell(new Phrase("Tanggal Lahir", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase(":", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase(result.pasienSEP.biodataPesertaSep.jsSep.tglLahir.ToString(), normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase("Nomor Kartu", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase(result.pasienSEP.biodataPesertaSep.jsSep.noKartu.ToString(), normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
 
 
             cell = new PdfPCell(new Phrase("Diagnosa", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase(":", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase(result.DiagnosaAwal, normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase("Nilai INA CBGs", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase(result.TarifINACBGDisetujui.ToString("C0", new System.Globalization.CultureInfo("id-ID")), normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
 
             cell = new PdfPCell(new Phrase("Tanggal Masuk", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase(":", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase(result.TanggalMasuk.ToString(), normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase("Tanggal Pulang", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase(result.TanggalPulang.ToString(), normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
 
 
 
             cell = new PdfPCell(new Phrase("Telah kami lakukan proses pemeriksaan dan didapat hasil sebagai berikut:", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 5;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase("Tarif CBG", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase(result.TarifINACBGDisetujui.ToString("C0", new System.Globalization.CultureInfo("id-ID")), normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
 
             cell = new PdfPCell(new Phrase(" ", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 5;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase("Silahkan melakukan proses selanjutnya.", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 5;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase("", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 5;
             tablePasien.AddCell(cell);
 
 
             cell = new PdfPCell(new Phrase("                                                                     ", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 4;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase(result.NamaDokter + '|' + result.pasienSEP.jsProsesSep.respon + "|" + result.DokterDPJP + "|" + result.pasienSEP.jsProsesSep.response.noSep, normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase("                                                                     ", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 4;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase("TTD DPJP", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase("                                                                     ", normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 3;
             tablePasien.AddCell(cell);
 
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 1;
             tablePasien.AddCell(cell);
             cell = new PdfPCell(new Phrase("dr. " + result.namaDokterDPJP, normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 4;
             tablePasien.AddCell(cell);
 
@@ -262,7 +262,7 @@ namespace CoreRepositories.Services
 
             cell = new PdfPCell(new Phrase($"{result.namaRS} - {result.pasienSEP.jsProsesSep.response.noSep}    -   Cetakan ke 0   -   {result.TanggalPulang.AddHours(20).ToString("dd-MM-yyyy HH:mm")}, oleh {result.NamaDokter}"
                 , normalTextFont));
-            cell.HorizontalAlignment = 0;
+            cell.HorizontalAlignment = Element.ALIGN_LEFT;
             cell.Colspan = 4;
             cell.BorderColor = BaseColor.WHITE;
             table.AddCell(cell);

@@ -168,7 +168,7 @@ namespace CoreRepositories.Services
                     Border = Rectangle.NO_BORDER,
                 };
                 // Admission officer
-                cellLeft.AddElement(new Paragraph(string.Format($"Petugas Admission"), fontNormal));
+                cellLeft.AddElement(new Paragraph("Petugas Admission", fontNormal));
                 var petugas = await GetUserV2ByName(dataSPRI.diterima_oleh?.ToString() ?? "");
                 string userName = petugas?.UserName.ToString() ?? "";
                 if (string.IsNullOrEmpty(eklaimSetting.Value.PathPetugasSign))
@@ -199,7 +199,7 @@ namespace CoreRepositories.Services
                     Border = Rectangle.NO_BORDER,
                 };
                 cellRight.AddElement(new Paragraph($"{eklaimSetting.Value.SignCity}, {(dataSPRI.tglPembuatan?.ToString() != null ? DateTime.Parse(dataSPRI.tglPembuatan?.ToString()).ToString("MM/d/yyyy") : "")}", fontNormal));
-                cellRight.AddElement(new Paragraph(string.Format($"Dokter IGD/VK/Poli"), fontNormal));
+                cellRight.AddElement(new Paragraph("Dokter IGD/VK/Poli", fontNormal));
                 cellRight.AddElement(new Paragraph("\n"));
 
 
