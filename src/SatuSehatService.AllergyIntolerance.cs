@@ -1,9 +1,12 @@
 using System;
+using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using CoreRepositories.Interfacases;
+using CoreEntities.Model;
 using CoreEntities.Tool;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
+using System.Reflection;
 using Microsoft.Extensions.Logging;
 using System.Linq;
 

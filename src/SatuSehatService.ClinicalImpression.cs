@@ -1,7 +1,16 @@
+using CoreEntities.Model;
 using CoreRepositories.Interfacases;
+using Dapper;
+using Hangfire.Server;
+using Hangfire.States;
+using Microsoft.Data.SqlClient;
+using Microsoft.EntityFrameworkCore.Metadata.Internal;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using System.Net.Http.Headers;
+using System.Reflection;
+using static Microsoft.EntityFrameworkCore.DbLoggerCategory;
 
 namespace CoreRepositories.Services
 {

@@ -1,7 +1,9 @@
 using System;
 using System.Threading.Tasks;
+using CoreEntities.Model;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,5 +1,7 @@
+using CoreEntities.Model;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
+using Dapper;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

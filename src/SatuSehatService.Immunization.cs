@@ -1,11 +1,18 @@
 using System;
 using System.Threading.Tasks;
+using CoreEntities.Model;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
+using Dapper;
 
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Model = CoreEntities.Model;
+using System.Reflection;
 
 namespace CoreRepositories.Services;
 

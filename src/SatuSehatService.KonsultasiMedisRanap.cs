@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

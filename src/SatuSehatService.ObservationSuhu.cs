@@ -1,12 +1,15 @@
 using System;
 using System.Globalization;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
 using System.Threading.Tasks;
 using CoreEntities.Model;
 using CoreEntities.Tool;
 using CoreRepositories.Interfacases;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace CoreRepositories.Services
 {

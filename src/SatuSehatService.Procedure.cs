@@ -1,11 +1,17 @@
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Reflection;
 using System.Threading.Tasks;
 using CoreEntities.Tool;
+using Microsoft.EntityFrameworkCore;
+using System.Net.NetworkInformation;
 using CoreRepositories.Interfacases;
 using CoreEntities.Model;
+using Dapper;
 
 namespace CoreRepositories.Services
 {

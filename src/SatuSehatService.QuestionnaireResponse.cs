@@ -4,6 +4,7 @@ using CoreRepositories.Interfacases;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using System.Reflection;
 
 namespace CoreRepositories.Services
 {

@@ -2,7 +2,9 @@ using CoreRepositories.Interfacases;
 using CoreEntities.Tool;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
+using System.Reflection;
 
 namespace CoreRepositories.Services
 {

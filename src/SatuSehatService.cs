@@ -11,6 +11,9 @@ using Hangfire;
 using Newtonsoft.Json;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Net.Http.Headers;
+using System.Linq.Expressions;
+using System.Collections.Immutable;
 using System.Net.Http;
 
 using System;
